@@ -1,0 +1,7 @@
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+
+namespace MarvelPrototype
+{
+}
