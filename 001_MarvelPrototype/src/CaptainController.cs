@@ -17,7 +17,7 @@ namespace MarvelPrototype
         private Rigidbody striking;private UnitRef meleeTarget,pendingThrow;private bool meleeHit,throwReleased;
         private SpiderCollisionRelay relay;
         internal Vector3 Facing {get {return Target==null||!Target.Alive?Self.Forward:UnitRef.Flat(Target.Position-Self.Position).normalized;}}
-        internal bool Free {get {return !RigRecovery&&Clock.State==CaptainState.Free&&Self.Alive&&Self.Active;}}
+        internal bool Free {get {return !RigRecovery&&Clock.State==CaptainState.Idle&&Self.Alive&&Self.Active;}}
         internal void Initialize(UnitRef unit,CaptainVisual visual){
             Self=unit;Visual=visual;control=SpiderAbilityControl.For(unit);WebStatus.For(unit);
             Shield=gameObject.AddComponent<CaptainShieldSystem>();Shield.Initialize(this,visual);

@@ -1130,7 +1130,7 @@ namespace MarvelPrototype
                 Vector3 vel = HulkCombat.Ballistic(v.Position, throwAim, speed, 14f);
                 v.Damage(GalactusRules.BaseDamage(GalactusMove.GrabThrow) * DamageScale, vel.normalized, Self);
                 Hits++;
-                if (v.Alive) HulkThrownUnit.Launch(v, Self, vel, lease);
+                if (v.Alive) HulkThrownUnit.Launch(v, Self, vel, lease, false);
                 else if (lease != null) lease.Release();
             }
             else if (lease != null)

@@ -123,9 +123,9 @@ namespace MarvelPrototype
         {
             GameObject a = Part("Arrow", parent);
             if (small) a.transform.localScale = Vector3.one * .55f;
-            // Standard and ClusterCharge arrows have no tip, so they keep the shared materials and
+            // Normal and ClusterCharge arrows have no tip, so they keep the shared materials and
             // need no lease.
-            if (kind == HawkeyeArrowKind.Standard || kind == HawkeyeArrowKind.ClusterCharge) return a;
+            if (kind == HawkeyeArrowKind.Normal || kind == HawkeyeArrowKind.ClusterCharge) return a;
             string part = kind == HawkeyeArrowKind.Grapple ? "Hook" : "Payload";
             GameObject payload = Part(part, a.transform);
             // Places the tip 0.75 units ahead of the arrow root, in the arrow's local space.

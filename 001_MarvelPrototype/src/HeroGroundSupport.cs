@@ -50,6 +50,10 @@ namespace MarvelPrototype
             }
             Height = count > 0 ? Mathf.Clamp(height / count, .35f * u.Scale, 1.4f * u.Scale) : .85f * u.Scale;
         }
+        /// <summary>
+        /// The height of a foot's anchor above its sole, measured at capture and scaled by growth.
+        /// </summary>
+        internal float Sole(bool left, float growth) { return soles[left ? 0 : 1] * growth; }
         void Contact(Collision c)
         {
             // Hits on units are ignored; only slopes within about 60° of flat count as floor.

@@ -193,7 +193,7 @@ namespace MarvelPrototype {
                 if (Flight.Landing) return;
                 NanoAttack? chosen = Clock.Select(s, Time.time);
                 if (chosen.HasValue && Clock.Begin(chosen.Value, Time.time)) Weapons.Begin(chosen.Value, Target);
-                else Clock.State = Clock.Buster ? StarkState.Hulkbuster : Flight.Airborne ? StarkState.Flight : StarkState.Pursuing;
+                else Clock.State = Clock.Buster ? StarkState.HulkbusterCombat : Flight.Airborne ? StarkState.IronManFlight : StarkState.IronManGround;
             } catch (Exception ex) {
                 Launcher.WarnOnce("stark_update_" + Self.Id, "Iron Man action canceled: " + ex);
                 FinishAction(); Flight.Land();

@@ -412,7 +412,6 @@ namespace MarvelPrototype
         }
     }
 
-    enum StarkForm : int { Tony, NanoDeployment, Nanotech, HulkbusterDeployment, Hulkbuster, Dead }
     enum NanoAttack : int
     {
         Repulsor, DualRepulsor, UniBeam, Blade, EnergyBlades, Shield,
@@ -478,7 +477,7 @@ namespace MarvelPrototype
                 ? IronManRules.NanoSeconds : IronManRules.BusterSeconds;
             if (now < DeployAt + required) return false;
             Form = Form == StarkForm.NanoDeployment ? StarkForm.Nanotech : StarkForm.Hulkbuster;
-            State = Buster ? StarkState.HulkbusterIdle : StarkState.SuitIdle;
+            State = Buster ? StarkState.HulkbusterCombat : StarkState.IronManGround;
             // A short 0.1 s pause before the first action once the armor finishes forming.
             NextAction = now + 0.1f;
             return true;
@@ -500,11 +499,11 @@ namespace MarvelPrototype
                 rangedSequence = 0;
             else if (action != NanoAttack.Shield)
                 rangedSequence++;
-            State = action == NanoAttack.Shield ? StarkState.NanoShield
+            State = action == NanoAttack.Shield ? StarkState.ShieldDefense
                 : action == NanoAttack.Blade || action == NanoAttack.EnergyBlades ||
-                    action == NanoAttack.BusterPunch || action == NanoAttack.BusterThrow ? StarkState.NanoMelee
-                : action == NanoAttack.Repulsor || action == NanoAttack.DualRepulsor ? StarkState.NanoShot
-                : StarkState.NanoMissile;
+                    action == NanoAttack.BusterPunch || action == NanoAttack.BusterThrow ? StarkState.IronManMelee
+                : action == NanoAttack.Repulsor || action == NanoAttack.DualRepulsor ? StarkState.IronManRanged
+                : StarkState.HeavyAttack;
             return true;
         }
         internal void Finish(float now)
@@ -513,7 +512,7 @@ namespace MarvelPrototype
             // Max keeps any later NextAction already set, and otherwise adds a 0.06 s gap between
             // actions.
             NextAction = Math.Max(NextAction, now + 0.06f);
-            if (Armored) State = Buster ? StarkState.HulkbusterIdle : StarkState.SuitIdle;
+            if (Armored) State = Buster ? StarkState.HulkbusterCombat : StarkState.IronManGround;
         }
         internal void Die()
         {

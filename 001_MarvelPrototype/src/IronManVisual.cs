@@ -182,7 +182,7 @@ namespace MarvelPrototype
         }
         internal void Deploy(float t, bool big)
         {
-            Owner.Art.Use(big ? WobblerForm.MarkIII : WobblerForm.MarkII,
+            Owner.Art.Use(big ? WobblerForm.Hulkbuster : WobblerForm.IronMan,
                 Mathf.Clamp01(t / (big ? 2.4f : 1.8f)));
             var regions = big ? buster : nano;
             for (int r = 0; r < 6; ++r)
@@ -371,7 +371,7 @@ namespace MarvelPrototype
         internal void RestoreUnderlying()
         {
             // The banner form or the base form is restored to match how Build started.
-            if (Owner != null && Owner.Art) Owner.Art.Use(preserveBanner ? WobblerForm.Banner : WobblerForm.Base, 1f);
+            if (Owner != null && Owner.Art) Owner.Art.Use(preserveBanner ? WobblerForm.Banner : WobblerForm.Tony, 1f);
             if (Rig != null) Rig.HideNative = false;
             foreach (var r in nano.Concat(buster)) if (r) r.enabled = false;
             if (tony) tony.enabled = false;

@@ -34,6 +34,7 @@ namespace MarvelPrototype
         private bool failed;
         private float retry;
         private float scan;
+        private bool inBattle;
         private object blueprint;
         private object captainBlueprint;
         private object hawkeyeBlueprint;
@@ -170,6 +171,10 @@ namespace MarvelPrototype
             // Spawn-hook work is flushed both here and in LateUpdate, so units spawned late in a
             // frame are handled in that same frame.
             MarvelSpawnHook.Flush();
+            // Each battle starts without the last one's deaths and kill credits.
+            bool battle = World.InBattle;
+            if (battle && !inBattle) MarvelHooks.ResetBattle();
+            inBattle = battle;
             // A full world scan runs at most every 0.3 s. Between scans, only the spawn hook
             // attaches behaviour.
             if (Time.unscaledTime < scan) return;
@@ -567,8 +572,8 @@ namespace MarvelPrototype
                 MaestroNativeUnits.Blueprints[(int)troop] = bp;
             }
 
-            // This Harmony id is separate from the plugin GUID. UnpatchSelf in OnDestroy removes
-            // only patches made through this instance.
+            // This Harmony id is separate from the plugin GUID. UnpatchAll with this id in OnDestroy
+            // removes only patches made through this instance.
             harmony = new Harmony("gallevia.marvelprototype.webstatuses");
             MarvelHooks.Install(harmony);
             SymbioteInfection.Ensure();
@@ -657,7 +662,7 @@ namespace MarvelPrototype
             MaestroProjectile.Clear();
             MaestroAssets.Release();
             // Patches are removed before the hook classes clear their own state.
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             IronDeathHooks.Clear();
             HulkDeathHooks.Clear();
             IronManHooks.Clear();

@@ -139,7 +139,7 @@ namespace MarvelPrototype
             // is found under the start, the unit is assumed to stand 1 m above it.
             destination.y=ground.point.y+(start.y-(World.GroundBelow(start+Vector3.up,4f,out startGround)?startGround.point.y:start.y-1f));
             // The illusion is left at the old spot; if it cannot be made, no swap happens.
-            GameObject copy=illusions.Create(start,null,true);if(copy==null)return;
+            UnitRef copy=illusions.Create(start,null,true);if(copy==null)return;
             // Every ragdoll body moves by one shared offset so the pose holds. Velocities are
             // capped at 8 so the jump does not carry launch speed.
             Rigidbody[] bodies=Self.Bodies.Where(b=>b).ToArray();Vector3[] poses=bodies.Select(b=>b.position).ToArray();
@@ -168,7 +168,7 @@ namespace MarvelPrototype
                     // A target that dies or has already joined Loki's team ends the action.
                     if(Target==null||!Target.Alive||Target.Team==Self.Team){Finish();return;}
                     if(distance>1.15f*s){Motor.Drive(face,4.2f,Target);Motor.Gait(face,4.2f,1f,false);}
-                    rest=HulkMotor.WristGoal(Self,Motor.Right,Motor.Torso,point-pose*new Vector3(.07f,0f,1.03f)*s,s);
+                    rest=HulkMotor.WristGoal(Self,Motor.Right,Motor.Torso,point-pose*new Vector3(.07f,0f,1.03f)*s,s,false);
                     // Control starts only after 0.2 s of wind-up, and only if the staff touches
                     // the target.
                     Staff.Charge=.85f;if(t>.2f&&!fired&&Staff.Touch(Target)){fired=true;LokiMindControlled.StartControl(this,Target);}

@@ -73,12 +73,12 @@ internal static class LokiNativeUnits {
  /// can outlive cleanup. A budget slot is taken before spawning and must be released on every
  /// failure.
  /// </summary>
- internal static UnitRef Spawn(object blueprint,Vector3 position,Vector3 facing,int team,float scale,LokiController owner,LokiSummonKind kind,float hp){var asset=blueprint as UnityEngine.Object;if(!LokiBattleLifecycle.Available()){Launcher.WarnOnce("loki_lifecycle_required","Loki summon refused: native DestroyUnit + TeamSystem victory registry are unavailable; no orphan combat unit is registered.");return null;}if(!asset||owner==null||!owner.Self.Alive||owner.Self.Unit.GetComponent<LokiSummonedUnit>()||!World.InBattle||!HulkCombat.Finite(position)||!owner.Budget.Acquire(kind,Global))return null;UnityEngine.Object instance=null;Component component=null;
+ internal static UnitRef Spawn(object blueprint,Vector3 position,Vector3 facing,int team,float scale,LokiController owner,LokiSummonKind kind,float hp){var asset=blueprint as UnityEngine.Object;if(!LokiBattleLifecycle.Available()){Launcher.WarnOnce("loki_lifecycle_required","Loki summon refused: native DestroyUnit + TeamSystem victory registry are unavailable; no orphan combat unit is registered.");return null;}if(!asset||owner==null||!owner.Self.Alive||owner.Self.Unit.GetComponent<LokiSummonedUnit>()||!World.InBattle||!HulkCombat.Finite(position)||!owner.Budget.Acquire(kind,Global,false))return null;UnityEngine.Object instance=null;Component component=null;
   try{
    instance=UnityEngine.Object.Instantiate(asset);instance.name="Marvel_Loki_Finite_"+kind.ToString();
    // Child spawns are cleared and size randomisation is fixed to 1, so the summon is exactly the
    // requested scale. Illusions deal reduced damage.
-   R.Set(instance,"objectsToSpawnAsChildren",new GameObject[0]);R.Set(instance,"health",hp);R.Set(instance,"damageMultiplier",kind==LokiSummonKind.EnemyCopy?.35f:kind==LokiSummonKind.Decoy?.28f:1f);R.Set(instance,"minSizeRandom",1f);R.Set(instance,"maxSizeRandom",1f);
+   R.Set(instance,"objectsToSpawnAsChildren",new GameObject[0]);R.Set(instance,"health",hp);R.Set(instance,"damageMultiplier",kind==LokiSummonKind.EnemyCopy?.35f:kind==LokiSummonKind.Illusion?.28f:1f);R.Set(instance,"minSizeRandom",1f);R.Set(instance,"maxSizeRandom",1f);
    var spawn=instance.GetType().GetMethods(Flags).FirstOrDefault(m=>m.Name=="Spawn"&&m.GetParameters().Length==5&&m.GetParameters()[0].ParameterType==typeof(Vector3));if(spawn==null)throw new MissingMethodException("Native UnitBlueprint.Spawn(Vector3,Quaternion,Team,float,UnitPoolInfo?)");
    object nativeTeam=Enum.ToObject(spawn.GetParameters()[2].ParameterType,team);
    var result=spawn.Invoke(instance,new object[]{position,Quaternion.LookRotation(facing.sqrMagnitude>.01f?facing:Vector3.forward),nativeTeam,Mathf.Clamp(scale,.4f,3.5f),null});
@@ -87,7 +87,7 @@ internal static class LokiNativeUnits {
    if(result is System.Collections.IEnumerable many){foreach(var item in many){component=item is GameObject g?g.GetComponent(World.UnitType):item is Component c?c.GetComponent(World.UnitType):null;if(component)break;}}
    if(!component)component=result is GameObject go?go.GetComponent(World.UnitType):result is Component rc?rc.GetComponent(World.UnitType):null;
    if(!component)throw new InvalidOperationException("Native spawn returned no Unit");
-   var rtl=component.gameObject.AddComponent<LokiSummonedUnit>();rtl.Owner=owner;rtl.OwnerLokiId=owner.Self.Id;rtl.Kind=kind;rtl.Blueprint=instance;rtl.End=Time.time+LokiRules.Life(kind);rtl.IsLokiIllusion=kind==LokiSummonKind.Decoy||kind==LokiSummonKind.EnemyCopy;rtl.Registered=true;Global++;LokiSummonRegistry.Add(rtl);
+   var rtl=component.gameObject.AddComponent<LokiSummonedUnit>();rtl.Owner=owner;rtl.OwnerLokiId=owner.Self.Id;rtl.Kind=kind;rtl.Blueprint=instance;rtl.End=Time.time+LokiRules.Life(kind);rtl.IsLokiIllusion=kind==LokiSummonKind.Illusion||kind==LokiSummonKind.EnemyCopy;rtl.Registered=true;Global++;LokiSummonRegistry.Add(rtl);
    // Illusions lose spawning, event and dodge behaviours so they cannot create further units.
    foreach(var behaviour in component.GetComponentsInChildren<Behaviour>(true))if(behaviour&&rtl.IsLokiIllusion&&(behaviour.GetType().Name=="ConditionalEvent"||behaviour.GetType().Name=="UnitSpawner"||behaviour.GetType().Name=="SpawnObject"||behaviour.GetType().Name=="ProjectileDodgeMove"))behaviour.enabled=false;
    // Illusions are removed from victory membership so a battle can end while they live. If that

@@ -198,8 +198,8 @@ namespace MarvelPrototype
                 !World.GroundBelow(position + Vector3.up * 2f, 6f, out floor)
             ) return null;
             var kind = original == null
-                ? LokiSummonKind.Scepter
-                : LokiSummonKind.Copy;
+                ? LokiSummonKind.Illusion
+                : LokiSummonKind.EnemyCopy;
             var blueprint = original == null
                 ? LokiNativeUnits.Blueprint
                 : R.Get(original.Unit, "unitBlueprint");
@@ -347,7 +347,7 @@ namespace MarvelPrototype
             damage = original == null
                 ? (kind == LokiSummonKind.Soldier ? 22f : 28f)
                 : Mathf.Clamp(Mathf.Max(original.WeaponDamage, 100f) * .35f, 30f, 110f);
-            if (kind == LokiSummonKind.Scepter) {
+            if (kind == LokiSummonKind.Illusion) {
                 var weapon = LokiAssets.Part("Scepter", null);
                 staff = weapon.AddComponent<LokiScepterBody>();
                 staff.Build(u);

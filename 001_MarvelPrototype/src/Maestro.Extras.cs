@@ -108,7 +108,7 @@ namespace MarvelPrototype
         internal static void Burst(Vector3 point,Color color,float radius,float seconds,NativeAssetKind kind=NativeAssetKind.Impact)
         { if(!NativeTabsVfx.Spawn(kind,point,radius,seconds,null)) HawkeyeEffects.Puff(point,color,radius,seconds); }
         internal static void Impact(Vector3 point,float radius,bool ground=false)
-        { if(!NativeTabsVfx.Spawn(ground?NativeAssetKind.MjolnirGround:NativeAssetKind.MjolnirCharacter,point,radius,0.65f,null)) HulkEffects.Impact(point,radius,new Color(.48f,.43f,.33f),ground); }
+        { if(!NativeTabsVfx.Spawn(ground?NativeAssetKind.Dust:NativeAssetKind.Impact,point,radius,0.65f,null)) HulkEffects.Impact(point,radius,new Color(.48f,.43f,.33f),ground); }
         internal static void Arc(Vector3 a,Vector3 b){ if(!NativeTabsVfx.Arc(a,b,.055f,.22f)) ThorEffects.Arc(a,b,.055f,.22f); }
     }
 
@@ -133,7 +133,7 @@ namespace MarvelPrototype
             if(s==null||!s.Alive||!HulkCombat.Finite(from)||!HulkCombat.Finite(aim)||flights.Count>=96||flights.Count(x=>x&&x.OwnerId==owner)>=16)return false;
             // An aim point equal to the muzzle gives a zero direction and no shot.
             var direction=(aim-from).normalized;if(direction.sqrMagnitude<.01f)return false;
-            var asset=NativeTabsAssets.Projectile(type==MaestroProjectileKind.Cannon?NativeAssetKind.BeamCharge:type==MaestroProjectileKind.Fire?NativeAssetKind.FireBlast:NativeAssetKind.LaserRed,s,from,direction);
+            var asset=NativeTabsAssets.Projectile(type==MaestroProjectileKind.Cannon?NativeAssetKind.Energy:type==MaestroProjectileKind.Fire?NativeAssetKind.FireProjectile:NativeAssetKind.Energy,s,from,direction);
             Vector3 forward;Quaternion spin=asset?NativeTabsAssets.Alignment(asset,out forward):Quaternion.FromToRotation(Vector3.up,Vector3.forward);
             var fallback=!asset;
             if(fallback){asset=MaestroAssets.Part(type==MaestroProjectileKind.Cannon?"Shell":"FireBolt",null,type==MaestroProjectileKind.Cannon?.8f:.5f);asset.transform.position=from;

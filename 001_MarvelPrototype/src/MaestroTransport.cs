@@ -27,9 +27,9 @@ namespace MarvelPrototype
             // half-set ship.
             GameObject g=MaestroAssets.Part("Transport",null,1.4f); g.SetActive(false); var t=g.AddComponent<MaestroTransport>(); t.owner=o;t.OwnerId=o.OwnerId;t.facing=o.Facing;t.landing=l+Vector3.up*1.3f;t.end=Time.time+22;t.stageStart=Time.time;
             t.body=g.AddComponent<Rigidbody>();t.body.isKinematic=true;t.body.useGravity=false;t.body.mass=1000; g.AddComponent<MaestroEnvironment>().OwnerId=o.OwnerId;
-            // Troop kinds alternate with the owner's wave, so consecutive waves start on different
-            // kinds. Only kinds that could be reserved are carried.
-            for(int i=0;i<3;i++){MaestroTroop k=(o.Wave+i)%2==0?MaestroTroop.Judge:MaestroTroop.Sentry; if(MaestroNativeUnits.Reserve(o,k))t.payload.Add(k);}
+            // A ship carries up to three gravity police; only those that could be reserved are
+            // carried.
+            for(int i=0;i<3;i++){MaestroTroop k=MaestroTroop.GravityPolice; if(MaestroNativeUnits.Reserve(o,k))t.payload.Add(k);}
             // Cancel gives back the ship slot and removes the object, so an empty payload never
             // leaves a ship or budget held.
             if(t.payload.Count==0){t.Cancel();return false;}
@@ -76,7 +76,7 @@ namespace MarvelPrototype
         NativeEquipmentPose grip=new NativeEquipmentPose();
         internal void Build(MaestroController o,UnitRef u,MaestroTroop k)
         {
-            owner=o;Self=u;kind=k;motor=new HulkMotor(u);WobblerWardrobe.Capture(u).Use(k==MaestroTroop.Minister?WobblerForm.Demogorgon:WobblerForm.Agony,1);weapon=MaestroAssets.Part(k==MaestroTroop.Minister?"MinisterStaff":"GravityGun",null,1);facing=u.Forward;status=WebStatus.For(u);control=SpiderAbilityControl.For(u);reinforce=Time.time+.7f;previous=motor.Hand(false);HoldWeapon();
+            owner=o;Self=u;kind=k;motor=new HulkMotor(u);WobblerWardrobe.Capture(u).Use(k==MaestroTroop.Minister?WobblerForm.Minister:WobblerForm.GravityPolice,1);weapon=MaestroAssets.Part(k==MaestroTroop.Minister?"MinisterStaff":"GravityGun",null,1);facing=u.Forward;status=WebStatus.For(u);control=SpiderAbilityControl.For(u);reinforce=Time.time+.7f;previous=motor.Hand(false);HoldWeapon();
         }
         /// <summary>
         /// The unit's own override counts as one once acquired, so only extra overrides from other

@@ -56,7 +56,7 @@ namespace MarvelPrototype
         bool WaitingForMount { get {
             // The dog only waits during the three mounting phases, and only a giant dog that has
             // no rider yet.
-            return Giant && !Mounted && Owner && (Owner.Phases.Phase == MaestroPhase.Intro ||
+            return Giant && !Mounted && Owner && (Owner.Phases.Phase == MaestroPhase.Personal ||
                 Owner.Phases.Phase == MaestroPhase.StandingToMount || Owner.Phases.Phase == MaestroPhase.Mounting);
         } }
         bool Interrupted { get {

@@ -201,7 +201,7 @@ namespace MarvelPrototype
                 // Tension is the share of MaxAcceleration in use, roughly 0 to 1; the divisor of
                 // at least 1 keeps it finite when the cap is tiny.
                 rope.Tension = acceleration / Mathf.Max(1f, rope.MaxAcceleration);
-                rope.State = pull > 0.01f ? StrandState.Tensioned : StrandState.Slack;
+                rope.State = pull > 0.01f ? StrandState.Taut : StrandState.Slack;
                 if (rope.Visual) rope.Visual.Physical(rope.A, rope.B, rope.Tension, Mathf.Max(0f, rope.Rest - distance));
                 Vector3 impulse = direction * (pull * Time.fixedDeltaTime);
                 if (rope.PullA) Accumulate(rope, false, impulse);

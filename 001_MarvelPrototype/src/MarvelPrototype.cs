@@ -73,6 +73,13 @@ public sealed class BlackWidowVisual:MonoBehaviour {
  /// </summary>
  internal void Switch(WidowWeapon value){if(value==mode)return;previousMode=mode;mode=value;changed=Time.time;BatonYaw=BatonPitch=0;}
  internal Vector3 Hand(bool left){return skin==null?(Self.Hand(left)?Self.Hand(left).position:Self.Position):skin.Hand(left);}
+ internal Transform Baton(bool left){var b=batons[left?0:1];return b?b.transform:null;}
+ /// <summary>
+ /// The muzzle is the front of the pistol mesh along its local forward, the barrel axis; without
+ /// a pistol it is the hand.
+ /// </summary>
+ internal Vector3 Muzzle(bool left){var p=pistols[left?0:1];return p?p.transform.TransformPoint(new Vector3(0,0,p.GetComponent<MeshFilter>().sharedMesh.bounds.max.z)):Hand(left);}
+ internal void Flash(bool left){HawkeyeEffects.Puff(Muzzle(left),new Color(1,.78f,.35f,.7f),.08f*Self.Scale,.06f);}
  /// <summary>
  /// blend rises from 0 to 1 over 0.18 s after Switch. For example, 0.09 s in gives SmoothStep of
  /// 0.5, which is 0.5.

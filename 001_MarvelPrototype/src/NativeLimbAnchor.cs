@@ -42,7 +42,7 @@ namespace MarvelPrototype
             Vector3 point = body.position, sole = point;
             Source = anatomical ? anatomical.name : "native collider distal point";
             if (anatomical) point = anatomical.position;
-            Vector3 analyticPalm;
+            Vector3 analyticPalm = default;
             // An analytic palm from the collider shape overrides any anatomical bone for hands.
             bool analytic = !foot && NativeColliderShape.Palm(u, body, out analyticPalm);
             if (analytic) { point = analyticPalm; Source = "native analytic distal palm"; }

@@ -223,6 +223,11 @@ namespace MarvelPrototype {
             Mesh m = new Mesh { name = name, vertices = a.Vertices, normals = a.Normals, uv = a.UV, boneWeights = a.Weights, bindposes = bind, triangles = a.Triangles };
             m.RecalculateBounds(); sources[m] = a; return m;
         }
+        /// <summary>
+        /// The world point of the skin's hand bone (5 left, 8 right), which Step sets from the
+        /// tracked palm anchor.
+        /// </summary>
+        internal Vector3 Hand(bool left) { return Bones[left ? 5 : 8].position; }
         internal SkinnedMeshRenderer Renderer(Mesh mesh, string name) {
             GameObject g = new GameObject("Marvel_" + name);
             g.transform.SetParent(Root.transform, false);

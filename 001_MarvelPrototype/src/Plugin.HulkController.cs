@@ -34,7 +34,7 @@ public sealed class HulkController : MonoBehaviour {
     try {
       // Read before Clock.Fatal, which changes the state; afterwards there would be no way to tell
       // that this hit is the first one.
-      bool candidate = Clock.State == HulkState.Banner;
+      bool candidate = Clock.State == HulkState.BannerLocomotion;
       // A false return lets the prefix fall through, so the native death runs and the controller
       // shuts down without restoring the unit.
       if (!Clock.Fatal(Time.time)) { PowerOff(false); return false; }
@@ -61,7 +61,7 @@ public sealed class HulkController : MonoBehaviour {
     if (Clock.Transforming) { SetHealth(1f); return; }
     // In Banner form only a lethal in-battle hit matters; otherwise the baseline is kept current
     // so later damage is measured from here.
-    if (Clock.State == HulkState.Banner) { if (now <= 0 && World.InBattle) InterceptDeath(); else lastHP = now; return; }
+    if (Clock.State == HulkState.BannerLocomotion) { if (now <= 0 && World.InBattle) InterceptDeath(); else lastHP = now; return; }
     if (!Clock.Hulk) return;
     // Damage is the drop since the last reading; a heal gives zero through Mathf.Max rather than
     // negative damage.
@@ -76,7 +76,7 @@ public sealed class HulkController : MonoBehaviour {
     try {
       if (!Self.Alive) { Clock.Die(); PowerOff(false); return; }
       if (!World.InBattle) { FinishAction(); Unlock(); return; }
-      if (Clock.State == HulkState.Banner) Motor.CaptureCombatState();
+      if (Clock.State == HulkState.BannerLocomotion) Motor.CaptureCombatState();
       HealthChanged();
       if (Clock.State == HulkState.Dead) return;
       if (ExternalArmor && !ExternalArmor.Stopped) return;
@@ -125,7 +125,7 @@ public sealed class HulkController : MonoBehaviour {
   void FixedUpdate() {
     if (!bound || cleaned || Self == null || !Self.Alive || !World.InBattle || !Self.Main) return;
     if (ExternalArmor && !ExternalArmor.Stopped) return;
-    if (Clock.State == HulkState.Banner) Motor.CaptureCombatState();
+    if (Clock.State == HulkState.BannerLocomotion) Motor.CaptureCombatState();
     try {
     if (Clock.Transforming) {
       Motor.EnsureAuthority();

@@ -110,10 +110,10 @@ public sealed class SpiderNewAbilities : UnityEngine.MonoBehaviour {
   private readonly NewAbilityGate gate = new NewAbilityGate(); private System.Random random; internal UnitRef Owner; private SpiderSpecialAttack attack;
   internal bool Active { get { return gate.Active; } }
   internal bool TrySlam(UnitRef target) {
-    return !Active && WebMotionCoordinator.For(Owner).Gate.State == WebAction.None && BeginAbility(SpiderAbilityState.WebEnemyThrow, 8f, () => gameObject.AddComponent<SpiderWebGroundSlam>(), target);
+    return !Active && WebMotionCoordinator.For(Owner).Gate.State == WebAction.Idle && BeginAbility(SpiderAbilityState.WebEnemyThrow, 8f, () => gameObject.AddComponent<SpiderWebGroundSlam>(), target);
   }
   internal bool TryKick(UnitRef target) {
-    return !Active && WebMotionCoordinator.For(Owner).Gate.State == WebAction.None && gate.Available(SpiderAbilityState.DoubleWebKick, UnityEngine.Time.time) &&
+    return !Active && WebMotionCoordinator.For(Owner).Gate.State == WebAction.Idle && gate.Available(SpiderAbilityState.DoubleWebKick, UnityEngine.Time.time) &&
            BeginAbility(SpiderAbilityState.DoubleWebKick, 5.5f, () => gameObject.AddComponent<SpiderDoubleWebKick>(), target);
   }
   /// <summary>
@@ -121,7 +121,7 @@ public sealed class SpiderNewAbilities : UnityEngine.MonoBehaviour {
   /// </summary>
   internal void Initialize(UnitRef owner) { Owner = owner; random = new System.Random(owner.Id ^ 319718); }
   internal bool TryUse(UnitRef target, bool dangerous, int crowd) {
-    if (WebMotionCoordinator.For(Owner).Gate.State != WebAction.None || Active || target == null || !target.Alive || !Owner.LeftHand || !Owner.RightHand) return false;
+    if (WebMotionCoordinator.For(Owner).Gate.State != WebAction.Idle || Active || target == null || !target.Alive || !Owner.LeftHand || !Owner.RightHand) return false;
     float distance = UnityEngine.Vector3.Distance(Owner.Position, target.Position);
     // A ready enemy cocoon within 7 m takes priority and skips the random roll below.
     if (gate.Available(SpiderAbilityState.WebCocoon, UnityEngine.Time.time) && UnityEngine.Object.FindObjectsOfType<SpiderWebCocoon>().Any(c => c.Ready && c.Victim.Team != Owner.Team && UnityEngine.Vector3.Distance(c.Victim.Position, Owner.Position) < 7f))

@@ -32,8 +32,8 @@ namespace MarvelPrototype
             director = parent; owner = hero; target = enemy; start = Time.time; deadline = start + 4f;
             coordinator = WebMotionCoordinator.For(owner);
             WebAction kind = this is SpiderCocoonThrow ? WebAction.Cocoon :
-                             this is SpiderDoubleWebKick ? WebAction.DoubleKick :
-                             this is SpiderWebGroundSlam ? WebAction.GroundSlam : WebAction.Bolas;
+                             this is SpiderDoubleWebKick ? WebAction.DoubleWebKick :
+                             this is SpiderWebGroundSlam ? WebAction.Slam : WebAction.EnemyThrow;
             // If the owner's gate refuses this action, Stop runs before Begin, so a refused attack
             // ends without creating anything.
             if (!coordinator.Gate.Enter(kind, this)) { Stop(); return; }

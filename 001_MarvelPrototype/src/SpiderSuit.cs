@@ -185,7 +185,7 @@ namespace MarvelPrototype
             foreach(Renderer r in hidden)r.enabled=false;
             Built=true;
             wardrobe.Replace(Skin);
-            WobblerForm form=character=="CaptainAmerica"?WobblerForm.Shield:character=="Hawkeye"?WobblerForm.Bow:character=="Thor"?WobblerForm.Mjolnir:WobblerForm.Spider;wardrobe.Use(form,1f);
+            WobblerForm form=character=="CaptainAmerica"?WobblerForm.CaptainAmerica:character=="Hawkeye"?WobblerForm.Hawkeye:character=="Thor"?WobblerForm.Thor:WobblerForm.SpiderMan;wardrobe.Use(form,1f);
             Launcher.LogInfo(character+" faceted mesh attached: vertices="+mesh.vertexCount+", bones="+avatar.Length+", hidden native renderers="+hidden.Length);
         }
         private Transform Anchor(string name,Transform parent,Vector3 position)

@@ -38,7 +38,7 @@ public sealed class SpiderWebMovement : MonoBehaviour
     internal bool TryMove(UnitRef enemy, bool retreat = false, bool emergency = false, Vector3 evade = default)
     {
         if (Active || hero == null || !hero.Main || !hero.LeftHand || !hero.RightHand ||
-            enemy == null || !enemy.Unit || (!emergency && Time.time < next) || coordinator.Gate.State != WebOwner.None) return false;
+            enemy == null || !enemy.Unit || (!emergency && Time.time < next) || coordinator.Gate.State != WebAction.Idle) return false;
         target = enemy;
         direction = emergency ? evade : UnitRef.Flat(retreat ? hero.Position - enemy.Position : enemy.Position - hero.Position).normalized;
         // A flat direction that is nearly zero, such as when the hero and enemy overlap, falls

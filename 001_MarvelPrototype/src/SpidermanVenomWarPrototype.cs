@@ -284,4 +284,235 @@ namespace MarvelPrototype
     {
         Continue, Attach, Release,
     }
+
+    /// <summary>
+    /// Public, because public MarvelCharacter and interaction members expose it.
+    /// </summary>
+    public enum MarvelCharacterID
+    {
+        SpiderMan, CaptainAmerica, Hawkeye, BlackWidow, BannerHulk, TonyStark, Thor,
+        Loki, Maestro, Wolverine, Venom, DoctorStrange, Galactus,
+    }
+
+    /// <summary>
+    /// Public for IronPhaseClock.Phase. Inactive is zero, so a new clock starts inactive.
+    /// </summary>
+    public enum IronPhase
+    {
+        Inactive, IronSpiderTransform, IronSpiderCombat, FinalRampage, Dead,
+    }
+
+    /// <summary>
+    /// None is zero, so an unset move reads as no move.
+    /// </summary>
+    internal enum GalactusMove
+    {
+        None, CosmicFist, Sweep, Stomp, CosmicBeam, GrabThrow, Absorb, CosmicWrath,
+    }
+
+    internal enum GalactusPhase
+    {
+        Windup, Strike, Recover,
+    }
+
+    /// <summary>
+    /// The grab moves run from GrabThrow to GroupPickup, since HulkRules.IsGrab tests that range;
+    /// the strikes come before it.
+    /// </summary>
+    internal enum HulkMove
+    {
+        Punch, LeftPunch, Backhand, DoubleFist, Smash, SuperJump, GroundChunk, Charge,
+        GrabThrow, EnemyIntoEnemy, GroupThrow, ThrowUpPunch, GrabPunch, GrabGroundSmash, LokiSlam, EnemyClub, GroupPickup,
+    }
+
+    internal enum HulkState
+    {
+        BannerLocomotion, BannerDeath, Transforming,
+        HulkIdle, HulkChase, HulkMelee, HulkGrab, HulkJump, HulkSmash, HulkCharge, HulkChunk, HulkSlam, HulkThrow,
+        Dead,
+    }
+
+    /// <summary>
+    /// The six values 0 to 5 index the generated clips.
+    /// </summary>
+    internal enum HulkSound
+    {
+        Roar, Smash, Throw, Impact, Rip, Thud,
+    }
+
+    internal struct HulkSituation
+    {
+        internal float Distance, EnemyHealth;
+        internal int Crowd;
+        internal bool CanGrab, Grounded, Clear;
+    }
+
+    internal struct HulkStrikePose
+    {
+        internal RigPoint Point, Velocity;
+        internal bool Contact;
+    }
+
+    /// <summary>
+    /// The ten values stay below 10, the size of the per-kind cooldown array.
+    /// </summary>
+    internal enum HawkeyeArrowKind
+    {
+        Normal, Explosive, Shock, Smoke, Grapple, Sonic, Acid, Cluster, ClusterCharge, WebCombo,
+    }
+
+    /// <summary>
+    /// Exactly six values, used in turn in this order.
+    /// </summary>
+    internal enum HawkeyeMeleeMove
+    {
+        ShortCombo, QuickKick, ArrowJab, Knee, BowSwing, BowStrike,
+    }
+
+    /// <summary>
+    /// Idle is zero, so a new clock starts idle.
+    /// </summary>
+    internal enum HawkeyeState
+    {
+        Idle, CloseCombat, RangedCombat, Dodging, Reposition, GrappleRetreat, TeamCombo,
+    }
+
+    /// <summary>
+    /// The four values 0 to 3 index the cached clips.
+    /// </summary>
+    internal enum HawkeyeSound
+    {
+        Bow, Impact, Shock, Sonic,
+    }
+
+    internal struct HawkeyeSituation
+    {
+        internal float Distance, EnemyHealth, OwnHealth;
+        internal int RangedEnemies, Crowd;
+        internal bool Strong, UnderFire, PreparingAttack;
+    }
+
+    /// <summary>
+    /// Values run 0 to N-1 with no gaps or aliases, because every value indexes a generated clip.
+    /// </summary>
+    internal enum HeroSound
+    {
+        Snikt, Slash, Growl, VenomRoar, Bite, Shield, Rewind, Portal, Flutter, Whip, Awaken,
+    }
+
+    /// <summary>
+    /// Idle is zero, so a new clock is free; every value stays below 16, the size of the
+    /// per-state cooldown array.
+    /// </summary>
+    internal enum LokiState
+    {
+        Idle, StaffMelee, StaffRanged, EnergyBeam, ExplosiveShot, Telekinesis, MindControl,
+        CreateLokiClones, CreateEnemyClone, DecoySwap, MagicReposition, ChitauriUltimate, Stunned, Dead,
+    }
+
+    /// <summary>
+    /// Soldier, Chariot and Leviathan are 2, 3 and 4, as the invasion clock casts them; the five
+    /// values index the summon budget.
+    /// </summary>
+    internal enum LokiSummonKind
+    {
+        Illusion, EnemyCopy, Soldier, Chariot, Leviathan,
+    }
+
+    internal struct LokiSituation
+    {
+        internal float Distance, MeleeReach, BattleTime, Health;
+        internal int Enemies, Heavy, Clones, Copies, Crowd, Variation;
+        internal bool Strong, Thor, Incoming, Reposition, CanMind, CanCopy, CanLift, CanObject, Clear;
+    }
+
+    internal enum MaestroMove
+    {
+        Cannon, GroundSmash, ThunderClap, GrabSlam, EnemyThrow, SuperJump, Charge,
+        DoubleFist, RightPunch, LeftPunch, Hook, Uppercut, Backhand,
+    }
+
+    /// <summary>
+    /// Personal, the seated throne phase, is zero, so the clock starts in it.
+    /// </summary>
+    internal enum MaestroPhase
+    {
+        Personal, StandingToMount, Mounting, WarDogRider, Dismounting, PersonalCombat, RadiationOverload, Dead,
+    }
+
+    /// <summary>
+    /// Four values, 0 to 3, because the summon budget and blueprint arrays have four slots.
+    /// </summary>
+    internal enum MaestroTroop
+    {
+        WarDog, GiantWarDog, Minister, GravityPolice,
+    }
+
+    internal enum MaestroProjectileKind
+    {
+        Cannon, Fire, Gravity,
+    }
+
+    internal enum InfectionVerdict
+    {
+        Allowed, ImmuneStrange, UnknownCost, TooExpensive, AlreadyHost, Illusion, NotAlive, NotOriginalVenom, CapReached,
+    }
+
+    internal enum InfectionRoute
+    {
+        LastHost, VenomKill,
+    }
+
+    /// <summary>
+    /// Idle is zero, so a new clock starts idle.
+    /// </summary>
+    internal enum CaptainState
+    {
+        Idle, MeleeCombat, PistolCombat, TakingCover,
+        ShieldThrow, ShieldReturn, ShieldBlock, ShieldBash, ShieldCharge, ShieldStolen,
+        Dodging, SpecialInteraction, CaptainMjolnirMode,
+    }
+
+    internal struct CaptainThrowPose
+    {
+        internal float X, Y, Z, VX, VY, VZ;
+    }
+
+    internal enum HandGesture
+    {
+        Relaxed, Closed, Mudra,
+    }
+
+    internal enum EffectsQuality
+    {
+        Low, Medium, High,
+    }
+
+    internal enum LethalResult
+    {
+        Ignore, Rewind, Awaken, Die,
+    }
+
+    /// <summary>
+    /// Idle is zero, so a new cloak starts idle.
+    /// </summary>
+    internal enum CloakMode
+    {
+        Idle, Billow, Guard, Strike,
+    }
+
+    internal struct ArmourSleeve
+    {
+        internal RigPoint Center, Scale, Up;
+    }
+
+    /// <summary>
+    /// Values are the 15 body role numbers of NativeCostumeRules.Bone, so each shoulder and hip is
+    /// followed by the next limb of its chain.
+    /// </summary>
+    internal enum Limb
+    {
+        Pelvis, Torso, Head, LShoulder, LElbow, LHand, RShoulder, RElbow, RHand,
+        LHip, LKnee, LFoot, RHip, RKnee, RFoot,
+    }
 }

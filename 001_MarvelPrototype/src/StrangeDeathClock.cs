@@ -43,13 +43,13 @@ namespace MarvelPrototype
 
         internal void Tick(float now)
         {
-            // A timed state stays until "now" reaches "until". After that the hero is BOUND, or
-            // AWAKENED_IMMORTAL once the awakening has completed.
+            // A timed state stays until "now" reaches "until". After that the hero is NORMAL, or
+            // AWAKENED once the awakening has completed.
             if (State == StrangeState.REWINDING || State == StrangeState.AWAKENING)
                 if (now >= until)
                 {
                     if (State == StrangeState.AWAKENING) Awakened = true;
-                    State = Awakened ? StrangeState.AWAKENED_IMMORTAL : StrangeState.BOUND;
+                    State = Awakened ? StrangeState.AWAKENED : StrangeState.NORMAL;
                 }
         }
 

@@ -159,7 +159,7 @@ namespace MarvelPrototype
             // Zero or negative hits neither reset the heal timer nor disrupt the host.
             if(hit.Damage<=0)return;
             lastDamage=Time.time;
-            if(VenomController.Weakness(hit)!=DamageWeakness.None)disruptedUntil=Time.time+3.5f;
+            if(VenomController.Weakness(hit)!=VenomWeakness.None)disruptedUntil=Time.time+3.5f;
         }
         static Material Mat(Color c,float gloss,float emit=0)
         {var m=new Material(Shader.Find("Standard")){color=c};m.SetFloat("_Glossiness",gloss);m.SetFloat("_Metallic",.05f);if(emit>0){m.EnableKeyword("_EMISSION");m.SetColor("_EmissionColor",c*emit);}return m;}
@@ -237,7 +237,7 @@ namespace MarvelPrototype
                     bool isHead=!p.name.Contains("SpiderEmblem");var socket=isHead?head:torso;
                     if(!socket)continue;Vector3 fit=art.Fit(isHead?2:1);
                     p.transform.position=socket.position;p.transform.rotation=socket.rotation;
-                    p.transform.localScale=Vector3.Scale(fit,Vector3.one)*scale*WobblerArtRules.Bulk(art.Form,isHead?2:1);
+                    p.transform.localScale=Vector3.Scale(fit,Vector3.one)*scale*WobblerArtRules.Bulk(art.Form,isHead?2:1,1f);
                     p.SetActive(Self.Alive);
                 }
             }

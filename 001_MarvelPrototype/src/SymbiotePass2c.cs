@@ -104,7 +104,7 @@ namespace MarvelPrototype
             venom.TransferUsed = true;
             if (killer == null || !killer.Unit) { Log("LAST_HOST no killer resolved for venom=" + dead.Id + "; symbiote dissolves"); Dissolve(dead); return; }
             var why = Verdict(killer, true);
-            if (why != InfectionVerdict.Legal)
+            if (why != InfectionVerdict.Allowed)
             {
                 Log("LAST_HOST refused killer=" + killer.Id + " (" + Name(killer) + ") verdict=" + why + " cost=" + Cost(killer) + "; no other target is chosen");
                 Dissolve(dead); return;
@@ -112,7 +112,7 @@ namespace MarvelPrototype
             int venomTeam = dead.Team;
             // Attach happens before the mass flies, using the dead Venom's team. If the flight
             // fails, the host is sent TransferFailed.
-            var host = SymbioteHost.Attach(killer, InfectionRoute.LastHost, dead.Id, venomTeam);
+            var host = SymbioteHost.Attach(killer, InfectionRoute.LastHost, dead.Id, venomTeam, true);
             if (!host)
             {
                 Log("LAST_HOST native team change refused for killer=" + killer.Id + "; symbiote dissolves");
@@ -129,9 +129,9 @@ namespace MarvelPrototype
         static void VenomKill(VenomController venom, UnitRef venomUnit, UnitRef victim, bool killerIsHost)
         {
             var gate = SymbioteRules.VictimRoute(victim != null, killerIsHost, venom.VictimHosts, GlobalVictimHosts);
-            if (gate != InfectionVerdict.Legal) { Log("VICTIM refused " + victim.Id + " verdict=" + gate); return; }
+            if (gate != InfectionVerdict.Allowed) { Log("VICTIM refused " + victim.Id + " verdict=" + gate); return; }
             var why = Verdict(victim, false);
-            if (why != InfectionVerdict.Legal)
+            if (why != InfectionVerdict.Allowed)
             {
                 Log("VICTIM refused " + victim.Id + " (" + Name(victim) + ") verdict=" + why + " cost=" + Cost(victim));
                 return;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using UnityEngine;
-using Unit = UnitRef;
+using Unit = MarvelPrototype.UnitRef;
 
 namespace MarvelPrototype {
   internal sealed class ThorClock {
@@ -29,7 +29,7 @@ namespace MarvelPrototype {
       Action = a; Start = now; End = now + ThorRules.Duration(a); ready[a] = now + ThorRules.Cooldown(a) * (god && a != ThorAction.GodOfThunder && a != ThorAction.StormbreakerHeavy ? .78f : 1f);
       // Any action ranked at or above AxeSweep counts as a combo, unless it matched an earlier
       // branch. This relies on the enum order of ThorAction.
-      State = a == ThorAction.StormbreakerHeavy ? ThorState.HeavyAttack : a == ThorAction.FlyingHammerStrike ? ThorState.FlyingPose : a == ThorAction.GodOfThunder ? ThorState.GodOfThunder : a >= ThorAction.AxeSweep ? ThorState.ComboAction : (a == ThorAction.MjolnirThrow || a == ThorAction.StormbreakerThrow ? ThorState.ProjectileAction : ThorState.Attack);
+      State = a == ThorAction.StormbreakerHeavy ? ThorState.HeavyAttack : a == ThorAction.FlyingHammerStrike ? ThorState.FlyingAttack : a == ThorAction.GodOfThunder ? ThorState.GodOfThunder : a >= ThorAction.AxeSweep ? ThorState.MeleeCombat : (a == ThorAction.MjolnirThrow || a == ThorAction.StormbreakerThrow ? ThorState.WeaponThrow : ThorState.MeleeCombat);
       return true;
     }
     /// <summary>

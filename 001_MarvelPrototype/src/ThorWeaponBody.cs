@@ -100,7 +100,7 @@ namespace MarvelPrototype
         /// </summary>
         internal Vector3 Hand()
         {
-            if (Clock != null && Clock.Pending != ThorWeaponClock.None && Receiver && Receiver.Self.Alive)
+            if (Clock != null && Clock.Pending != 0 && Receiver && Receiver.Self.Alive)
                 return NativeHeroRig.For(Receiver.Self).WristR.Point;
             // Thor carries the hammer in the hand picked by !Axe and the axe in the other;
             // HandTransform mirrors this choice.
@@ -266,7 +266,7 @@ namespace MarvelPrototype
         {
             // A pending transfer is caught by the receiver; otherwise the weapon is caught by the
             // current clock owner.
-            var owner = Clock.Pending != ThorWeaponClock.None && Receiver ? Receiver.Self.Id : Clock.Owner;
+            var owner = Clock.Pending != 0 && Receiver ? Receiver.Self.Id : Clock.Owner;
             if (!Clock.Catch(owner, Time.time)) return;
             if (Receiver && Clock.Owner == Receiver.Self.Id)
             {
@@ -317,7 +317,7 @@ namespace MarvelPrototype
             // If a return takes past the deadline, the weapon falls under gravity with its speed
             // cut to 5. This stops it chasing forever.
             if (Clock.State == ThorWeaponState.RETURNING && Time.time >= Clock.Deadline) { Clock.Drop(Time.time); Body.useGravity = true; Body.velocity = Vector3.ClampMagnitude(Body.velocity, 5f); }
-            if (Clock.State == ThorWeaponState.FLYING && Clock.Pending == ThorWeaponClock.None && Target != null && !Target.Alive) Recall();
+            if (Clock.State == ThorWeaponState.FLYING && Clock.Pending == 0 && Target != null && !Target.Alive) Recall();
         }
 
         void FixedUpdate()
@@ -349,7 +349,7 @@ namespace MarvelPrototype
                 if (disposed || !Body || !Clock.Held) return;
                 Body.MovePosition(before); Body.MoveRotation(rotation); previousHead = head;
             }
-            else if (Clock.Pending != ThorWeaponClock.None) {
+            else if (Clock.Pending != 0) {
                 if (!Receiver || !Receiver.Self.Alive) {
                     Recall(true);
                     return;

@@ -312,9 +312,9 @@ namespace MarvelPrototype {
         }
 
         internal SymbioteTendril Free() {
-            // Dormant or retracting tendrils are reused first, and new ones are added only up to
+            // Idle or retracting tendrils are reused first, and new ones are added only up to
             // MaxTendrils.
-            foreach (var t in Tendrils) if(t.Mode==TendrilMode.Dormant || t.Mode==TendrilMode.Retract) return t;
+            foreach (var t in Tendrils) if(t.Mode==TendrilMode.Idle || t.Mode==TendrilMode.Retract) return t;
             if(Tendrils.Count>=VenomRules.MaxTendrils) return null;
             var parent=rig.Torso?rig.Torso.transform:Self.Unit.transform;
             // New tendrils alternate between the left and right side by the current count.
@@ -323,7 +323,7 @@ namespace MarvelPrototype {
             Tendrils.Add(root); return root;
         }
         internal void Maw(bool open) { mawWanted=open?1:0; }
-        internal void SpreadAll(bool on) { foreach(var t in Tendrils) t.Set(on?TendrilMode.Spread:TendrilMode.Dormant,t.Target); }
+        internal void SpreadAll(bool on) { foreach(var t in Tendrils) t.Set(on?TendrilMode.Spread:TendrilMode.Idle,t.Target); }
         internal void RetractAll() { foreach(var t in Tendrils) t.Set(TendrilMode.Retract,t.Target); }
         internal Vector3 Mouth { get {
             var mouth=art.Socket(2); return mouth?mouth.TransformPoint(new Vector3(0,-.1f,.2f)*1):Self.Position; } }

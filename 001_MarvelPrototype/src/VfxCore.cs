@@ -3,11 +3,6 @@ using UnityEngine;
 
 namespace MarvelPrototype
 {
-    public enum VfxKind
-    {
-        Bolt, Burst, MapBurst, Sigil, Trail, Column, Chest, BlackVeins, Arc, AmbitionThrough, AmbitionCharge, AmbitionHit, AmbitionArm, Blotch, RockShard, RockChain, RockRing, MapRing,
-    }
-
     internal sealed class VfxItem
     {
         internal VfxKind Kind;

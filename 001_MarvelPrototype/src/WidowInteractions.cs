@@ -59,7 +59,7 @@ public sealed class WidowHulkCalmingInteraction:MarvelInteractionScene{
  /// The scene ends if the two units are 10 or more units apart, or if either one stops being
  /// eligible.
  /// </summary>
- bool Valid()=>!ended&&World.InBattle&&widow&&hulk&&widow.Interaction==this&&hulk.Calm==this&&hulk.Clock.Hulk&&!hulk.ExternalArmor&&Clear(widow.Self)&&Clear(hulk.Self)&&widow.Upright&&Vector3.Distance(widow.Self.Position,hulk.Self.Position)<10f;
+ bool Valid()=>!ended&&World.InBattle&&widow&&hulk&&widow.Interaction==this&&hulk.Calm==this&&hulk.Clock.Hulk&&!hulk.ExternalArmor&&WidowInteractionDefinition.Clear(widow.Self)&&WidowInteractionDefinition.Clear(hulk.Self)&&widow.Upright&&Vector3.Distance(widow.Self.Position,hulk.Self.Position)<10f;
  /// <summary>
  /// Hits below 12 damage do not break the scene.
  /// </summary>

@@ -305,7 +305,7 @@ namespace MarvelPrototype.GreenGoblin
         void OnDestroy()
         {
             Cleanup("plugin unload");
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             GoblinVfx.Clear();
             MeshyRig.Release();
             GoblinAssets.Release();

@@ -1,0 +1,101 @@
+// The example host: does the game's and the loader's part and no more. It boots the game stand-in, runs the loader
+// over the modding library and both plug-ins, keeps the main menu open, then places the units named on the command
+// line (RED... vs BLUE..., by display name), runs the battle and prints what happened.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Landfall.TABS;
+using UnityEngine;
+
+namespace Example
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            float menu = 2f, seconds = 20f;
+            int battles = 1;
+            bool dump = false;
+            string config = Path.Combine("BepInEx", "config");
+            var red = new List<string>();
+            var blue = new List<string>();
+            List<string> side = red;
+            for (int i = 0; i < args.Length; i++)
+            {
+                switch (args[i])
+                {
+                    case "--menu": menu = float.Parse(args[++i], CultureInfo.InvariantCulture); break;
+                    case "--seconds": seconds = float.Parse(args[++i], CultureInfo.InvariantCulture); break;
+                    case "--battles": battles = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
+                    case "--config": config = args[++i]; break;
+                    case "--dump": dump = true; break;
+                    case "vs": side = blue; break;
+                    default: side.Add(args[i]); break;
+                }
+            }
+            Paths.ConfigPath = Path.GetFullPath(config);
+            Load();
+            GameHost.MainMenu();
+            Engine.Run(menu);
+            for (int b = 1; b <= battles; b++)
+            {
+                Console.WriteLine("[Host] Battle " + b + ": " + string.Join(", ", red) + " vs " + string.Join(", ", blue));
+                List<Unit> units = Battle(red, blue, seconds);
+                Report(units);
+            }
+            if (dump) Dump();
+            return 0;
+        }
+
+        // The loader takes the modding library and both plug-ins, as from BepInEx/plugins.
+        public static void Load()
+        {
+            GameHost.Boot();
+            Chainloader.Load(new[]
+            {
+                typeof(ModdingForDummies.TABSSimp.Mod).Assembly,
+                Assembly.Load("MarvelPrototype"),
+                Assembly.Load("MarvelPrototype.GreenGoblin"),
+            });
+        }
+
+        // A battle map, the units placed in two facing lines, the battle run until it ends or the time is up.
+        public static List<Unit> Battle(IList<string> red, IList<string> blue, float seconds)
+        {
+            GameHost.EnterBattleMap();
+            var units = new List<Unit>();
+            for (int i = 0; i < red.Count; i++) units.Add(GameHost.Place(red[i], Team.Red, new Vector3((i - (red.Count - 1) * 0.5f) * 2.5f, 0f, -6f)));
+            for (int i = 0; i < blue.Count; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Count - 1) * 0.5f) * 2.5f, 0f, 6f)));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            float end = Time.time + seconds;
+            while (Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState) Engine.Step(1f / 60f);
+            Engine.Run(1f);
+            return units;
+        }
+
+        static void Report(List<Unit> units)
+        {
+            foreach (Unit u in units)
+            {
+                if (!u) { Console.WriteLine("[Host] (a unit was removed)"); continue; }
+                string parts = string.Join(", ", u.GetComponents<Component>().Select(c => c.GetType()).Where(Plugin).Select(t => t.Name).Distinct());
+                Console.WriteLine("[Host] " + u.unitBlueprint.Entity.Name + " | " + u.Team + " | " + u.data.health.ToString("0", CultureInfo.InvariantCulture) + "/" +
+                                  u.data.maxHealth.ToString("0", CultureInfo.InvariantCulture) + " | " + (u.dead || u.data.Dead ? "dead" : "alive") + " | " + parts);
+            }
+        }
+
+        static bool Plugin(Type t) { return t.Assembly.GetName().Name.StartsWith("MarvelPrototype"); }
+
+        static void Dump()
+        {
+            foreach (GameObject g in Engine.Roots())
+                Console.WriteLine("[Scene] " + g.name + ": " + string.Join(", ", g.GetComponents<Component>().Select(c => c.GetType().Name)));
+        }
+    }
+}
