@@ -114,6 +114,8 @@ namespace Landfall.TABS
             Marker(parts["M_Foot_Left"], "M_Ankle_Left", new Vector3(0f, 0.04f, -0.06f) * size);
             Marker(parts["M_Foot_Right"], "M_Ankle_Right", new Vector3(0f, 0.04f, -0.06f) * size);
 
+            Skin(rt, parts, size);
+
             var forward = new GameObject("CharacterForward");
             forward.transform.SetParent(rt, false);
 
@@ -148,6 +150,38 @@ namespace Landfall.TABS
             for (int i = 0; i < colliders.Count; i++)
                 for (int k = i + 1; k < colliders.Count; k++) Physics.IgnoreCollision(colliders[i], colliders[k]);
             return unit;
+        }
+
+        // The unit's body: a skinned mesh of one box per bone, each box weighted wholly to its bone.
+        static void Skin(Transform root, Dictionary<string, Rigidbody> parts, float size)
+        {
+            var body = new GameObject("Body");
+            body.transform.SetParent(root, false);
+            var vertices = new List<Vector3>();
+            var weights = new List<BoneWeight>();
+            var triangles = new List<int>();
+            int[] faces = { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            for (int i = 0; i < Bones.Length; i++)
+            {
+                Vector3 half = Bones[i].Size * (0.5f * size);
+                foreach (int f in faces) triangles.Add(vertices.Count + f);
+                for (int c = 0; c < 8; c++)
+                {
+                    vertices.Add(Bones[i].At * size + Vector3.Scale(half, new Vector3((c & 1) == 0 ? -1f : 1f, (c & 2) == 0 ? -1f : 1f, (c & 4) == 0 ? -1f : 1f)));
+                    weights.Add(new BoneWeight { boneIndex0 = i, weight0 = 1f });
+                }
+            }
+            Transform[] bones = Bones.Select(b => parts[b.Name].transform).ToArray();
+            var mesh = new Mesh { name = "UnitBody" };
+            mesh.vertices = vertices.ToArray();
+            mesh.boneWeights = weights.ToArray();
+            mesh.bindposes = bones.Select(b => b.worldToLocalMatrix * body.transform.localToWorldMatrix).ToArray();
+            mesh.triangles = triangles.ToArray();
+            mesh.RecalculateBounds();
+            var skin = body.AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = mesh;
+            skin.bones = bones;
+            skin.rootBone = parts["M_Waist"].transform;
         }
 
         static void Marker(Rigidbody body, string name, Vector3 local)
