@@ -32,6 +32,9 @@ namespace Tests
 
         public List<Unit> Battle(float seconds, string[] red, string[] blue) { return Example.Program.Battle(red, blue, seconds); }
 
+        /// <summary>The plug-ins' component of that type name on the object, if any.</summary>
+        public static Component Part(Component on, string typeName) { return on.GetComponents<Component>().FirstOrDefault(c => c.GetType().Name == typeName); }
+
         sealed class Tee : TextWriter
         {
             readonly TextWriter a, b;

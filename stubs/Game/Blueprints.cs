@@ -115,6 +115,9 @@ namespace Landfall.TABS
             Marker(parts["M_Foot_Right"], "M_Ankle_Right", new Vector3(0f, 0.04f, -0.06f) * size);
 
             Skin(rt, parts, size);
+            var eyes = new GameObject("EyeSpawner");
+            eyes.transform.SetParent(parts["M_Head"].transform, false);
+            eyes.AddComponent<EyeSpawner>().eyeObject = GameHost.EyePrefab;
 
             var forward = new GameObject("CharacterForward");
             forward.transform.SetParent(rt, false);

@@ -131,6 +131,7 @@ public static class Localizer
 public static class GameHost
 {
     public static GameStateManager State { get { return ServiceLocator.GetService<GameStateManager>(); } }
+    internal static GameObject EyePrefab;
 
     public static void Boot()
     {
@@ -138,6 +139,8 @@ public static class GameHost
         var manager = new GameObject("GameManager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
         ServiceLocator.RegisterService(manager.AddComponent<GameStateManager>());
+        manager.AddComponent<GooglyEyes>();
+        EyePrefab = GooglyEye.Prefab();
         var camera = new GameObject("Main Camera") { tag = "MainCamera" };
         camera.AddComponent<Camera>();
         UnityEngine.Object.DontDestroyOnLoad(camera);
