@@ -11,6 +11,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using Landfall.TABS;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Example
 {
@@ -21,7 +22,7 @@ namespace Example
             float menu = 2f, seconds = 20f;
             int battles = 1;
             bool dump = false;
-            string config = Path.Combine("BepInEx", "config");
+            string config = Path.Combine("BepInEx", "config"), click = null, language = null;
             var red = new List<string>();
             var blue = new List<string>();
             List<string> side = red;
@@ -34,15 +35,19 @@ namespace Example
                     case "--battles": battles = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
                     case "--config": config = args[++i]; break;
                     case "--dump": dump = true; break;
+                    case "--click": click = args[++i]; break;
+                    case "--language": language = args[++i]; break;
                     case "vs": side = blue; break;
                     default: side.Add(args[i]); break;
                 }
             }
             Paths.ConfigPath = Path.GetFullPath(config);
             Load();
+            if (language != null) Localizer.SetLanguage((Localizer.Locale)Enum.Parse(typeof(Localizer.Locale), language));
             GameHost.MainMenu();
             Engine.Run(menu);
-            for (int b = 1; b <= battles; b++)
+            if (click != null) Click(click);
+            for (int b = 1; b <= battles && red.Count + blue.Count > 0; b++)
             {
                 Console.WriteLine("[Host] Battle " + b + ": " + string.Join(", ", red) + " vs " + string.Join(", ", blue));
                 List<Unit> units = Battle(red, blue, seconds);
@@ -92,10 +97,32 @@ namespace Example
 
         static bool Plugin(Type t) { return t.Assembly.GetName().Name.StartsWith("MarvelPrototype"); }
 
+        // A user's click on the button or toggle showing that text.
+        public static void Click(string label)
+        {
+            foreach (Selectable s in UnityEngine.Object.FindObjectsOfType<Selectable>())
+            {
+                if (s.GetComponentsInChildren<TMPro.TextMeshProUGUI>().All(t => t.text != label)) continue;
+                Console.WriteLine("[Host] Click " + label);
+                if (s is UnityEngine.UI.Button b) b.onClick.Invoke();
+                else if (s is UnityEngine.UI.Toggle t) t.isOn = !t.isOn;
+                Engine.Run(0.5f);
+                return;
+            }
+            Console.WriteLine("[Host] Nothing to click labelled " + label);
+        }
+
         static void Dump()
         {
-            foreach (GameObject g in Engine.Roots())
-                Console.WriteLine("[Scene] " + g.name + ": " + string.Join(", ", g.GetComponents<Component>().Select(c => c.GetType().Name)));
+            foreach (GameObject g in Engine.Roots()) Dump(g.transform, "");
+        }
+
+        static void Dump(Transform t, string indent)
+        {
+            var text = t.GetComponent<TMPro.TextMeshProUGUI>();
+            Console.WriteLine("[Scene] " + indent + t.name + (t.gameObject.activeSelf ? "" : " (inactive)") + ": " +
+                              string.Join(", ", t.GetComponents<Component>().Select(c => c.GetType().Name)) + (text ? " \"" + text.text + "\"" : ""));
+            foreach (Transform child in t) Dump(child, indent + "  ");
         }
     }
 }

@@ -110,7 +110,7 @@ public class MainMenuButtons : MonoBehaviour { }
 
 public static class Localizer
 {
-    public enum Locale { LANG_EN_US, LANG_RU, LANG_FR, LANG_IT, LANG_DE, LANG_ES, LANG_PT_BR, LANG_CH, LANG_JA }
+    public enum Locale { LANG_EN_US, LANG_RU, LANG_FR, LANG_IT, LANG_DE, LANG_ES, LANG_PT_BR, LANG_CH, LANG_JA, LANG_KO }
     static Locale m_locale;
     static readonly Dictionary<object, Action> callbacks = new Dictionary<object, Action>();
     static TMPro.TMP_FontAsset font;
