@@ -100,7 +100,7 @@ namespace UnityEngine
                 {
                     object v = f.GetValue(clone);
                     if (v is Array a) f.SetValue(clone, a.Clone());
-                    else if (v != null && !(v is Object) && v.GetType().IsClass && v.GetType().IsDefined(typeof(SerializableAttribute), false))
+                    else if (v != null && !(v is Object) && !(v is string) && v.GetType().IsClass && v.GetType().IsDefined(typeof(SerializableAttribute), false))
                     {
                         object copy = CloneMethod.Invoke(v, null);
                         CopyCollections(copy);
