@@ -1,0 +1,218 @@
+// Loki (issue 17) and Maestro (issue 22): their summons through the blueprint's 5-argument Spawn and the game's team
+// state, their moves against native units, and the rules those rest on.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Landfall.TABS;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("host")]
+    public sealed class LokiMaestroTests
+    {
+        readonly Host host;
+        public LokiMaestroTests(Host host) { this.host = host; }
+
+        static readonly Assembly Marvel = Assembly.Load("MarvelPrototype");
+        const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        static Type T(string name) { return Marvel.GetType("MarvelPrototype." + name, true); }
+        static object New(string type) { return Activator.CreateInstance(T(type), true); }
+        static object Call(object on, string method, params object[] args)
+        {
+            Type t = on as Type ?? on.GetType();
+            return t.GetMethods(All).Single(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(on is Type ? null : on, args);
+        }
+        static object Get(object on, string member)
+        {
+            Type t = on.GetType();
+            FieldInfo f = t.GetField(member, All);
+            return f != null ? f.GetValue(on) : t.GetProperty(member, All).GetValue(on);
+        }
+        static object Enum(string type, string value) { return System.Enum.Parse(T(type), value); }
+
+        /// <summary>The host's battle, with a call after every frame (the battle time) so a test can act mid-battle.</summary>
+        static List<Unit> Fight(string[] red, string[] blue, float seconds, Action<float> each)
+        {
+            GameHost.EnterBattleMap();
+            var units = new List<Unit>();
+            for (int i = 0; i < red.Length; i++) units.Add(GameHost.Place(red[i], Team.Red, new Vector3((i - (red.Length - 1) * 0.5f) * 2.5f, 0f, -6f)));
+            for (int i = 0; i < blue.Length; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Length - 1) * 0.5f) * 2.5f, 0f, 6f)));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            float start = Time.time, end = start + seconds;
+            while (Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState) { Engine.Step(1f / 60f); each(Time.time - start); }
+            Engine.Run(1f);
+            return units;
+        }
+
+        [Fact]
+        public void LokiOpensTheChitauriInvasionWhoseSummonsFightAndAreClearedAtBattleEnd()
+        {
+            int before = host.Log.ToString().Length;
+            List<Unit> units = host.Battle(14f, new[] { "Loki" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer" });
+            string log = host.Log.ToString().Substring(before);
+            Assert.NotNull(Host.Part(units[0], "LokiController"));
+            Assert.NotNull(Host.Part(units[0], "LokiEnergySystem"));
+            Assert.Contains("Loki opening Chitauri invasion started", log);
+            Assert.Contains("LOKI_SUMMON_RETIRED", log);
+            Assert.False(units[0].dead);
+            Assert.All(units.Skip(1), u => Assert.True(u.dead));
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType(T("LokiSummonedUnit")));
+        }
+
+        [Fact]
+        public void LokiMindControlsABoxerThatReturnsToItsTeamAfterTheBattle()
+        {
+            int before = host.Log.ToString().Length;
+            List<Unit> units = host.Battle(14f, new[] { "Loki" }, Enumerable.Repeat("Boxer", 8).ToArray());
+            string log = host.Log.ToString().Substring(before);
+            var controlled = System.Text.RegularExpressions.Regex.Match(log, @"LOKI_MIND_CONTROLLED unit=(\d+), originalTeam=1, seconds=15");
+            Assert.True(controlled.Success);
+            Unit victim = units.Single(u => u.GetInstanceID().ToString() == controlled.Groups[1].Value);
+            Assert.Equal(Team.Blue, victim.Team);
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType(T("LokiMindControlled")));
+        }
+
+        [Fact]
+        public void LokiSummonBudgetRefusesASummonPastItsCap()
+        {
+            object budget = New("LokiSummonBudget");
+            object illusion = Enum("LokiSummonKind", "Illusion"), soldier = Enum("LokiSummonKind", "Soldier");
+            for (int i = 0; i < 3; i++) Assert.True((bool)Call(budget, "Acquire", illusion, 0, false));
+            Assert.False((bool)Call(budget, "Acquire", illusion, 0, false));
+            Call(budget, "Release", illusion);
+            Assert.True((bool)Call(budget, "Acquire", illusion, 0, false));
+            Assert.False((bool)Call(budget, "Acquire", soldier, 32, false));
+            Assert.False((bool)Call(budget, "Acquire", soldier, 0, true));
+        }
+
+        [Fact]
+        public void ChitauriWavesBringSoldiersAndChariotsAndALeviathanInTheFourthWave()
+        {
+            object clock = Activator.CreateInstance(T("LokiInvasionClock"), All, null, new object[] { 0f }, null);
+            var kinds = new List<string>();
+            for (float now = 0f; now < 100f; now += 0.05f)
+            {
+                object k = Call(clock, "Tick", now, true);
+                if (k != null) kinds.Add(Get(clock, "Wave") + ":" + k);
+            }
+            Assert.Equal(new[] { "1:Soldier", "1:Chariot", "2:Soldier", "2:Chariot" }, kinds.Take(4));
+            Assert.Contains("4:Leviathan", kinds);
+            Assert.Single(kinds, k => k.EndsWith("Leviathan"));
+            Assert.Null(Call(clock, "Tick", 200f, false));
+            Assert.Null(Call(clock, "Tick", 300f, true));
+        }
+
+        [Fact]
+        public void LokiMindControlLastsFifteenSecondsExceptOnHeavyOrMuchHeavierUnits()
+        {
+            Type rules = T("LokiRules");
+            Assert.Equal(15f, (float)Call(rules, "ControlTime", 1f, 100f, false, false, false));
+            Assert.Equal(0f, (float)Call(rules, "ControlTime", 4.5f, 100f, false, false, false));
+            Assert.Equal(0f, (float)Call(rules, "ControlTime", 1f, 100f, true, false, true));
+            Assert.Equal(0f, (float)Call(rules, "ControlTime", float.NaN, 100f, false, false, false));
+        }
+
+        [Fact]
+        public void LokiChoosesTheUltimateOnceThenMindControlBeforeTheStaff()
+        {
+            object clock = New("LokiClock");
+            object s = Activator.CreateInstance(T("LokiSituation"));
+            void Set(string f, object v) { s.GetType().GetField(f, All).SetValue(s, v); }
+            Set("Distance", 1f); Set("MeleeReach", 2.4f); Set("CanMind", true);
+            object first = Call(clock, "Select", s, 1f);
+            Assert.Equal("ChitauriUltimate", first.ToString());
+            Assert.True((bool)Call(clock, "Begin", first, 1f));
+            Call(clock, "Finish");
+            Assert.Equal("MindControl", Call(clock, "Select", s, 2f).ToString());
+            Set("CanMind", false);
+            Assert.Equal("StaffMelee", Call(clock, "Select", s, 2f).ToString());
+        }
+
+        [Fact]
+        public void MaestroHoldsCourtOnHisThroneWithMinisterAndWarDogAndClearsThemAtBattleEnd()
+        {
+            int before = host.Log.ToString().Length;
+            List<Unit> units = host.Battle(8f, new[] { "Maestro / Raid Boss" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer" });
+            string log = host.Log.ToString().Substring(before);
+            Assert.Contains("kind=Minister", log);
+            Assert.Contains("kind=GiantWarDog", log);
+            Assert.Contains("MAESTRO_PHASE ThroneCommander", log);
+            Assert.NotNull(Host.Part(units[0], "MaestroThroneGuard"));
+            Assert.Equal(units[0].data.maxHealth, units[0].data.health);
+            Assert.All(units.Skip(1), u => Assert.True(u.dead));
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType(T("MaestroOwnedUnit")));
+        }
+
+        [Fact]
+        public void MaestroPhasesFollowTheCourtAndOverload()
+        {
+            object clock = New("MaestroPhaseClock");
+            string Phase() { return Get(clock, "Phase").ToString(); }
+            Call(clock, "Observe", true, true, true, 18000f, 1f);
+            Assert.Equal("Personal", Phase());
+            Call(clock, "Observe", true, false, true, 18000f, 2f);
+            Assert.Equal("StandingToMount", Phase());
+            Call(clock, "Set", Enum("MaestroPhase", "WarDogRider"), 3f);
+            Call(clock, "Observe", true, false, false, 18000f, 4f);
+            Assert.Equal("Dismounting", Phase());
+            Call(clock, "PersonalAt", 5f);
+            Assert.Equal("PersonalCombat", Phase());
+            Call(clock, "Observe", true, false, false, 4000f, 6f);
+            Assert.Equal("RadiationOverload", Phase());
+            Call(clock, "Observe", false, false, false, 0f, 7f);
+            Call(clock, "Set", Enum("MaestroPhase", "PersonalCombat"), 8f);
+            Assert.Equal("Dead", Phase());
+        }
+
+        [Fact]
+        public void MaestroRegeneratesSlowerRightAfterDamageAndNeverPastHisPool()
+        {
+            object regen = New("MaestroRegeneration");
+            Assert.Equal(2.6f, (float)Call(regen, "Tick", 10000f, 0f, 0.1f, false), 3);
+            Call(regen, "Damage", 720f, 1f);
+            Assert.Equal(0.7f * 1.025f, (float)Call(regen, "Tick", 10000f, 2f, 0.5f, false), 3);
+            Assert.Equal(0f, (float)Call(regen, "Tick", 18500f, 9f, 0.1f, false));
+            float total = 0f;
+            for (int i = 0; i < 10000; i++) total += (float)Call(regen, "Tick", 10000f, 10f + i, 0.1f, true);
+            Assert.Equal(1850f, total + 2.6f + 0.7f * 1.025f, 0);
+        }
+
+        [Fact]
+        public void MaestroTroopsMatchTheFourSummonBlueprints()
+        {
+            Assert.Equal(new[] { "WarDog", "GiantWarDog", "Minister", "GravityPolice" }, System.Enum.GetNames(T("MaestroTroop")));
+            var blueprints = (object[])T("MaestroNativeUnits").GetField("Blueprints", All).GetValue(null);
+            Assert.Equal(4, blueprints.Length);
+            Assert.All(blueprints, Assert.NotNull);
+        }
+
+        [Fact]
+        public void MaestroMountsTheWarDogWhenHisMinisterFalls()
+        {
+            int before = host.Log.ToString().Length;
+            bool killed = false;
+            Fight(new[] { "Maestro / Raid Boss" }, new[] { "Thor" }, 14f, t =>
+            {
+                if (killed || t < 1.5f) return;
+                Component minister = Owned("Minister");
+                if (minister == null) return;
+                killed = true;
+                minister.GetComponent<HealthHandler>().TakeDamage(5000f, Vector3.forward);
+            });
+            string log = host.Log.ToString().Substring(before);
+            Assert.True(killed);
+            Assert.Contains("MAESTRO_PHASE StandingToMount", log);
+            Assert.Contains("MAESTRO_MOUNT_JUMP", log);
+            Assert.Contains("MAESTRO_PHYSICAL_MOUNT", log);
+        }
+
+        static Component Owned(string troop)
+        {
+            return UnityEngine.Object.FindObjectsOfType(T("MaestroOwnedUnit")).Cast<Component>().FirstOrDefault(c => Get(c, "Kind").ToString() == troop);
+        }
+    }
+}
