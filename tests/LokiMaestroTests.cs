@@ -136,8 +136,24 @@ namespace Tests
         public void MaestroHoldsCourtOnHisThroneWithMinisterAndWarDogAndClearsThemAtBattleEnd()
         {
             int before = host.Log.ToString().Length;
-            List<Unit> units = host.Battle(8f, new[] { "Maestro / Raid Boss" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer" });
+            Quaternion dogPose = Quaternion.identity, ownPose = Quaternion.identity;
+            bool checkedJoints = false;
+            List<Unit> units = Fight(new[] { "Maestro / Raid Boss" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer" }, 8f, t =>
+            {
+                Component dog = Owned("GiantWarDog");
+                if (checkedJoints || dog == null) return;
+                checkedJoints = true;
+                // The native joint animation is skipped for the War Dog only.
+                AnimationJoint dogJoint = dog.GetComponentInChildren<AnimationJoint>(true), own = UnityEngine.Object.FindObjectsOfType<AnimationJoint>().First(j => j.GetComponentInParent(T("MaestroController")) != null);
+                Assert.False(dogJoint.enabled);
+                dogJoint.joint.targetRotation = own.joint.targetRotation = Quaternion.Euler(30f, 0f, 0f);
+                dogJoint.BatchedFixedUpdate(); own.BatchedFixedUpdate();
+                dogPose = dogJoint.joint.targetRotation; ownPose = own.joint.targetRotation;
+            });
             string log = host.Log.ToString().Substring(before);
+            Assert.True(checkedJoints);
+            Assert.Equal(Quaternion.Euler(30f, 0f, 0f), dogPose);
+            Assert.Equal(Quaternion.identity, ownPose);
             Assert.Contains("kind=Minister", log);
             Assert.Contains("kind=GiantWarDog", log);
             Assert.Contains("MAESTRO_PHASE ThroneCommander", log);

@@ -108,6 +108,7 @@ namespace Landfall.TABS
                 joint.angularXMotion = joint.angularYMotion = joint.angularZMotion = ConfigurableJointMotion.Limited;
                 var drive = new JointDrive { positionSpring = 1000f, positionDamper = 50f, maximumForce = float.MaxValue };
                 joint.angularXDrive = joint.angularYZDrive = joint.slerpDrive = drive;
+                g.AddComponent<AnimationJoint>().joint = joint;
             }
             Marker(parts["M_Hand_Left"], "M_Wrist_Left", new Vector3(0f, 0f, 0.14f) * size);
             Marker(parts["M_Hand_Right"], "M_Wrist_Right", new Vector3(0f, 0f, 0.14f) * size);

@@ -196,3 +196,13 @@ public class Movement : MonoBehaviour
         d.groundPosition = new Vector3(d.mainRig.position.x, 0f, d.mainRig.position.z);
     }
 }
+
+// Drives its bone's joint back to the rest pose each fixed step; the game runs these in one batch, here each calls its own.
+public class AnimationJoint : MonoBehaviour
+{
+    public ConfigurableJoint joint;
+
+    void FixedUpdate() { BatchedFixedUpdate(); }
+
+    public void BatchedFixedUpdate() { if (joint) joint.targetRotation = Quaternion.identity; }
+}
