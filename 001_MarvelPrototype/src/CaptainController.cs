@@ -32,8 +32,8 @@ namespace MarvelPrototype
             // at 3 s.
             nextThrow=Time.time+1.8f;nextCharge=Time.time+3f;nextBash=Time.time+0.8f;
         }
-        internal bool Enter(CaptainState state,float seconds){if(!Clock.Enter(state,Time.time,seconds))return false;actionAt=Time.time;control.Acquire();locked=true;return true;}
-        internal void Finish(){if(locked&&control)control.Release();locked=false;Clock.Finish();
+        internal bool Enter(CaptainState state,float seconds){if(!Clock.Enter(state,Time.time,seconds))return false;actionAt=Time.time;control.Acquire(true);locked=true;return true;}
+        internal void Finish(){if(locked&&control)control.Release(true);locked=false;Clock.Finish();
             if(Shield)Shield.CancelMelee();if(Visual)Visual.DrawPistol(false);
             // The relay is unhooked and destroyed here, so a collision after the action ends can
             // never deal damage through a stale closure.

@@ -109,6 +109,8 @@ public class MoveTransform : MonoBehaviour
 
     void Update()
     {
+        var own = GetComponent<ProjectileHit>();
+        if (own && !own.enabled) return;   // a projectile taken over (its ProjectileHit disabled) is no longer moved
         if (born < 0f) born = Time.time;
         if (Time.time - born > 6f) { Destroy(gameObject); return; }
         Vector3 step = velocity * Time.deltaTime;
@@ -117,7 +119,7 @@ public class MoveTransform : MonoBehaviour
         foreach (RaycastHit h in Physics.RaycastAll(transform.position, step, step.magnitude, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
         {
             if (holder && holder.spawner && h.collider.transform.IsChildOf(holder.spawner.transform)) continue;
-            if (hit) hit.Hit(h, 1f);
+            if (hit) { hit.OnTriggerEnter(h.collider); if (!hit.enabled) return; hit.Hit(h, 1f); }
             if (!hit || hit.done) { Destroy(gameObject); return; }
         }
         transform.position += step;
@@ -134,6 +136,10 @@ public class ProjectileHit : MonoBehaviour
     public bool IsManagedByPool;
     public Action ReleaseSelf;
     public TeamHolder teamHolder;
+
+    // The projectile touches a collider (its mover tells it before the hit is dealt); scripts may take it over here.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnTriggerEnter(Collider other) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hit(RaycastHit sentHit, float multiplier)
