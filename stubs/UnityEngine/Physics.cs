@@ -499,7 +499,9 @@ namespace UnityEngine
         {
             Bounds sb = self.WorldBounds(), ob = other.WorldBounds();
             Vector3 lo = Vector3.Max(sb.min, ob.min), hi = Vector3.Min(sb.max, ob.max);
-            Vector3 normal = sb.center - ob.center;
+            // The normal points from the nearest point of the other's bounds (its centre when inside them) to this one's centre.
+            Vector3 normal = sb.center - ob.ClosestPoint(sb.center);
+            if (normal.sqrMagnitude < 1e-9f) normal = sb.center - ob.center;
             normal = normal.sqrMagnitude < 1e-9f ? Vector3.up : normal.normalized;
             float depth = Mathf.Min(hi.x - lo.x, hi.y - lo.y, hi.z - lo.z);
             var point = new ContactPoint { pointValue = (lo + hi) * 0.5f, normalValue = normal, thisValue = self, otherValue = other, separationValue = -Mathf.Max(depth, 0f) };
