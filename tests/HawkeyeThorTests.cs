@@ -81,6 +81,42 @@ namespace Tests
             Assert.Contains("Thor ready:", host.Log.ToString());
         }
 
+        // The grapple retreat as the controller starts it: an anchor on the ground away from the threat, a grapple arrow
+        // into it, then the pull there.
+        [Fact]
+        public void GrappleArrowAnchorsInTheGroundAwayFromTheThreatAndPullsHawkeyeThere()
+        {
+            GameHost.EnterBattleMap();
+            Unit hawkeye = GameHost.Place("Hawkeye / Clint Barton", Team.Red, new Vector3(0f, 0f, -2f));
+            Unit boxer = GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 2f));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Engine.Step(1f / 60f);
+            Component controller = Host.Part(hawkeye, "HawkeyeController");
+            object self = Field(controller, "Self");
+            object threat = Type("World").GetMethod("Get", Any, null, new[] { typeof(Component) }, null).Invoke(null, new object[] { boxer });
+            var find = new[] { self, threat, null };
+            Assert.True((bool)Type("HawkeyeGrapple").GetMethod("Find", Any).Invoke(null, find));
+            var anchor = (RaycastHit)find[2];
+            Vector3 start = hawkeye.data.mainRig.position;
+            Assert.Equal("Ground", anchor.collider.name);
+            Assert.True(Vector3.Distance(anchor.point, boxer.data.mainRig.position) > Vector3.Distance(start, boxer.data.mainRig.position) + 0.5f);
+            Call(Field(controller, "Clock"), "Retreat", Time.time);
+            Component grapple = controller.gameObject.AddComponent(Type("HawkeyeGrapple"));
+            controller.GetType().GetField("grapple", Any).SetValue(controller, grapple);
+            Assert.Equal(true, Call(grapple, "Begin", controller, anchor));
+            bool attached = false;
+            for (int i = 0; i < 60 && grapple; i++) { Engine.Step(1f / 60f); if (grapple && (bool)Field(grapple, "attached")) attached = true; }
+            Assert.True(attached);
+            Vector3 flat = hawkeye.data.mainRig.position - anchor.point;
+            flat.y = 0f;
+            Vector3 before = start - anchor.point;
+            before.y = 0f;
+            Assert.True(flat.magnitude < before.magnitude - 1f, flat.magnitude + " vs " + before.magnitude);
+            boxer.data.healthHandler.TakeDamage(100000f, Vector3.zero, null, DamageType.Default);
+            Engine.Run(1f);
+        }
+
         // A smoke cloud on the line from a native unit to its target makes the sight hook blind its AI.
         [Fact]
         public void SmokeBetweenABoxerAndHawkeyeBlindsTheBoxersAttackOrder()
