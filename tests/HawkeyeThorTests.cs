@@ -1,5 +1,5 @@
 // Hawkeye (issue 6) and Thor (issue 9): each placed against native units through the loaded host, then the rules their
-// moves rest on (arrow aim, arrow choice and cooldowns, the smoke sight hook, Thor's action choice and weapon clock).
+// moves rest on (arrow aim, arrow choice and cooldowns, the grapple retreat, the smoke sight hook, Thor's action choice and weapon clock).
 using System;
 using System.Collections.Generic;
 using System.Linq;
