@@ -19,7 +19,7 @@ namespace Landfall.TABS
 
     public struct UnitPoolInfo { public int index; }
 
-    public enum WeaponKind { Fists, Bow }
+    public enum WeaponKind { Fists, Bow, IceBow }
 
     public class UnitBlueprint : ScriptableObject
     {
@@ -208,6 +208,7 @@ namespace Landfall.TABS
                 bow.maxRange = 22f;
                 bow.internalCooldown = 2f;
                 bow.projectileDamage = bp.weaponDamage;
+                if (bp.weapons == WeaponKind.IceBow) bow.iceAmount = 0.34f;
                 return bow;
             }
             var weapon = g.AddComponent<Weapon>();

@@ -48,6 +48,7 @@ public class RangeWeapon : Weapon
 {
     public float projectileSpeed = 30f;
     public float projectileDamage = 60f;
+    public float iceAmount;
 
     public override void Attack(Unit owner)
     {
@@ -66,6 +67,7 @@ public class RangeWeapon : Weapon
         var hit = arrow.AddComponent<ProjectileHit>();
         hit.damage = projectileDamage * owner.unitBlueprint.damageMultiplier;
         hit.teamHolder = arrow.GetComponent<TeamHolder>();
+        hit.iceAmount = iceAmount;
         arrow.AddComponent<MoveTransform>().velocity = aim.normalized * projectileSpeed;
     }
 }
@@ -134,6 +136,7 @@ public class ProjectileHit : MonoBehaviour
     public bool IsManagedByPool;
     public Action ReleaseSelf;
     public TeamHolder teamHolder;
+    public float iceAmount;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hit(RaycastHit sentHit, float multiplier)
@@ -146,6 +149,7 @@ public class ProjectileHit : MonoBehaviour
             Unit owner = teamHolder && teamHolder.spawner ? teamHolder.spawner.GetComponent<Unit>() : null;
             Vector3 direction = GetComponent<MoveTransform>() ? GetComponent<MoveTransform>().velocity : transform.forward;
             target.data.healthHandler.TakeDamage(damage * multiplier, direction, owner, DamageType.Default);
+            if (iceAmount > 0f && !target.data.Dead) Effect_IceArrow.Apply(target, iceAmount);
         }
         if (--allowedHits <= 0 || target == null) done = true;
     }
