@@ -1,0 +1,173 @@
+// Bruce Banner / Hulk: plug-in 001's Banner with its one intercepted death (a hit or the native ice death), and, with
+// plug-in 002 loaded, the reworked Hulk form that takes that transformation over; 001's own Hulk when 002 hands back.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Landfall.TABS;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("host")]
+    public sealed class HulkTests
+    {
+        const string Banner = "Bruce Banner / Hulk";
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        readonly Host host;
+        public HulkTests(Host host) { this.host = host; }
+
+        static Type T(string name) { return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).First(t => t != null); }
+        static object Get(object o, string field) { return (o as Type ?? o.GetType()).GetField(field, Any).GetValue(o is Type ? null : o); }
+        static void Set(object o, string field, object value) { o.GetType().GetField(field, Any).SetValue(o, value); }
+        static object Call(object o, string method, params object[] args) { return (o as Type ?? o.GetType()).GetMethod(method, Any).Invoke(o is Type ? null : o, args); }
+        static int Counter(string field) { return (int)Get(T("MarvelPrototype.GreenGoblin.HulkBrute"), field); }
+
+        // The host's battle, with a hook before the start and on every frame, for the paths a plain battle cannot reach.
+        static List<Unit> Battle(float seconds, string[] blue, Action<Unit> before, Action<Unit> frame)
+        {
+            GameHost.EnterBattleMap();
+            var units = new List<Unit> { GameHost.Place(Banner, Team.Red, new Vector3(0f, 0f, -6f)) };
+            for (int i = 0; i < blue.Length; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Length - 1) * 0.5f) * 2.5f, 0f, 6f)));
+            Engine.Run(0.5f);
+            before(units[0]);
+            GameHost.StartBattle();
+            float end = Time.time + seconds;
+            while (Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState) { Engine.Step(1f / 60f); frame(units[0]); }
+            Engine.Run(1.5f);
+            return units;
+        }
+
+        [Fact]
+        public void BannersLethalHitIsTakenOverByTheReworkedHulkWhoSmashesTheBoxers()
+        {
+            int start = host.Log.ToString().Length, waves = Counter("Waves");
+            List<Unit> units = host.Battle(12f, new[] { Banner }, new[] { "Boxer", "Boxer", "Boxer" });
+            string log = host.Log.ToString().Substring(start);
+            Unit hulk = units[0];
+            Component rework = Host.Part(hulk, "HulkRework"), core = Host.Part(hulk, "HulkController");
+            Assert.False(hulk.dead);
+            Assert.Equal(16000f, hulk.data.maxHealth);
+            Assert.Equal("Hulk", Get(rework, "Stage").ToString());
+            Assert.NotNull(Host.Part(hulk, "HulkBody"));
+            Assert.NotNull(Host.Part(hulk, "HulkBrute"));
+            Assert.All(units.Skip(1), u => Assert.True(u.dead));
+            Assert.True(Counter("Waves") > waves);
+            Assert.Contains("Banner first lethal hit prevented; transformation starts", log);
+            Assert.Contains("Banner -> Hulk: transformation taken over", log);
+            Assert.Contains("Hulk formed: new model, active ragdoll, HP 16000", log);
+            // 001's controller stood aside: its own morph never finished, and its clock follows the form's acts.
+            Assert.DoesNotContain("Hulk transformation complete", log);
+            Assert.True((bool)Get(Get(core, "Clock"), "Used"));
+            Assert.StartsWith("Hulk", Get(Get(core, "Clock"), "State").ToString());
+        }
+
+        [Fact]
+        public void BannersNativeIceDeathIsRoutedIntoTheInterception()
+        {
+            int start = host.Log.ToString().Length;
+            Component rework = null;
+            bool seen = false, thawed = false;
+            List<Unit> units = Battle(12f, new[] { "Ice Archer", "Ice Archer", "Ice Archer" }, banner => rework = Host.Part(banner, "HulkRework"), banner =>
+            {
+                if (seen || Get(rework, "Stage").ToString() == "Banner") return;
+                // The frame the morph starts: the frozen death was skipped and the effect thawed away.
+                seen = true;
+                RigidbodyHolder rigs = banner.GetComponent<RigidbodyHolder>();
+                thawed = banner.GetComponent<Effect_IceArrow>() == null && rigs.AllDrags.SequenceEqual(rigs.defaultDrags) && banner.GetComponent<UnitColorHandler>().amount == 0f;
+            });
+            string log = host.Log.ToString().Substring(start);
+            Assert.True(seen);
+            Assert.True(thawed);
+            Assert.False(units[0].dead);
+            Assert.Contains("Banner first lethal hit prevented", log);
+            Assert.Contains("Hulk formed", log);
+            Assert.Contains("Banner fatal-ice interception installed before Effect_IceArrow.StandardDeath", host.Log.ToString());
+        }
+
+        [Fact]
+        public void WhenTheReworkHandsBack001MorphsBannerItselfAndFightsWithItsOwnMoves()
+        {
+            int start = host.Log.ToString().Length;
+            Component core = null;
+            List<Unit> units = Battle(14f, new[] { "Boxer", "Boxer", "Boxer" }, banner =>
+            {
+                Component rework = Host.Part(banner, "HulkRework");
+                Set(rework, "Stage", Enum.Parse(rework.GetType().GetNestedType("Phase"), "Failed"));
+                core = Host.Part(banner, "HulkController");
+            }, banner => { });
+            string log = host.Log.ToString().Substring(start);
+            Assert.Contains("Banner first lethal hit prevented; transformation starts", log);
+            Assert.Contains("Hulk transformation complete; second lethal hit will use native death", log);
+            Assert.Null(Host.Part(units[0], "HulkBody"));
+            Assert.Equal(16000f, units[0].data.maxHealth);
+            Assert.True((int)Get(core, "AttackCount") > 0);
+            Assert.True(units.Skip(1).Count(u => u.dead) >= 2);
+        }
+
+        [Fact]
+        public void TheHulkFormsNativeDeathFallsAndLeavesATornBannerCorpse()
+        {
+            int start = host.Log.ToString().Length;
+            Component rework = null;
+            bool struck = false;
+            List<Unit> units = Battle(14f, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer", "Boxer" }, banner => rework = Host.Part(banner, "HulkRework"), hulk =>
+            {
+                if (struck || Get(rework, "Stage").ToString() != "Hulk") return;
+                struck = true;
+                hulk.data.healthHandler.TakeDamage(hulk.data.health + 1f, Vector3.back, null, DamageType.Default);
+            });
+            string log = host.Log.ToString().Substring(start);
+            Unit banner = units[0];
+            Assert.True(struck);
+            Assert.True(banner.dead);
+            Assert.Equal("Corpse", Get(rework, "Stage").ToString());
+            Assert.Null(Host.Part(banner, "HulkBody"));
+            Assert.Null(Host.Part(banner, "HulkBrute"));
+            Assert.All(banner.GetComponentsInChildren<Rigidbody>(), r => Assert.False(r.isKinematic));
+            Assert.Contains("Hulk final death (native): limp, corpse returns to torn Banner", log);
+            Assert.Contains("Hulk corpse is torn Banner now", log);
+        }
+
+        [Fact]
+        public void BannerTransformsOnceAndASecondFatalBlowAfterTheMorphKills()
+        {
+            object clock = Activator.CreateInstance(T("MarvelPrototype.HulkCombatClock"), true);
+            Assert.True((bool)Call(clock, "Fatal", 10f));
+            Assert.Equal("BannerDeath", Get(clock, "State").ToString());
+            Assert.True((bool)Call(clock, "Fatal", 11f));
+            Assert.False((bool)Call(clock, "TransformTick", 10.5f));
+            Assert.Equal("Transforming", Get(clock, "State").ToString());
+            Assert.True((bool)Call(clock, "TransformTick", 13f));
+            Assert.Equal("HulkIdle", Get(clock, "State").ToString());
+            Assert.False((bool)Call(clock, "Fatal", 20f));
+            Assert.Equal("Dead", Get(clock, "State").ToString());
+        }
+
+        [Fact]
+        public void EveryThirdLongRangeChoiceSkipsTheSuperJumpForTheGroundChunk()
+        {
+            Type clockType = T("MarvelPrototype.HulkCombatClock");
+            object clock = Activator.CreateInstance(clockType, true);
+            Set(clock, "State", Enum.Parse(T("MarvelPrototype.HulkState"), "HulkIdle"));
+            object far = Activator.CreateInstance(T("MarvelPrototype.HulkSituation"));
+            Set(far, "Distance", 20f); Set(far, "Grounded", true); Set(far, "Clear", true);
+            string Pick() { return Convert.ToString(Call(clock, "Select", far, 1f)); }
+            Assert.Equal(new[] { "SuperJump", "GroundChunk", "SuperJump" }, new[] { Pick(), Pick(), Pick() });
+            Set(far, "Clear", false);
+            Assert.Equal("", Pick());
+        }
+
+        [Fact]
+        public void TheFormGrowsFromBannersSizeToTwoAndAQuarterBetweenHalfASecondAndTwoAndAHalf()
+        {
+            Type rework = T("MarvelPrototype.GreenGoblin.HulkRework");
+            float Growth(float t) { return (float)Call(rework, "GrowthAt", t); }
+            Assert.Equal(1f, Growth(0.3f));
+            Assert.Equal(1.575f, Growth(1.525f), 3);
+            Assert.Equal(2.15f, Growth(2.55f), 3);
+            Assert.Equal(2.15f, Growth(4f), 3);
+        }
+    }
+}
