@@ -61,6 +61,8 @@ namespace Tests
             Assert.DoesNotContain("Hulk transformation complete", log);
             Assert.True((bool)Get(Get(core, "Clock"), "Used"));
             Assert.StartsWith("Hulk", Get(Get(core, "Clock"), "State").ToString());
+            Assert.Contains("[Hulk]", host.Config("gallevia.marvelprototype.greengoblin"));
+            Assert.Contains("HeightMeters = 3.6", host.Config("gallevia.marvelprototype.greengoblin"));
         }
 
         [Fact]
@@ -128,6 +130,19 @@ namespace Tests
             Assert.All(banner.GetComponentsInChildren<Rigidbody>(), r => Assert.False(r.isKinematic));
             Assert.Contains("Hulk final death (native): limp, corpse returns to torn Banner", log);
             Assert.Contains("Hulk corpse is torn Banner now", log);
+        }
+
+        [Fact]
+        public void AnEnemyWidowCalmsTheReworkedHulk()
+        {
+            int start = host.Log.ToString().Length, calms = Counter("Calms");
+            List<Unit> units = host.Battle(15f, new[] { Banner }, new[] { "Black Widow / Natasha Romanoff", "Boxer", "Boxer" });
+            string log = host.Log.ToString().Substring(start);
+            Assert.Contains("Hulk formed", log);
+            // 001's scene is let in by 002's Clear gate for the form, and the form's brute stands still for it.
+            Assert.Matches(@"WIDOW_HULK_CALM starts; allied=False, Hulk=\d+", log);
+            Assert.True(Counter("Calms") > calms);
+            Assert.False(units[0].dead);
         }
 
         [Fact]
