@@ -113,16 +113,19 @@ namespace Tests
         {
             int start = host.Log.ToString().Length;
             Component rework = null;
-            bool struck = false;
+            bool struck = false, roared = false;
             List<Unit> units = Battle(14f, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer", "Boxer" }, banner => rework = Host.Part(banner, "HulkRework"), hulk =>
             {
                 if (struck || Get(rework, "Stage").ToString() != "Hulk") return;
                 struck = true;
+                // The form roars through 001's HulkAudio with its HulkSound.Roar, found by name.
+                roared = Engine.Roots().Any(g => g.name == "Marvel_Hulk_Roar_Audio");
                 hulk.data.healthHandler.TakeDamage(hulk.data.health + 1f, Vector3.back, null, DamageType.Default);
             });
             string log = host.Log.ToString().Substring(start);
             Unit banner = units[0];
             Assert.True(struck);
+            Assert.True(roared);
             Assert.True(banner.dead);
             Assert.Equal("Corpse", Get(rework, "Stage").ToString());
             Assert.Null(Host.Part(banner, "HulkBody"));
