@@ -84,6 +84,7 @@ internal sealed class GoblinMotor {
                 script.enabled = false;
                 seen.Add(script.GetType().Name);
             }
+        Mute();
         foreach (Component c in weapons.Keys.ToArray())
             if (c) R.Set(c, "damage", 0f);
         foreach (Rigidbody b in u.Bodies)

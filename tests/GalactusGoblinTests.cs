@@ -1,0 +1,138 @@
+// Galactus (plug-in 001) and the Green Goblin (plug-in 002) fight as written: a battle each, then the rules they rest on.
+using System;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using BepInEx;
+using BepInEx.Configuration;
+using Landfall.TABS;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("host")]
+    public sealed class GalactusGoblinTests
+    {
+        const BindingFlags Any = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        readonly Host host;
+        public GalactusGoblinTests(Host host) { this.host = host; }
+
+        static ConfigFile Launcher() { return UnityEngine.Object.FindObjectsOfType<BaseUnityPlugin>().Single(p => p.GetType().Name == "Launcher").Config; }
+        static Type T(string name) { return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).First(t => t != null); }
+        static object Get(object on, string field) { return (on as Type ?? on.GetType()).GetField(field, Any).GetValue(on is Type ? null : on); }
+        static void Set(Type on, string field, object value) { on.GetField(field, Any).SetValue(null, value); }
+        static object Call(Type on, string method, params object[] args) { return on.GetMethod(method, Any).Invoke(null, args); }
+        static object Move(string name) { return Enum.Parse(T("MarvelPrototype.GalactusMove"), name); }
+
+        [Fact]
+        public void GalactusAtAClampedHeightBeamsAndCrushesNativeUnitsFromHisEnergyPool()
+        {
+            ConfigFile cfg = Launcher();
+            ConfigEntry<bool> verbose = cfg.Bind("Diagnostics", "Verbose", false);
+            ConfigEntry<float> height = cfg.Bind("Galactus", "HeightMeters", 60f);
+            int mark = host.Log.ToString().Length;
+            try
+            {
+                verbose.Value = true;
+                height.Value = 10f;   // out of range: clamped to 25
+                var units = host.Battle(8f, new[] { "Galactus / Devourer of Worlds" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer", "Archer", "Archer", "Archer" });
+                string log = host.Log.ToString().Substring(mark);
+                Assert.Contains("height=25.0 m", log);
+                Assert.Contains("GALACTUS awakens unit=" + units[0].GetInstanceID(), log);
+                // The beam is chosen first (every enemy stands beyond reach) and paid from the pool: 60 + regen - 35.
+                Assert.Matches(new Regex(@"\[diag\] GALACTUS move=CosmicBeam target=\d+ energy=2\d"), log);
+                Component c = Host.Part(units[0], "GalactusController");
+                Assert.True((int)Get(c, "BeamHits") > 0);
+                Assert.Equal(25f / 1.7f, (float)Get(Host.Part(units[0], "GalactusBody"), "S"), 3);
+                Assert.True(units.Skip(1).Count(u => u.dead) >= 2);
+                Assert.False(units[0].dead);
+            }
+            finally { height.Value = 60f; verbose.Value = false; }
+        }
+
+        [Fact]
+        public void GreenGoblinFliesBombsAndShootsThenLosesHisGliderAndFightsOnFoot()
+        {
+            Type rules = T("MarvelPrototype.GreenGoblin.GoblinRules");
+            object hp = Get(rules, "GliderHealth"), share = Get(rules, "GliderDamageShare");
+            int mark = host.Log.ToString().Length;
+            try
+            {
+                Set(rules, "GliderHealth", 50f);
+                Set(rules, "GliderDamageShare", 1f);
+                var units = host.Battle(10f, new[] { "Green Goblin / Norman Osborn" }, new[] { "Boxer", "Boxer", "Archer", "Archer", "Archer", "Archer", "Archer", "Archer" });
+                string log = host.Log.ToString().Substring(mark);
+                Assert.Contains("Green Goblin airborne: unit=" + units[0].GetInstanceID(), log);
+                Assert.Contains("Goblin glider destroyed (hits on the rider)", log);
+                Assert.Contains("Green Goblin falls from the wrecked glider", log);
+                Assert.Contains("Green Goblin continues on foot", log);
+                Assert.Contains("Goblin cleanup (battle ended)", log);
+                Component c = Host.Part(units[0], "GoblinController");
+                Assert.Equal("Ground", Get(c, "State").ToString());
+                Assert.True((int)Get(c, "BombsThrown") + (int)Get(c, "BladesThrown") + (int)Get(c, "GunShots") > 0);
+                Assert.True(units.Skip(1).Count(u => u.dead) >= 2);
+                Assert.DoesNotContain(Engine.Roots(), g => g.name.StartsWith("Goblin_Glider_"));
+            }
+            finally { Set(rules, "GliderHealth", hp); Set(rules, "GliderDamageShare", share); }
+        }
+
+        [Fact]
+        public void GalactusChoiceFollowsItsPriorityCooldownEnergyAndNoRepeatRules()
+        {
+            Type rules = T("MarvelPrototype.GalactusRules"), move = T("MarvelPrototype.GalactusMove");
+            ParameterExpression p = Expression.Parameter(move);
+            Delegate all = Expression.Lambda(typeof(Func<,>).MakeGenericType(move, typeof(bool)), Expression.Constant(true), p).Compile();
+            Delegate noWrath = Expression.Lambda(typeof(Func<,>).MakeGenericType(move, typeof(bool)), Expression.NotEqual(p, Expression.Constant(Move("CosmicWrath"))), p).Compile();
+            Func<float, int, int, float, Delegate, string, float, string> choose = (near, crowdNear, crowdFar, energy, ready, last, hp01) =>
+                Call(rules, "Choose", near, 10f, crowdNear, crowdFar, false, false, energy, 100f, true, false, ready, Move(last), hp01).ToString();
+            Assert.Equal("CosmicWrath", choose(5f, 1, 0, 60f, all, "None", 0.5f));
+            Assert.Equal("Stomp", choose(5f, 1, 0, 60f, noWrath, "None", 0.5f));
+            Assert.Equal("Stomp", choose(5f, 1, 0, 60f, all, "Stomp", 0.9f));              // the stomp may repeat
+            Assert.Equal("Sweep", choose(9f, 4, 0, 60f, all, "None", 0.9f));
+            Assert.Equal("CosmicFist", choose(9f, 4, 0, 60f, all, "Sweep", 0.9f));        // the sweep may not
+            Assert.Equal("CosmicBeam", choose(20f, 0, 1, 35f, all, "None", 0.9f));
+            Assert.Equal("None", choose(20f, 0, 1, 34f, all, "None", 0.9f));              // too little energy for the beam
+            Assert.Equal("None", choose(20f, 0, 0, 100f, all, "None", 0.9f));             // nobody in beam range
+        }
+
+        [Fact]
+        public void GalactusAbsorbGrabAndSettingClampRules()
+        {
+            Type rules = T("MarvelPrototype.GalactusRules");
+            Func<float, float, float, bool> absorb = (hp, max, cost) => (bool)Call(rules, "CanAbsorb", hp, max, cost, false, true, false);
+            Assert.True(absorb(400f, 1000f, 500f));      // a quarter of 1000 is floored at 400
+            Assert.False(absorb(401f, 1000f, 500f));
+            Assert.True(absorb(1600f, 8000f, 500f));     // a quarter of 8000 is capped at 1600
+            Assert.False(absorb(100f, 1000f, 3001f));    // too expensive
+            Assert.False(absorb(float.NaN, 1000f, 500f));
+            Assert.Equal(0.6f, (float)Call(rules, "HoldSeconds", 1e9f), 3);
+            Assert.Equal(4.5f, (float)Call(rules, "HoldSeconds", float.NaN), 3);
+            Assert.True((bool)Call(rules, "CanGrab", 100f, 1.6f, 60f, true));
+            Assert.False((bool)Call(rules, "CanGrab", 100f, 14f, 60f, true));     // 22 % of his height or taller
+            Assert.Equal(0.5f, (float)Call(rules, "Falloff", 6f, 2f, 10f), 3);
+            Assert.Equal(0f, (float)Call(rules, "Falloff", 12f, 10f, 10f), 3);   // a degenerate ring, no division by zero
+            // The config's own clamp: NaN takes the lower bound, out-of-range values the nearest bound.
+            Type config = T("MarvelPrototype.GalactusConfig");
+            Assert.Equal(25f, (float)Call(config, "Clamp", float.NaN, 25f, 90f));
+            Assert.Equal(90f, (float)Call(config, "Clamp", 120f, 25f, 90f));
+        }
+
+        [Fact]
+        public void GoblinLobReachesItsAimAndBlastsFallOffToTheEdge()
+        {
+            Type rules = T("MarvelPrototype.GreenGoblin.GoblinRules");
+            Vector3 from = new Vector3(0f, 5f, 0f), to = new Vector3(8f, 0f, 3f);
+            float time = (float)Call(rules, "LobTime", Vector3.Distance(from, to), true);
+            Vector3 v = (Vector3)Call(rules, "Launch", from, to, time, -9.81f);
+            Vector3 landed = from + v * time + 0.5f * new Vector3(0f, -9.81f, 0f) * time * time;
+            Assert.True(Vector3.Distance(landed, to) < 0.01f);
+            Assert.Equal(0.9f, (float)Call(rules, "LobTime", 10f, true), 3);
+            Assert.Equal(1.4f, (float)Call(rules, "LobTime", 1000f, false), 3);
+            Assert.Equal(0.7f, (float)Call(rules, "Falloff", 1.6f, 3.2f), 3);
+            Assert.Equal(0f, (float)Call(rules, "Falloff", 3.2f, 3.2f), 3);
+            Assert.True(float.IsFinite(((Vector3)Call(rules, "Launch", from, to, 0f, -9.81f)).y));
+        }
+    }
+}
