@@ -53,29 +53,44 @@ namespace Tests
         }
 
         [Fact]
-        public void GreenGoblinFliesBombsAndShootsThenLosesHisGliderAndFightsOnFoot()
+        public void GreenGoblinFliesBombsAndShootsThenLosesHisGliderToAShotAndFightsOnFoot()
         {
-            Type rules = T("MarvelPrototype.GreenGoblin.GoblinRules");
-            object hp = Get(rules, "GliderHealth"), share = Get(rules, "GliderDamageShare");
             int mark = host.Log.ToString().Length;
-            try
-            {
-                Set(rules, "GliderHealth", 50f);
-                Set(rules, "GliderDamageShare", 1f);
-                var units = host.Battle(10f, new[] { "Green Goblin / Norman Osborn" }, new[] { "Boxer", "Boxer", "Archer", "Archer", "Archer", "Archer", "Archer", "Archer" });
-                string log = host.Log.ToString().Substring(mark);
-                Assert.Contains("Green Goblin airborne: unit=" + units[0].GetInstanceID(), log);
-                Assert.Contains("Goblin glider destroyed (hits on the rider)", log);
-                Assert.Contains("Green Goblin falls from the wrecked glider", log);
-                Assert.Contains("Green Goblin continues on foot", log);
-                Assert.Contains("Goblin cleanup (battle ended)", log);
-                Component c = Host.Part(units[0], "GoblinController");
-                Assert.Equal("Ground", Get(c, "State").ToString());
-                Assert.True((int)Get(c, "BombsThrown") + (int)Get(c, "BladesThrown") + (int)Get(c, "GunShots") > 0);
-                Assert.True(units.Skip(1).Count(u => u.dead) >= 2);
-                Assert.DoesNotContain(Engine.Roots(), g => g.name.StartsWith("Goblin_Glider_"));
-            }
-            finally { Set(rules, "GliderHealth", hp); Set(rules, "GliderDamageShare", share); }
+            GameHost.EnterBattleMap();
+            Unit goblin = GameHost.Place("Green Goblin / Norman Osborn", Team.Red, new Vector3(0f, 0f, -6f));
+            var blue = new[] { "Boxer", "Boxer", "Archer", "Archer", "Archer", "Archer" }
+                .Select((n, i) => GameHost.Place(n, Team.Blue, new Vector3((i - 2.5f) * 2.5f, 0f, 6f))).ToList();
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Engine.Run(2.5f);
+            Component c = Host.Part(goblin, "GoblinController");
+            Assert.Equal("Flying", Get(c, "State").ToString());
+            // Two enemy arrows strike the glider itself (its placeholder hull has no width to fly into, so the hits are
+            // handed over as the arrow's own Hit call): the projectile hook passes them to the glider, which smokes, then breaks.
+            GameObject glider = Engine.Roots().Single(g => g.name == "Goblin_Glider_" + goblin.GetInstanceID());
+            object hit = new RaycastHit();
+            typeof(RaycastHit).GetField("hitCollider", Any).SetValue(hit, glider.GetComponent<BoxCollider>());
+            Func<ProjectileHit> arrow = () => { var a = new GameObject("Arrow"); var p = a.AddComponent<ProjectileHit>(); p.teamHolder = a.AddComponent<TeamHolder>(); p.teamHolder.team = Team.Blue; p.damage = 700f; return p; };
+            Component deck = glider.GetComponent(T("MarvelPrototype.GreenGoblin.GoblinGlider"));
+            float before = (float)Get(deck, "HP");
+            arrow().Hit((RaycastHit)hit, 1f);
+            Assert.Equal(before - 700f, (float)Get(deck, "HP"), 1);
+            Assert.True((bool)Get(deck, "smoking"));
+            arrow().Hit((RaycastHit)hit, 1f);
+            Engine.Run(7f);
+            string log = host.Log.ToString().Substring(mark);
+            Assert.Contains("Green Goblin airborne: unit=" + goblin.GetInstanceID(), log);
+            Assert.Contains("Goblin glider destroyed (projectile Arrow) unit=" + goblin.GetInstanceID(), log);
+            Assert.Contains("Green Goblin falls from the wrecked glider", log);
+            Assert.Contains("Green Goblin continues on foot", log);
+            Assert.Equal("Ground", Get(c, "State").ToString());
+            Assert.True((int)Get(c, "BombsThrown") + (int)Get(c, "BladesThrown") + (int)Get(c, "GunShots") > 0);
+            Assert.True(blue.Count(u => u.dead) >= 2);
+            Assert.False(goblin.dead);
+            // At the battle's end the Goblin's projectiles and the wreck are cleared away.
+            while (GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState && Time.time < 60f) Engine.Step(1f / 60f);
+            Engine.Run(1f);
+            Assert.DoesNotContain(Engine.Roots(), g => g.name.StartsWith("Goblin_Glider_") || g.GetComponent(T("MarvelPrototype.GreenGoblin.GoblinProjectile")));
         }
 
         [Fact]

@@ -55,6 +55,8 @@ public class RangeWeapon : Weapon
         ready = Time.time + internalCooldown;
         Vector3 from = transform.position;
         Vector3 aim = owner.api.AttackTarget - from;
+        // The shot leads a moving target by its velocity over the flight time.
+        if (owner.data.targetMainRig) aim += owner.data.targetMainRig.velocity * (aim.magnitude / projectileSpeed);
         var arrow = new GameObject("Arrow");
         arrow.transform.SetPositionAndRotation(from, Quaternion.LookRotation(aim));
         var body = arrow.AddComponent<Rigidbody>();

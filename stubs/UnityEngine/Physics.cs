@@ -45,7 +45,7 @@ namespace UnityEngine
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
 
-        public void MovePosition(Vector3 p) { transform.position = p; }
+        public void MovePosition(Vector3 p) { if (isKinematic) linear = (p - transform.position) / Time.fixedDeltaTime; transform.position = p; }
         public void MoveRotation(Quaternion r) { transform.rotation = r; }
         public void WakeUp() { }
         public Vector3 GetPointVelocity(Vector3 worldPoint) { return linear + Vector3.Cross(angular, worldPoint - worldCenterOfMass); }
@@ -268,10 +268,11 @@ namespace UnityEngine
         public float projectionDistance { get; set; } = 0.1f;
         public float projectionAngle { get; set; } = 180f;
 
-        // A joint whose three linear motions are free holds nothing in place.
+        // A joint whose three linear motions are free holds nothing in place, unless a position drive pulls it to its anchor.
         internal override bool HoldsPosition
         {
-            get { return !(xMotion == ConfigurableJointMotion.Free && yMotion == ConfigurableJointMotion.Free && zMotion == ConfigurableJointMotion.Free); }
+            get { return !(xMotion == ConfigurableJointMotion.Free && yMotion == ConfigurableJointMotion.Free && zMotion == ConfigurableJointMotion.Free)
+                         || xDrive.positionSpring > 0f || yDrive.positionSpring > 0f || zDrive.positionSpring > 0f; }
         }
         internal override float LinearLimit
         {
