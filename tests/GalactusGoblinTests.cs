@@ -84,6 +84,8 @@ namespace Tests
             Assert.Contains("Green Goblin falls from the wrecked glider", log);
             Assert.Contains("Green Goblin continues on foot", log);
             Assert.Equal("Ground", Get(c, "State").ToString());
+            // On foot his native fists are back, at the ground-phase multiple of their damage.
+            Assert.All(goblin.GetComponentsInChildren<CollisionWeapon>(), w => Assert.Equal(60f * 2.2f, w.damage, 2));
             Assert.True((int)Get(c, "BombsThrown") + (int)Get(c, "BladesThrown") + (int)Get(c, "GunShots") > 0);
             Assert.True(blue.Count(u => u.dead) >= 2);
             Assert.False(goblin.dead);

@@ -108,6 +108,7 @@ namespace MarvelPrototype.GreenGoblin
                 {
                     var fb = Socket(f);
                     if (!fb) continue;
+                    FitTube(pack, Profile.Foot, fb, facing, 1f, rep);
                     FitLimb(pack, Profile.Foot, fb, facing, false, rep);
                 }
             // Must run after the parts are made, because PieceView only finds parts that are
