@@ -45,7 +45,7 @@ namespace UnityEngine
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
 
-        public void MovePosition(Vector3 p) { if (isKinematic) linear = (p - transform.position) / Time.fixedDeltaTime; transform.position = p; }
+        public void MovePosition(Vector3 p) { transform.position = p; }
         public void MoveRotation(Quaternion r) { transform.rotation = r; }
         public void WakeUp() { }
         public Vector3 GetPointVelocity(Vector3 worldPoint) { return linear + Vector3.Cross(angular, worldPoint - worldCenterOfMass); }
@@ -423,9 +423,11 @@ namespace UnityEngine
             if (!other.isKinematic && Holder(other) != null) Follow(other, done, path);
             j.Configure(b);
             Transform t = b.transform;
+            Vector3 was = t.position;
             t.rotation = other.rotation * j.relativeRotation;
             t.position = j.TargetPosition(b);
-            b.linear = other.GetPointVelocity(t.position);
+            // A body carried by a kinematic one moves as it is carried.
+            b.linear = other.isKinematic ? (t.position - was) / Time.fixedDeltaTime : other.GetPointVelocity(t.position);
             b.angular = other.angular;
             done.Add(b);
         }
