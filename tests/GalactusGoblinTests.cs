@@ -96,6 +96,27 @@ namespace Tests
         }
 
         [Fact]
+        public void GalactusGripCarriesItsVictimOnTheJointDriveAndLetsGo()
+        {
+            GameHost.EnterBattleMap();
+            Unit galactus = GameHost.Place("Galactus / Devourer of Worlds", Team.Red, new Vector3(0f, 0f, -6f));
+            Unit boxer = GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 6f));
+            Engine.Run(0.5f);
+            Type world = T("MarvelPrototype.World"), grip = T("MarvelPrototype.GalactusGrip");
+            object owner = Call(world, "Get", galactus), victim = Call(world, "Get", boxer);
+            object g = Call(grip, "Create", owner, victim, boxer.data.mainRig.position);
+            Assert.NotNull(boxer.GetComponent(T("MarvelPrototype.GalactusGrabbed")));
+            Assert.Equal((float)Call(T("MarvelPrototype.GalactusRules"), "HoldSeconds", Call(T("MarvelPrototype.HulkCombat"), "Mass", victim)), (float)Get(g, "HoldSeconds"), 3);
+            Vector3 hand = boxer.data.mainRig.position + new Vector3(0f, 6f, -2f);
+            for (int i = 0; i < 10; i++) { grip.GetMethod("Follow", Any).Invoke(g, new object[] { hand, 1000f }); Engine.Step(0.02f); }
+            Assert.True(Vector3.Distance(boxer.data.mainRig.position, hand) < 0.1f);
+            grip.GetMethod("Release", Any).Invoke(g, new object[] { false });
+            Engine.Step(0.02f);
+            Assert.Null(boxer.GetComponent(T("MarvelPrototype.GalactusGrabbed")));
+            Assert.False((bool)grip.GetProperty("Valid", Any).GetValue(g));
+        }
+
+        [Fact]
         public void GalactusChoiceFollowsItsPriorityCooldownEnergyAndNoRepeatRules()
         {
             Type rules = T("MarvelPrototype.GalactusRules"), move = T("MarvelPrototype.GalactusMove");
