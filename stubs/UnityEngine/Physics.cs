@@ -268,10 +268,11 @@ namespace UnityEngine
         public float projectionDistance { get; set; } = 0.1f;
         public float projectionAngle { get; set; } = 180f;
 
-        // A joint whose three linear motions are free holds nothing in place.
+        // A joint whose three linear motions are free holds nothing in place, unless a position drive pulls it to its anchor.
         internal override bool HoldsPosition
         {
-            get { return !(xMotion == ConfigurableJointMotion.Free && yMotion == ConfigurableJointMotion.Free && zMotion == ConfigurableJointMotion.Free); }
+            get { return !(xMotion == ConfigurableJointMotion.Free && yMotion == ConfigurableJointMotion.Free && zMotion == ConfigurableJointMotion.Free)
+                         || xDrive.positionSpring > 0f || yDrive.positionSpring > 0f || zDrive.positionSpring > 0f; }
         }
         internal override float LinearLimit
         {
@@ -422,9 +423,11 @@ namespace UnityEngine
             if (!other.isKinematic && Holder(other) != null) Follow(other, done, path);
             j.Configure(b);
             Transform t = b.transform;
+            Vector3 was = t.position;
             t.rotation = other.rotation * j.relativeRotation;
             t.position = j.TargetPosition(b);
-            b.linear = other.GetPointVelocity(t.position);
+            // A body carried by a kinematic one moves as it is carried.
+            b.linear = other.isKinematic ? (t.position - was) / Time.fixedDeltaTime : other.GetPointVelocity(t.position);
             b.angular = other.angular;
             done.Add(b);
         }
