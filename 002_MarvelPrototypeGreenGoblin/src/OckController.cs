@@ -188,6 +188,7 @@ public sealed class OckController : MonoBehaviour
 
         if (State != OckState.Falling)
         {
+            Defend();
             Fight();
             Scavenge();
         }

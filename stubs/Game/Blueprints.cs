@@ -202,6 +202,7 @@ namespace Landfall.TABS
             var holder = g.AddComponent<TeamHolder>();
             holder.team = unit.Team;
             holder.spawner = unit.gameObject;
+            g.AddComponent<MeshRenderer>();   // the weapon's visible model
             if (!melee)
             {
                 var bow = g.AddComponent<RangeWeapon>();

@@ -268,10 +268,10 @@ namespace UnityEngine
         public float projectionDistance { get; set; } = 0.1f;
         public float projectionAngle { get; set; } = 180f;
 
-        // A joint whose three linear motions are free holds nothing in place.
+        // A joint whose three linear motions are free holds nothing in place, unless a linear position drive pulls it to its anchor.
         internal override bool HoldsPosition
         {
-            get { return !(xMotion == ConfigurableJointMotion.Free && yMotion == ConfigurableJointMotion.Free && zMotion == ConfigurableJointMotion.Free); }
+            get { return !(xMotion == ConfigurableJointMotion.Free && yMotion == ConfigurableJointMotion.Free && zMotion == ConfigurableJointMotion.Free) || xDrive.positionSpring > 0f || yDrive.positionSpring > 0f || zDrive.positionSpring > 0f; }
         }
         internal override float LinearLimit
         {
