@@ -1,0 +1,187 @@
+// Plug-in 002's fighters against native units: Doctor Octopus, Rhino, Scorpion and Mysterio, and the rules they rest on.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using Landfall.TABS;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("host")]
+    public sealed class VillainFightTests
+    {
+        const string Ock = "Doctor Octopus / Otto Octavius", Rhino = "Rhino / Aleksei Sytsevich", Scorpion = "Scorpion / Mac Gargan", Mysterio = "Mysterio / Quentin Beck";
+        static readonly Assembly Goblin = Assembly.Load("MarvelPrototype.GreenGoblin");
+        readonly Host host;
+        public VillainFightTests(Host host) { this.host = host; }
+
+        [Fact]
+        public void DoctorOctopusWalksOnTentaclesAndTakesAWeaponOffTheDead()
+        {
+            int steps = Counter("OckController", "Steps"), picked = Counter("OckController", "WeaponsPicked");
+            var units = host.Battle(15f, new[] { Ock }, new[] { "Boxer", "Boxer", "Boxer", "Archer", "Archer" });
+            Assert.NotNull(Host.Part(units[0], "OckController"));
+            Assert.Equal(4, Engine.Roots().Count(g => g.name.StartsWith("Ock_Arm_") && g.name.EndsWith("_" + units[0].GetInstanceID())));
+            Assert.All(units.Skip(1), u => Assert.True(u.dead));
+            Assert.True(Counter("OckController", "Steps") > steps);
+            Assert.True(Counter("OckController", "WeaponsPicked") > picked);
+        }
+
+        [Fact]
+        public void RhinoChargesThroughTheEnemyLine()
+        {
+            int charges = Counter("RhinoController", "Charges"), hits = Counter("RhinoController", "ChargeHits");
+            var units = Battle(12f, 12f, new[] { Rhino }, new[] { "Boxer", "Archer", "Boxer" });
+            Assert.NotNull(Host.Part(units[0], "RhinoController"));
+            Assert.Equal(1, Counter("RhinoController", "Charges") - charges);
+            Assert.True(Counter("RhinoController", "ChargeHits") - hits >= 2);
+            Assert.All(units.Skip(1), u => Assert.True(u.dead));
+        }
+
+        [Fact]
+        public void ScorpionPoisonsAndBurnsRhinoUntilHeRagesAndFalls()
+        {
+            int applied = Counter("ScorpionPoison", "Applied"), acid = Counter("AcidGlob", "Hits"), puddles = Counter("AcidPuddle", "Spawned");
+            var units = host.Battle(20f, new[] { Scorpion }, new[] { Rhino, "Boxer" });
+            Assert.NotNull(Host.Part(units[0], "ScorpionController"));
+            Assert.False(units[0].dead);
+            Assert.True(units[1].dead);
+            Assert.True(Counter("ScorpionPoison", "Applied") > applied);
+            Assert.True(Counter("AcidGlob", "Hits") > acid);
+            Assert.True(Counter("AcidPuddle", "Spawned") > puddles);
+            string log = host.Log.ToString();
+            Assert.Contains("Rhino rage: unit=" + units[1].GetInstanceID(), log);
+            Assert.Contains("Rhino died: unit=" + units[1].GetInstanceID() + "; actions cancelled, body is a ragdoll.", log);
+        }
+
+        [Fact]
+        public void MysterioFightsWithDronesAndDecoysThatNeverCountForTheBattlesEnd()
+        {
+            int deploys = Counter("MysterioController", "Deploys"), shots = Counter("MysterioDrone", "ShotHits");
+            GameHost.EnterBattleMap();
+            Unit mysterio = GameHost.Place(Mysterio, Team.Red, new Vector3(0f, 0f, -6f));
+            var enemies = new[] { GameHost.Place("Boxer", Team.Blue, new Vector3(-2f, 0f, 6f)), GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 6f)), GameHost.Place("Archer", Team.Blue, new Vector3(2f, 0f, 6f)) };
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Unit[] decoys = new Unit[0];
+            for (float end = Time.time + 15f; Time.time < end && decoys.Length == 0 && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; Engine.Step(1f / 60f))
+                decoys = UnityEngine.Object.FindObjectsOfType<Unit>().Where(u => u.unitBlueprint && u.unitBlueprint.name == "Marvel_Mysterio_Decoy").ToArray();
+            Assert.NotEmpty(decoys);
+            List<Unit> counted = TeamSystem.Instance.m_winConditionUnits.Values.SelectMany(l => l).ToList();
+            Assert.Contains(mysterio, counted);
+            Assert.DoesNotContain(decoys[0], counted);
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+            Engine.Run(1f);
+            Assert.All(enemies, u => Assert.True(u.dead));
+            Assert.True(Counter("MysterioController", "Deploys") - deploys >= 3);
+            Assert.True(Counter("MysterioDrone", "ShotHits") > shots);
+        }
+
+        [Fact]
+        public void DoctorOctopusCatchesAnArrowFlyingAtHimWithAFreeTentacle()
+        {
+            int intercepts = Counter("OckController", "Intercepts");
+            GameHost.EnterBattleMap();
+            Unit ock = GameHost.Place(Ock, Team.Red, new Vector3(0f, 0f, -15f));
+            GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 15f));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Engine.Run(1f);
+            Vector3 chest = ock.data.mainRig.position, from = chest + new Vector3(0f, 0f, 8.5f);
+            var arrow = new GameObject("Arrow");
+            arrow.transform.position = from;
+            arrow.AddComponent<SphereCollider>().radius = 0.05f;
+            var team = arrow.AddComponent<TeamHolder>();
+            team.team = Team.Blue;
+            arrow.AddComponent<ProjectileHit>().teamHolder = team;
+            arrow.AddComponent<MoveTransform>().velocity = (chest - from).normalized * 12f;
+            float health = ock.data.health;
+            Engine.Run(1.2f);
+            Assert.False(arrow);
+            Assert.Equal(1, Counter("OckController", "Intercepts") - intercepts);
+            Assert.Equal(health, ock.data.health);
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
+        [Fact]
+        public void RhinoSettingsMigrateOldDefaultsOnlyFromAnOldConfigVersion()
+        {
+            Type rules = Type("RhinoRules");
+            MethodInfo bind = rules.GetMethod("Bind", BindingFlags.Static | BindingFlags.NonPublic);
+            string old = Path.Combine(host.ConfigDir, "rhino-old.cfg"), current = Path.Combine(host.ConfigDir, "rhino-current.cfg");
+            File.WriteAllText(old, "[Rhino]\nConfigVersion = 1\nHealth = 3400\nHeavyHookDamage = 135\nChargeDamage = 300\n");
+            File.WriteAllText(current, "[Rhino]\nConfigVersion = 4\nHealth = 3400\nHeavyHookDamage = 135\n");
+            try
+            {
+                bind.Invoke(null, new object[] { new ConfigFile(old) });
+                Assert.Equal(9000f, Static<float>(rules, "Health"));
+                Assert.Equal(320f, Static<float>(rules, "HookDamage"));
+                Assert.Equal(300f, Static<float>(rules, "ChargeDamage"));   // not an old default: the user's value stays
+                bind.Invoke(null, new object[] { new ConfigFile(current) });
+                Assert.Equal(3400f, Static<float>(rules, "Health"));
+                Assert.Equal(135f, Static<float>(rules, "HookDamage"));
+            }
+            finally { bind.Invoke(null, new object[] { PluginConfig() }); }
+            Assert.Equal(9000f, Static<float>(rules, "Health"));
+        }
+
+        [Fact]
+        public void ScorpionVenomStacksUpToTheCapAndRenewsRatherThanExtends()
+        {
+            int applied = Counter("ScorpionPoison", "Applied");
+            GameHost.EnterBattleMap();
+            Unit scorpion = GameHost.Place(Scorpion, Team.Red, new Vector3(0f, 0f, -6f)), rhino = GameHost.Place(Rhino, Team.Blue, new Vector3(0f, 0f, 6f));
+            Engine.Run(0.5f);
+            Type poison = Type("ScorpionPoison");
+            MethodInfo apply = poison.GetMethod("Apply", BindingFlags.Static | BindingFlags.NonPublic);
+            object victim = GUnit(rhino), source = GUnit(scorpion);
+            int cap = (int)Static<float>(Type("ScorpionRules"), "PoisonStacks");
+            for (int i = 0; i < cap + 2; i++) apply.Invoke(null, new[] { victim, source });
+            apply.Invoke(null, new[] { source, source });   // his own side is never poisoned
+            Component on = rhino.GetComponent(poison);
+            Assert.Equal(cap, (int)poison.GetField("Stacks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(on));
+            Assert.InRange((float)poison.GetField("Until", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(on) - Time.time, 0f, Static<float>(Type("ScorpionRules"), "PoisonSeconds"));
+            Assert.Null(scorpion.GetComponent(poison));
+            Assert.Equal(cap + 2, Counter("ScorpionPoison", "Applied") - applied);
+            Assert.Contains(rhino.GetComponentsInChildren<Rigidbody>(), b => b.drag > 0f);   // the slow
+        }
+
+        // ---- helpers
+
+        static Type Type(string name) { return Goblin.GetType("MarvelPrototype.GreenGoblin." + name, true); }
+
+        static int Counter(string type, string field) { return Static<int>(Type(type), field); }
+
+        static T Static<T>(Type type, string field) { return (T)type.GetField(field, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(null); }
+
+        static object GUnit(Unit u)
+        {
+            Type world = Type("GoblinWorld");
+            return world.GetMethod("Get", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { u });
+        }
+
+        static ConfigFile PluginConfig()
+        {
+            Component plugin = Engine.Roots().Select(g => g.GetComponents<Component>().FirstOrDefault(c => c.GetType().Name == "GoblinPlugin")).First(c => c);
+            return ((BepInEx.BaseUnityPlugin)plugin).Config;
+        }
+
+        // A battle with the lines placed `apart` metres from the middle (the host places them 6 m out).
+        static List<Unit> Battle(float seconds, float apart, string[] red, string[] blue)
+        {
+            GameHost.EnterBattleMap();
+            var units = new List<Unit>();
+            for (int i = 0; i < red.Length; i++) units.Add(GameHost.Place(red[i], Team.Red, new Vector3((i - (red.Length - 1) * 0.5f) * 2.5f, 0f, -apart)));
+            for (int i = 0; i < blue.Length; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Length - 1) * 0.5f) * 2.5f, 0f, apart)));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            for (float end = Time.time + seconds; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+            Engine.Run(1f);
+            return units;
+        }
+    }
+}
