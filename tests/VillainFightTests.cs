@@ -108,6 +108,33 @@ namespace Tests
         }
 
         [Fact]
+        public void AnArrowThatStrikesAMysterioDroneDamagesItThroughTheHook()
+        {
+            GameHost.EnterBattleMap();
+            GameHost.Place(Mysterio, Team.Red, new Vector3(0f, 0f, -15f));
+            GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 15f));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Type type = Type("MysterioDrone");
+            Component drone = null;
+            for (float end = Time.time + 5f; Time.time < end && !drone; Engine.Step(1f / 60f)) drone = (Component)UnityEngine.Object.FindObjectsOfType(type).FirstOrDefault();
+            Assert.NotNull(drone);
+            Engine.Run(1f);
+            FieldInfo hp = type.GetField("HP", BindingFlags.Instance | BindingFlags.NonPublic);
+            float before = (float)hp.GetValue(drone);
+            Vector3 at = drone.transform.position, from = at + new Vector3(0f, 3f, 0f);   // from above, clear of Mysterio
+            var arrow = new GameObject("Arrow");
+            arrow.transform.position = from;
+            var team = arrow.AddComponent<TeamHolder>();
+            team.team = Team.Blue;
+            arrow.AddComponent<ProjectileHit>().teamHolder = team;
+            arrow.AddComponent<MoveTransform>().velocity = (at - from).normalized * 60f;
+            Engine.Run(0.3f);
+            Assert.Equal(before - 60f, (float)hp.GetValue(drone));
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
+        [Fact]
         public void RhinoSettingsMigrateOldDefaultsOnlyFromAnOldConfigVersion()
         {
             Type rules = Type("RhinoRules");
