@@ -395,8 +395,8 @@ namespace MarvelPrototype
                 float gain = Mathf.Min(maxHp - cur, rate * Time.deltaTime);
                 if (gain > 0f)
                 {
-                    // After 3 s without damage the mode is calm, whatever the berserk state.
-                    string mode = silence >= 3f ? "calm" : (berserk ? "berserk" : "combat");
+                    // After 4 s without damage the mode is calm, whatever the berserk state.
+                    string mode = silence >= WolverineRules.CalmAfter ? "calm" : (berserk ? "berserk" : "combat");
                     if (!healing) { healing = true; healStartHp = healLogHp = cur; nextHealLog = Time.time + 2f; healMode = mode;
                         // The logged rate is a percentage of max health; 69 per second on 2300 max
                         // shows as 3.0%/s.
