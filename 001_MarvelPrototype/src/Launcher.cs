@@ -654,6 +654,7 @@ namespace MarvelPrototype
             DiscordInvite.Release();
             SwingTwist.Clear();
             MarvelHooks.Clear();
+            SymbioteInfection.Clear();
             MarvelVfx.Release();
             HeroProps.Release();
             HeroAudio.Release();
