@@ -60,7 +60,8 @@ namespace UnityEngine
                 : mode == ForceMode.Acceleration ? force * Time.fixedDeltaTime
                 : mode == ForceMode.Impulse ? force / mass : force;
             Rigidbody root = Physics.Root(this);
-            if (root == this) linear += dv;
+            // A force or impulse on the free root moves its assembly as one too, so equal and opposite forces inside it cancel.
+            if (root == this) linear += mode == ForceMode.Force || mode == ForceMode.Impulse ? dv * (mass / Physics.AssemblyMass(this)) : dv;
             else if (root != null && !root.isKinematic) root.linear += dv * (mass / Physics.AssemblyMass(root));
         }
         public void AddTorque(Vector3 torque) { AddTorque(torque, ForceMode.Force); }
