@@ -1,0 +1,132 @@
+// Wolverine, Venom and Doctor Strange through the loaded host, then the rules their moves rest on: Wolverine's
+// berserk, regeneration and counters, the symbiote's infection verdicts and weaknesses, Strange's lethal-hit clock.
+using System;
+using System.Linq;
+using System.Reflection;
+using Landfall.TABS;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("host")]
+    public sealed class WolverineVenomStrangeTests
+    {
+        readonly Host host;
+        public WolverineVenomStrangeTests(Host host) { this.host = host; }
+
+        static readonly Assembly Marvel = Assembly.Load("MarvelPrototype");
+        static Type T(string name) { return Marvel.GetType("MarvelPrototype." + name, true); }
+        static object Rule(string type, string method, params object[] args)
+        {
+            return T(type).GetMethods(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .Single(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(null, args);
+        }
+        static object E(string type, string value) { return Enum.Parse(T(type), value); }
+        static T2 F<T2>(object on, string field) { return (T2)on.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(on); }
+
+        [Fact]
+        public void WolverineExtendsHisClawsCutsDownBoxersAndRegenerates()
+        {
+            var units = host.Battle(12f, new[] { "Wolverine / Logan" }, new[] { "Boxer", "Boxer", "Boxer" });
+            Component controller = Host.Part(units[0], "WolverineController");
+            Assert.NotNull(Host.Part(units[0], "WolverineVisual"));
+            Assert.True(units[0].data.health > 0f);
+            Assert.All(units.Skip(1), u => Assert.True(u.dead));
+            Assert.True(F<int>(controller, "Hits") >= 3);
+            Assert.True(F<float>(controller, "Healed") > 0f);
+            Assert.True(Engine.Roots().Count(g => g.name.StartsWith("Marvel_Wolverine_Claw_")) >= 6);
+            Component body = Host.Part(units[0], "WolverineBody");
+            Assert.True(F<int>(body, "Total") > 0);
+        }
+
+        [Fact]
+        public void VenomLeapsMaulsAndKillsSeveralBoxers()
+        {
+            var units = host.Battle(10f, new[] { "Venom / Eddie Brock" }, new[] { "Boxer", "Boxer", "Boxer" });
+            Component venom = Host.Part(units[0], "VenomController");
+            Assert.NotNull(Host.Part(units[0], "VenomVisual"));
+            Assert.All(units.Skip(1), u => Assert.True(!u || u.dead));
+            Assert.True(F<int>(venom, "Hits") >= 2);
+            Assert.True(F<int>(venom, "Leaps") + F<int>(venom, "Mauls") >= 1);
+        }
+
+        [Fact]
+        public void StrangeTurnsArrowsToButterfliesAndDefeatsMeleeAndRangedUnits()
+        {
+            var units = host.Battle(10f, new[] { "Doctor Strange / Stephen Strange" }, new[] { "Boxer", "Boxer", "Archer" });
+            Assert.NotNull(Host.Part(units[0], "StrangeController"));
+            Assert.NotNull(Host.Part(units[0], "StrangeImmunity"));
+            Assert.False(units[0].dead);
+            Assert.All(units.Skip(1), u => Assert.True(u.dead));
+            Component shield = Host.Part(units[0], "StrangeTransmutation");
+            Assert.True(F<int>(shield, "Intercepted") >= 1);
+            Assert.Contains("TABS ProjectileHit", F<System.Collections.Generic.Dictionary<string, int>>(shield, "ByAdapter").Keys);
+        }
+
+        [Fact]
+        public void WolverineRegeneratesAtTheCombatCalmAndBerserkRates()
+        {
+            // 2300 max HP, rates 3 % / 6 % / 5 % per second.
+            Assert.Equal(69.0, (double)(float)Rule("WolverineRules", "RegenPerSecond", 2300f, 0.5f, 1f, 0.03f, 0.06f, 0.05f), 2);
+            Assert.Equal(138.0, (double)(float)Rule("WolverineRules", "RegenPerSecond", 2300f, 0.5f, 4f, 0.03f, 0.06f, 0.05f), 2);
+            Assert.Equal(115.0, (double)(float)Rule("WolverineRules", "RegenPerSecond", 2300f, 0.2f, 1f, 0.03f, 0.06f, 0.05f), 2);
+            Assert.Equal(0f, (float)Rule("WolverineRules", "RegenPerSecond", 2300f, 1f, 10f, 0.03f, 0.06f, 0.05f));
+            Assert.True((bool)Rule("WolverineRules", "Berserk", 0.29f));
+            Assert.False((bool)Rule("WolverineRules", "Berserk", 0.3f));
+        }
+
+        [Fact]
+        public void WolverineCountersAndFinishersFollowTheThreat()
+        {
+            Assert.Equal(E("WolverineMove", "CounterCross"), Rule("WolverineRules", "Counter", true, 3));
+            Assert.Equal(E("WolverineMove", "CounterDouble"), Rule("WolverineRules", "Counter", false, 2));
+            Assert.Equal(E("WolverineMove", "CounterQuick"), Rule("WolverineRules", "Counter", false, 1));
+            Assert.Equal(E("WolverineMove", "GiantHunter"), Rule("WolverineRules", "Finisher", 2.5f, false, 0));
+            Assert.Equal(E("WolverineMove", "PredatorTakedown"), Rule("WolverineRules", "Finisher", 1f, false, 0));
+            Assert.Equal(E("WolverineMove", "XSlash"), Rule("WolverineRules", "Finisher", 1f, false, 1));
+            Assert.True((bool)Rule("WolverineRules", "FinisherEligible", 20f, 100f, true));
+            Assert.False((bool)Rule("WolverineRules", "FinisherEligible", 20f, 100f, false));
+        }
+
+        [Fact]
+        public void SymbioteRefusesHostsStrangeAndCostlyUnitsAndCapsVictims()
+        {
+            long? cheap = 80L;
+            Assert.Equal(E("InfectionVerdict", "AlreadyHost"), Rule("SymbioteRules", "Check", false, cheap, true, false, false, true));
+            Assert.Equal(E("InfectionVerdict", "ImmuneStrange"), Rule("SymbioteRules", "Check", true, (long?)0L, false, false, true, true));
+            Assert.Equal(E("InfectionVerdict", "TooExpensive"), Rule("SymbioteRules", "Check", false, (long?)65535L, false, false, true, true));
+            Assert.Equal(E("InfectionVerdict", "Allowed"), Rule("SymbioteRules", "Check", false, cheap, false, false, true, true));
+            Assert.Equal(E("InfectionVerdict", "CapReached"), Rule("SymbioteRules", "VictimRoute", true, false, 4, 0));
+            Assert.Equal(E("InfectionVerdict", "NotOriginalVenom"), Rule("SymbioteRules", "VictimRoute", true, true, 0, 0));
+        }
+
+        [Fact]
+        public void VenomIsWeakToFireAndSound()
+        {
+            Assert.Equal(E("VenomWeakness", "Sonic"), Rule("VenomRules", "Classify", "hawkeye / clint barton sonic arrow"));
+            Assert.Equal(E("VenomWeakness", "Fire"), Rule("VenomRules", "Classify", "maestro fire bolt"));
+            Assert.Equal(E("VenomWeakness", "None"), Rule("VenomRules", "Classify", "boxer"));
+        }
+
+        [Fact]
+        public void StrangeRewindsFiveLethalHitsAwakensOnTheSixthAndDiesOnTheSeventh()
+        {
+            object clock = Activator.CreateInstance(T("StrangeDeathClock"), true);
+            MethodInfo lethal = clock.GetType().GetMethod("OnLethal", BindingFlags.Instance | BindingFlags.NonPublic);
+            MethodInfo tick = clock.GetType().GetMethod("Tick", BindingFlags.Instance | BindingFlags.NonPublic);
+            float now = 0f;
+            var results = new System.Collections.Generic.List<string>();
+            for (long hit = 1; hit <= 7; hit++)
+            {
+                results.Add(lethal.Invoke(clock, new object[] { hit, now }).ToString());
+                // The same blow reported twice, and a blow during the rewind, use no escape.
+                if (hit == 1) Assert.Equal("Ignore", lethal.Invoke(clock, new object[] { hit, now }).ToString());
+                if (hit == 1) Assert.Equal("Ignore", lethal.Invoke(clock, new object[] { 100L, now + 0.1f }).ToString());
+                now += 3f;
+                tick.Invoke(clock, new object[] { now });
+            }
+            Assert.Equal(new[] { "Rewind", "Rewind", "Rewind", "Rewind", "Rewind", "Awaken", "Die" }, results);
+        }
+    }
+}
