@@ -128,5 +128,24 @@ namespace Tests
             }
             Assert.Equal(new[] { "Rewind", "Rewind", "Rewind", "Rewind", "Rewind", "Awaken", "Die" }, results);
         }
+        [Fact]
+        public void EffectsQualityCutsTheButterflyAndFragmentBudgetButNotRunesOrPortals()
+        {
+            FieldInfo quality = T("MarvelVfx").GetField("Quality", BindingFlags.Static | BindingFlags.NonPublic);
+            MethodInfo cap = T("MarvelVfx").GetMethod("Cap", BindingFlags.Static | BindingFlags.NonPublic);
+            object before = quality.GetValue(null);
+            try
+            {
+                quality.SetValue(null, E("EffectsQuality", "Low"));
+                Assert.Equal(48, cap.Invoke(null, new[] { E("VfxKind", "Butterfly") }));
+                Assert.Equal(27, cap.Invoke(null, new[] { E("VfxKind", "Fragment") }));
+                Assert.Equal(40, cap.Invoke(null, new[] { E("VfxKind", "Rune") }));
+                Assert.Equal(1, Rule("MarvelVfx", "Scaled", 1));
+                quality.SetValue(null, E("EffectsQuality", "Medium"));
+                Assert.Equal(96, cap.Invoke(null, new[] { E("VfxKind", "Butterfly") }));
+                Assert.Equal(16, cap.Invoke(null, new[] { E("VfxKind", "Portal") }));
+            }
+            finally { quality.SetValue(null, before); }
+        }
     }
 }
