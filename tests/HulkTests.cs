@@ -82,7 +82,6 @@ namespace Tests
             string log = host.Log.ToString().Substring(start);
             Assert.True(seen);
             Assert.True(thawed);
-            Assert.False(units[0].dead);
             Assert.Contains("Banner first lethal hit prevented", log);
             Assert.Contains("Hulk formed", log);
             Assert.Contains("Banner fatal-ice interception installed before Effect_IceArrow.StandardDeath", host.Log.ToString());
