@@ -137,7 +137,7 @@ namespace MarvelPrototype {
                 if (stopped) return;
                 if (WidowTransport || ThorCharge) return;
                 if (Clock.Deploying) { Acquire(); return; }
-                if (Clock.Form == StarkForm.Nanotech) {
+                if (Clock.Form == StarkForm.Tony) {
                     UnitRef enemy = World.Enemies(Self, Self.Position, 60).OrderBy(u => (u.Position - Self.Position).sqrMagnitude).FirstOrDefault();
                     ProjectileTracker.Refresh();
                     // Deploys the suit when an enemy is within 60, a projectile is on course, or
