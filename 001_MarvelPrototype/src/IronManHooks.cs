@@ -78,9 +78,10 @@ namespace MarvelPrototype
             if (owners.TryGetValue(__instance, out IronManController owner) && owner) owner.HealthChanged();
         }
 
-        /// <summary>Patches the collision callbacks of native projectiles now in flight, so one
-        /// that touches the nano-shield is intercepted instead of hitting (as
-        /// CaptainProjectileHooks does for the shield of the Captain).</summary>
+        /// <summary>Patches the collision callbacks of native projectiles now in flight (void ones,
+        /// and bool ones that answer whether the projectile hits), so one that touches the
+        /// nano-shield is intercepted instead of hitting (as CaptainProjectileHooks does for the
+        /// shield of the Captain).</summary>
         internal static void RefreshProjectiles()
         {
             if (harmony == null) return;
@@ -94,10 +95,17 @@ namespace MarvelPrototype
                     foreach (MethodInfo method in b.GetType().GetMethods(AnyInstance))
                     {
                         ParameterInfo[] p = method.GetParameters();
-                        if (patched.Contains(method) || p.Length != 1 || method.ReturnType != typeof(void) ||
+                        if (patched.Contains(method) || p.Length != 1 || (method.ReturnType != typeof(void) && method.ReturnType != typeof(bool)) ||
                             (method.Name != "OnCollisionEnter" && method.Name != "OnTriggerEnter" && method.Name != "OnCollisionStay" && method.Name != "OnTriggerStay")) continue;
                         if (p[0].ParameterType != typeof(Collision) && p[0].ParameterType != typeof(Collider)) continue;
-                        try { harmony.Patch(method, prefix: new HarmonyMethod(DecisionBridge.Create(method, BeforeContact)) { priority = 1000 }); patched.Add(method); }
+                        // A contact callback that returns whether the projectile hits gets its result from ContactResultBridge: false when the shield took it.
+                        try
+                        {
+                            MethodInfo gate = method.ReturnType == typeof(bool)
+                                ? ContactResultBridge.Create(method, (i, m, a) => BeforeContact(i, m, a) ? (bool?)null : false)
+                                : DecisionBridge.Create(method, BeforeContact);
+                            harmony.Patch(method, prefix: new HarmonyMethod(gate) { priority = 1000 }); patched.Add(method);
+                        }
                         catch (Exception e) { Launcher.WarnOnce("ironhook_" + method.DeclaringType.FullName, "Nano-shield projectile callback binding failed: " + e.Message); }
                     }
                 }

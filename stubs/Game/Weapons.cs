@@ -1,6 +1,7 @@
 // Stand-in for the game's weapons: WeaponHandler with a weapon in each hand, melee CollisionWeapon (hits on contact),
 // RangeWeapon firing ProjectileHit projectiles moved by MoveTransform, and TeamHolder.
 using System;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Landfall.TABS;
 using UnityEngine;
@@ -114,9 +115,10 @@ public class MoveTransform : MonoBehaviour
         Vector3 step = velocity * Time.deltaTime;
         var hit = GetComponent<ProjectileHit>();
         TeamHolder holder = GetComponent<TeamHolder>();
-        foreach (RaycastHit h in Physics.RaycastAll(transform.position, step, step.magnitude, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+        foreach (RaycastHit h in Physics.RaycastAll(transform.position, step, step.magnitude, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
         {
             if (holder && holder.spawner && h.collider.transform.IsChildOf(holder.spawner.transform)) continue;
+            if (hit && !hit.OnTriggerEnter(h.collider)) { Destroy(gameObject); return; }
             if (hit) hit.Hit(h, 1f);
             if (!hit || hit.done) { Destroy(gameObject); return; }
         }
@@ -134,6 +136,10 @@ public class ProjectileHit : MonoBehaviour
     public bool IsManagedByPool;
     public Action ReleaseSelf;
     public TeamHolder teamHolder;
+
+    // The projectile meets a collider on its way: true when it goes on to hit it, false when it is stopped first.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool OnTriggerEnter(Collider other) { return enabled && !done; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hit(RaycastHit sentHit, float multiplier)
