@@ -382,10 +382,10 @@ namespace MarvelPrototype
         {
             if (stopped)
                 return;
-            // A missing or inactive unit, death, the end of battle or the timer expiring all free
-            // the fighter through the same Release path.
+            // A missing or inactive unit, the end of battle or the timer expiring all free the
+            // fighter through the same Release path.
             if (unit == null || !unit.Unit || !unit.Unit.gameObject.activeInHierarchy ||
-                !unit.Alive || !World.InBattle || Time.time >= end)
+                !World.InBattle || Time.time >= end)
             {
                 Release();
                 return;
