@@ -1,0 +1,179 @@
+// Plug-in 001's Tony Stark / Iron Man (issue 8) and Spider-Man with the Iron Spider (issue 16): the jobs in a battle,
+// then the rules they rest on (Stark's form clock, the Iron Spider's phase clock, the contact gate of the nano-shield).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Landfall.TABS;
+using MarvelPrototype;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("host")]
+    public sealed class IronSpiderTests
+    {
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        static readonly Assembly Marvel = typeof(IronPhaseClock).Assembly;
+        readonly Host host;
+        public IronSpiderTests(Host host) { this.host = host; }
+
+        [Fact]
+        public void TonyDeploysTheNanotechSuitAndFightsWithItsWeapons()
+        {
+            int mark = host.Log.ToString().Length;
+            var units = host.Battle(12f, new[] { "Tony Stark / Iron Man" }, new[] { "Boxer", "Boxer", "Archer" });
+            string log = host.Log.ToString().Substring(mark);
+            Component iron = Host.Part(units[0], "IronManController");
+            Assert.NotNull(iron);
+            Assert.Contains("Tony nanotech deployment: 1.8s", log);
+            Assert.Contains("Stark form deployed: Nanotech", log);
+            Assert.Equal("Nanotech", Get(Get(iron, "Clock"), "Form").ToString());
+            Assert.Equal(3800f, units[0].data.maxHealth);
+            Assert.All(units.Skip(1), u => Assert.True(u.dead));
+        }
+
+        [Fact]
+        public void SpiderManWebsEnemiesAndDodgesArrowsWithSpiderSense()
+        {
+            int mark = host.Log.ToString().Length;
+            var units = host.Battle(20f, new[] { "Spider-Man" }, new[] { "Boxer", "Boxer", "Archer" });
+            string log = host.Log.ToString().Substring(mark);
+            foreach (string part in new[] { "SpiderBrain", "SpiderNewAbilities", "SpiderWebMovement", "WebMotionCoordinator", "SpiderSuit", "IronSpiderController" })
+                Assert.NotNull(Host.Part(units[0], part));
+            Assert.Contains("Iron Spider ready: max HP=1400", log);
+            Assert.Equal(1400f, units[0].data.maxHealth);
+            Assert.Contains(units.Skip(1), u => Host.Part(u, "WebStatus") != null || Host.Part(u, "WebCocoon") != null);
+            Assert.All(units.Skip(1), u => Assert.True(u.dead));
+        }
+
+        [Fact]
+        public void HalfHealthMakesTheIronSpiderAndAFatalHitStartsTheFinalRampage()
+        {
+            int mark = host.Log.ToString().Length;
+            var units = Start(new[] { "Spider-Man" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Archer" });
+            Unit spider = units[0];
+            Run(0.5f);
+            spider.data.healthHandler.TakeDamage(800f, Vector3.forward, units[1]);
+            Run(1.6f);
+            Assert.Equal(IronPhase.IronSpiderCombat, Get(Host.Part(spider, "IronSpiderController"), "Phase"));
+            Assert.Equal(4, spider.GetComponentsInChildren<Component>(true).Count(c => c.GetType().Name == "IronClawContact"));
+            spider.data.healthHandler.TakeDamage(5000f, Vector3.forward, units[1]);
+            Assert.False(spider.dead);
+            Assert.Equal(1f, spider.data.health);
+            Assert.Equal(IronPhase.FinalRampage, Get(Host.Part(spider, "IronSpiderController"), "Phase"));
+            Run(16f);
+            string log = host.Log.ToString().Substring(mark);
+            Assert.Contains("Iron Spider: transformation started", log);
+            Assert.Contains("Iron Spider: armored combat", log);
+            Assert.Contains("Iron Spider: fatal damage prevented, Final Rampage starts", log);
+            Assert.Contains("Iron Spider: final power off, native death released", log);
+            Assert.True(spider.dead);
+        }
+
+        [Fact]
+        public void ACorpseCocoonStaysReadyToBeThrown()
+        {
+            var units = Start(new[] { "Spider-Man" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer", "Boxer" });
+            Unit victim = units[1];
+            object victimRef = Marvel.GetType("MarvelPrototype.World").GetMethod("Get", Any, null, new[] { typeof(Component) }, null).Invoke(null, new object[] { victim });
+            Marvel.GetType("MarvelPrototype.WebCocoon").GetMethod("WatchDeath", Any).Invoke(null, new[] { victimRef });
+            victim.data.healthHandler.TakeDamage(1000f, Vector3.forward, units[0]);
+            Run(2f);
+            Component cocoon = Host.Part(victim, "SpiderWebCocoon");
+            Assert.NotNull(cocoon);
+            Assert.True((bool)Get(cocoon, "Ready"));
+        }
+
+        [Fact]
+        public void StarkClockDeploysTheSuitFromTonyAndTheHulkbusterOnlyOnceFromTheSuit()
+        {
+            object clock = Activator.CreateInstance(Marvel.GetType("MarvelPrototype.StarkClock"), true);
+            Func<string, object[], bool> call = (name, args) => (bool)clock.GetType().GetMethod(name, Any).Invoke(clock, args);
+            Assert.False(call("Deploy", new object[] { 0f, true }));
+            Assert.True(call("Deploy", new object[] { 0f, false }));
+            Assert.Equal("NanoDeployment", Get(clock, "Form").ToString());
+            Assert.False(call("DeployTick", new object[] { 1f }));
+            Assert.True(call("DeployTick", new object[] { 1.8f }));
+            Assert.Equal("Nanotech", Get(clock, "Form").ToString());
+            Assert.False(call("Deploy", new object[] { 2f, false }));
+            Assert.True(call("Deploy", new object[] { 2f, true }));
+            Assert.True(call("DeployTick", new object[] { 10f }));
+            Assert.Equal("Hulkbuster", Get(clock, "Form").ToString());
+            Assert.False(call("Deploy", new object[] { 11f, true }));
+        }
+
+        [Fact]
+        public void IronPhaseClockTransformsAtHalfHealthOnceAndTheRampageEndsAfterFifteenSeconds()
+        {
+            var clock = new IronPhaseClock();
+            Assert.False(clock.Observe(1f, 501f, 1000f));
+            Assert.True(clock.Observe(2f, 500f, 1000f));
+            Assert.Equal(IronPhase.IronSpiderTransform, clock.Phase);
+            Assert.False(clock.Observe(3f, 400f, 1000f));
+            Assert.True(clock.Observe(3.5f, 400f, 1000f));
+            Assert.Equal(IronPhase.IronSpiderCombat, clock.Phase);
+            Assert.True(clock.Observe(4f, 0f, 1000f));
+            Assert.Equal(IronPhase.FinalRampage, clock.Phase);
+            Assert.True(clock.Fatal(18.9f));
+            Assert.False(clock.Expired(18.9f));
+            Assert.True(clock.Expired(19f));
+            Assert.False(clock.Fatal(19f));
+        }
+
+        [Fact]
+        public void ContactGateLetsTheCallbackRunOnNullAndOtherwiseGivesTheResult()
+        {
+            MethodInfo target = typeof(Contactee).GetMethod(nameof(Contactee.OnTriggerEnter));
+            bool? answer = null;
+            var seen = new List<object>();
+            MethodInfo gate = ContactResultBridge.Create(target, (instance, method, args) => { seen.Add(args[0]); return answer; });
+            new HarmonyLib.Harmony("tests.contactgate").Patch(target, prefix: new HarmonyLib.HarmonyMethod(gate));
+            var contactee = new Contactee();
+            Assert.True(contactee.OnTriggerEnter("wall"));
+            Assert.Equal(1, contactee.Calls);
+            answer = false;
+            Assert.False(contactee.OnTriggerEnter("shield"));
+            Assert.Equal(1, contactee.Calls);
+            Assert.Equal(new object[] { "wall", "shield" }, seen);
+        }
+
+        public sealed class Contactee
+        {
+            public int Calls;
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            public bool OnTriggerEnter(string other) { Calls++; return other != null; }
+        }
+
+        // A battle placed and started as the host does it, stepped here so a test can act between the steps.
+        static List<Unit> Start(string[] red, string[] blue)
+        {
+            GameHost.EnterBattleMap();
+            var units = new List<Unit>();
+            for (int i = 0; i < red.Length; i++) units.Add(GameHost.Place(red[i], Team.Red, new Vector3((i - (red.Length - 1) * 0.5f) * 2.5f, 0f, -6f)));
+            for (int i = 0; i < blue.Length; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Length - 1) * 0.5f) * 2.5f, 0f, 6f)));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            return units;
+        }
+
+        static void Run(float seconds)
+        {
+            float end = Time.time + seconds;
+            while (Time.time < end) Engine.Step(1f / 60f);
+        }
+
+        static object Get(object on, string name)
+        {
+            for (Type t = on.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(name, Any);
+                if (f != null) return f.GetValue(on);
+                PropertyInfo p = t.GetProperty(name, Any);
+                if (p != null) return p.GetValue(on);
+            }
+            throw new MissingMemberException(on.GetType().Name, name);
+        }
+    }
+}
