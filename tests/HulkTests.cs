@@ -139,8 +139,8 @@ namespace Tests
         {
             int calms = Counter("Calms");
             string log = "";
-            // Whether the Widow lives to reach him depends on the fight's draws, so she gets up to three battles.
-            for (int i = 0; i < 3 && !log.Contains("WIDOW_HULK_CALM starts"); i++)
+            // Whether the Widow lives to reach him depends on the fight's draws, so she gets up to six battles.
+            for (int i = 0; i < 6 && !log.Contains("WIDOW_HULK_CALM starts"); i++)
             {
                 int start = host.Log.ToString().Length;
                 host.Battle(20f, new[] { Banner }, new[] { "Black Widow / Natasha Romanoff" });

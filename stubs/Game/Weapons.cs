@@ -1,6 +1,7 @@
 // Stand-in for the game's weapons: WeaponHandler with a weapon in each hand, melee CollisionWeapon (hits on contact),
 // RangeWeapon firing ProjectileHit projectiles moved by MoveTransform, and TeamHolder.
 using System;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Landfall.TABS;
 using UnityEngine;
@@ -120,7 +121,7 @@ public class MoveTransform : MonoBehaviour
         Vector3 step = velocity * Time.deltaTime;
         var hit = GetComponent<ProjectileHit>();
         TeamHolder holder = GetComponent<TeamHolder>();
-        foreach (RaycastHit h in Physics.RaycastAll(transform.position, step, step.magnitude, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+        foreach (RaycastHit h in Physics.RaycastAll(transform.position, step, step.magnitude, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
         {
             if (holder && holder.spawner && h.collider.transform.IsChildOf(holder.spawner.transform)) continue;
             if (hit) { hit.OnTriggerEnter(h.collider); if (!hit.enabled) return; hit.Hit(h, 1f); }
