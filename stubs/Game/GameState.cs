@@ -148,8 +148,7 @@ public static class GameHost
         var classic = ScriptableObject.CreateInstance<Faction>();
         classic.name = "Classic";
         classic.Entity.Name = "Classic";
-        classic.Units = new[] { Template("Boxer", 100f, WeaponKind.Fists, 60f, 80), Template("Archer", 80f, WeaponKind.Bow, 60f, 140) };
-        classic.Units = classic.Units.Append(Template("Ice Archer", 80f, WeaponKind.IceBow, 15f, 160)).ToArray();
+        classic.Units = new[] { Template("Boxer", 100f, WeaponKind.Fists, 60f, 80), Template("Archer", 80f, WeaponKind.Bow, 60f, 140), Template("Ice Archer", 80f, WeaponKind.IceBow, 15f, 160) };
         foreach (UnitBlueprint u in classic.Units) db.AddUnit(u);
         db.AddFaction(classic);
     }
