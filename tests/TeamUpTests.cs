@@ -42,6 +42,22 @@ namespace Tests
         }
 
         [Fact]
+        public void AlliedHawkeyeAndSpiderManFireTheWebArrowComboAtACrowd()
+        {
+            var scenes = Scenes(new[] { "Hawkeye / Clint Barton", "Spider-Man" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer" }, 8f);
+            Assert.Contains("SpiderHawkeyeWebArrowCombo", scenes.Select(s => s.scene));
+        }
+
+        [Fact]
+        public void AlliedTonyHandsBannerAHulkbusterWhenBoxersCrowdHim()
+        {
+            int start = host.Log.ToString().Length;
+            var scenes = Scenes(new[] { "Tony Stark / Iron Man", "Bruce Banner / Hulk" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer" }, 8f);
+            Assert.Equal(new[] { "TonyBannerHulkbusterScene" }, scenes.Select(s => s.scene));
+            Assert.Contains("Tony provided Hulkbuster to allied human Banner", host.Log.ToString().Substring(start));
+        }
+
+        [Fact]
         public void CaptainScenesNeedBothFreeAndAliveAtTwoToEightMetres()
         {
             var rule = Type.GetType("MarvelPrototype.CaptainRules, MarvelPrototype", true).GetMethod("Interaction", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
