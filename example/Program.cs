@@ -69,8 +69,8 @@ namespace Example
             });
         }
 
-        // A battle map, the units placed in two facing lines, the battle run until it ends or the time is up.
-        public static List<Unit> Battle(IList<string> red, IList<string> blue, float seconds)
+        // A battle map with the units placed in two facing lines, and the battle started.
+        public static List<Unit> Place(IList<string> red, IList<string> blue)
         {
             GameHost.EnterBattleMap();
             var units = new List<Unit>();
@@ -78,8 +78,19 @@ namespace Example
             for (int i = 0; i < blue.Count; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Count - 1) * 0.5f) * 2.5f, 0f, 6f)));
             Engine.Run(0.5f);
             GameHost.StartBattle();
+            return units;
+        }
+
+        // The battle run until it ends or the time is up; a test may look at the scene after every frame.
+        public static List<Unit> Battle(IList<string> red, IList<string> blue, float seconds, Action each = null)
+        {
+            List<Unit> units = Place(red, blue);
             float end = Time.time + seconds;
-            while (Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState) Engine.Step(1f / 60f);
+            while (Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState)
+            {
+                Engine.Step(1f / 60f);
+                each?.Invoke();
+            }
             Engine.Run(1f);
             return units;
         }

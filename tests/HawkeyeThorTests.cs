@@ -23,7 +23,7 @@ namespace Tests
         {
             var seen = new HashSet<string>();
             bool bowSound = false;
-            var units = Battle(10f, new[] { "Hawkeye / Clint Barton" }, new[] { "Boxer", "Boxer", "Boxer" }, () =>
+            var units = Example.Program.Battle(new[] { "Hawkeye / Clint Barton" }, new[] { "Boxer", "Boxer", "Boxer" }, 10f, () =>
             {
                 foreach (GameObject g in Engine.Roots())
                 {
@@ -50,7 +50,7 @@ namespace Tests
         {
             var states = new Dictionary<string, List<string>>();
             bool arc = false;
-            var units = Battle(10f, new[] { "Thor" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer", "Boxer" }, () =>
+            var units = Example.Program.Battle(new[] { "Thor" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer", "Boxer" }, 10f, () =>
             {
                 foreach (GameObject g in Engine.Roots())
                 {
@@ -230,21 +230,6 @@ namespace Tests
             Assert.Equal(true, Call(clock, "Tick", 16.5f));
             Assert.Equal("RETURNING", Field(clock, "State").ToString());
             Assert.Equal(7, Field(clock, "Owner"));
-        }
-
-        // A battle as the host runs it, with a look at the scene after every frame.
-        static List<Unit> Battle(float seconds, string[] red, string[] blue, Action each)
-        {
-            GameHost.EnterBattleMap();
-            var units = new List<Unit>();
-            for (int i = 0; i < red.Length; i++) units.Add(GameHost.Place(red[i], Team.Red, new Vector3((i - (red.Length - 1) * 0.5f) * 2.5f, 0f, -6f)));
-            for (int i = 0; i < blue.Length; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Length - 1) * 0.5f) * 2.5f, 0f, 6f)));
-            Engine.Run(0.5f);
-            GameHost.StartBattle();
-            float end = Time.time + seconds;
-            while (Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState) { Engine.Step(1f / 60f); each(); }
-            Engine.Run(1f);
-            return units;
         }
 
         static Type Type(string name) { return Plugin.GetTypes().Single(t => t.Name == name); }

@@ -52,7 +52,7 @@ namespace Tests
         public void HalfHealthMakesTheIronSpiderAndAFatalHitStartsTheFinalRampage()
         {
             int mark = host.Log.ToString().Length;
-            var units = Start(new[] { "Spider-Man" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Archer" });
+            var units = Example.Program.Place(new[] { "Spider-Man" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Archer" });
             Unit spider = units[0];
             Run(0.5f);
             spider.data.healthHandler.TakeDamage(800f, Vector3.forward, units[1]);
@@ -75,7 +75,7 @@ namespace Tests
         [Fact]
         public void ACorpseCocoonStaysReadyToBeThrown()
         {
-            var units = Start(new[] { "Spider-Man" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer", "Boxer" });
+            var units = Example.Program.Place(new[] { "Spider-Man" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer", "Boxer" });
             Unit victim = units[1];
             object victimRef = Marvel.GetType("MarvelPrototype.World").GetMethod("Get", Any, null, new[] { typeof(Component) }, null).Invoke(null, new object[] { victim });
             Marvel.GetType("MarvelPrototype.WebCocoon").GetMethod("WatchDeath", Any).Invoke(null, new[] { victimRef });
@@ -144,18 +144,6 @@ namespace Tests
             public int Calls;
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             public bool OnTriggerEnter(string other) { Calls++; return other != null; }
-        }
-
-        // A battle placed and started as the host does it, stepped here so a test can act between the steps.
-        static List<Unit> Start(string[] red, string[] blue)
-        {
-            GameHost.EnterBattleMap();
-            var units = new List<Unit>();
-            for (int i = 0; i < red.Length; i++) units.Add(GameHost.Place(red[i], Team.Red, new Vector3((i - (red.Length - 1) * 0.5f) * 2.5f, 0f, -6f)));
-            for (int i = 0; i < blue.Length; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Length - 1) * 0.5f) * 2.5f, 0f, 6f)));
-            Engine.Run(0.5f);
-            GameHost.StartBattle();
-            return units;
         }
 
         static void Run(float seconds)

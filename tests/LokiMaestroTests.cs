@@ -36,16 +36,8 @@ namespace Tests
         /// <summary>The host's battle, with a call after every frame (the battle time) so a test can act mid-battle.</summary>
         static List<Unit> Fight(string[] red, string[] blue, float seconds, Action<float> each)
         {
-            GameHost.EnterBattleMap();
-            var units = new List<Unit>();
-            for (int i = 0; i < red.Length; i++) units.Add(GameHost.Place(red[i], Team.Red, new Vector3((i - (red.Length - 1) * 0.5f) * 2.5f, 0f, -6f)));
-            for (int i = 0; i < blue.Length; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Length - 1) * 0.5f) * 2.5f, 0f, 6f)));
-            Engine.Run(0.5f);
-            GameHost.StartBattle();
-            float start = Time.time, end = start + seconds;
-            while (Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState) { Engine.Step(1f / 60f); each(Time.time - start); }
-            Engine.Run(1f);
-            return units;
+            float start = -1f;
+            return Example.Program.Battle(red, blue, seconds, () => { if (start < 0f) start = Time.time - 1f / 60f; each(Time.time - start); });
         }
 
         [Fact]

@@ -18,14 +18,10 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<KeyValuePair<Object, float>> doomed = new List<KeyValuePair<Object, float>>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
-        internal static readonly HashSet<KeyCode> Pressed = new HashSet<KeyCode>();
         internal static bool InFixed;
 
         /// <summary>Every root object of the scene (the host's hierarchy view).</summary>
         public static GameObject[] Roots() { return Objects.Where(g => g && g.transform.parent == null).ToArray(); }
-
-        /// <summary>Marks a key as pressed during the next frame.</summary>
-        public static void Press(KeyCode key) { Pressed.Add(key); }
 
         /// <summary>Steps whole frames of dt seconds until the given game time has passed.</summary>
         public static void Run(float seconds, float dt = 1f / 60f)
@@ -63,7 +59,6 @@ namespace UnityEngine
                     try { Camera.onPreCull(cam); } catch (Exception ex) { LogException(ex); }
             Resume(Phase.EndOfFrame);
             DestroyDue();
-            Pressed.Clear();
             Time.frameCount++;
         }
 
@@ -129,7 +124,7 @@ namespace UnityEngine
 
         internal static void Message(MonoBehaviour mb, string name, object arg)
         {
-            MethodInfo m = Method(mb.GetType(), name, arg != null);
+            MethodInfo m = Method(mb.GetType(), name);
             if (m == null) return;
             try
             {
@@ -139,7 +134,7 @@ namespace UnityEngine
             catch (TargetInvocationException ex) { LogException(ex.InnerException); }
         }
 
-        static MethodInfo Method(Type type, string name, bool withArg)
+        static MethodInfo Method(Type type, string name)
         {
             if (methods.TryGetValue((type, name), out MethodInfo cached)) return cached;
             MethodInfo found = null;
@@ -233,7 +228,8 @@ namespace UnityEngine
 
     public static class Input
     {
-        public static bool GetKeyDown(KeyCode key) { return Engine.Pressed.Contains(key); }
+        // No keyboard here: no key is ever pressed.
+        public static bool GetKeyDown(KeyCode key) { return false; }
     }
 
     public static class Debug { }

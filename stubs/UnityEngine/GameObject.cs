@@ -71,7 +71,6 @@ namespace UnityEngine
             foreach (Component c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { return GetComponents(typeof(T)).Cast<T>().ToArray(); }
         public Component[] GetComponents(Type type) { return components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray(); }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
@@ -105,14 +104,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return null;
-        }
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-                if (includeInactive || t.go.activeInHierarchy) list.AddRange(t.go.GetComponents<T>());
-            return list.ToArray();
         }
 
         // Depth-first, the object itself first; an inactive branch is skipped unless asked for.
@@ -244,7 +235,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return go.GetComponent<T>(); }
         public Component GetComponent(Type type) { return go.GetComponent(type); }
-        public bool TryGetComponent<T>(out T component) { return go.TryGetComponent(out component); }
         public T[] GetComponents<T>() { return go.GetComponents<T>(); }
         public Component[] GetComponents(Type type) { return go.GetComponents(type); }
         public T GetComponentInChildren<T>() { return go.GetComponentInChildren<T>(); }
@@ -260,8 +250,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() { return go.GetComponentInParent<T>(); }
         public T GetComponentInParent<T>(bool includeInactive) { return go.GetComponentInParent<T>(includeInactive); }
         public Component GetComponentInParent(Type type) { return go.GetComponentInParent(type); }
-        public T[] GetComponentsInParent<T>() { return go.GetComponentsInParent<T>(); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return go.GetComponentsInParent<T>(includeInactive); }
         public void SendMessage(string methodName, SendMessageOptions options) { go.SendMessage(methodName, options); }
 
         internal override void DestroyNow()

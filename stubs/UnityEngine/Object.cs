@@ -14,7 +14,7 @@ namespace UnityEngine
     {
         static int nextId;
         static readonly List<WeakReference<Object>> assets = new List<WeakReference<Object>>();
-        internal readonly int id = ++nextId;
+        internal int id = ++nextId;
         internal bool destroyed;
         string objectName = "";
 
@@ -85,7 +85,7 @@ namespace UnityEngine
 
         void Reset()
         {
-            typeof(Object).GetField("id", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, ++nextId);
+            id = ++nextId;
             destroyed = false;
             lock (assets) assets.Add(new WeakReference<Object>(this));
         }
