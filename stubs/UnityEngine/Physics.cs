@@ -1,5 +1,6 @@
 // Stand-in for Unity's physics, without a solver: a free Rigidbody integrates gravity and velocity and stops on the
-// ground plane y = 0, a Rigidbody held by a Joint keeps its offset from the connected body, colliders have world bounds,
+// ground plane y = 0, a Rigidbody held by a Joint keeps its offset from the connected body, give or take a reach that
+// forces on it open and a spring closes (so limbs swing and reach without a solver), colliders have world bounds,
 // the queries answer from those bounds, and each fixed step sends OnCollision*/OnTrigger* to overlapping colliders.
 using System;
 using System.Collections.Generic;
@@ -23,7 +24,8 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        internal Vector3 linear, angular;
+        internal Vector3 linear, angular, reach, reachVelocity;
+        internal float reachLimit = -1f;
         float massValue = 1f;
         public Rigidbody() { Physics.Bodies.Add(this); }
         internal override void OnRemoved() { Physics.Bodies.Remove(this); }
@@ -62,7 +64,7 @@ namespace UnityEngine
             Rigidbody root = Physics.Root(this);
             // A force or impulse on the free root moves its assembly as one too, so equal and opposite forces inside it cancel.
             if (root == this) linear += mode == ForceMode.Force || mode == ForceMode.Impulse ? dv * (mass / Physics.AssemblyMass(this)) : dv;
-            else if (root != null && !root.isKinematic) root.linear += dv * (mass / Physics.AssemblyMass(root));
+            else if (root != null && !root.isKinematic) { root.linear += dv * (mass / Physics.AssemblyMass(root)); reachVelocity += dv; }
         }
         public void AddTorque(Vector3 torque) { AddTorque(torque, ForceMode.Force); }
         public void AddTorque(Vector3 torque, ForceMode mode)
@@ -426,9 +428,15 @@ namespace UnityEngine
             Transform t = b.transform;
             Vector3 was = t.position;
             t.rotation = other.rotation * j.relativeRotation;
-            t.position = j.TargetPosition(b);
+            // The reach springs back to the held pose and stays within the body's distance from its root.
+            float dt = Time.fixedDeltaTime;
+            if (b.reachLimit < 0f) b.reachLimit = (b.position - Root(b).position).magnitude;
+            b.reachVelocity -= (b.reach * 40f + b.reachVelocity * 12f) * dt;
+            b.reach += b.reachVelocity * dt;
+            if (b.reach.magnitude > b.reachLimit) { b.reach = b.reach.normalized * b.reachLimit; b.reachVelocity -= b.reach.normalized * Mathf.Max(Vector3.Dot(b.reachVelocity, b.reach.normalized), 0f); }
+            t.position = j.TargetPosition(b) + b.reach;
             // A body carried by a kinematic one moves as it is carried.
-            b.linear = other.isKinematic ? (t.position - was) / Time.fixedDeltaTime : other.GetPointVelocity(t.position);
+            b.linear = (other.isKinematic ? (t.position - was) / dt : other.GetPointVelocity(t.position)) + b.reachVelocity;
             b.angular = other.angular;
             done.Add(b);
         }
@@ -442,7 +450,8 @@ namespace UnityEngine
                 if (!c.Live || c.isTrigger) continue;
                 Rigidbody b = c.attachedRigidbody;
                 if (b == null || b.isKinematic || !roots.TryGetValue(b, out Rigidbody root) || root.isKinematic) continue;
-                float y = c.WorldBounds().min.y;
+                // The assembly stands on its held pose; a body reaching below the ground is stopped there alone.
+                float y = c.WorldBounds().min.y - b.reach.y;
                 if (!lowest.TryGetValue(root, out float m) || y < m) lowest[root] = y;
             }
             foreach (var pair in lowest)
@@ -455,6 +464,14 @@ namespace UnityEngine
                 float slow = 0.6f * -gravity.y * Time.fixedDeltaTime;
                 Vector3 kept = flat.magnitude <= slow ? Vector3.zero : flat - flat.normalized * slow;
                 root.linear = new Vector3(kept.x, root.linear.y, kept.z);
+            }
+            foreach (Collider c in Colliders)
+            {
+                Rigidbody b = c.Live && !c.isTrigger ? c.attachedRigidbody : null;
+                float y = b != null && b.reach.y < 0f ? c.WorldBounds().min.y : 0f;
+                if (y >= 0f) continue;
+                b.reach.y -= y; b.transform.position += new Vector3(0f, -y, 0f);
+                if (b.reachVelocity.y < 0f) b.reachVelocity.y = 0f;
             }
         }
 
