@@ -218,6 +218,82 @@ namespace Tests
             Assert.Contains("MAESTRO_PHYSICAL_MOUNT", log);
         }
 
+        /// <summary>Boxers made strong (over 2500 health, as Loki and Maestro rate a heavy foe) on the first battle frame.</summary>
+        static void Toughen(float health)
+        {
+            foreach (Unit u in UnityEngine.Object.FindObjectsOfType<Unit>().Where(u => u.Team == Team.Blue)) u.data.health = u.data.maxHealth = health;
+        }
+
+        static Component LokiHimself()
+        {
+            return UnityEngine.Object.FindObjectsOfType(T("LokiController")).Cast<Component>().First(c => c.GetComponent(T("LokiSummonedUnit")) == null);
+        }
+
+        static float BlueHealth() { return UnityEngine.Object.FindObjectsOfType<Unit>().Where(u => u.Team == Team.Blue).Sum(u => Math.Max(0f, u.data.health)); }
+
+        [Fact]
+        public void LokiMeetsStrongFoesWithClonesAnEnemyCopyARepositionAndTheBeam()
+        {
+            var states = new HashSet<string>();
+            var kinds = new HashSet<string>();
+            float beamDamage = 0f, last = -1f;
+            object clock = null;
+            Unit[] blue = null;
+            int frame = 0;
+            Fight(new[] { "Loki" }, Enumerable.Repeat("Boxer", 4).ToArray(), 12f, t =>
+            {
+                if (clock == null)
+                {
+                    blue = UnityEngine.Object.FindObjectsOfType<Unit>().Where(u => u.Team == Team.Blue).ToArray();
+                    foreach (Unit u in blue) u.data.health = u.data.maxHealth = 3000f;
+                    clock = Get(UnityEngine.Object.FindObjectsOfType(T("LokiController")).Cast<Component>().Single(), "Clock");
+                }
+                string state = Get(clock, "State").ToString();
+                states.Add(state);
+                if (frame++ % 10 == 0)
+                    foreach (Component s in UnityEngine.Object.FindObjectsOfType(T("LokiSummonedUnit")).Cast<Component>()) kinds.Add(Get(s, "Kind").ToString());
+                float now = blue.Sum(u => Math.Max(0f, u.data.health));
+                if (state == "EnergyBeam" && last >= 0f) beamDamage += Math.Max(0f, last - now);
+                last = now;
+            });
+            Assert.Contains("CreateLokiClones", states);
+            Assert.Contains("MagicReposition", states);
+            Assert.Contains("CreateEnemyClone", states);
+            Assert.Contains("Illusion", kinds);
+            Assert.Contains("EnemyCopy", kinds);
+            Assert.True(beamDamage > 0f);
+        }
+
+        [Fact]
+        public void LokiLiftsALooseCrateByTelekinesisAndThrowsItIntoABoxer()
+        {
+            Rigidbody crate = null;
+            bool lifted = false;
+            Fight(new[] { "Loki" }, Enumerable.Repeat("Boxer", 4).ToArray(), 6f, t =>
+            {
+                if (crate == null)
+                {
+                    Unit loki = UnityEngine.Object.FindObjectsOfType<Unit>().Single(u => u.Team == Team.Red);
+                    var box = new GameObject("Crate");
+                    box.transform.position = loki.data.mainRig.position + Vector3.right * 1.5f + Vector3.up * .5f;
+                    box.AddComponent<BoxCollider>().size = Vector3.one * .6f;
+                    crate = box.AddComponent<Rigidbody>();
+                    crate.mass = 5f;
+                    box.AddComponent<Contacts>();
+                }
+                lifted |= crate.GetComponent(T("LokiThrownObject")) != null;
+            });
+            Assert.True(lifted);
+            Assert.Contains(crate.GetComponent<Contacts>().Hits, h => h.Item1 != null && h.Item1.Team == Team.Blue && h.Item2 >= 5f);
+        }
+
+        /// <summary>What a staged object touched: the unit (if any) and the relative speed.</summary>
+        sealed class Contacts : MonoBehaviour
+        {
+            public readonly List<Tuple<Unit, float>> Hits = new List<Tuple<Unit, float>>();
+            void OnCollisionEnter(Collision c) { Hits.Add(Tuple.Create(c.collider.GetComponentInParent<Unit>(), c.relativeVelocity.magnitude)); }
+        }
+
         static Component Owned(string troop)
         {
             return UnityEngine.Object.FindObjectsOfType(T("MaestroOwnedUnit")).Cast<Component>().FirstOrDefault(c => Get(c, "Kind").ToString() == troop);
