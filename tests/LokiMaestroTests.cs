@@ -294,6 +294,66 @@ namespace Tests
             void OnCollisionEnter(Collision c) { Hits.Add(Tuple.Create(c.collider.GetComponentInParent<Unit>(), c.relativeVelocity.magnitude)); }
         }
 
+        [Fact]
+        public void MaestroRidesTheWarDogThenFightsOnFootAndOverloads()
+        {
+            var phases = new List<string>();
+            Component boss = null, dog = null;
+            Unit[] blue = null;
+            Vector3 mountedAt = Vector3.zero;
+            float ridden = 0f, footDamage = 0f, last = -1f, mountTime = -1f, footTime = -1f;
+            bool ministerKilled = false, dogKilled = false, hurt = false;
+            Fight(new[] { "Maestro / Raid Boss" }, Enumerable.Repeat("Boxer", 6).ToArray(), 12f, t =>
+            {
+                if (boss == null)
+                {
+                    boss = UnityEngine.Object.FindObjectsOfType(T("MaestroController")).Cast<Component>().Single();
+                    blue = UnityEngine.Object.FindObjectsOfType<Unit>().Where(u => u.Team == Team.Blue).ToArray();
+                    foreach (Unit u in blue) u.data.health = u.data.maxHealth = 3000f;
+                }
+                string phase = Get(Get(boss, "Phases"), "Phase").ToString();
+                if (phases.Count == 0 || phases[phases.Count - 1] != phase) phases.Add(phase);
+                if (!ministerKilled && t > .5f) { ministerKilled = true; Owned("Minister").GetComponent<HealthHandler>().TakeDamage(5000f, Vector3.forward); }
+                if (dog == null) dog = Owned("GiantWarDog");
+                Rigidbody dogBody = dog ? dog.GetComponent<Unit>().data.mainRig : null;
+                if (phase == "WarDogRider" && mountTime < 0f) { mountTime = t; mountedAt = dogBody.position; }
+                if (phase == "WarDogRider" && dogBody) ridden = Math.Max(ridden, Vector3.Distance(dogBody.position, mountedAt));
+                // After a second and a half in the saddle the War Dog falls under him.
+                if (!dogKilled && mountTime >= 0f && t > mountTime + 1.5f) { dogKilled = true; dog.GetComponent<HealthHandler>().TakeDamage(50000f, Vector3.forward); }
+                float now = blue.Sum(u => Math.Max(0f, u.data.health));
+                if (phase == "PersonalCombat" && footTime < 0f) footTime = t;
+                if (phase == "PersonalCombat" && last >= 0f) footDamage += Math.Max(0f, last - now);
+                last = now;
+                // Off the throne he can be hurt: a blow that leaves him under the overload threshold.
+                if (!hurt && footTime >= 0f && t > footTime + 4f) { hurt = true; boss.GetComponent<HealthHandler>().TakeDamage(14500f, Vector3.forward); }
+            });
+            Assert.Equal(new[] { "Personal", "StandingToMount", "Mounting", "WarDogRider", "Dismounting", "PersonalCombat", "RadiationOverload" }, phases);
+            Assert.True(ridden > 3f);
+            Assert.True(footDamage > 0f);
+        }
+
+        [Fact]
+        public void MaestroMinisterCallsATransportWhoseGravityPoliceHoldTheBoxersAndHisFireBurnsThem()
+        {
+            int before = host.Log.ToString().Length;
+            var seen = new HashSet<string>();
+            bool toughened = false;
+            int frame = 0;
+            Fight(new[] { "Maestro / Raid Boss" }, Enumerable.Repeat("Boxer", 6).ToArray(), 7.5f, t =>
+            {
+                if (!toughened) { toughened = true; foreach (Unit u in UnityEngine.Object.FindObjectsOfType<Unit>().Where(u => u.Team == Team.Blue)) u.data.health = u.data.maxHealth = 3000f; }
+                if (frame++ % 3 != 0) return;
+                foreach (string type in new[] { "MaestroTransport", "MaestroBurn", "MaestroGravityField" })
+                    foreach (Component c in UnityEngine.Object.FindObjectsOfType(T(type)).Cast<Component>())
+                        if (type == "MaestroTransport" || c.GetComponentInParent<Unit>().Team == Team.Blue) seen.Add(type);
+            });
+            string log = host.Log.ToString().Substring(before);
+            Assert.Contains("MaestroTransport", seen);
+            Assert.Contains("kind=GravityPolice", log);
+            Assert.Contains("MaestroGravityField", seen);
+            Assert.Contains("MaestroBurn", seen);
+        }
+
         static Component Owned(string troop)
         {
             return UnityEngine.Object.FindObjectsOfType(T("MaestroOwnedUnit")).Cast<Component>().FirstOrDefault(c => Get(c, "Kind").ToString() == troop);
