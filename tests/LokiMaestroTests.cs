@@ -354,6 +354,25 @@ namespace Tests
             Assert.Contains("MaestroBurn", seen);
         }
 
+        [Fact]
+        public void MaestroPicksCrowdSmashesThenTheClapFarLeapsAndChargesAndOnlyTheCannonInTheSaddle()
+        {
+            object clock = New("MaestroCombatClock");
+            // (distance, crowd, strong, ranged, airborne, grounded, grab, mounted, now, reach)
+            string Pick(float d, int crowd, bool grab, bool mounted, float now) { return Call(clock, "Select", d, crowd, false, false, false, true, grab, mounted, now, 2.8f)?.ToString(); }
+            void Use(string move, float now) { Assert.True((bool)Call(clock, "Begin", Enum("MaestroMove", move), now, 1f, false)); Call(clock, "End", now); }
+            Assert.Equal("GroundSmash", Pick(2f, 3, false, false, 0f));
+            Use("GroundSmash", 0f);
+            Assert.Equal("ThunderClap", Pick(2f, 3, false, false, 1f));
+            Assert.Equal("SuperJump", Pick(14f, 0, false, false, 1f));
+            Use("SuperJump", 1f);
+            Assert.Equal("Charge", Pick(14f, 0, false, false, 2f));
+            Assert.Equal("GrabSlam", Pick(2f, 0, true, false, 2f));
+            Assert.Equal("Cannon", Pick(2f, 0, true, true, 2f));
+            Use("Cannon", 2f);
+            Assert.Equal("EnemyThrow", Pick(2f, 0, true, true, 3f));
+        }
+
         static Component Owned(string troop)
         {
             return UnityEngine.Object.FindObjectsOfType(T("MaestroOwnedUnit")).Cast<Component>().FirstOrDefault(c => Get(c, "Kind").ToString() == troop);
