@@ -373,6 +373,28 @@ namespace Tests
             Assert.Equal("EnemyThrow", Pick(2f, 0, true, true, 3f));
         }
 
+        [Fact]
+        public void LokiIllusionsTakeMoreFromThorThanFromABoxer()
+        {
+            float fromBoxer = -1f, fromThor = -1f;
+            Fight(new[] { "Loki" }, new[] { "Thor", "Boxer" }, 5f, t =>
+            {
+                if (fromThor >= 0f) return;
+                Component illusion = UnityEngine.Object.FindObjectsOfType(T("LokiSummonedUnit")).Cast<Component>().FirstOrDefault(c => (bool)Get(c, "IsLokiIllusion"));
+                if (illusion == null) return;
+                Unit self = illusion.GetComponent<Unit>();
+                Unit[] blue = UnityEngine.Object.FindObjectsOfType<Unit>().Where(u => u.Team == Team.Blue).ToArray();
+                Unit thor = blue.Single(u => Host.Part(u, "ThorController") != null), boxer = blue.Single(u => u != thor);
+                float start = self.data.health;
+                self.data.healthHandler.TakeDamage(10f, Vector3.forward, boxer);
+                fromBoxer = start - self.data.health;
+                self.data.healthHandler.TakeDamage(10f, Vector3.forward, thor);
+                fromThor = start - fromBoxer - self.data.health;
+            });
+            Assert.Equal(10f, fromBoxer, 3);
+            Assert.Equal(14f, fromThor, 3);
+        }
+
         static Component Owned(string troop)
         {
             return UnityEngine.Object.FindObjectsOfType(T("MaestroOwnedUnit")).Cast<Component>().FirstOrDefault(c => Get(c, "Kind").ToString() == troop);
