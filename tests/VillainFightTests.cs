@@ -135,6 +135,105 @@ namespace Tests
         }
 
         [Fact]
+        public void MysterioWithNoDroneIsExposedAndFallsBackOnHisWristBlasterAndATrap()
+        {
+            int exposures = Counter("MysterioController", "Exposures"), deploys = Counter("MysterioController", "Deploys");
+            int placed = Counter("MysterioTrap", "Placed"), fired = Counter("MysterioTrap", "Fired");
+            var states = new HashSet<string>();
+            var blasts = new List<float>();
+            Settings(new[] { "StartDrones", "DroneReserve" }, new[] { 0f, 0f }, () =>
+            {
+                GameHost.EnterBattleMap();
+                Unit mysterio = GameHost.Place(Mysterio, Team.Red, new Vector3(0f, 0f, -10f));
+                Unit[] boxers = { GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 10f)), GameHost.Place("Boxer", Team.Blue, new Vector3(1.5f, 0f, 12f)) };
+                Engine.Run(0.5f);
+                GameHost.StartBattle();
+                Component c = Host.Part(mysterio, "MysterioController");
+                for (float end = Time.time + 15f; Time.time < end && !boxers.All(b => b.dead); )
+                {
+                    string was = State(c);
+                    float hp = boxers.Sum(b => b.data.health);
+                    Engine.Step(1f / 60f);
+                    states.Add(State(c));
+                    // The wrist blaster lands as its wind-up ends.
+                    if (was == "FalseBeam" && State(c) == "Recovery" && Field(c, "Move").ToString() == "Blaster") blasts.Add(hp - boxers.Sum(b => b.data.health));
+                }
+                Assert.All(boxers, b => Assert.True(b.dead));
+                for (float end = Time.time + 5f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+            });
+            Assert.Contains("Exposed", states);
+            Assert.Equal(1, Counter("MysterioController", "Exposures") - exposures);
+            Assert.Equal(deploys, Counter("MysterioController", "Deploys"));
+            Assert.Contains(Static<float>(Type("MysterioRules"), "BlasterDamage"), blasts);
+            Assert.Equal(1, Counter("MysterioTrap", "Placed") - placed);
+            Assert.Equal(1, Counter("MysterioTrap", "Fired") - fired);   // a boxer walked onto it
+        }
+
+        [Fact]
+        public void MysterioSmokesShocksAndStrikesACrowdWithTheGrandIllusionFromEveryDrone()
+        {
+            int beamHits = Counter("MysterioController", "BeamHits"), smokes = Counter("MysterioController", "Smokes"), shocks = Counter("MysterioController", "Shocks");
+            int slowed = Counter("MysterioSmoke", "Slowed"), misses = Counter("MysterioSmoke", "Misses");
+            int grands = Counter("MysterioController", "Grands"), grandHits = Counter("MysterioController", "GrandHits");
+            int mark = host.Log.ToString().Length, landed = -1;
+            bool giant = false;
+            // The drones and the false beam deal no damage, so the crowd lives until the Grand Illusion is ready.
+            Settings(new[] { "DroneShotDamage", "FalseBeamDamage" }, new[] { 0f, 0f }, () =>
+            {
+                GameHost.EnterBattleMap();
+                Unit mysterio = GameHost.Place(Mysterio, Team.Red, new Vector3(0f, 0f, -10f));
+                var crowd = new[] { new Vector3(-1f, 0f, 10f), new Vector3(1f, 0f, 10f), new Vector3(0f, 0f, 11.5f), new Vector3(0f, 0f, 8.5f), new Vector3(-3f, 0f, -8f), new Vector3(3f, 0f, -8f) }
+                    .Select(p => GameHost.Place("Boxer", Team.Blue, p)).ToArray();
+                Engine.Run(0.5f);
+                GameHost.StartBattle();
+                Component c = Host.Part(mysterio, "MysterioController");
+                for (float end = Time.time + 20f; Time.time < end && (Counter("MysterioController", "GrandHits") == grandHits || Counter("MysterioController", "Shocks") == shocks) && !mysterio.dead; )
+                {
+                    string was = State(c);
+                    Engine.Step(1f / 60f);
+                    giant |= Static<System.Collections.IList>(Type("MysterioGiant"), "Live").Count > 0;
+                    if (landed < 0 && was != "SmokeReposition" && State(c) == "SmokeReposition")
+                    {
+                        // Twenty blows while he still stands in his fresh smoke: the hook makes some of them miss.
+                        float hp = mysterio.data.health;
+                        for (int i = 0; i < 20; i++) mysterio.data.healthHandler.TakeDamage(10f, Vector3.forward, crowd[0]);
+                        landed = Mathf.RoundToInt((hp - mysterio.data.health) / 10f);
+                    }
+                }
+            });
+            for (float end = Time.time + 10f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+            Assert.True(Counter("MysterioController", "BeamHits") > beamHits);   // the 'magic' beam is a drone's shot
+            Assert.True(Counter("MysterioController", "Smokes") > smokes);
+            Assert.True(Counter("MysterioSmoke", "Slowed") > slowed);
+            Assert.InRange(landed, 1, 19);
+            Assert.True(Counter("MysterioSmoke", "Misses") - misses >= 20 - landed);
+            Assert.True(Counter("MysterioController", "Shocks") > shocks);
+            Assert.Equal(1, Counter("MysterioController", "Grands") - grands);
+            Assert.True(giant);
+            Assert.True(Counter("MysterioController", "GrandHits") - grandHits >= 3);
+            Assert.Matches(@"Mysterio Grand Illusion strike: drones=3 enemies hit=[3-6]", host.Log.ToString().Substring(mark));
+        }
+
+        [Fact]
+        public void MysterioSettingsKeepADistanceBandAndNeverStartWithMoreDronesThanTheMost()
+        {
+            Type rules = Type("MysterioRules");
+            MethodInfo bind = rules.GetMethod("Bind", BindingFlags.Static | BindingFlags.NonPublic);
+            string path = Path.Combine(host.ConfigDir, "mysterio-odd.cfg");
+            File.WriteAllText(path, "[Mysterio]\nKeepDistanceMin = 20\nKeepDistanceMax = 5\nMaxDrones = 2\nStartDrones = 6\nSmokeMissChance = 3\n");
+            try
+            {
+                bind.Invoke(null, new object[] { new ConfigFile(path) });
+                Assert.Equal(22f, Static<float>(rules, "KeepMax"));
+                Assert.Equal(2, Static<int>(rules, "StartDrones"));
+                Assert.Equal(0.8f, Static<float>(rules, "SmokeMiss"));
+            }
+            finally { bind.Invoke(null, new object[] { PluginConfig() }); }
+            Assert.Equal(13f, Static<float>(rules, "KeepMax"));
+            Assert.Equal(3, Static<int>(rules, "StartDrones"));
+        }
+
+        [Fact]
         public void RhinoSettingsMigrateOldDefaultsOnlyFromAnOldConfigVersion()
         {
             Type rules = Type("RhinoRules");
@@ -189,6 +288,30 @@ namespace Tests
         {
             Type world = Type("GoblinWorld");
             return world.GetMethod("Get", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { u });
+        }
+
+        static object Field(Component c, string name) { return c.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c); }
+
+        static string State(Component mysterio) { return Field(mysterio, "State").ToString(); }
+
+        // Runs `body` with [Mysterio] settings changed in the plug-in's config and bound as at launch, then puts them back.
+        static void Settings(string[] keys, float[] values, Action body)
+        {
+            ConfigFile cfg = PluginConfig();
+            MethodInfo bind = Type("MysterioRules").GetMethod("Bind", BindingFlags.Static | BindingFlags.NonPublic);
+            ConfigEntry<float>[] entries = keys.Select(k => cfg.Bind("Mysterio", k, 0f)).ToArray();
+            float[] old = entries.Select(e => e.Value).ToArray();
+            try
+            {
+                for (int i = 0; i < keys.Length; i++) entries[i].Value = values[i];
+                bind.Invoke(null, new object[] { cfg });
+                body();
+            }
+            finally
+            {
+                for (int i = 0; i < keys.Length; i++) entries[i].Value = old[i];
+                bind.Invoke(null, new object[] { cfg });
+            }
         }
 
         static ConfigFile PluginConfig()
