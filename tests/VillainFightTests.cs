@@ -177,8 +177,9 @@ namespace Tests
             int grands = Counter("MysterioController", "Grands"), grandHits = Counter("MysterioController", "GrandHits");
             int mark = host.Log.ToString().Length, landed = -1;
             bool giant = false;
-            // The drones and the false beam deal no damage, so the crowd lives until the Grand Illusion is ready.
-            Settings(new[] { "DroneShotDamage", "FalseBeamDamage" }, new[] { 0f, 0f }, () =>
+            var shockBlows = new List<float>();
+            // The drones, the false beam and traps deal no damage, so the crowd lives until the Grand Illusion is ready.
+            Settings(new[] { "DroneShotDamage", "FalseBeamDamage", "TrapDamage" }, new[] { 0f, 0f, 0f }, () =>
             {
                 GameHost.EnterBattleMap();
                 Unit mysterio = GameHost.Place(Mysterio, Team.Red, new Vector3(0f, 0f, -10f));
@@ -190,7 +191,10 @@ namespace Tests
                 for (float end = Time.time + 20f; Time.time < end && (Counter("MysterioController", "GrandHits") == grandHits || Counter("MysterioController", "Shocks") == shocks) && !mysterio.dead; )
                 {
                     string was = State(c);
+                    int shocked = Counter("MysterioController", "Shocks");
+                    float[] hp0 = crowd.Select(u => u.data.health).ToArray();
                     Engine.Step(1f / 60f);
+                    if (Counter("MysterioController", "Shocks") > shocked) shockBlows.AddRange(crowd.Select((u, i) => hp0[i] - u.data.health).Where(d => d > 0f));
                     giant |= Static<System.Collections.IList>(Type("MysterioGiant"), "Live").Count > 0;
                     if (landed < 0 && was != "SmokeReposition" && State(c) == "SmokeReposition")
                     {
@@ -208,6 +212,7 @@ namespace Tests
             Assert.InRange(landed, 1, 19);
             Assert.True(Counter("MysterioSmoke", "Misses") - misses >= 20 - landed);
             Assert.True(Counter("MysterioController", "Shocks") > shocks);
+            Assert.Contains(Static<float>(Type("MysterioRules"), "ShockDamage"), shockBlows);   // the gauntlet's blow on a boxer beside him
             Assert.Equal(1, Counter("MysterioController", "Grands") - grands);
             Assert.True(giant);
             Assert.True(Counter("MysterioController", "GrandHits") - grandHits >= 3);
