@@ -29,6 +29,8 @@ public sealed class WidowGrapplingLine:MonoBehaviour{BlackWidowCombatAI widow;Un
   else if(Find(owner,out RaycastHit fixedHit)){anchor=fixedHit.collider;local=anchor.transform.InverseTransformPoint(fixedHit.point);goal=fixedHit.point+Vec.up*owner.Self.Scale;point=fixedHit.point+fixedHit.normal*.015f;}else return false;
   cable=new GameObject("Marvel_Widow_FiniteGrapplingCable").AddComponent<LineRenderer>();
   cable.transform.SetParent(transform,false);cable.sharedMaterial=BlackWidowAssets.Cable;cable.positionCount=2;cable.widthMultiplier=.012f*owner.Self.Scale;
+  // The timed object also removes the cable at the line's end if this component stops stepping.
+  cable.gameObject.AddComponent<WidowTimedObject>().End=end;
   hook=owner.Bite.Launch(WidowProjectileKind.Hook,owner.Visual.Hand(true),point,Arrived);
   if(!hook){Stop();return false;}return true;}
  private void Arrived(Collider surface,Vec point,Vec normal){if(ended||!surface||!widow)return;var hit=World.Get(surface);
