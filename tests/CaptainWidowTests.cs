@@ -223,5 +223,24 @@ namespace Tests
             Engine.Run(1f);
             return units;
         }
+
+        [Fact]
+        public void CaptainChargesAndStrikesToughFoesWithHisTunedFists()
+        {
+            var states = new HashSet<string>(); var drops = new List<float>(); var last = new Dictionary<Unit, float>();
+            Fight(10f, new[] { Captain }, new[] { "Archer", "Archer", "Boxer" }, 1f, 600f, all =>
+            {
+                states.Add(Get(Get(Host.Part(all[0], "CaptainController"), "Clock"), "State").ToString());
+                foreach (Unit u in all.Skip(1))
+                {
+                    if (last.TryGetValue(u, out float was) && was > u.data.health) drops.Add((float)Math.Round(was - u.data.health));
+                    last[u] = u.data.health;
+                }
+            });
+            Assert.True(states.Contains("ShieldCharge") && states.Contains("MeleeCombat"), string.Join(",", states) + " / " + string.Join(",", drops));
+            Assert.Contains(150f, drops);                                                     // the charge's shield hit
+            Assert.Contains(65f, drops);                                                      // a native fist at the tuned damage
+            Assert.Contains(drops, d => d == 45f || d == 70f || d == 85f);                   // a strike of his own melee
+        }
     }
 }
