@@ -242,5 +242,27 @@ namespace Tests
             Assert.Contains(65f, drops);                                                      // a native fist at the tuned damage
             Assert.Contains(drops, d => d == 45f || d == 70f || d == 85f);                   // a strike of his own melee
         }
+
+        [Fact]
+        public void WidowGripsALightFoeBitesAndSlamsItToTheFloor()
+        {
+            bool gripped = false, released = false; var drops = new List<float>(); var last = new Dictionary<Unit, float>();
+            Fight(5f, new[] { Widow }, new[] { "Boxer", "Boxer" }, 1f, 600f, all =>
+            {
+                foreach (MonoBehaviour m in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(m => m.GetType().Name == "WidowTakedown"))
+                {
+                    gripped |= (bool)Get(m, "gripped");
+                    released |= (bool)Get(m, "released");
+                }
+                foreach (Unit u in all.Skip(1))
+                {
+                    if (last.TryGetValue(u, out float was) && was > u.data.health) drops.Add((float)Math.Round(was - u.data.health));
+                    last[u] = u.data.health;
+                }
+            });
+            Assert.True(gripped);
+            Assert.True(released);
+            Assert.Contains(48f, drops);                                                      // the bite-grapple's slam on the floor
+        }
     }
 }

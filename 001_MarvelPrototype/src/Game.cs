@@ -204,7 +204,7 @@ public sealed class WidowTakedown : MonoBehaviour
             widow.Motor.Drive(heading,5.4f,victim);
             if (shoulder) { widow.Motor.Pose(widow.Motor.FootL,target-side*0.16f*victim.Scale,145); widow.Motor.Pose(widow.Motor.FootR,target+side*0.16f*victim.Scale,145); }
             else { widow.Motor.Pose(widow.Motor.Right,rig.Left?rig.Point(rig.Left):target,140); widow.Motor.Pose(widow.Motor.Left,target,125); }
-            Rigidbody source = shoulder?widow.Motor.FootR:widow.Motor.Left;
+            Rigidbody source = shoulder?widow.Motor.FootR:widow.Motor.Right;
             Rigidbody mid = shoulder?rig.Head:(rig.Left?rig.Left:rig.Head); Vector3 point=rig.Point(mid);
             float distance=source?Vector3.Distance(widow.Motor.Point(source),point):100;
             // The grip takes hold only after 0.14 s of approach and within 0.45 × victim scale,

@@ -355,12 +355,15 @@ namespace UnityEngine
         }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) { return collider1 != null && collider2 != null && ignored.Contains(Key(collider1, collider2)); }
 
-        // The joint that holds a body in place, if any.
+        // The joint that holds a body in place, if any; a joint added later to a free unjointed body (a grip on a limb) holds it
+        // over the rig's own.
         internal static Joint Holder(Rigidbody body)
         {
+            Joint held = null;
             foreach (Component c in body.gameObject.components)
-                if (c is Joint j && !j.destroyed && j.connectedBody && j.connectedBody != body && j.HoldsPosition) return j;
-            return null;
+                if (c is Joint j && !j.destroyed && j.connectedBody && j.connectedBody != body && j.HoldsPosition
+                    && (held == null || (!j.connectedBody.isKinematic && j.connectedBody.GetComponent<Joint>() == null))) held = j;
+            return held;
         }
 
         // The free body at the end of the chain of joints that holds a body.
