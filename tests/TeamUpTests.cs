@@ -78,7 +78,6 @@ namespace Tests
             var error = Assert.Throws<System.Reflection.TargetInvocationException>(() => registry.GetType().GetMethod("Register").Invoke(registry, new[] { steal }));
             Assert.IsType<ArgumentException>(error.InnerException);
         }
-    
 
         // Places "Name@x,z" or "Name*n@x,z" (n side by side, 2.5 apart) for a team.
         static void Put(string spec, Team team)
@@ -91,39 +90,34 @@ namespace Tests
             }
         }
 
-        static void Kill(Component part)
-        {
-            Unit unit = part ? part.GetComponentInParent<Unit>() : null;
-            if (unit && unit.data.health > 0f) unit.data.healthHandler.TakeDamage(unit.data.health + 10000f, Vector3.back, null, DamageType.Default);
-        }
-
-        // Scenes that need their pair staged: the two placed as the definition asks, enemies far enough off that both
-        // heroes are free at a scan, Maestro's court (Minister and War Dog) struck down so he fights in person, Banner
-        // struck once so he is the Hulk. Each must start through the registry, once, and hold its pair's cooldown.
+        // Scenes that need their pair staged: the two placed as the definition asks, enough enemies far enough off that
+        // both heroes are free at one scan. Each must start through the registry, once, and hold its pair's cooldown.
         [Theory]
-        [InlineData("THOR_CAP_MJOLNIR_TEAMUP", "ThorMjolnirPassScene", "Thor@0,-14;Captain America@2.5,-14", "Boxer*12@0,14", "")]
-        [InlineData("CAP_MJOLNIR_SHIELD_COMBO", "CaptainMjolnirComboScene", "Thor@0,-14;Captain America@2.5,-14", "Boxer*12@0,14", "")]
-        [InlineData("THOR_CAP_SHIELD_CLASH", "ThorCapClashScene", "Thor@0,-2", "Captain America@0,2", "")]
-        public void AStagedPairStartsItsSceneOnceThroughTheRegistry(string definition, string scene, string red, string blue, string staging)
+        [InlineData("THOR_CAP_MJOLNIR_TEAMUP", "ThorMjolnirPassScene", "Thor@0,-14;Captain America@2.5,-14", "Boxer*12@0,14")]
+        [InlineData("CAP_MJOLNIR_SHIELD_COMBO", "CaptainMjolnirComboScene", "Thor@0,-14;Captain America@2.5,-14", "Boxer*12@0,14")]
+        [InlineData("THOR_CAP_SHIELD_CLASH", "ThorCapClashScene", "Thor@0,-2", "Captain America@0,2")]
+        public void AStagedPairStartsItsSceneOnceThroughTheRegistry(string definition, string scene, string red, string blue)
         {
-            GameHost.EnterBattleMap();
-            Put(red, Team.Red);
-            Put(blue, Team.Blue);
-            Engine.Run(0.5f);
-            GameHost.StartBattle();
             Component registry = Host.Part(Chainloader.ManagerObject.transform, "MarvelCharacterInteractionSystem");
             var ready = (Dictionary<string, float>)registry.GetType().GetField("ready", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(registry);
-            float begun = Time.time, started = -1f, cooldown = -1f;
+            float started = -1f, cooldown = -1f;
             int starts = 0;
-            var live = new HashSet<Component>();
-            for (float t = 0; t < 20f && (started < 0f || Time.time < started + 2f); t += 1f / 60f)
+            // Both heroes' own choices decide when they are free together, so a battle may pass without it: up to three.
+            for (int battle = 0; battle < 3 && started < 0f; battle++)
             {
-                Engine.Step(1f / 60f);
-                if (staging == "court" && Time.time - begun > 0.3f)
-                    foreach (Component owned in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(m => m.GetType().Name == "MaestroOwnedUnit")) Kill(owned);
-                foreach (Component c in Chainloader.ManagerObject.GetComponents<Component>())
-                    if (c.GetType().Name == scene && live.Add(c)) { starts++; if (started < 0f) started = Time.time; }
-                if (started >= 0f && cooldown < 0f) cooldown = ready.Where(k => k.Key.StartsWith(definition + ":")).Select(k => k.Value).DefaultIfEmpty(-1f).First();
+                GameHost.EnterBattleMap();
+                Put(red, Team.Red);
+                Put(blue, Team.Blue);
+                Engine.Run(0.5f);
+                GameHost.StartBattle();
+                var live = new HashSet<Component>();
+                for (float t = 0; t < 14f && (started < 0f || Time.time < started + 2f); t += 1f / 60f)
+                {
+                    Engine.Step(1f / 60f);
+                    foreach (Component c in Chainloader.ManagerObject.GetComponents<Component>())
+                        if (c.GetType().Name == scene && live.Add(c)) { starts++; if (started < 0f) started = Time.time; }
+                    if (started >= 0f && cooldown < 0f) cooldown = ready.Where(k => k.Key.StartsWith(definition + ":")).Select(k => k.Value).DefaultIfEmpty(-1f).First();
+                }
             }
             Assert.True(started >= 0f, definition + " never started");
             Assert.Equal(1, starts);
