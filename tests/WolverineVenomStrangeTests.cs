@@ -28,7 +28,9 @@ namespace Tests
         [Fact]
         public void WolverineExtendsHisClawsCutsDownBoxersAndRegenerates()
         {
-            var units = host.Battle(12f, new[] { "Wolverine / Logan" }, new[] { "Boxer", "Boxer", "Boxer" });
+            // He starts hurt (above his rage), so his regeneration has health to restore: the Boxers fall before they land a blow.
+            var units = Staged(12f, "Wolverine / Logan", new Vector3(0f, 0f, -6f), new[] { new Vector3(-2.5f, 0f, 6f), new Vector3(0f, 0f, 6f), new Vector3(2.5f, 0f, 6f) }, 1f, 100f,
+                before: us => us[0].data.health = 1000f);
             Component controller = Host.Part(units[0], "WolverineController");
             Assert.NotNull(Host.Part(units[0], "WolverineVisual"));
             Assert.True(units[0].data.health > 0f);
@@ -146,6 +148,119 @@ namespace Tests
                 Assert.Equal(16, cap.Invoke(null, new[] { E("VfxKind", "Portal") }));
             }
             finally { quality.SetValue(null, before); }
+        }
+        // A battle with blue spawned where the test puts it (at a size and health), after scenery such as a wall.
+        static System.Collections.Generic.List<Unit> Staged(float seconds, string red, Vector3 redAt, Vector3[] blueAt, float size, float health,
+            Action scenery = null, Action<System.Collections.Generic.List<Unit>> before = null, Action<System.Collections.Generic.List<Unit>> each = null)
+        {
+            GameHost.EnterBattleMap();
+            scenery?.Invoke();
+            var units = new System.Collections.Generic.List<Unit> { GameHost.Place(red, Team.Red, redAt) };
+            foreach (Vector3 at in blueAt)
+            {
+                GameHost.Find("Boxer").Spawn(at, Quaternion.LookRotation(Vector3.back), Team.Blue, out Unit u, size);
+                u.data.health = u.data.maxHealth = health;
+                units.Add(u);
+            }
+            Engine.Run(0.5f);
+            before?.Invoke(units);
+            GameHost.StartBattle();
+            float end = Time.time + seconds;
+            while (Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState) { Engine.Step(1f / 60f); each?.Invoke(units); }
+            Engine.Run(1f);
+            return units;
+        }
+        static Component[] Hosts() { return UnityEngine.Object.FindObjectsOfType<Component>().Where(c => c.GetType().Name == "SymbioteHost").ToArray(); }
+
+        [Fact]
+        public void WolverineLatchesOntoAGiantAndFinishesItAsTheGiantHunter()
+        {
+            // A Boxer two and a half times his size, already down to a fifth of its health.
+            var units = Staged(10f, "Wolverine / Logan", new Vector3(0f, 0f, -6f), new[] { new Vector3(0f, 0f, 6f) }, 2.5f, 1500f, before: us => us[1].data.health = 300f);
+            Component wolverine = Host.Part(units[0], "WolverineController");
+            Assert.True(F<int>(wolverine, "Latches") >= 1);
+            Assert.Equal("GiantHunter", F<string>(wolverine, "LastFinisher"));
+            Assert.True(units[1].dead);
+        }
+
+        [Fact]
+        public void VenomClimbsAWallBetweenHimAndHisPreyAndPouncesFromIt()
+        {
+            var units = Staged(10f, "Venom / Eddie Brock", new Vector3(0f, 0f, -6f), new[] { new Vector3(-1.25f, 0f, 6f), new Vector3(1.25f, 0f, 6f) }, 1f, 100f,
+                () => { var wall = new GameObject("Wall").AddComponent<BoxCollider>(); wall.transform.position = new Vector3(0f, 2f, -2f); wall.size = new Vector3(10f, 4f, 0.5f); });
+            Component venom = Host.Part(units[0], "VenomController");
+            Assert.True(F<int>(venom, "Climbs") >= 1);
+            Assert.True(F<int>(venom, "WallPounces") >= 1);
+        }
+
+        [Fact]
+        public void VenomLashesTendrilsDevoursAndHisVictimsRiseAsSymbioteHostsWhenVictimInfectionIsOn()
+        {
+            FieldInfo on = T("SymbioteInfection").GetField("VictimInfection", BindingFlags.Static | BindingFlags.NonPublic);
+            on.SetValue(null, true);   // [Venom] VictimInfection = true
+            try
+            {
+                // Three Boxers close, and a sturdy one far off, so the battle lasts while the victims rise.
+                var units = Staged(10f, "Venom / Eddie Brock", new Vector3(0f, 0f, -6f),
+                    new[] { new Vector3(-2.5f, 0f, 6f), new Vector3(0f, 0f, 6f), new Vector3(2.5f, 0f, 6f), new Vector3(0f, 0f, 40f) }, 1f, 100f,
+                    before: us => us[4].data.health = us[4].data.maxHealth = 3000f);
+                Component venom = Host.Part(units[0], "VenomController");
+                Assert.True(F<int>(venom, "BarrageHits") >= 1);
+                Assert.True(F<int>(venom, "Devours") >= 1);
+                Component[] risen = Hosts().Where(h => F<object>(h, "Route").ToString() == "VenomKill").ToArray();
+                Assert.NotEmpty(risen);
+                Assert.All(risen, h => { Assert.True(F<bool>(h, "Bonded")); Assert.Equal(Team.Red, h.GetComponent<Unit>().Team); });
+                Assert.Equal(risen.Length, F<int>(venom, "VictimHosts"));
+            }
+            finally { on.SetValue(null, false); }
+        }
+
+        [Fact]
+        public void WhenVenomDiesHisSymbioteFliesToHisKillerAndBondsOnVenomsTeam()
+        {
+            var units = Staged(8f, "Venom / Eddie Brock", new Vector3(0f, 0f, -6f), new[] { new Vector3(-1.25f, 0f, 6f), new Vector3(1.25f, 0f, 6f) }, 1f, 5000f,
+                before: us => us[0].data.health = 30f);
+            Assert.True(units[0].data.Dead);
+            Component host1 = Hosts().Single(h => F<object>(h, "Route").ToString() == "LastHost");
+            Assert.True(F<bool>(host1, "Bonded"));
+            Assert.Equal(Team.Red, host1.GetComponent<Unit>().Team);
+            Assert.Contains(host1.GetComponent<Unit>(), units.Skip(1));
+        }
+
+        [Fact]
+        public void StrangeRaisesHisShieldPortalsAwayAndStrikesWithHisCloakWhenBoxersCloseIn()
+        {
+            // Six Boxers far off are placed in a ring round him once his spells' opening delays (up to 2.5 s) are over:
+            // Boxers walking up never catch him.
+            var far = Enumerable.Range(0, 6).Select(i => new Vector3((i - 2.5f) * 2.5f, 0f, 40f)).ToArray();
+            float start = -1f;
+            var units = Staged(8f, "Doctor Strange / Stephen Strange", Vector3.zero, far, 1f, 2000f, each: us =>
+            {
+                if (start < 0f) start = Time.time;
+                if (start == float.MaxValue || Time.time < start + 2.6f) return;
+                start = float.MaxValue;
+                Vector3 at = us[0].data.mainRig.position;
+                for (int i = 1; i < us.Count; i++)
+                {
+                    Vector3 delta = at + Quaternion.AngleAxis(i * 60f, Vector3.up) * Vector3.forward * 2.2f - us[i].data.mainRig.position;
+                    delta.y = 0f;
+                    foreach (Rigidbody r in us[i].GetComponentsInChildren<Rigidbody>()) r.position += delta;
+                }
+            });
+            Component strange = Host.Part(units[0], "StrangeController");
+            Assert.True(F<float>(strange, "guardUntil") > 0f);
+            Assert.True(F<int>(strange, "Portals") >= 1);
+            Assert.True(F<int>(strange, "CloakStrikes") >= 1);
+        }
+
+        [Fact]
+        public void VenomClimbsOnlySteepWallsOfAClimbableHeight()
+        {
+            Assert.True((bool)Rule("VenomRules", "Climbable", 0f, 4f, 1f));
+            Assert.False((bool)Rule("VenomRules", "Climbable", 0.9f, 4f, 1f));
+            Assert.False((bool)Rule("VenomRules", "Climbable", 0f, 1f, 1f));
+            Assert.False((bool)Rule("VenomRules", "Climbable", 0f, 15f, 1f));
+            Assert.True((bool)Rule("VenomRules", "Climbable", 0f, 15f, 2f));
         }
     }
 }
