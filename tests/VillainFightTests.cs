@@ -177,6 +177,60 @@ namespace Tests
             Assert.Contains(rhino.GetComponentsInChildren<Rigidbody>(), b => b.drag > 0f);   // the slow
         }
 
+        [Fact]
+        public void RhinoChargingIntoAWallIsDazedAndTakesThirtyPercentMoreDamage()
+        {
+            int impacts = Counter("RhinoController", "WallImpacts");
+            GameHost.EnterBattleMap();
+            Unit rhino = GameHost.Place(Rhino, Team.Red, new Vector3(0f, 0f, -12f));
+            GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 12f));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Component c = Host.Part(rhino, "RhinoController");
+            FieldInfo state = c.GetType().GetField("State", BindingFlags.Instance | BindingFlags.NonPublic);
+            GameObject wall = null;
+            for (float end = Time.time + 6f; Time.time < end && !wall; Engine.Step(1f / 60f))
+                if (state.GetValue(c).ToString() == "ChargeWindup")
+                {
+                    // A wall put up across his run once he has chosen to charge.
+                    wall = new GameObject("Wall");
+                    wall.transform.position = rhino.data.mainRig.position + new Vector3(0f, 0f, 7f);
+                    wall.AddComponent<BoxCollider>().size = new Vector3(12f, 8f, 1f);
+                }
+            Assert.NotNull(wall);
+            for (float end = Time.time + 3f; Time.time < end && state.GetValue(c).ToString() != "Staggered"; ) Engine.Step(1f / 60f);
+            Assert.Equal("Staggered", state.GetValue(c).ToString());
+            Assert.Equal(1, Counter("RhinoController", "WallImpacts") - impacts);
+            Assert.True((bool)c.GetType().GetField("Vulnerable", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c));
+            float before = rhino.data.health;
+            rhino.data.healthHandler.TakeDamage(100f, Vector3.forward);
+            Assert.Equal(before - 130f, rhino.data.health, 3);
+            Assert.Contains("Rhino hit a wall at", host.Log.ToString());
+            UnityEngine.Object.Destroy(wall);
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
+        [Fact]
+        public void RhinoChargeStopsDeadAgainstAHeavyFoe()
+        {
+            int stops = Counter("RhinoController", "HeavyStops"), charges = Counter("RhinoController", "Charges");
+            GameHost.EnterBattleMap();
+            Unit rhino = GameHost.Place(Rhino, Team.Red, new Vector3(0f, 0f, -12f)), heavy = GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 12f));
+            foreach (Rigidbody b in heavy.GetComponentsInChildren<Rigidbody>()) b.mass *= 400f;   // a Boxer as heavy as a giant
+            heavy.data.health = heavy.data.maxHealth = 1500f;
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Component c = Host.Part(rhino, "RhinoController");
+            FieldInfo state = c.GetType().GetField("State", BindingFlags.Instance | BindingFlags.NonPublic);
+            for (float end = Time.time + 8f; Time.time < end && Counter("RhinoController", "HeavyStops") == stops; ) Engine.Step(1f / 60f);
+            Assert.Equal(1, Counter("RhinoController", "HeavyStops") - stops);
+            Assert.Equal(1, Counter("RhinoController", "Charges") - charges);
+            Engine.Run(0.8f);
+            Assert.NotEqual("Charging", state.GetValue(c).ToString());
+            Assert.True(rhino.data.mainRig.position.z < heavy.data.mainRig.position.z);   // he did not run through
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
         // ---- helpers
 
         static Type Type(string name) { return Goblin.GetType("MarvelPrototype.GreenGoblin." + name, true); }
