@@ -231,6 +231,27 @@ namespace Tests
             for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
         }
 
+        [Fact]
+        public void ScorpionCatchesAnArcherWithHerTailLiftsItAndThrowsIt()
+        {
+            int grabs = Counter("ScorpionController", "Grabs"), throws = Counter("ScorpionController", "Throws");
+            float caughtAt = float.NaN, lifted = float.NaN;
+            var units = Example.Program.Battle(new[] { Scorpion }, new[] { "Archer", "Archer" }, 12f, () =>
+            {
+                // The height of the first archer held by a joint, when caught and at its highest.
+                foreach (Unit u in UnityEngine.Object.FindObjectsOfType<Unit>())
+                    if (u.Team == Team.Blue && u.data.mainRig.GetComponent<ConfigurableJoint>())
+                    {
+                        if (float.IsNaN(caughtAt)) caughtAt = lifted = u.data.mainRig.position.y;
+                        lifted = Mathf.Max(lifted, u.data.mainRig.position.y);
+                    }
+            });
+            Assert.All(units.Skip(1), u => Assert.True(u.dead));
+            Assert.True(Counter("ScorpionController", "Grabs") > grabs);
+            Assert.True(Counter("ScorpionController", "Throws") > throws);
+            Assert.True(lifted > caughtAt + 0.3f);   // held up on the sting
+        }
+
         // ---- helpers
 
         static Type Type(string name) { return Goblin.GetType("MarvelPrototype.GreenGoblin." + name, true); }
