@@ -252,6 +252,58 @@ namespace Tests
             Assert.True(lifted > caughtAt + 0.3f);   // held up on the sting
         }
 
+        [Fact]
+        public void DoctorOctopusStopsAtALedgeAndRegripsAfterTheGroundGivesWay()
+        {
+            int edges = Counter("OckController", "EdgeStops");
+            GameHost.EnterBattleMap();
+            var platform = new GameObject("Platform");
+            platform.transform.position = new Vector3(0f, 1.75f, -16f);
+            platform.AddComponent<BoxCollider>().size = new Vector3(30f, 3.5f, 40f);   // top 3.5 m up, its edge at z = 4
+            Unit ock = GameHost.Place(Ock, Team.Red, new Vector3(0f, 0f, -12f));
+            GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 40f));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Component c = Host.Part(ock, "OckController");
+            FieldInfo state = c.GetType().GetField("State", BindingFlags.Instance | BindingFlags.NonPublic), carrier = c.GetType().GetField("carrier", BindingFlags.Instance | BindingFlags.NonPublic);
+            Func<string> now = () => state.GetValue(c).ToString();
+            for (float end = Time.time + 12f; Time.time < end && Counter("OckController", "EdgeStops") == edges; ) Engine.Step(1f / 60f);
+            Assert.True(Counter("OckController", "EdgeStops") > edges);
+            Engine.Run(1.5f);
+            Assert.Equal("Moving", now());   // he wants on, but stands at the ledge
+            Assert.InRange(((Rigidbody)carrier.GetValue(c)).position.z, 0f, 4f);
+            UnityEngine.Object.Destroy(platform);
+            for (float end = Time.time + 2f; Time.time < end && now() != "Falling"; ) Engine.Step(1f / 60f);
+            Assert.Equal("Falling", now());
+            Assert.Contains("Doctor Octopus lost his footing: unit=" + ock.GetInstanceID(), host.Log.ToString());
+            for (float end = Time.time + 4f; Time.time < end && now() == "Falling"; ) Engine.Step(1f / 60f);
+            Assert.NotEqual("Falling", now());
+            Assert.NotNull((Rigidbody)carrier.GetValue(c));   // back on his tentacles
+            Assert.False(ock.dead);
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
+        [Fact]
+        public void DoctorOctopusWalkingIntoAWallStopsAgainstIt()
+        {
+            GameHost.EnterBattleMap();
+            var wall = new GameObject("Wall");
+            wall.transform.position = new Vector3(0f, 4f, 0f);
+            wall.AddComponent<BoxCollider>().size = new Vector3(30f, 8f, 0.5f);
+            Unit ock = GameHost.Place(Ock, Team.Red, new Vector3(0f, 0f, -8f)), boxer = GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 8f));
+            boxer.GetComponent<Movement>().enabled = false;   // he waits behind the wall
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Component c = Host.Part(ock, "OckController");
+            FieldInfo carrier = c.GetType().GetField("carrier", BindingFlags.Instance | BindingFlags.NonPublic);
+            float nearest = float.MinValue;
+            for (float end = Time.time + 6f; Time.time < end; Engine.Step(1f / 60f)) { var cr = (Rigidbody)carrier.GetValue(c); if (cr) nearest = Mathf.Max(nearest, cr.position.z); }
+            Assert.InRange(nearest, -2f, -0.25f);   // he came up to the wall and stopped short of it, not at his goal 4.6 m from the Boxer
+            Assert.Equal("Moving", c.GetType().GetField("State", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c).ToString());
+            boxer.GetComponent<Movement>().enabled = true;
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
         // ---- helpers
 
         static Type Type(string name) { return Goblin.GetType("MarvelPrototype.GreenGoblin." + name, true); }
