@@ -304,6 +304,41 @@ namespace Tests
             for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
         }
 
+        [Fact]
+        public void DoctorOctopusLiftsAFoeWithTwoTentaclesAndSlamsItDown()
+        {
+            Type rules = Type("OckRules");
+            MethodInfo bind = rules.GetMethod("Bind", BindingFlags.Static | BindingFlags.NonPublic);
+            string cfg = Path.Combine(host.ConfigDir, "ock-slam.cfg");
+            // Every other tentacle move on a long cooldown, so the two arms are free for the slam.
+            File.WriteAllText(cfg, "[DoctorOctopus]\nPunchCooldown = 60\nSweepCooldown = 60\nSmashCooldown = 60\nThrustCooldown = 60\nGrabCooldown = 60\n");
+            int slams = Counter("OckController", "Slams");
+            bool slammed = false;
+            try
+            {
+                bind.Invoke(null, new object[] { new ConfigFile(cfg) });
+                GameHost.EnterBattleMap();
+                GameHost.Place(Ock, Team.Red, new Vector3(0f, 0f, -6f));
+                Unit[] boxers = new[] { -2f, 0f, 2f }.Select(x => GameHost.Place("Boxer", Team.Blue, new Vector3(x, 0f, 6f))).ToArray();
+                foreach (Unit b in boxers) b.data.health = b.data.maxHealth = 1000f;
+                Engine.Run(0.5f);
+                GameHost.StartBattle();
+                float[] was = boxers.Select(b => b.data.health).ToArray();
+                for (float end = Time.time + 15f; Time.time < end && Counter("OckController", "Slams") == slams; )
+                {
+                    was = boxers.Select(b => b.data.health).ToArray();
+                    Engine.Step(1f / 60f);
+                }
+                Assert.Equal(1, Counter("OckController", "Slams") - slams);
+                // The lead arm's slam lands on the held victim in that step.
+                slammed = boxers.Where((b, i) => was[i] - b.data.health >= Static<float>(rules, "SlamDamage")).Any();
+                foreach (Unit b in boxers) b.data.healthHandler.Die(null);
+            }
+            finally { bind.Invoke(null, new object[] { PluginConfig() }); }
+            Assert.True(slammed);
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
         // ---- helpers
 
         static Type Type(string name) { return Goblin.GetType("MarvelPrototype.GreenGoblin." + name, true); }
