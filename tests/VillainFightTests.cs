@@ -206,6 +206,10 @@ namespace Tests
             rhino.data.healthHandler.TakeDamage(100f, Vector3.forward);
             Assert.Equal(before - 130f, rhino.data.health, 3);
             Assert.Contains("Rhino hit a wall at", host.Log.ToString());
+            for (float end = Time.time + 3f; Time.time < end && state.GetValue(c).ToString() == "Staggered"; ) Engine.Step(1f / 60f);
+            before = rhino.data.health;
+            rhino.data.healthHandler.TakeDamage(100f, Vector3.forward);
+            Assert.Equal(before - 100f, rhino.data.health, 3);   // the daze is over, and with it the extra damage
             UnityEngine.Object.Destroy(wall);
             for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
         }
