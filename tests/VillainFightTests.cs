@@ -239,21 +239,22 @@ namespace Tests
         public void ScorpionCatchesAnArcherWithHerTailLiftsItAndThrowsIt()
         {
             int grabs = Counter("ScorpionController", "Grabs"), throws = Counter("ScorpionController", "Throws");
-            float caughtAt = float.NaN, lifted = float.NaN;
-            var units = Example.Program.Battle(new[] { Scorpion }, new[] { "Archer", "Archer" }, 12f, () =>
-            {
-                // The height of the first archer held by a joint, when caught and at its highest.
-                foreach (Unit u in UnityEngine.Object.FindObjectsOfType<Unit>())
-                    if (u.Team == Team.Blue && u.data.mainRig.GetComponent<ConfigurableJoint>())
-                    {
-                        if (float.IsNaN(caughtAt)) caughtAt = lifted = u.data.mainRig.position.y;
-                        lifted = Mathf.Max(lifted, u.data.mainRig.position.y);
-                    }
-            });
-            Assert.All(units.Skip(1), u => Assert.True(u.dead));
-            Assert.True(Counter("ScorpionController", "Grabs") > grabs);
-            Assert.True(Counter("ScorpionController", "Throws") > throws);
-            Assert.True(lifted > caughtAt + 0.3f);   // held up on the sting
+            GameHost.EnterBattleMap();
+            GameHost.Place(Scorpion, Team.Red, new Vector3(0f, 0f, -1.5f));
+            // A shooter just beyond her arms, behind her: the placeholder stinger (Sting_L1_X0_0_0) has its point at its base,
+            // halfway along the tail, which curls back over her.
+            Unit archer = GameHost.Place("Archer", Team.Blue, new Vector3(0f, 0f, -3.8f));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            float standing = archer.data.mainRig.position.y, lifted = 0f;
+            for (float end = Time.time + 4f; Time.time < end && Counter("ScorpionController", "Throws") == throws; Engine.Step(1f / 60f))
+                if (archer.data.mainRig.GetComponent<ConfigurableJoint>()) lifted = Mathf.Max(lifted, archer.data.mainRig.position.y);   // held on the sting
+            Assert.Equal(1, Counter("ScorpionController", "Grabs") - grabs);
+            Assert.Equal(1, Counter("ScorpionController", "Throws") - throws);
+            Assert.True(lifted > standing + 0.5f);
+            Assert.Null(archer.data.mainRig.GetComponent<ConfigurableJoint>());   // let go at the throw
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+            Assert.True(archer.dead);
         }
 
         [Fact]
@@ -264,8 +265,8 @@ namespace Tests
             var platform = new GameObject("Platform");
             platform.transform.position = new Vector3(0f, 1.75f, -16f);
             platform.AddComponent<BoxCollider>().size = new Vector3(30f, 3.5f, 40f);   // top 3.5 m up, its edge at z = 4
-            Unit ock = GameHost.Place(Ock, Team.Red, new Vector3(0f, 0f, -12f));
-            GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 40f));
+            Unit ock = GameHost.Place(Ock, Team.Red, new Vector3(0f, 0f, -12f)), boxer = GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 12f));
+            boxer.GetComponent<Movement>().enabled = false;   // he waits below, past the ledge
             Engine.Run(0.5f);
             GameHost.StartBattle();
             Component c = Host.Part(ock, "OckController");
