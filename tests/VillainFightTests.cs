@@ -281,6 +281,173 @@ namespace Tests
             Assert.Contains(rhino.GetComponentsInChildren<Rigidbody>(), b => b.drag > 0f);   // the slow
         }
 
+        [Fact]
+        public void RhinoChargingIntoAWallIsDazedAndTakesThirtyPercentMoreDamage()
+        {
+            int impacts = Counter("RhinoController", "WallImpacts");
+            GameHost.EnterBattleMap();
+            Unit rhino = GameHost.Place(Rhino, Team.Red, new Vector3(0f, 0f, -12f));
+            GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 12f));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Component c = Host.Part(rhino, "RhinoController");
+            FieldInfo state = c.GetType().GetField("State", BindingFlags.Instance | BindingFlags.NonPublic);
+            GameObject wall = null;
+            for (float end = Time.time + 6f; Time.time < end && !wall; Engine.Step(1f / 60f))
+                if (state.GetValue(c).ToString() == "ChargeWindup")
+                {
+                    // A wall put up across his run once he has chosen to charge.
+                    wall = new GameObject("Wall");
+                    wall.transform.position = rhino.data.mainRig.position + new Vector3(0f, 0f, 7f);
+                    wall.AddComponent<BoxCollider>().size = new Vector3(12f, 8f, 1f);
+                }
+            Assert.NotNull(wall);
+            for (float end = Time.time + 3f; Time.time < end && state.GetValue(c).ToString() != "Staggered"; ) Engine.Step(1f / 60f);
+            Assert.Equal("Staggered", state.GetValue(c).ToString());
+            Assert.Equal(1, Counter("RhinoController", "WallImpacts") - impacts);
+            Assert.True((bool)c.GetType().GetField("Vulnerable", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c));
+            float before = rhino.data.health;
+            rhino.data.healthHandler.TakeDamage(100f, Vector3.forward);
+            Assert.Equal(before - 130f, rhino.data.health, 3);
+            Assert.Contains("Rhino hit a wall at", host.Log.ToString());
+            for (float end = Time.time + 3f; Time.time < end && state.GetValue(c).ToString() == "Staggered"; ) Engine.Step(1f / 60f);
+            before = rhino.data.health;
+            rhino.data.healthHandler.TakeDamage(100f, Vector3.forward);
+            Assert.Equal(before - 100f, rhino.data.health, 3);   // the daze is over, and with it the extra damage
+            UnityEngine.Object.Destroy(wall);
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
+        [Fact]
+        public void RhinoChargeStopsDeadAgainstAHeavyFoe()
+        {
+            int stops = Counter("RhinoController", "HeavyStops"), charges = Counter("RhinoController", "Charges");
+            GameHost.EnterBattleMap();
+            Unit rhino = GameHost.Place(Rhino, Team.Red, new Vector3(0f, 0f, -12f)), heavy = GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 12f));
+            foreach (Rigidbody b in heavy.GetComponentsInChildren<Rigidbody>()) b.mass *= 400f;   // a Boxer as heavy as a giant
+            heavy.data.health = heavy.data.maxHealth = 1500f;
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Component c = Host.Part(rhino, "RhinoController");
+            FieldInfo state = c.GetType().GetField("State", BindingFlags.Instance | BindingFlags.NonPublic);
+            for (float end = Time.time + 8f; Time.time < end && Counter("RhinoController", "HeavyStops") == stops; ) Engine.Step(1f / 60f);
+            Assert.Equal(1, Counter("RhinoController", "HeavyStops") - stops);
+            Assert.Equal(1, Counter("RhinoController", "Charges") - charges);
+            Engine.Run(0.8f);
+            Assert.NotEqual("Charging", state.GetValue(c).ToString());
+            Assert.True(rhino.data.mainRig.position.z < heavy.data.mainRig.position.z);   // he did not run through
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
+        [Fact]
+        public void ScorpionCatchesAnArcherWithHerTailLiftsItAndThrowsIt()
+        {
+            int grabs = Counter("ScorpionController", "Grabs"), throws = Counter("ScorpionController", "Throws");
+            GameHost.EnterBattleMap();
+            GameHost.Place(Scorpion, Team.Red, new Vector3(0f, 0f, -1.5f));
+            // A shooter just beyond her arms, behind her: the placeholder stinger (Sting_L1_X0_0_0) has its point at its base,
+            // halfway along the tail, which curls back over her.
+            Unit archer = GameHost.Place("Archer", Team.Blue, new Vector3(0f, 0f, -3.8f));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            float standing = archer.data.mainRig.position.y, lifted = 0f;
+            for (float end = Time.time + 4f; Time.time < end && Counter("ScorpionController", "Throws") == throws; Engine.Step(1f / 60f))
+                if (archer.data.mainRig.GetComponent<ConfigurableJoint>()) lifted = Mathf.Max(lifted, archer.data.mainRig.position.y);   // held on the sting
+            Assert.Equal(1, Counter("ScorpionController", "Grabs") - grabs);
+            Assert.Equal(1, Counter("ScorpionController", "Throws") - throws);
+            Assert.True(lifted > standing + 0.5f);
+            Assert.Null(archer.data.mainRig.GetComponent<ConfigurableJoint>());   // let go at the throw
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+            Assert.True(archer.dead);
+        }
+
+        [Fact]
+        public void DoctorOctopusStopsAtALedgeAndRegripsAfterTheGroundGivesWay()
+        {
+            int edges = Counter("OckController", "EdgeStops");
+            GameHost.EnterBattleMap();
+            var platform = new GameObject("Platform");
+            platform.transform.position = new Vector3(0f, 1.75f, -16f);
+            platform.AddComponent<BoxCollider>().size = new Vector3(30f, 3.5f, 40f);   // top 3.5 m up, its edge at z = 4
+            Unit ock = GameHost.Place(Ock, Team.Red, new Vector3(0f, 0f, -12f)), boxer = GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 12f));
+            boxer.GetComponent<Movement>().enabled = false;   // he waits below, past the ledge
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Component c = Host.Part(ock, "OckController");
+            FieldInfo state = c.GetType().GetField("State", BindingFlags.Instance | BindingFlags.NonPublic), carrier = c.GetType().GetField("carrier", BindingFlags.Instance | BindingFlags.NonPublic);
+            Func<string> now = () => state.GetValue(c).ToString();
+            for (float end = Time.time + 12f; Time.time < end && Counter("OckController", "EdgeStops") == edges; ) Engine.Step(1f / 60f);
+            Assert.True(Counter("OckController", "EdgeStops") > edges);
+            Engine.Run(1.5f);
+            Assert.Equal("Moving", now());   // he wants on, but stands at the ledge
+            Assert.InRange(((Rigidbody)carrier.GetValue(c)).position.z, 0f, 4f);
+            UnityEngine.Object.Destroy(platform);
+            for (float end = Time.time + 2f; Time.time < end && now() != "Falling"; ) Engine.Step(1f / 60f);
+            Assert.Equal("Falling", now());
+            Assert.Contains("Doctor Octopus lost his footing: unit=" + ock.GetInstanceID(), host.Log.ToString());
+            for (float end = Time.time + 4f; Time.time < end && now() == "Falling"; ) Engine.Step(1f / 60f);
+            Assert.NotEqual("Falling", now());
+            Assert.NotNull((Rigidbody)carrier.GetValue(c));   // back on his tentacles
+            Assert.False(ock.dead);
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
+        [Fact]
+        public void DoctorOctopusWalkingIntoAWallStopsAgainstIt()
+        {
+            GameHost.EnterBattleMap();
+            var wall = new GameObject("Wall");
+            wall.transform.position = new Vector3(0f, 4f, 0f);
+            wall.AddComponent<BoxCollider>().size = new Vector3(30f, 8f, 0.5f);
+            Unit ock = GameHost.Place(Ock, Team.Red, new Vector3(0f, 0f, -8f)), boxer = GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 8f));
+            boxer.GetComponent<Movement>().enabled = false;   // he waits behind the wall
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Component c = Host.Part(ock, "OckController");
+            FieldInfo carrier = c.GetType().GetField("carrier", BindingFlags.Instance | BindingFlags.NonPublic);
+            float nearest = float.MinValue;
+            for (float end = Time.time + 6f; Time.time < end; Engine.Step(1f / 60f)) { var cr = (Rigidbody)carrier.GetValue(c); if (cr) nearest = Mathf.Max(nearest, cr.position.z); }
+            Assert.InRange(nearest, -2f, -0.25f);   // he came up to the wall and stopped short of it, not at his goal 4.6 m from the Boxer
+            Assert.Equal("Moving", c.GetType().GetField("State", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c).ToString());
+            boxer.GetComponent<Movement>().enabled = true;
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
+        [Fact]
+        public void DoctorOctopusLiftsAFoeWithTwoTentaclesAndSlamsItDown()
+        {
+            Type rules = Type("OckRules");
+            MethodInfo bind = rules.GetMethod("Bind", BindingFlags.Static | BindingFlags.NonPublic);
+            string cfg = Path.Combine(host.ConfigDir, "ock-slam.cfg");
+            // Every other tentacle move on a long cooldown, so the two arms are free for the slam.
+            File.WriteAllText(cfg, "[DoctorOctopus]\nPunchCooldown = 60\nSweepCooldown = 60\nSmashCooldown = 60\nThrustCooldown = 60\nGrabCooldown = 60\n");
+            int slams = Counter("OckController", "Slams");
+            bool slammed = false;
+            try
+            {
+                bind.Invoke(null, new object[] { new ConfigFile(cfg) });
+                GameHost.EnterBattleMap();
+                GameHost.Place(Ock, Team.Red, new Vector3(0f, 0f, -6f));
+                Unit[] boxers = new[] { -2f, 0f, 2f }.Select(x => GameHost.Place("Boxer", Team.Blue, new Vector3(x, 0f, 6f))).ToArray();
+                foreach (Unit b in boxers) b.data.health = b.data.maxHealth = 1000f;
+                Engine.Run(0.5f);
+                GameHost.StartBattle();
+                float[] was = boxers.Select(b => b.data.health).ToArray();
+                for (float end = Time.time + 15f; Time.time < end && Counter("OckController", "Slams") == slams; )
+                {
+                    was = boxers.Select(b => b.data.health).ToArray();
+                    Engine.Step(1f / 60f);
+                }
+                Assert.Equal(1, Counter("OckController", "Slams") - slams);
+                // The lead arm's slam lands on the held victim in that step.
+                slammed = boxers.Where((b, i) => was[i] - b.data.health >= Static<float>(rules, "SlamDamage")).Any();
+                foreach (Unit b in boxers) b.data.healthHandler.Die(null);
+            }
+            finally { bind.Invoke(null, new object[] { PluginConfig() }); }
+            Assert.True(slammed);
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
         // ---- helpers
 
         static Type Type(string name) { return Goblin.GetType("MarvelPrototype.GreenGoblin." + name, true); }
