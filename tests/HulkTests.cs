@@ -191,5 +191,29 @@ namespace Tests
             Assert.Equal(2.15f, Growth(2.55f), 3);
             Assert.Equal(2.15f, Growth(4f), 3);
         }
+
+        [Fact]
+        public void The001HulksGrabCatchesBoxersAndThrowsThem()
+        {
+            bool caught = false, thrown = false;
+            // Whether his hand closes on a Boxer before the 1 s catch window ends depends on the fight's draws, so he gets up
+            // to four battles.
+            for (int i = 0; i < 4 && !thrown; i++)
+            {
+                Component core = null;
+                Battle(10f, new[] { "Boxer", "Boxer", "Boxer" }, banner =>
+                {
+                    Component rework = Host.Part(banner, "HulkRework");
+                    Set(rework, "Stage", Enum.Parse(rework.GetType().GetNestedType("Phase"), "Failed"));
+                    core = Host.Part(banner, "HulkController");
+                }, banner =>
+                {
+                    caught |= Get(Get(core, "Clock"), "State").ToString() == "HulkThrow";
+                    thrown |= UnityEngine.Object.FindObjectsOfType<Unit>().Any(u => u.Team == Team.Blue && Host.Part(u, "HulkThrownUnit"));
+                });
+            }
+            Assert.True(caught);
+            Assert.True(thrown);
+        }
     }
 }
