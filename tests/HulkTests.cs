@@ -215,5 +215,29 @@ namespace Tests
             Assert.True(caught);
             Assert.True(thrown);
         }
+
+        [Fact]
+        public void AKnockedDownFormGetsUpAndFightsOn()
+        {
+            // A heavy blow as the form stands: its pelvis part is flung sideways faster than the knockdown impulse (26 m/s);
+            // the fall, the get-up and the return to the fight are the form's own.
+            int knockdowns = Counter("Knockdowns"), getUps = Counter("GetUps");
+            Component brute = null;
+            bool hit = false;
+            var acts = new List<string>();
+            Battle(8f, new[] { "Boxer", "Boxer", "Boxer" }, banner => { }, hulk =>
+            {
+                brute = brute ?? Host.Part(hulk, "HulkBrute");
+                Rigidbody pelvis = brute == null ? null : (Rigidbody)Get(brute, "Body").GetType().GetProperty("Pelvis", Any).GetValue(Get(brute, "Body"));
+                if (!hit && pelvis && !pelvis.isKinematic) { hit = true; pelvis.velocity = Vector3.right * 30f; }
+                string act = brute == null ? null : Get(brute, "Act").ToString();
+                if (act != null && acts.LastOrDefault() != act) acts.Add(act);
+            });
+            Assert.True(Counter("Knockdowns") > knockdowns);
+            Assert.True(Counter("GetUps") > getUps);
+            int down = acts.IndexOf("Knocked");
+            Assert.Equal(new[] { "Knocked", "GettingUp", "Idle" }, acts.Skip(down).Take(3));
+            Assert.Contains(acts.Skip(down + 3), a => a != "Idle" && a != "Approach");
+        }
     }
 }
