@@ -232,6 +232,60 @@ namespace Tests
             Assert.Equal(7, Field(clock, "Owner"));
         }
 
+        // Boxers around Thor make him slam a held weapon into the ground (LightningAoE): the weapon's touch on the floor
+        // fires the lightning burst, which strikes every boxer in the same step.
+        [Fact]
+        public void ThorSlamsAHeldWeaponIntoTheGroundAndTheBurstHitsTheBoxersAroundHim()
+        {
+            GameHost.EnterBattleMap();
+            Unit thor = GameHost.Place("Thor", Team.Red, Vector3.zero);
+            var boxers = Enumerable.Range(0, 4).Select(i => GameHost.Place("Boxer", Team.Blue, Quaternion.Euler(0f, i * 90f, 0f) * Vector3.forward * 2.5f)).ToList();
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Component controller = Host.Part(thor, "ThorController");
+            bool slam = false, burst = false;
+            for (int i = 0; i < 240 && !burst; i++)
+            {
+                float[] before = boxers.Select(b => b.data.health).ToArray();
+                bool slamming = slam;
+                Engine.Step(1f / 60f);
+                object action = Field(Field(controller, "Clock"), "Action");
+                // Only the weapon's touch on the ground sets fired during the slam (the boxers dying ends the action).
+                slam = action != null && action.ToString() == "LightningAoE";
+                if (!(slam || slamming && action == null) || !(bool)Field(controller, "fired")) continue;
+                burst = true;
+                Assert.All(Enumerable.Range(0, 4), k => Assert.True(boxers[k].data.health < before[k], "boxer " + k));
+            }
+            Assert.True(burst);
+            Engine.Run(1f);
+            Assert.All(boxers, b => Assert.True(b.dead));
+        }
+
+        // Against a strong enemy (another Thor, 9200 HP) he first charges God of Thunder, then throws the Stormbreaker
+        // heavy, which lands its 2600 with the god's 1.3 power.
+        [Fact]
+        public void ThorChargesGodOfThunderAndHisHeavyStormbreakerThrowLandsWithItsPower()
+        {
+            var units = Example.Program.Place(new[] { "Thor" }, new[] { "Thor" });
+            Component red = Host.Part(units[0], "ThorController");
+            var seen = new HashSet<string>();
+            float heaviest = 0f;
+            for (int i = 0; i < 60 * 4 && heaviest < 3000f; i++)
+            {
+                float before = units[1].data.health;
+                Engine.Step(1f / 60f);
+                object action = Field(Field(red, "Clock"), "Action");
+                if (action != null) seen.Add(action.ToString());
+                heaviest = Math.Max(heaviest, before - units[1].data.health);
+            }
+            Assert.Contains("GodOfThunder", seen);
+            Assert.Contains("StormbreakerHeavy", seen);
+            Assert.True((float)Field(Field(red, "Clock"), "GodUntil") > Time.time);
+            Assert.Equal(2600f * 1.3f, heaviest, 1);
+            foreach (Unit u in units) u.data.healthHandler.TakeDamage(100000f, Vector3.zero, null, DamageType.Default);
+            Engine.Run(1f);
+        }
+
         static Type Type(string name) { return Plugin.GetTypes().Single(t => t.Name == name); }
         static object Field(object on, string name) { return on.GetType().GetField(name, Any).GetValue(on); }
         static object Call(object on, string name, params object[] args) { return on.GetType().GetMethod(name, Any).Invoke(on, args); }
