@@ -163,5 +163,34 @@ namespace Tests
             }
             throw new MissingMemberException(on.GetType().Name, name);
         }
+
+        // An enemy Hulk makes Tony call his own Hulkbuster, and the Buster's punch lands its 1450 on the Hulk.
+        [Fact]
+        public void AnEnemyHulkMakesTonyCallHisHulkbusterWhosePunchLands()
+        {
+            GameHost.EnterBattleMap();
+            Unit tony = GameHost.Place("Tony Stark / Iron Man", Team.Red, new Vector3(0f, 0f, -6f));
+            Unit banner = GameHost.Place("Bruce Banner / Hulk", Team.Blue, new Vector3(0f, 0f, 6f));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Engine.Step(1f / 60f);
+            banner.data.healthHandler.TakeDamage(1000f, Vector3.forward, tony);       // the first fatal hit turns Banner into the Hulk
+            Component iron = Host.Part(tony, "IronManController");
+            object weapons = Get(iron, "Weapons");
+            bool punch = false;
+            var moves = new List<string>();
+            for (int i = 0; i < 60 * 16 && !punch; i++)
+            {
+                float before = banner.data.health;
+                Engine.Step(1f / 60f);
+                object action = Get(Get(iron, "Clock"), "Action");
+                if (action != null && moves.LastOrDefault() != action.ToString()) moves.Add(action.ToString());
+                punch = Math.Abs(before - banner.data.health - 1450f) < 1f && Get(weapons, "move").ToString() == "BusterPunch";
+            }
+            Assert.Equal("Hulkbuster", Get(Get(iron, "Clock"), "Form").ToString());
+            Assert.True(punch, string.Join(",", moves));
+            foreach (Unit u in new[] { banner, tony }) u.data.healthHandler.TakeDamage(100000f, Vector3.zero, null);
+            Run(1f);
+        }
     }
 }
