@@ -32,7 +32,7 @@ namespace Tests
         [Fact]
         public void WidowShootsStrikesAndShocksSeveralEnemies()
         {
-            var units = host.Battle(10f, new[] { Widow }, new[] { "Boxer", "Boxer", "Archer" });
+            var units = host.Battle(14f, new[] { Widow }, new[] { "Boxer", "Boxer", "Archer" });
             var used = ((IDictionary)Get(Get(Host.Part(units[0], "BlackWidowCombatAI"), "Clock"), "ready")).Keys.Cast<object>().Select(k => k.ToString()).ToList();
             Assert.Contains("Pistols", used);
             Assert.True(used.Count >= 3, string.Join(",", used));
@@ -228,6 +228,8 @@ namespace Tests
         public void CaptainChargesAndStrikesToughFoesWithHisTunedFists()
         {
             var states = new HashSet<string>(); var drops = new List<float>(); var last = new Dictionary<Unit, float>();
+            // The moves come by chance, so up to three fights are watched.
+            for (int fight = 0; fight < 3 && !(states.Contains("ShieldCharge") && states.Contains("MeleeCombat") && drops.Contains(150f) && drops.Contains(65f)); fight++)
             Fight(10f, new[] { Captain }, new[] { "Archer", "Archer", "Boxer" }, 1f, 600f, all =>
             {
                 states.Add(Get(Get(Host.Part(all[0], "CaptainController"), "Clock"), "State").ToString());

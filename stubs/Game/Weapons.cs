@@ -70,6 +70,7 @@ public class RangeWeapon : Weapon
         var hit = arrow.AddComponent<ProjectileHit>();
         hit.damage = projectileDamage * owner.unitBlueprint.damageMultiplier;
         hit.teamHolder = arrow.GetComponent<TeamHolder>();
+        hit.ownUnit = owner;
         hit.iceAmount = iceAmount;
         arrow.AddComponent<MoveTransform>().velocity = aim.normalized * projectileSpeed;
     }
@@ -141,6 +142,7 @@ public class ProjectileHit : MonoBehaviour
     public bool IsManagedByPool;
     public Action ReleaseSelf;
     public TeamHolder teamHolder;
+    public Unit ownUnit;
     public float iceAmount;
 
     // The projectile touches a collider (its mover tells it before the hit is dealt); scripts may take it over here.
