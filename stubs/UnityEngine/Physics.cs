@@ -25,6 +25,7 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         internal Vector3 linear, angular, reach, reachVelocity;
+        internal bool pushed;
         internal float reachLimit = -1f;
         float massValue = 1f;
         public Rigidbody() { Physics.Bodies.Add(this); }
@@ -64,7 +65,7 @@ namespace UnityEngine
             Rigidbody root = Physics.Root(this);
             // A force or impulse on the free root moves its assembly as one too, so equal and opposite forces inside it cancel.
             if (root == this) linear += mode == ForceMode.Force || mode == ForceMode.Impulse ? dv * (mass / Physics.AssemblyMass(this)) : dv;
-            else if (root != null && !root.isKinematic) { root.linear += dv * (mass / Physics.AssemblyMass(root)); reachVelocity += dv; }
+            else if (root != null && !root.isKinematic) { root.linear += dv * (mass / Physics.AssemblyMass(root)); reachVelocity += dv; pushed = true; }
         }
         public void AddTorque(Vector3 torque) { AddTorque(torque, ForceMode.Force); }
         public void AddTorque(Vector3 torque, ForceMode mode)
@@ -431,12 +432,18 @@ namespace UnityEngine
             Transform t = b.transform;
             Vector3 was = t.position;
             t.rotation = other.rotation * j.relativeRotation;
-            // The reach springs back to the held pose and stays within the body's distance from its root.
-            float dt = Time.fixedDeltaTime;
-            if (b.reachLimit < 0f) b.reachLimit = (b.position - Root(b).position).magnitude;
-            b.reachVelocity -= (b.reach * 40f + b.reachVelocity * 12f) * dt;
+            // The reach stays within the length of the body's chain of joints to its root (grown with the rig's scale); a
+            // body that a muscle pushes this step goes where it is pushed, otherwise the joint pulls it back.
+            float dt = Time.fixedDeltaTime, scale = Mathf.Max(Mathf.Abs(Root(b).transform.lossyScale.x), 1e-4f);
+            if (b.reachLimit < 0f)
+            {
+                b.reachLimit = 0f;
+                for (Rigidbody x = b; x != Root(b) && Holder(x) != null; x = Holder(x).connectedBody) b.reachLimit += (x.position - Holder(x).connectedBody.position).magnitude / scale;
+            }
+            b.reachVelocity -= (b.reach * (b.pushed ? 0f : 40f) + b.reachVelocity * 12f) * dt;
+            b.pushed = false;
             b.reach += b.reachVelocity * dt;
-            if (b.reach.magnitude > b.reachLimit) { b.reach = b.reach.normalized * b.reachLimit; b.reachVelocity -= b.reach.normalized * Mathf.Max(Vector3.Dot(b.reachVelocity, b.reach.normalized), 0f); }
+            if (b.reach.magnitude > b.reachLimit * scale) { b.reach = b.reach.normalized * b.reachLimit * scale; b.reachVelocity -= b.reach.normalized * Mathf.Max(Vector3.Dot(b.reachVelocity, b.reach.normalized), 0f); }
             t.position = j.TargetPosition(b) + b.reach;
             // A body carried by a kinematic one moves as it is carried.
             b.linear = (other.isKinematic ? (t.position - was) / dt : other.GetPointVelocity(t.position)) + b.reachVelocity;
@@ -462,7 +469,8 @@ namespace UnityEngine
                 if (pair.Value >= 0f) continue;
                 Rigidbody root = pair.Key;
                 Vector3 lift = new Vector3(0f, -pair.Value, 0f);
-                foreach (Rigidbody b in bodies) if (roots[b] == root) { b.transform.position += lift; if (b.linear.y < 0f) b.linear.y = 0f; }
+                // The ground stops the assembly's fall; a held body keeps the downward swing of its own reach.
+                foreach (Rigidbody b in bodies) if (roots[b] == root) { b.transform.position += lift; if (b.linear.y < 0f) b.linear.y = Mathf.Min(0f, b.reachVelocity.y); }
                 Vector3 flat = new Vector3(root.linear.x, 0f, root.linear.z);
                 float slow = 0.6f * -gravity.y * Time.fixedDeltaTime;
                 Vector3 kept = flat.magnitude <= slow ? Vector3.zero : flat - flat.normalized * slow;
