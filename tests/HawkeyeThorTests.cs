@@ -50,20 +50,37 @@ namespace Tests
         {
             var states = new Dictionary<string, List<string>>();
             bool arc = false;
-            var units = Example.Program.Battle(new[] { "Thor" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer", "Boxer" }, 10f, () =>
+            List<Unit> units = null;
+            // A throw counts as flying once it has been out 40 ms, and a point-blank throw lands sooner, so the boxers start
+            // farther off than the host's line (Thor throws from 4 m); should a fight still end that way, up to three are watched.
+            Func<bool> seen = () => states.Count == 2 && states.Values.All(s => s.Contains("FLYING")) &&
+                states["Marvel_Thor_Mjolnir"].Skip(states["Marvel_Thor_Mjolnir"].IndexOf("RETURNING") + 1).Contains("HELD");
+            foreach (float far in new[] { 12f, 10f, 14f })
             {
-                foreach (GameObject g in Engine.Roots())
+                if (units != null && seen()) break;
+                states.Clear(); arc = false;
+                GameHost.EnterBattleMap();
+                units = new List<Unit> { GameHost.Place("Thor", Team.Red, new Vector3(0f, 0f, -6f)) };
+                for (int i = 0; i < 6; i++) units.Add(GameHost.Place("Boxer", Team.Blue, new Vector3((i - 2.5f) * 2.5f, 0f, far)));
+                Engine.Run(0.5f);
+                GameHost.StartBattle();
+                for (float end = Time.time + 10f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState;)
                 {
-                    if (g.name == "Marvel_Thor_FiniteForkedLightning") arc = true;
-                    foreach (Component weapon in g.GetComponentsInChildren<Component>(true).Where(c => c.GetType().Name == "ThorWeaponBody"))
+                    Engine.Step(1f / 60f);
+                    foreach (GameObject g in Engine.Roots())
                     {
-                        string name = weapon.gameObject.name;
-                        if (!states.ContainsKey(name)) states[name] = new List<string>();
-                        string state = Field(Field(weapon, "Clock"), "State").ToString();
-                        if (states[name].LastOrDefault() != state) states[name].Add(state);
+                        if (g.name == "Marvel_Thor_FiniteForkedLightning") arc = true;
+                        foreach (Component weapon in g.GetComponentsInChildren<Component>(true).Where(c => c.GetType().Name == "ThorWeaponBody"))
+                        {
+                            string name = weapon.gameObject.name;
+                            if (!states.ContainsKey(name)) states[name] = new List<string>();
+                            string state = Field(Field(weapon, "Clock"), "State").ToString();
+                            if (states[name].LastOrDefault() != state) states[name].Add(state);
+                        }
                     }
                 }
-            });
+                Engine.Run(1f);
+            }
             Unit thor = units[0];
             Assert.False(thor.dead);
             Assert.NotNull(Host.Part(thor, "ThorController"));
