@@ -192,5 +192,40 @@ namespace Tests
             foreach (Unit u in new[] { banner, tony }) u.data.healthHandler.TakeDamage(100000f, Vector3.zero, null);
             Run(1f);
         }
+
+        // The Hulkbuster's smash into a crowd grounds: a hand falling onto the floor inside the smash's window bursts there
+        // and ends the smash before its full 1.45 s.
+        [Fact]
+        public void TheHulkbustersSmashIntoACrowdGroundsAndEndsThere()
+        {
+            float grounded = -1f;
+            bool ended = false;
+            // The Buster's choices come from the fight, so up to two are watched.
+            for (int fight = 0; fight < 2 && grounded < 0f; fight++)
+            {
+                GameHost.EnterBattleMap();
+                Unit tony = GameHost.Place("Tony Stark / Iron Man", Team.Red, new Vector3(0f, 0f, -6f));
+                Unit banner = GameHost.Place("Bruce Banner / Hulk", Team.Blue, new Vector3(0f, 0f, 6f));
+                Unit[] boxers = Enumerable.Range(0, 5).Select(i => GameHost.Place("Boxer", Team.Blue, new Vector3((i - 2) * 1.2f, 0f, 2f))).ToArray();
+                foreach (Unit b in boxers) b.data.health = b.data.maxHealth = 20000f;   // the crowd outlasts the suit's fight
+                Engine.Run(0.5f);
+                GameHost.StartBattle();
+                Engine.Step(1f / 60f);
+                banner.data.healthHandler.TakeDamage(1000f, Vector3.forward, tony);      // an enemy Hulk brings the Buster
+                object weapons = Get(Host.Part(tony, "IronManController"), "Weapons");
+                for (int i = 0; i < 60 * 16 && grounded < 0f; i++)
+                {
+                    Engine.Step(1f / 60f);
+                    if (Get(weapons, "move").ToString() != "BusterSmash" || !(bool)Get(weapons, "groundHit")) continue;
+                    grounded = Time.time - (float)Get(weapons, "start");
+                    Engine.Step(1f / 60f);
+                    ended = !(bool)Get(weapons, "running") || Get(weapons, "move").ToString() != "BusterSmash";
+                }
+                foreach (Unit u in boxers.Concat(new[] { banner, tony })) u.data.healthHandler.TakeDamage(100000f, Vector3.zero, null);
+                Run(1f);
+            }
+            Assert.InRange(grounded, 0.4f, 1.4f);
+            Assert.True(ended);
+        }
     }
 }
