@@ -25,10 +25,10 @@ namespace Tests
         static int Counter(string field) { return (int)Get(T("MarvelPrototype.GreenGoblin.HulkBrute"), field); }
 
         // The host's battle, with a hook before the start and on every frame, for the paths a plain battle cannot reach.
-        static List<Unit> Battle(float seconds, string[] blue, Action<Unit> before, Action<Unit> frame)
+        static List<Unit> Battle(float seconds, string[] blue, Action<Unit> before, Action<Unit> frame, float bannerZ = -6f)
         {
             GameHost.EnterBattleMap();
-            var units = new List<Unit> { GameHost.Place(Banner, Team.Red, new Vector3(0f, 0f, -6f)) };
+            var units = new List<Unit> { GameHost.Place(Banner, Team.Red, new Vector3(0f, 0f, bannerZ)) };
             for (int i = 0; i < blue.Length; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Length - 1) * 0.5f) * 2.5f, 0f, 6f)));
             Engine.Run(1f);
             before(units[0]);
@@ -196,11 +196,14 @@ namespace Tests
         public void The001HulksGrabCatchesBoxersAndThrowsThem()
         {
             bool caught = false, thrown = false;
-            // Whether his hand closes on a Boxer before the 1 s catch window ends depends on the fight's draws, so he gets up
-            // to four battles.
+            // Banner is struck down on the first frame, 8 m from the Boxers, so the morph ends as they arrive: standing at
+            // full height among them, their punches (pushes from fist to pelvis) would throw him upward, and a grab begun in
+            // the air misses. His hand reaches a Boxer when he is low, as after a smash; whether the 1 s catch window is met
+            // still depends on the fight's draws, so he gets up to four battles.
             for (int i = 0; i < 4 && !thrown; i++)
             {
                 Component core = null;
+                bool struck = false;
                 Battle(10f, new[] { "Boxer", "Boxer", "Boxer" }, banner =>
                 {
                     Component rework = Host.Part(banner, "HulkRework");
@@ -208,9 +211,10 @@ namespace Tests
                     core = Host.Part(banner, "HulkController");
                 }, banner =>
                 {
+                    if (!struck) { struck = true; banner.data.healthHandler.TakeDamage(banner.data.health + 1f, Vector3.back, null, DamageType.Default); }
                     caught |= Get(Get(core, "Clock"), "State").ToString() == "HulkThrow";
                     thrown |= UnityEngine.Object.FindObjectsOfType<Unit>().Any(u => u.Team == Team.Blue && Host.Part(u, "HulkThrownUnit"));
-                });
+                }, -2f);
             }
             Assert.True(caught);
             Assert.True(thrown);
