@@ -266,5 +266,25 @@ namespace Tests
             Assert.True(released);
             Assert.Contains(48f, drops);                                                      // the bite-grapple's slam on the floor
         }
+
+        [Fact]
+        public void WidowLeapsAtAChargingFoeAndGripsItsHeadBetweenHerFeet()
+        {
+            // The shoulder takedown leaps at a light foe that runs in faster than 3; Boxers a little quicker than their pace
+            // charge at about 3.25. The leap comes by chance, so up to three fights are watched.
+            bool leapt = false, gripped = false;
+            for (int fight = 0; fight < 3 && !gripped; fight++)
+            Fight(8f, new[] { Widow }, fight == 1 ? new[] { "Boxer", "Boxer" } : new[] { "Boxer" }, 1f, 1500f, all =>
+            {
+                foreach (Unit u in all.Skip(1)) u.data.movementSpeed = fight == 2 ? 1.5f : 1.25f;
+                foreach (MonoBehaviour m in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(m => m.GetType().Name == "WidowTakedown" && Get(m, "move").ToString() == "Takedown"))
+                {
+                    leapt = true;
+                    gripped |= (bool)Get(m, "gripped");                                       // her right foot came within 0.45 of the head
+                }
+            }, null, fight == 1 ? 9f : 6f);
+            Assert.True(leapt);
+            Assert.True(gripped);
+        }
     }
 }
