@@ -399,5 +399,36 @@ namespace Tests
         {
             return UnityEngine.Object.FindObjectsOfType(T("MaestroOwnedUnit")).Cast<Component>().FirstOrDefault(c => Get(c, "Kind").ToString() == troop);
         }
+
+        [Fact]
+        public void MaestroOnFootAmongBoxersSmashesTheGroundAndClapsThunder()
+        {
+            // The smash lands when a hand reaches the ground, the clap when the hands meet; each lands in only part of its
+            // tries, so up to four fights are watched.
+            var landed = new HashSet<string>();
+            for (int fight = 0; fight < 4 && landed.Count < 2; fight++)
+            {
+                Component boss = null;
+                string last = null;
+                float mountTime = -1f;
+                bool ministerKilled = false, dogKilled = false;
+                Fight(new[] { "Maestro / Raid Boss" }, Enumerable.Repeat("Boxer", 12).ToArray(), 20f, t =>
+                {
+                    if (boss == null) { boss = UnityEngine.Object.FindObjectsOfType(T("MaestroController")).Cast<Component>().Single(); Toughen(3000f); }
+                    string phase = Get(Get(boss, "Phases"), "Phase").ToString();
+                    if (!ministerKilled && t > .5f) { ministerKilled = true; Owned("Minister").GetComponent<HealthHandler>().TakeDamage(5000f, Vector3.forward); }
+                    if (phase == "WarDogRider" && mountTime < 0f) mountTime = t;
+                    if (!dogKilled && mountTime >= 0f && t > mountTime + .3f) { dogKilled = true; Owned("GiantWarDog").GetComponent<HealthHandler>().TakeDamage(50000f, Vector3.forward); }
+                    if (phase != "PersonalCombat") return;
+                    object combat = Get(boss, "Combat"), attacks = Get(boss, "Attacks");
+                    if ((bool)Get(combat, "Active")) last = Get(combat, "Move").ToString();
+                    // The attack's flags stay set after it ends, until the next move begins.
+                    if (last == "GroundSmash" && (bool)Get(attacks, "groundHit")) landed.Add(last);
+                    if (last == "ThunderClap" && (bool)Get(attacks, "fired")) landed.Add(last);
+                });
+            }
+            Assert.Contains("GroundSmash", landed);
+            Assert.Contains("ThunderClap", landed);
+        }
     }
 }
