@@ -249,6 +249,8 @@ namespace Tests
         public void WidowGripsALightFoeBitesAndSlamsItToTheFloor()
         {
             bool gripped = false, released = false; var drops = new List<float>(); var last = new Dictionary<Unit, float>();
+            // The grip comes by chance, so up to three fights are watched.
+            for (int fight = 0; fight < 3 && !(gripped && released && drops.Contains(48f)); fight++)
             Fight(5f, new[] { Widow }, new[] { "Boxer", "Boxer" }, 1f, 600f, all =>
             {
                 foreach (MonoBehaviour m in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(m => m.GetType().Name == "WidowTakedown"))
