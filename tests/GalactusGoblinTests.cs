@@ -176,98 +176,48 @@ namespace Tests
         [Fact]
         public void GalactusSweepsTheCrowdBeforeHimWithHisHandAlongTheGround()
         {
-            StagedRig(() =>
-            {
-                GameHost.EnterBattleMap();
-                Unit galactus = GameHost.Place("Galactus / Devourer of Worlds", Team.Red, new Vector3(0f, 0f, -6f));
-                var crowd = Enumerable.Range(0, 5).Select(i => GameHost.Place("Boxer", Team.Blue, new Vector3((i - 2) * 2.5f, 0f, 6f))).ToArray();
-                Engine.Run(0.5f);
-                GameHost.StartBattle();
-                Component c = Host.Part(galactus, "GalactusController");
-                Func<string> move = () => Get(c, "Move").ToString();
-                for (float end = Time.time + 4f; Time.time < end && move() != "Sweep"; ) Engine.Step(1f / 60f);
-                Assert.Equal("Sweep", move());
-                int hits = (int)Get(c, "Hits");
-                for (float end = Time.time + 5f; Time.time < end && move() == "Sweep"; ) Engine.Step(1f / 60f);
-                Assert.Equal(1, (int)Get(c, "Sweeps"));
-                Assert.Equal(0, (int)Get(c, "Stomps"));
-                Assert.True((int)Get(c, "Hits") - hits >= 4);
-                Assert.True(crowd.Count(u => u.dead) >= 4);
-            });
+            GameHost.EnterBattleMap();
+            Unit galactus = GameHost.Place("Galactus / Devourer of Worlds", Team.Red, new Vector3(0f, 0f, -6f));
+            var crowd = Enumerable.Range(0, 5).Select(i => GameHost.Place("Boxer", Team.Blue, new Vector3((i - 2) * 2.5f, 0f, 6f))).ToArray();
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Component c = Host.Part(galactus, "GalactusController");
+            Func<string> move = () => Get(c, "Move").ToString();
+            for (float end = Time.time + 4f; Time.time < end && move() != "Sweep"; ) Engine.Step(1f / 60f);
+            Assert.Equal("Sweep", move());
+            int hits = (int)Get(c, "Hits");
+            for (float end = Time.time + 5f; Time.time < end && move() == "Sweep"; ) Engine.Step(1f / 60f);
+            Assert.Equal(1, (int)Get(c, "Sweeps"));
+            Assert.Equal(0, (int)Get(c, "Stomps"));
+            Assert.True((int)Get(c, "Hits") - hits >= 4);
+            Assert.True(crowd.Count(u => u.dead) >= 4);
         }
 
         [Fact]
         public void GalactusGrabsAHeavyFoeLiftsItToHisChestAndThrowsIt()
         {
-            StagedRig(() =>
+            GameHost.EnterBattleMap();
+            Unit galactus = GameHost.Place("Galactus / Devourer of Worlds", Team.Red, new Vector3(0f, 0f, -6f));
+            Unit foe = GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 7f));
+            foreach (Rigidbody b in foe.GetComponentsInChildren<Rigidbody>()) b.mass *= 80f;   // a heavy foe is held only briefly
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Component c = Host.Part(galactus, "GalactusController");
+            Type held = T("MarvelPrototype.GalactusGrabbed");
+            bool gripped = false;
+            float top = 0f;
+            for (float end = Time.time + 10f; Time.time < end && (int)Get(c, "Throws") == 0; Engine.Step(1f / 60f))
             {
-                GameHost.EnterBattleMap();
-                Unit galactus = GameHost.Place("Galactus / Devourer of Worlds", Team.Red, new Vector3(0f, 0f, -6f));
-                Unit foe = GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 7f));
-                foreach (Rigidbody b in foe.GetComponentsInChildren<Rigidbody>()) b.mass *= 80f;   // a heavy foe is held only briefly
-                Engine.Run(0.5f);
-                GameHost.StartBattle();
-                Component c = Host.Part(galactus, "GalactusController");
-                Type held = T("MarvelPrototype.GalactusGrabbed");
-                bool gripped = false;
-                float top = 0f;
-                for (float end = Time.time + 10f; Time.time < end && (int)Get(c, "Throws") == 0; Engine.Step(1f / 60f))
-                {
-                    gripped |= foe.GetComponent(held);
-                    top = Mathf.Max(top, foe.data.mainRig.position.y);
-                }
-                Assert.Equal(1, (int)Get(c, "Grabs"));
-                Assert.True(gripped);
-                Assert.True(top > 0.5f * (float)Get(Host.Part(galactus, "GalactusBody"), "S") * 1.7f);   // up past half his height
-                Assert.Equal(1, (int)Get(c, "Throws"));
-                Engine.Step(1f / 60f);
-                Assert.Null(foe.GetComponent(held));
-                Assert.True(foe.dead);   // the throw's blow
-            });
-        }
-
-        // The placeholder rig has every bone at one point, so no hand can reach anything. Until `body` ends, Galactus is
-        // built from a plain standing skeleton instead (hips, spine, legs and arms of a 1.7-unit figure), held in memory.
-        static void StagedRig(Action body)
-        {
-            Type assets = T("MarvelPrototype.GalactusAssets");
-            Call(assets, "Ensure");
-            string[] names = (string[])Get(assets, "BoneNames");
-            int[] parents = (int[])Get(assets, "Parents");
-            Vector3[] rest = (Vector3[])Get(assets, "RestPos"), hips = (Vector3[])Get(Get(assets, "Walk"), "Hips");
-            int[] oldParents = (int[])parents.Clone();
-            Vector3[] oldRest = (Vector3[])rest.Clone(), oldHips = (Vector3[])hips.Clone();
-            Action<string, string, Vector3> bone = (name, parent, at) =>
-            {
-                int i = Array.IndexOf(names, "mixamorig:" + name);
-                parents[i] = parent == null ? -1 : Array.IndexOf(names, "mixamorig:" + parent);
-                rest[i] = at;
-            };
-            bone("Hips", null, new Vector3(0f, 0.95f, 0f));
-            bone("Spine", "Hips", new Vector3(0f, 0.1f, 0f));
-            bone("Spine1", "Spine", new Vector3(0f, 0.12f, 0f));
-            bone("Spine2", "Spine1", new Vector3(0f, 0.12f, 0f));
-            bone("Neck", "Spine2", new Vector3(0f, 0.16f, 0f));
-            bone("Head", "Neck", new Vector3(0f, 0.1f, 0f));
-            foreach (string side in new[] { "Left", "Right" })
-            {
-                float x = side == "Left" ? -1f : 1f;
-                bone(side + "UpLeg", "Hips", new Vector3(0.1f * x, -0.05f, 0f));
-                bone(side + "Leg", side + "UpLeg", new Vector3(0f, -0.42f, 0f));
-                bone(side + "Foot", side + "Leg", new Vector3(0f, -0.4f, 0f));
-                bone(side + "ToeBase", side + "Foot", new Vector3(0f, -0.06f, 0.12f));
-                bone(side + "Arm", "Spine2", new Vector3(0.18f * x, 0.12f, 0f));
-                bone(side + "ForeArm", side + "Arm", new Vector3(0.28f * x, 0f, 0f));
-                bone(side + "Hand", side + "ForeArm", new Vector3(0.26f * x, 0f, 0f));
+                gripped |= foe.GetComponent(held);
+                top = Mathf.Max(top, foe.data.mainRig.position.y);
             }
-            for (int i = 0; i < hips.Length; i++) hips[i] = rest[Array.IndexOf(names, "mixamorig:Hips")];
-            try { body(); }
-            finally
-            {
-                oldParents.CopyTo(parents, 0);
-                oldRest.CopyTo(rest, 0);
-                oldHips.CopyTo(hips, 0);
-            }
+            Assert.Equal(1, (int)Get(c, "Grabs"));
+            Assert.True(gripped);
+            Assert.True(top > 0.5f * (float)Get(Host.Part(galactus, "GalactusBody"), "S") * 1.7f);   // up past half his height
+            Assert.Equal(1, (int)Get(c, "Throws"));
+            Engine.Step(1f / 60f);
+            Assert.Null(foe.GetComponent(held));
+            Assert.True(foe.dead);   // the throw's blow
         }
     }
 }
