@@ -42,7 +42,7 @@ namespace Tests
         [Fact]
         public void BannersLethalHitIsTakenOverByTheReworkedHulkWhoSmashesTheBoxers()
         {
-            int start = host.Log.ToString().Length, waves = Counter("Waves");
+            int start = host.Log.ToString().Length, hits = Counter("Hits");
             List<Unit> units = host.Battle(12f, new[] { Banner }, new[] { "Boxer", "Boxer", "Boxer" });
             string log = host.Log.ToString().Substring(start);
             Unit hulk = units[0];
@@ -53,7 +53,7 @@ namespace Tests
             Assert.NotNull(Host.Part(hulk, "HulkBody"));
             Assert.NotNull(Host.Part(hulk, "HulkBrute"));
             Assert.All(units.Skip(1), u => Assert.True(u.dead));
-            Assert.True(Counter("Waves") > waves);
+            Assert.True(Counter("Hits") > hits);
             Assert.Contains("Banner first lethal hit prevented; transformation starts", log);
             Assert.Contains("Banner -> Hulk: transformation taken over", log);
             Assert.Contains("Hulk formed: new model, active ragdoll, HP 16000", log);
@@ -218,6 +218,17 @@ namespace Tests
             }
             Assert.True(caught);
             Assert.True(thrown);
+        }
+
+        [Fact]
+        public void TheReworkedHulkGrabsAFoeAndThrowsIt()
+        {
+            int grabs = Counter("Grabs"), throws = Counter("Throws");
+            // The grab is one choice among several, so up to three fights are watched.
+            for (int fight = 0; fight < 3 && Counter("Throws") == throws; fight++)
+                host.Battle(20f, new[] { Banner }, new[] { "Archer", "Archer", "Archer" });
+            Assert.True(Counter("Grabs") > grabs);
+            Assert.True(Counter("Throws") > throws);
         }
 
         [Fact]

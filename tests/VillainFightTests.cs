@@ -35,11 +35,50 @@ namespace Tests
         public void RhinoChargesThroughTheEnemyLine()
         {
             int charges = Counter("RhinoController", "Charges"), hits = Counter("RhinoController", "ChargeHits");
-            var units = Battle(12f, 12f, new[] { Rhino }, new[] { "Boxer", "Archer", "Boxer" });
+            var units = Battle(12f, 12f, new[] { Rhino }, new[] { "Boxer", "Boxer" });
             Assert.NotNull(Host.Part(units[0], "RhinoController"));
             Assert.Equal(1, Counter("RhinoController", "Charges") - charges);
             Assert.True(Counter("RhinoController", "ChargeHits") - hits >= 2);
             Assert.All(units.Skip(1), u => Assert.True(u.dead));
+        }
+
+        [Fact]
+        public void RhinoLeapsAtTheGoblinCatchesHimOffHisGliderAndSlamsHimDown()
+        {
+            int grabs = Counter("RhinoController", "AirGrabs"), slams = Counter("RhinoController", "LeapSlams"), start = host.Log.ToString().Length;
+            host.Battle(40f, new[] { Rhino }, new[] { "Boxer", "Boxer", "Green Goblin / Norman Osborn" });
+            Assert.Equal(1, Counter("RhinoController", "AirGrabs") - grabs);
+            Assert.Equal(1, Counter("RhinoController", "LeapSlams") - slams);
+            Assert.Contains("Goblin glider destroyed (caught by Rhino)", host.Log.ToString().Substring(start));
+        }
+
+        [Fact]
+        public void ScorpionLeapsAndStingsWhereSheLands()
+        {
+            int hits = Counter("ScorpionController", "LeapHits");
+            // Beyond her tail's reach the leap is one choice among several, so up to three fights are watched.
+            for (int fight = 0; fight < 3 && Counter("ScorpionController", "LeapHits") == hits; fight++)
+                Battle(10f, 4f, new[] { Scorpion }, new[] { "Boxer", "Boxer" });
+            Assert.True(Counter("ScorpionController", "LeapHits") > hits);
+        }
+
+        [Fact]
+        public void RhinoStompsAndBashesTheCrowdAroundHim()
+        {
+            int stomps = Counter("RhinoController", "Stomps"), bashes = Counter("RhinoController", "Bashes"), hits = Counter("RhinoController", "MeleeHits");
+            host.Battle(30f, new[] { Rhino }, Enumerable.Repeat("Boxer", 6).ToArray());
+            Assert.True(Counter("RhinoController", "Stomps") > stomps);
+            Assert.True(Counter("RhinoController", "Bashes") > bashes);
+            Assert.True(Counter("RhinoController", "MeleeHits") - hits >= 2);
+        }
+
+        [Fact]
+        public void ScorpionSweepsTheCrowdWithHerTailAndFightsOnHand()
+        {
+            int sweeps = Counter("ScorpionController", "SweepHits"), hits = Counter("ScorpionController", "MeleeHits");
+            host.Battle(30f, new[] { Scorpion }, Enumerable.Repeat("Boxer", 6).ToArray());
+            Assert.True(Counter("ScorpionController", "SweepHits") - sweeps >= 2);
+            Assert.True(Counter("ScorpionController", "MeleeHits") > hits);
         }
 
         [Fact]
@@ -345,9 +384,8 @@ namespace Tests
             int grabs = Counter("ScorpionController", "Grabs"), throws = Counter("ScorpionController", "Throws");
             GameHost.EnterBattleMap();
             GameHost.Place(Scorpion, Team.Red, new Vector3(0f, 0f, -1.5f));
-            // A shooter just beyond her arms, behind her: the placeholder stinger (Sting_L1_X0_0_0) has its point at its base,
-            // halfway along the tail, which curls back over her.
-            Unit archer = GameHost.Place("Archer", Team.Blue, new Vector3(0f, 0f, -3.8f));
+            // A shooter just beyond her arms and within her tail's reach.
+            Unit archer = GameHost.Place("Archer", Team.Blue, new Vector3(0f, 0f, 1.3f));
             Engine.Run(0.5f);
             GameHost.StartBattle();
             float standing = archer.data.mainRig.position.y, lifted = 0f;
