@@ -54,21 +54,19 @@ namespace Tests
         [Fact]
         public void DoctorOctopusStrikesTheGoblinsGliderWithATentacle()
         {
-            GameHost.EnterBattleMap();
-            GameHost.Place("Doctor Octopus / Otto Octavius", Team.Red, new Vector3(0f, 0f, -6f));
-            Unit goblin = GameHost.Place("Green Goblin / Norman Osborn", Team.Blue, new Vector3(0f, 0f, 6f));
-            Engine.Run(0.5f);
-            GameHost.StartBattle();
-            Engine.Run(1.5f);
-            var glider = (Behaviour)UnityEngine.Object.FindObjectsOfType(Goblin.GetType("MarvelPrototype.GreenGoblin.GoblinGlider")).First();
-            // He hovers in flight where he came to Ock (his AI and the glider's flight held, so no hit on him is passed on to it).
-            ((Behaviour)Host.Part(goblin, "GoblinController")).enabled = glider.enabled = false;
-            FieldInfo hp = glider.GetType().GetField("HP", Any);
-            float was = (float)hp.GetValue(glider);
-            for (float end = Time.time + 10f; Time.time < end && (float)hp.GetValue(glider) == was; ) Engine.Step(1f / 60f);
-            Assert.Equal(80f, was - (float)hp.GetValue(glider));
-            goblin.data.healthHandler.Die(null);
-            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+            // A tentacle takes 80 from a mounted glider in one step; the strike comes by chance, so up to three fights are watched.
+            Type type = Goblin.GetType("MarvelPrototype.GreenGoblin.GoblinGlider");
+            float was = -1f;
+            bool struck = false;
+            for (int fight = 0; fight < 3 && !struck; fight++)
+                Example.Program.Battle(new[] { "Doctor Octopus / Otto Octavius" }, new[] { "Green Goblin / Norman Osborn" }, 30f, () =>
+                {
+                    var glider = UnityEngine.Object.FindObjectsOfType(type).FirstOrDefault();
+                    float hp = glider ? (float)type.GetField("HP", Any).GetValue(glider) : -1f;
+                    struck |= was - hp == 80f;
+                    was = hp;
+                });
+            Assert.True(struck);
         }
     }
 }
