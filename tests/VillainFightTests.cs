@@ -84,6 +84,27 @@ namespace Tests
         }
 
         [Fact]
+        public void RhinoStaggersOnlyWhenOverAnEighthOfHisHealthComesWithinHalfASecond()
+        {
+            GameHost.EnterBattleMap();
+            Unit rhino = GameHost.Place(Rhino, Team.Red, new Vector3(0f, 0f, -3f));
+            GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, 3f));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Engine.Run(0.5f);
+            int staggers = Counter("RhinoController", "Staggers");
+            float max = rhino.data.maxHealth;
+            rhino.data.healthHandler.TakeDamage(0.11f * max, Vector3.forward);
+            Engine.Run(0.6f);
+            Assert.Equal(staggers, Counter("RhinoController", "Staggers"));
+            rhino.data.healthHandler.TakeDamage(0.07f * max, Vector3.forward);
+            rhino.data.healthHandler.TakeDamage(0.07f * max, Vector3.forward);
+            Engine.Run(0.1f);
+            Assert.Equal(staggers + 1, Counter("RhinoController", "Staggers"));
+            for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
+        }
+
+        [Fact]
         public void ScorpionPoisonsAndBurnsRhinoUntilHeRagesAndFalls()
         {
             int applied = Counter("ScorpionPoison", "Applied"), acid = Counter("AcidGlob", "Hits"), puddles = Counter("AcidPuddle", "Spawned");
