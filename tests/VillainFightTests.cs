@@ -75,12 +75,15 @@ namespace Tests
         }
 
         [Fact]
-        public void ScorpionSweepsTheCrowdWithHerTailAndFightsOnHand()
+        public void ScorpionSweepsTheCrowdWithHerTailAndFightsHandToHandWhileItCools()
         {
-            int sweeps = Counter("ScorpionController", "SweepHits"), hits = Counter("ScorpionController", "MeleeHits");
-            host.Battle(30f, new[] { Scorpion }, Enumerable.Repeat("Boxer", 6).ToArray());
+            string[] blows = { "Punches", "Heavies", "Kicks", "Combos" };
+            int sweeps = Counter("ScorpionController", "SweepHits"), hand = blows.Sum(b => Counter("ScorpionController", b));
+            // Her hands come only while sting and sweep cool, so the Boxers are sturdy and up to three fights are watched.
+            for (int fight = 0; fight < 3 && blows.Sum(b => Counter("ScorpionController", b)) == hand; fight++)
+                Battle(30f, 2f, new[] { Scorpion }, new[] { "Boxer", "Boxer", "Boxer" }, 1500f);
             Assert.True(Counter("ScorpionController", "SweepHits") - sweeps >= 2);
-            Assert.True(Counter("ScorpionController", "MeleeHits") > hits);
+            Assert.True(blows.Sum(b => Counter("ScorpionController", b)) > hand);
         }
 
         [Fact]
@@ -184,7 +187,7 @@ namespace Tests
             Engine.Run(1f);
             FieldInfo hp = type.GetField("HP", BindingFlags.Instance | BindingFlags.NonPublic);
             float before = (float)hp.GetValue(drone);
-            Vector3 at = drone.transform.position, from = at + new Vector3(0f, 3f, 0f);   // from above, clear of Mysterio
+            Vector3 at = drone.transform.position, from = at + new Vector3(0f, 1f, 0f);   // from just above, clear of Mysterio, before the drone moves off
             var arrow = new GameObject("Arrow");
             arrow.transform.position = from;
             var team = arrow.AddComponent<TeamHolder>();
@@ -554,12 +557,13 @@ namespace Tests
         }
 
         // A battle with the lines placed `apart` metres from the middle (the host places them 6 m out).
-        static List<Unit> Battle(float seconds, float apart, string[] red, string[] blue)
+        static List<Unit> Battle(float seconds, float apart, string[] red, string[] blue, float health = 0f)
         {
             GameHost.EnterBattleMap();
             var units = new List<Unit>();
             for (int i = 0; i < red.Length; i++) units.Add(GameHost.Place(red[i], Team.Red, new Vector3((i - (red.Length - 1) * 0.5f) * 2.5f, 0f, -apart)));
             for (int i = 0; i < blue.Length; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Length - 1) * 0.5f) * 2.5f, 0f, apart)));
+            if (health > 0f) foreach (Unit u in units.Skip(red.Length)) u.data.health = u.data.maxHealth = health;
             Engine.Run(0.5f);
             GameHost.StartBattle();
             for (float end = Time.time + seconds; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
