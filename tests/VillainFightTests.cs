@@ -326,6 +326,25 @@ namespace Tests
         }
 
         [Fact]
+        public void ScorpionSettingsMigrateOldDefaultsOnlyFromAnOldConfigVersion()
+        {
+            Type rules = Type("ScorpionRules");
+            MethodInfo bind = rules.GetMethod("Bind", BindingFlags.Static | BindingFlags.NonPublic);
+            string old = Path.Combine(host.ConfigDir, "scorpion-old.cfg"), current = Path.Combine(host.ConfigDir, "scorpion-current.cfg");
+            File.WriteAllText(old, "[Scorpion]\nConfigVersion = 1\nVenomStingCooldown = 3.2\nHealth = 3000\n");
+            File.WriteAllText(current, "[Scorpion]\nConfigVersion = 2\nVenomStingCooldown = 3.2\n");
+            try
+            {
+                bind.Invoke(null, new object[] { new ConfigFile(old) });
+                Assert.Equal(1.1f, Static<float>(rules, "StingCooldown"));
+                Assert.Equal(3000f, Static<float>(rules, "Health"));   // not an old default: the user's value stays
+                bind.Invoke(null, new object[] { new ConfigFile(current) });
+                Assert.Equal(3.2f, Static<float>(rules, "StingCooldown"));
+            }
+            finally { bind.Invoke(null, new object[] { PluginConfig() }); }
+        }
+
+        [Fact]
         public void ScorpionVenomStacksUpToTheCapAndRenewsRatherThanExtends()
         {
             int applied = Counter("ScorpionPoison", "Applied");
