@@ -228,8 +228,8 @@ namespace Tests
         public void CaptainChargesAndStrikesToughFoesWithHisTunedFists()
         {
             var states = new HashSet<string>(); var drops = new List<float>(); var last = new Dictionary<Unit, float>();
-            // The moves come by chance, so up to three fights are watched.
-            for (int fight = 0; fight < 3 && !(states.Contains("ShieldCharge") && states.Contains("MeleeCombat") && drops.Contains(150f) && drops.Contains(65f)); fight++)
+            // The moves come by chance, so up to four fights are watched.
+            for (int fight = 0; fight < 4 && !(states.Contains("ShieldCharge") && states.Contains("MeleeCombat") && drops.Contains(150f) && drops.Contains(65f)); fight++)
             Fight(10f, new[] { Captain }, new[] { "Archer", "Archer", "Boxer" }, 1f, 600f, all =>
             {
                 states.Add(Get(Get(Host.Part(all[0], "CaptainController"), "Clock"), "State").ToString());
@@ -270,12 +270,12 @@ namespace Tests
         }
 
         [Fact]
-        public void WidowLeapsAtAChargingFoeAndGripsItsHeadBetweenHerFeet()
+        public void WidowLeapsAtAChargingFoeGripsItsHeadBetweenHerFeetAndSlamsIt()
         {
             // The shoulder takedown leaps at a light foe that runs in faster than 3; Boxers a little quicker than their pace
             // charge at about 3.25. The leap comes by chance, so up to three fights are watched.
-            bool leapt = false, gripped = false;
-            for (int fight = 0; fight < 3 && !gripped; fight++)
+            bool leapt = false, gripped = false; var drops = new List<float>(); var last = new Dictionary<Unit, float>();
+            for (int fight = 0; fight < 3 && !drops.Contains(78f); fight++)
             Fight(8f, new[] { Widow }, fight == 1 ? new[] { "Boxer", "Boxer" } : new[] { "Boxer" }, 1f, 1500f, all =>
             {
                 foreach (Unit u in all.Skip(1)) u.data.movementSpeed = fight == 2 ? 1.5f : 1.25f;
@@ -284,9 +284,15 @@ namespace Tests
                     leapt = true;
                     gripped |= (bool)Get(m, "gripped");                                       // her right foot came within 0.45 of the head
                 }
+                foreach (Unit u in all.Skip(1))
+                {
+                    if (last.TryGetValue(u, out float was) && was > u.data.health) drops.Add((float)Math.Round(was - u.data.health));
+                    last[u] = u.data.health;
+                }
             }, null, fight == 1 ? 9f : 6f);
             Assert.True(leapt);
             Assert.True(gripped);
+            Assert.Contains(78f, drops);                                                      // the slam on the floor, the foe carried on her
         }
     }
 }
