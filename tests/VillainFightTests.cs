@@ -79,9 +79,16 @@ namespace Tests
         {
             string[] blows = { "Punches", "Heavies", "Kicks", "Combos" };
             int sweeps = Counter("ScorpionController", "SweepHits"), hand = blows.Sum(b => Counter("ScorpionController", b));
-            // Her hands come only while sting and sweep cool, so the Boxers are sturdy and up to three fights are watched.
-            for (int fight = 0; fight < 3 && blows.Sum(b => Counter("ScorpionController", b)) == hand; fight++)
-                Battle(30f, 2f, new[] { Scorpion }, new[] { "Boxer", "Boxer", "Boxer" }, 1500f);
+            // Her hands come only while sting and sweep cool: the sting is set to its old, slower cooldown (VenomStingCooldown
+            // = 3.2), the Boxers are sturdy and up to three fights are watched.
+            FieldInfo cooldown = Type("ScorpionRules").GetField("StingCooldown", BindingFlags.Static | BindingFlags.NonPublic);
+            cooldown.SetValue(null, 3.2f);
+            try
+            {
+                for (int fight = 0; fight < 3 && blows.Sum(b => Counter("ScorpionController", b)) == hand; fight++)
+                    Battle(30f, 2f, new[] { Scorpion }, new[] { "Boxer", "Boxer", "Boxer" }, 1500f);
+            }
+            finally { cooldown.SetValue(null, 1.1f); }
             Assert.True(Counter("ScorpionController", "SweepHits") - sweeps >= 2);
             Assert.True(blows.Sum(b => Counter("ScorpionController", b)) > hand);
         }
