@@ -448,12 +448,12 @@ namespace UnityEngine
             // A body carried by a kinematic one moves as it is carried.
             b.linear = (other.isKinematic ? (t.position - was) / dt : other.GetPointVelocity(t.position)) + b.reachVelocity;
             b.angular = other.angular;
-            // A rig gripped by one of its limbs (the grip holding the limb over the rig's own joint) moves with that limb.
+            // A rig gripped by one of its limbs moves with that limb, unless it is the heavier.
             foreach (Component c in b.gameObject.components)
                 if (c is Joint k && k != j && !k.destroyed && k.connectedBody && k.connectedBody != b && k.HoldsPosition)
                 {
                     Rigidbody rig = Root(k.connectedBody);
-                    if (rig.isKinematic || rig == Root(b)) continue;
+                    if (rig.isKinematic || rig == Root(b) || AssemblyMass(rig) > AssemblyMass(Root(b))) continue;
                     k.Configure(b);
                     rig.transform.position += t.position - k.TargetPosition(b);
                     rig.linear = b.linear;
