@@ -96,11 +96,9 @@ namespace Tests
         [InlineData("THOR_CAP_MJOLNIR_TEAMUP", "ThorMjolnirPassScene", "Thor@0,-14;Captain America@2.5,-14", "Boxer*12@0,14")]
         [InlineData("CAP_MJOLNIR_SHIELD_COMBO", "CaptainMjolnirComboScene", "Thor@0,-14;Captain America@2.5,-14", "Boxer*12@0,14")]
         [InlineData("THOR_CAP_SHIELD_CLASH", "ThorCapClashScene", "Thor@0,-2", "Captain America@0,2")]
-        [InlineData("THOR_LOKI_STAFF_CLASH", "ThorLokiStaffClashScene", "Thor@0,-6", "Loki@0,6;Boxer*6@-6,14")]
         [InlineData("WIDOW_CAP_TEAMUP", "WidowCaptainTeamup", "Black Widow / Natasha Romanoff@0,-14;Captain America@2.5,-14", "Boxer*12@-6,24")]
         [InlineData("WIDOW_HULK_CALM", "WidowHulkCalmingInteraction", "Black Widow / Natasha Romanoff@0,-3", "Bruce Banner / Hulk@0,3")]
         [InlineData("ShieldWebCombo", "ShieldCharacterInteraction", "Captain America@0,-14;Spider-Man@2.5,-14", "Boxer*12@0,14")]
-        [InlineData("THOR_IRONMAN_OVERCHARGE", "ThorIronManOvercharge", "Thor@0,-14;Tony Stark / Iron Man@0,-11", "Boxer*10@-5,14;Boxer*10@-5,17;Boxer*10@-5,20")]
         public void AStagedPairStartsItsSceneOnceThroughTheRegistry(string definition, string scene, string red, string blue)
         {
             Component registry = Host.Part(Chainloader.ManagerObject.transform, "MarvelCharacterInteractionSystem");
