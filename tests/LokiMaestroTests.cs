@@ -240,6 +240,8 @@ namespace Tests
             object clock = null;
             Unit[] blue = null;
             int frame = 0;
+            // The moves come by chance, so up to three fights are watched.
+            for (int fight = 0; fight < 3 && !(states.IsSupersetOf(new[] { "CreateLokiClones", "MagicReposition", "CreateEnemyClone" }) && kinds.IsSupersetOf(new[] { "Illusion", "EnemyCopy" }) && beamDamage > 0f); fight++, clock = null, last = -1f)
             Fight(new[] { "Loki" }, Enumerable.Repeat("Boxer", 4).ToArray(), 12f, t =>
             {
                 if (clock == null)

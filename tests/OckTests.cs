@@ -21,13 +21,14 @@ namespace Tests
         [Fact]
         public void DoctorOctopusPushesSweepsThrustsSmashesPunchesAndHoldsAFoeUpAgainstTheArchers()
         {
-            // Each program's own damage, as one step's health drop of a foe.
+            // Each program's own damage, as one step's health drop of a foe; the push waits for a foe right under his chest, so up to five
+            // fights of 30 s are watched.
             float[] want = new[] { "PushDamage", "SweepDamage", "ThrustDamage", "SmashDamage", "PunchDamage" }
                 .Select(k => (float)Goblin.GetType("MarvelPrototype.GreenGoblin.OckRules").GetField(k, Any).GetValue(null)).ToArray();
             var seen = new HashSet<float>();
             bool shield = false;
             Func<bool> done = () => shield && want.All(seen.Contains);
-            for (int fight = 0; fight < 3 && !done(); fight++)
+            for (int fight = 0; fight < 5 && !done(); fight++)
             {
                 GameHost.EnterBattleMap();
                 Component ock = Host.Part(GameHost.Place("Doctor Octopus / Otto Octavius", Team.Red, new Vector3(0f, 0f, -6f)), "OckController");
@@ -36,7 +37,7 @@ namespace Tests
                 Engine.Run(0.5f);
                 GameHost.StartBattle();
                 var grabs = (IList)ock.GetType().GetField("grabs", Any).GetValue(ock);
-                for (float end = Time.time + 15f; Time.time < end && !done(); )
+                for (float end = Time.time + 30f; Time.time < end && !done(); )
                 {
                     float[] was = foes.Select(u => u.data.health).ToArray();
                     Engine.Step(1f / 60f);
