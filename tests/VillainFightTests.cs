@@ -81,14 +81,14 @@ namespace Tests
             int sweeps = Counter("ScorpionController", "SweepHits"), hand = blows.Sum(b => Counter("ScorpionController", b));
             // Her hands come only while sting and sweep cool: the sting is set to its old, slower cooldown (VenomStingCooldown
             // = 3.2), the Boxers are sturdy and up to three fights are watched.
-            FieldInfo cooldown = Type("ScorpionRules").GetField("StingCooldown", BindingFlags.Static | BindingFlags.NonPublic);
-            cooldown.SetValue(null, 3.2f);
+            Type rules = Type("ScorpionRules");
             try
             {
+                Bind(rules, "scorpion-slow-sting.cfg", "[Scorpion]\nConfigVersion = 2\nVenomStingCooldown = 3.2\n");
                 for (int fight = 0; fight < 3 && blows.Sum(b => Counter("ScorpionController", b)) == hand; fight++)
                     Battle(30f, 2f, new[] { Scorpion }, new[] { "Boxer", "Boxer", "Boxer" }, 1500f);
             }
-            finally { cooldown.SetValue(null, 1.1f); }
+            finally { Bind(rules); }
             Assert.True(Counter("ScorpionController", "SweepHits") - sweeps >= 2);
             Assert.True(blows.Sum(b => Counter("ScorpionController", b)) > hand);
         }
@@ -295,17 +295,14 @@ namespace Tests
         public void MysterioSettingsKeepADistanceBandAndNeverStartWithMoreDronesThanTheMost()
         {
             Type rules = Type("MysterioRules");
-            MethodInfo bind = rules.GetMethod("Bind", BindingFlags.Static | BindingFlags.NonPublic);
-            string path = Path.Combine(host.ConfigDir, "mysterio-odd.cfg");
-            File.WriteAllText(path, "[Mysterio]\nKeepDistanceMin = 20\nKeepDistanceMax = 5\nMaxDrones = 2\nStartDrones = 6\nSmokeMissChance = 3\n");
             try
             {
-                bind.Invoke(null, new object[] { new ConfigFile(path) });
+                Bind(rules, "mysterio-odd.cfg", "[Mysterio]\nKeepDistanceMin = 20\nKeepDistanceMax = 5\nMaxDrones = 2\nStartDrones = 6\nSmokeMissChance = 3\n");
                 Assert.Equal(22f, Static<float>(rules, "KeepMax"));
                 Assert.Equal(2, Static<int>(rules, "StartDrones"));
                 Assert.Equal(0.8f, Static<float>(rules, "SmokeMiss"));
             }
-            finally { bind.Invoke(null, new object[] { PluginConfig() }); }
+            finally { Bind(rules); }
             Assert.Equal(13f, Static<float>(rules, "KeepMax"));
             Assert.Equal(3, Static<int>(rules, "StartDrones"));
         }
@@ -314,21 +311,17 @@ namespace Tests
         public void RhinoSettingsMigrateOldDefaultsOnlyFromAnOldConfigVersion()
         {
             Type rules = Type("RhinoRules");
-            MethodInfo bind = rules.GetMethod("Bind", BindingFlags.Static | BindingFlags.NonPublic);
-            string old = Path.Combine(host.ConfigDir, "rhino-old.cfg"), current = Path.Combine(host.ConfigDir, "rhino-current.cfg");
-            File.WriteAllText(old, "[Rhino]\nConfigVersion = 1\nHealth = 3400\nHeavyHookDamage = 135\nChargeDamage = 300\n");
-            File.WriteAllText(current, "[Rhino]\nConfigVersion = 4\nHealth = 3400\nHeavyHookDamage = 135\n");
             try
             {
-                bind.Invoke(null, new object[] { new ConfigFile(old) });
+                Bind(rules, "rhino-old.cfg", "[Rhino]\nConfigVersion = 1\nHealth = 3400\nHeavyHookDamage = 135\nChargeDamage = 300\n");
                 Assert.Equal(9000f, Static<float>(rules, "Health"));
                 Assert.Equal(320f, Static<float>(rules, "HookDamage"));
                 Assert.Equal(300f, Static<float>(rules, "ChargeDamage"));   // not an old default: the user's value stays
-                bind.Invoke(null, new object[] { new ConfigFile(current) });
+                Bind(rules, "rhino-current.cfg", "[Rhino]\nConfigVersion = 4\nHealth = 3400\nHeavyHookDamage = 135\n");
                 Assert.Equal(3400f, Static<float>(rules, "Health"));
                 Assert.Equal(135f, Static<float>(rules, "HookDamage"));
             }
-            finally { bind.Invoke(null, new object[] { PluginConfig() }); }
+            finally { Bind(rules); }
             Assert.Equal(9000f, Static<float>(rules, "Health"));
         }
 
@@ -336,19 +329,15 @@ namespace Tests
         public void ScorpionSettingsMigrateOldDefaultsOnlyFromAnOldConfigVersion()
         {
             Type rules = Type("ScorpionRules");
-            MethodInfo bind = rules.GetMethod("Bind", BindingFlags.Static | BindingFlags.NonPublic);
-            string old = Path.Combine(host.ConfigDir, "scorpion-old.cfg"), current = Path.Combine(host.ConfigDir, "scorpion-current.cfg");
-            File.WriteAllText(old, "[Scorpion]\nConfigVersion = 1\nVenomStingCooldown = 3.2\nHealth = 3000\n");
-            File.WriteAllText(current, "[Scorpion]\nConfigVersion = 2\nVenomStingCooldown = 3.2\n");
             try
             {
-                bind.Invoke(null, new object[] { new ConfigFile(old) });
+                Bind(rules, "scorpion-old.cfg", "[Scorpion]\nConfigVersion = 1\nVenomStingCooldown = 3.2\nHealth = 3000\n");
                 Assert.Equal(1.1f, Static<float>(rules, "StingCooldown"));
                 Assert.Equal(3000f, Static<float>(rules, "Health"));   // not an old default: the user's value stays
-                bind.Invoke(null, new object[] { new ConfigFile(current) });
+                Bind(rules, "scorpion-current.cfg", "[Scorpion]\nConfigVersion = 2\nVenomStingCooldown = 3.2\n");
                 Assert.Equal(3.2f, Static<float>(rules, "StingCooldown"));
             }
-            finally { bind.Invoke(null, new object[] { PluginConfig() }); }
+            finally { Bind(rules); }
         }
 
         [Fact]
@@ -507,15 +496,12 @@ namespace Tests
         public void DoctorOctopusLiftsAFoeWithTwoTentaclesAndSlamsItDown()
         {
             Type rules = Type("OckRules");
-            MethodInfo bind = rules.GetMethod("Bind", BindingFlags.Static | BindingFlags.NonPublic);
-            string cfg = Path.Combine(host.ConfigDir, "ock-slam.cfg");
-            // Every other tentacle move on a long cooldown, so the two arms are free for the slam.
-            File.WriteAllText(cfg, "[DoctorOctopus]\nPunchCooldown = 60\nSweepCooldown = 60\nSmashCooldown = 60\nThrustCooldown = 60\nGrabCooldown = 60\n");
             int slams = Counter("OckController", "Slams");
             bool slammed = false;
             try
             {
-                bind.Invoke(null, new object[] { new ConfigFile(cfg) });
+                // Every other tentacle move on a long cooldown, so the two arms are free for the slam.
+                Bind(rules, "ock-slam.cfg", "[DoctorOctopus]\nPunchCooldown = 60\nSweepCooldown = 60\nSmashCooldown = 60\nThrustCooldown = 60\nGrabCooldown = 60\n");
                 GameHost.EnterBattleMap();
                 GameHost.Place(Ock, Team.Red, new Vector3(0f, 0f, -6f));
                 Unit[] boxers = new[] { -2f, 0f, 2f }.Select(x => GameHost.Place("Boxer", Team.Blue, new Vector3(x, 0f, 6f))).ToArray();
@@ -533,7 +519,7 @@ namespace Tests
                 slammed = boxers.Where((b, i) => was[i] - b.data.health >= Static<float>(rules, "SlamDamage")).Any();
                 foreach (Unit b in boxers) b.data.healthHandler.Die(null);
             }
-            finally { bind.Invoke(null, new object[] { PluginConfig() }); }
+            finally { Bind(rules); }
             Assert.True(slammed);
             for (float end = Time.time + 20f; Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState; ) Engine.Step(1f / 60f);
         }
@@ -574,6 +560,14 @@ namespace Tests
                 for (int i = 0; i < keys.Length; i++) entries[i].Value = old[i];
                 bind.Invoke(null, new object[] { cfg });
             }
+        }
+
+        // Binds a rules class as at launch to a settings file of that text in the host's config folder, or with no file to
+        // the plug-in's own settings again.
+        void Bind(Type rules, string file = null, string text = null)
+        {
+            if (file != null) File.WriteAllText(file = Path.Combine(host.ConfigDir, file), text);
+            rules.GetMethod("Bind", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { file == null ? PluginConfig() : new ConfigFile(file) });
         }
 
         static ConfigFile PluginConfig()
