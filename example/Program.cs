@@ -21,7 +21,7 @@ namespace Example
         {
             float menu = 2f, seconds = 20f;
             int battles = 1;
-            bool dump = false;
+            bool dump = false, firstOnly = false;
             string config = Path.Combine("BepInEx", "config"), click = null, language = null;
             var red = new List<string>();
             var blue = new List<string>();
@@ -35,6 +35,7 @@ namespace Example
                     case "--battles": battles = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
                     case "--config": config = args[++i]; break;
                     case "--dump": dump = true; break;
+                    case "--first-only": firstOnly = true; break;
                     case "--click": click = args[++i]; break;
                     case "--language": language = args[++i]; break;
                     case "vs": side = blue; break;
@@ -42,7 +43,7 @@ namespace Example
                 }
             }
             Paths.ConfigPath = Path.GetFullPath(config);
-            Load();
+            Load(!firstOnly);
             if (language != null) Localizer.SetLanguage((Localizer.Locale)Enum.Parse(typeof(Localizer.Locale), language));
             GameHost.MainMenu();
             Engine.Run(menu);
@@ -58,15 +59,12 @@ namespace Example
         }
 
         // The loader takes the modding library and both plug-ins, as from BepInEx/plugins.
-        public static void Load()
+        public static void Load(bool second = true)
         {
             GameHost.Boot();
-            Chainloader.Load(new[]
-            {
-                typeof(ModdingForDummies.TABSSimp.Mod).Assembly,
-                Assembly.Load("MarvelPrototype"),
-                Assembly.Load("MarvelPrototype.GreenGoblin"),
-            });
+            var plugins = new List<Assembly> { typeof(ModdingForDummies.TABSSimp.Mod).Assembly, Assembly.Load("MarvelPrototype") };
+            if (second) plugins.Add(Assembly.Load("MarvelPrototype.GreenGoblin"));
+            Chainloader.Load(plugins.ToArray());
         }
 
         // A battle map with the units placed in two facing lines, and the battle started.

@@ -205,7 +205,7 @@ namespace Tests
         }
 
         // Thor's choice: a strong enemy first gets God of Thunder, then the Stormbreaker heavy; a crowd at range gets the
-        // chain; a lone close enemy the hammer.
+        // chain; a lone close enemy the hammer, or his fist and foot when he holds no weapon.
         [Fact]
         public void ThorChoosesGodOfThunderThenTheHeavyAgainstAStrongEnemy()
         {
@@ -222,6 +222,10 @@ namespace Tests
             Assert.Equal("ChainLightning", Call(clock, "Select", crowd, 2f).ToString());
             object close = Situation("ThorSituation", ("Distance", 1f), ("EnemyHP", 100f), ("Hammer", true), ("Grounded", true), ("Clear", true), ("Crowd", 1));
             Assert.Equal("MjolnirStrike", Call(clock, "Select", close, 2f).ToString());
+            // Without a weapon in hand (Mjolnir lent to Captain, both thrown) a close enemy gets his fist, every third turn his foot.
+            object bare = Situation("ThorSituation", ("Distance", 1f), ("EnemyHP", 100f), ("Grounded", true), ("Clear", true), ("Crowd", 1));
+            Assert.Equal("Punch", Call(clock, "Select", bare, 2f).ToString());
+            Assert.Equal("Kick", Call(clock, "Select", bare, 2f).ToString());
         }
 
         // The weapon clock: a thrown weapon flies, comes home when its deadline passes and only its owner catches it; a
