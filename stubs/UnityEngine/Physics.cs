@@ -26,6 +26,8 @@ namespace UnityEngine
     {
         internal Vector3 linear, angular, reach, reachVelocity;
         internal bool pushed;
+        internal int movedInStep = -1;   // the physics step in which a velocity change on this free root moved its assembly,
+        internal Vector3 movedBy;        // and that change
         internal float reachLimit = -1f;
         float massValue = 1f;
         public Rigidbody() { Physics.Bodies.Add(this); }
@@ -64,8 +66,14 @@ namespace UnityEngine
                 : mode == ForceMode.Impulse ? force / mass : force;
             Rigidbody root = Physics.Root(this);
             // A force or impulse on the free root moves its assembly as one too, so equal and opposite forces inside it cancel.
-            if (root == this) linear += mode == ForceMode.Force || mode == ForceMode.Impulse ? dv * (mass / Physics.AssemblyMass(this)) : dv;
-            else if (root != null && !root.isKinematic) { root.linear += dv * (mass / Physics.AssemblyMass(root)); reachVelocity += dv; pushed = true; }
+            bool massFree = mode == ForceMode.VelocityChange || mode == ForceMode.Acceleration;
+            if (root == this) { linear += massFree ? dv : dv * (mass / Physics.AssemblyMass(this)); if (massFree) { movedInStep = Physics.Steps; movedBy = dv; } }
+            else if (root != null && !root.isKinematic)
+            {
+                // The same velocity change given to the root and its limbs in one step moves the assembly once.
+                if (!massFree || root.movedInStep != Physics.Steps || root.movedBy != dv) root.linear += dv * (mass / Physics.AssemblyMass(root));
+                reachVelocity += dv; pushed = true;
+            }
         }
         public void AddTorque(Vector3 torque) { AddTorque(torque, ForceMode.Force); }
         public void AddTorque(Vector3 torque, ForceMode mode)
@@ -385,8 +393,11 @@ namespace UnityEngine
             return Mathf.Max(m, root.mass);
         }
 
+        internal static int Steps;
+
         internal static void Simulate(float dt)
         {
+            Steps++;
             roots.Clear();
             Rigidbody[] bodies = Bodies.Where(b => b && b.gameObject.activeInHierarchy).ToArray();
             var held = new List<Rigidbody>();
