@@ -198,6 +198,35 @@ namespace Tests
             Assert.True(punch, string.Join(",", moves));
         }
 
+        // Tony against a boxer with three archers behind it, all made to last: an arrow on course while he is between moves
+        // raises the nano-shield, which eats an arrow flying at its face or cuts the boxer's punch; either is paid from its budget of 800.
+        [Fact]
+        public void TonysNanoShieldEatsAnArrowOrCutsAHit()
+        {
+            float spent = 0f;
+            // The shield comes only when an arrow is on its way as a move ends, so up to three fights are watched.
+            for (int fight = 0; fight < 3 && spent == 0f; fight++)
+            {
+                GameHost.EnterBattleMap();
+                Unit tony = GameHost.Place("Tony Stark / Iron Man", Team.Red, new Vector3(0f, 0f, -6f));
+                Unit[] blue = new[] { GameHost.Place("Boxer", Team.Blue, new Vector3(0f, 0f, -3f)) }
+                    .Concat(new[] { -2f, 0f, 2f }.Select(x => GameHost.Place("Archer", Team.Blue, new Vector3(x, 0f, 8f)))).ToArray();
+                foreach (Unit b in blue) b.data.health = b.data.maxHealth = 20000f;
+                Engine.Run(0.5f);
+                GameHost.StartBattle();
+                object shield = Get(Host.Part(tony, "IronManController"), "Shield");
+                for (int i = 0; i < 60 * 20 && spent == 0f; i++)
+                {
+                    Engine.Step(1f / 60f);
+                    if ((bool)Get(shield, "Active")) spent = 800f - (float)Get(shield, "budget");
+                }
+                foreach (Unit u in blue.Concat(new[] { tony })) u.data.healthHandler.TakeDamage(100000f, Vector3.zero, null);
+                Run(1f);
+            }
+            // An eaten arrow costs its damage, 60; a cut punch 78% of its 60.
+            Assert.InRange(spent, 46.7f, 800f);
+        }
+
         // The Hulkbuster's smash into a crowd grounds: a hand falling onto the floor inside the smash's window bursts there
         // and ends the smash before its full 1.45 s.
         [Fact]
@@ -205,15 +234,16 @@ namespace Tests
         {
             float grounded = -1f;
             bool ended = false;
-            // The Buster's choices come from the fight, so up to two are watched.
-            for (int fight = 0; fight < 2 && grounded < 0f; fight++)
+            // The Buster's choices come from the fight, so up to three are watched; each starts two frames after the one
+            // before, since fights from the same start replay alike.
+            for (int fight = 0; fight < 3 && grounded < 0f; fight++)
             {
                 GameHost.EnterBattleMap();
                 Unit tony = GameHost.Place("Tony Stark / Iron Man", Team.Red, new Vector3(0f, 0f, -6f));
                 Unit banner = GameHost.Place("Bruce Banner / Hulk", Team.Blue, new Vector3(0f, 0f, 6f));
                 Unit[] boxers = Enumerable.Range(0, 5).Select(i => GameHost.Place("Boxer", Team.Blue, new Vector3((i - 2) * 1.2f, 0f, 2f))).ToArray();
                 foreach (Unit b in boxers) b.data.health = b.data.maxHealth = 20000f;   // the crowd outlasts the suit's fight
-                Engine.Run(0.5f);
+                Engine.Run(0.5f + fight / 30f);
                 GameHost.StartBattle();
                 Engine.Step(1f / 60f);
                 banner.data.healthHandler.TakeDamage(1000f, Vector3.forward, tony);      // an enemy Hulk brings the Buster
