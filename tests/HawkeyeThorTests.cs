@@ -265,13 +265,14 @@ namespace Tests
         }
 
         // Boxers around Thor make him slam a held weapon into the ground (LightningAoE): the weapon's touch on the floor
-        // fires the lightning burst, which strikes the boxers around him in the same step.
+        // fires the lightning burst, which strikes the boxers around him in the same step. They stand 3.5 m off: closer, the
+        // descending weapon fells them all before its head reaches the floor.
         [Fact]
         public void ThorSlamsAHeldWeaponIntoTheGroundAndTheBurstHitsTheBoxersAroundHim()
         {
             GameHost.EnterBattleMap();
             Unit thor = GameHost.Place("Thor", Team.Red, Vector3.zero);
-            var boxers = Enumerable.Range(0, 4).Select(i => GameHost.Place("Boxer", Team.Blue, Quaternion.Euler(0f, i * 90f, 0f) * Vector3.forward * 2.5f)).ToList();
+            var boxers = Enumerable.Range(0, 4).Select(i => GameHost.Place("Boxer", Team.Blue, Quaternion.Euler(0f, i * 90f, 0f) * Vector3.forward * 3.5f)).ToList();
             Engine.Run(0.5f);
             GameHost.StartBattle();
             Component controller = Host.Part(thor, "ThorController");
@@ -310,6 +311,35 @@ namespace Tests
             Assert.Contains("StormbreakerHeavy", seen);
             Assert.True((float)Field(Field(red, "Clock"), "GodUntil") > Time.time);
             foreach (Unit u in units) u.data.healthHandler.TakeDamage(100000f, Vector3.zero, null, DamageType.Default);
+            Engine.Run(1f);
+        }
+
+        // Thor and Captain 4 m apart: the registry starts their shield clash, the hammer lands on the shield, and Captain's
+        // rig recovers from the impact (ThorRigRecovery, at least 1.05 s) before it hands him back to his own fighting.
+        [Fact]
+        public void ThorsHammerLandsOnCaptainsShieldAndCaptainRecoversThenFightsOn()
+        {
+            GameHost.EnterBattleMap();
+            Unit thor = GameHost.Place("Thor", Team.Red, new Vector3(0f, 0f, -2f));
+            Unit cap = GameHost.Place("Captain America", Team.Blue, new Vector3(0f, 0f, 2f));
+            Engine.Run(0.5f);
+            GameHost.StartBattle();
+            Component captain = Host.Part(cap, "CaptainController");
+            float landed = -1f, recovered = -1f;
+            for (int i = 0; i < 300 && recovered < 0f; i++)
+            {
+                Engine.Step(1f / 60f);
+                bool on = Host.Part(cap, "ThorRigRecovery");
+                if (on && landed < 0f) landed = Time.time;
+                if (!on && landed >= 0f) recovered = Time.time;
+            }
+            Assert.True(landed >= 0f, "the clash never landed");
+            Assert.InRange(recovered - landed, 1f, 3f);
+            Assert.False((bool)Field(captain, "Interacting"));
+            var states = new HashSet<string>();
+            for (int i = 0; i < 60; i++) { Engine.Step(1f / 60f); states.Add(Field(Field(captain, "Clock"), "State").ToString()); }
+            Assert.Contains(states, s => s != "Idle" && s != "SpecialInteraction");
+            foreach (Unit u in new[] { thor, cap }) u.data.healthHandler.TakeDamage(100000f, Vector3.zero, null, DamageType.Default);
             Engine.Run(1f);
         }
     }
