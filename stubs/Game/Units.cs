@@ -192,7 +192,8 @@ public class Movement : MonoBehaviour
         Vector3 want = api.MovementSpeed > 0f && goal.sqrMagnitude > 1e-4f ? goal.normalized * (Pace * api.MovementSpeed) : Vector3.zero;
         Vector3 v = d.mainRig.velocity;
         Vector3 flat = Vector3.MoveTowards(new Vector3(v.x, 0f, v.z), want, 20f * Time.fixedDeltaTime);
-        d.mainRig.velocity = new Vector3(flat.x, v.y, flat.z);
+        // A unit told to stand (movement speed 0, as a plug-in sets while it drives the unit) gets no walking force.
+        if (api.MovementSpeed > 0f) d.mainRig.velocity = new Vector3(flat.x, v.y, flat.z);
         d.groundPosition = new Vector3(d.mainRig.position.x, 0f, d.mainRig.position.z);
     }
 }
