@@ -224,9 +224,10 @@ namespace Tests
         public void TheReworkedHulkGrabsAFoeAndThrowsIt()
         {
             int grabs = Counter("Grabs"), throws = Counter("Throws");
-            // The grab is one choice among several, so up to three fights are watched.
+            // The grab is one choice among several, so up to three fights are watched. Two archers: three, crowded at his side
+            // as he forms, draw his smash first, and it fells them all.
             for (int fight = 0; fight < 3 && Counter("Throws") == throws; fight++)
-                host.Battle(20f, new[] { Banner }, new[] { "Archer", "Archer", "Archer" });
+                host.Battle(20f, new[] { Banner }, new[] { "Archer", "Archer" });
             Assert.True(Counter("Grabs") > grabs);
             Assert.True(Counter("Throws") > throws);
         }

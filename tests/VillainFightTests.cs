@@ -255,7 +255,8 @@ namespace Tests
             {
                 GameHost.EnterBattleMap();
                 Unit mysterio = GameHost.Place(Mysterio, Team.Red, new Vector3(0f, 0f, -10f));
-                var crowd = new[] { new Vector3(-1f, 0f, 10f), new Vector3(1f, 0f, 10f), new Vector3(0f, 0f, 11.5f), new Vector3(0f, 0f, 8.5f), new Vector3(-3f, 0f, -8f), new Vector3(3f, 0f, -8f) }
+                // The pair beside him comes from the crowd's side, so his smoke retreat leads away from the crowd (into it, all six fell him).
+                var crowd = new[] { new Vector3(-1f, 0f, 10f), new Vector3(1f, 0f, 10f), new Vector3(0f, 0f, 11.5f), new Vector3(0f, 0f, 8.5f), new Vector3(-1f, 0f, -6f), new Vector3(1f, 0f, -6f) }
                     .Select(p => GameHost.Place("Boxer", Team.Blue, p)).ToArray();
                 Engine.Run(0.5f);
                 GameHost.StartBattle();
