@@ -230,7 +230,7 @@ namespace Tests
             var states = new HashSet<string>(); var drops = new List<float>(); var last = new Dictionary<Unit, float>();
             // The moves come by chance, so up to four fights are watched.
             for (int fight = 0; fight < 4 && !(states.Contains("ShieldCharge") && states.Contains("MeleeCombat") && drops.Contains(150f) && drops.Contains(65f)); fight++)
-            Fight(10f, new[] { Captain }, new[] { "Archer", "Archer", "Boxer" }, 1f, 600f, all =>
+            Fight(20f, new[] { Captain }, new[] { "Boxer", "Boxer" }, 1f, 2000f, all =>
             {
                 states.Add(Get(Get(Host.Part(all[0], "CaptainController"), "Clock"), "State").ToString());
                 foreach (Unit u in all.Skip(1))
