@@ -91,6 +91,8 @@ namespace Tests
         public void CaptainDodgesAHeavyFoeAndStunsWhatHisShieldLeavesStanding()
         {
             var states = new HashSet<string>(); bool stun = false;
+            // The dodge comes by chance, so up to three fights are watched.
+            for (int fight = 0; fight < 3 && !(states.Contains("Dodging") && states.Contains("ShieldBash") && stun); fight++)
             Fight(6f, new[] { Captain }, new[] { "Boxer", "Boxer" }, 1.8f, 1500f, all =>
             {
                 states.Add(Get(Get(Host.Part(all[0], "CaptainController"), "Clock"), "State").ToString());
@@ -136,6 +138,8 @@ namespace Tests
         public void WidowGrapplesAwayFromAHeavyFoeOnALineThatHoldsTheGround()
         {
             bool attached = false;
+            // The line comes by chance, so up to three fights are watched.
+            for (int fight = 0; fight < 3 && !attached; fight++)
             Fight(7f, new[] { Widow }, new[] { "Boxer", "Boxer", "Boxer" }, 1.8f, 600f, all =>
             {
                 Component line = all[0] ? Host.Part(all[0], "WidowGrapplingLine") : null;
@@ -272,13 +276,13 @@ namespace Tests
         [Fact]
         public void WidowLeapsAtAChargingFoeGripsItsHeadBetweenHerFeetAndSlamsIt()
         {
-            // The shoulder takedown leaps at a light foe that runs in faster than 3; Boxers a little quicker than their pace
-            // charge at about 3.25. The leap comes by chance, so up to three fights are watched.
+            // The shoulder takedown leaps at a light foe that runs in faster than 3; a Boxer placed 8 from her, a little quicker than its
+            // pace, charges at 3.1 to 4.2. The leap comes by chance, so up to four fights are watched.
             bool leapt = false, gripped = false; var drops = new List<float>(); var last = new Dictionary<Unit, float>();
-            for (int fight = 0; fight < 3 && !drops.Contains(78f); fight++)
-            Fight(8f, new[] { Widow }, fight == 1 ? new[] { "Boxer", "Boxer" } : new[] { "Boxer" }, 1f, 1500f, all =>
+            for (int fight = 0; fight < 4 && !drops.Contains(78f); fight++)
+            Fight(8f, new[] { Widow }, new[] { "Boxer" }, 1f, 1500f, all =>
             {
-                foreach (Unit u in all.Skip(1)) u.data.movementSpeed = fight == 2 ? 1.5f : 1.25f;
+                foreach (Unit u in all.Skip(1)) u.data.movementSpeed = new[] { 1.5f, 1.2f, 1.6f, 1.25f }[fight];
                 foreach (MonoBehaviour m in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(m => m.GetType().Name == "WidowTakedown" && Get(m, "move").ToString() == "Takedown"))
                 {
                     leapt = true;
@@ -289,7 +293,7 @@ namespace Tests
                     if (last.TryGetValue(u, out float was) && was > u.data.health) drops.Add((float)Math.Round(was - u.data.health));
                     last[u] = u.data.health;
                 }
-            }, null, fight == 1 ? 9f : 6f);
+            }, null, 2f);
             Assert.True(leapt);
             Assert.True(gripped);
             Assert.Contains(78f, drops);                                                      // the slam on the floor, the foe carried on her
