@@ -43,6 +43,21 @@ namespace Tests
         }
 
         [Fact]
+        public void WolverineCountersWhenADodgeGoesUnpunished()
+        {
+            // Three sturdy Boxers, and he sturdier (never berserk, so he keeps dodging): when a roll ends with nothing punished,
+            // his next move is a counter. A fight may pass without one: up to three.
+            int counters = 0;
+            for (int fight = 0; fight < 3 && counters == 0; fight++)
+            {
+                var units = Staged(30f, "Wolverine / Logan", new Vector3(0f, 0f, -6f), new[] { new Vector3(-2.5f, 0f, 6f), new Vector3(0f, 0f, 6f), new Vector3(2.5f, 0f, 6f) }, 1f, 3000f,
+                    before: us => us[0].data.health = us[0].data.maxHealth = 10000f);
+                counters = F<int>(Host.Part(units[0], "WolverineController"), "Counters");
+            }
+            Assert.True(counters > 0);
+        }
+
+        [Fact]
         public void VenomLeapsMaulsAndKillsSeveralBoxers()
         {
             var units = host.Battle(10f, new[] { "Venom / Eddie Brock" }, new[] { "Boxer", "Boxer", "Boxer" });
@@ -200,10 +215,10 @@ namespace Tests
             on.SetValue(null, true);   // [Venom] VictimInfection = true
             try
             {
-                // Three Boxers close, and a sturdy one far off, so the battle lasts while the victims rise.
+                // Two Boxers in his tendrils' reach (leaping at them would carry him past), and a sturdy one far off, so the battle lasts while the victims rise.
                 var units = Staged(10f, "Venom / Eddie Brock", new Vector3(0f, 0f, -6f),
-                    new[] { new Vector3(-2.5f, 0f, 6f), new Vector3(0f, 0f, 6f), new Vector3(2.5f, 0f, 6f), new Vector3(0f, 0f, 40f) }, 1f, 100f,
-                    before: us => us[4].data.health = us[4].data.maxHealth = 3000f);
+                    new[] { new Vector3(-1.25f, 0f, 0f), new Vector3(1.25f, 0f, 0f), new Vector3(0f, 0f, 40f) }, 1f, 100f,
+                    before: us => us[3].data.health = us[3].data.maxHealth = 3000f);
                 Component venom = Host.Part(units[0], "VenomController");
                 Assert.True(F<int>(venom, "BarrageHits") >= 1);
                 Assert.True(F<int>(venom, "Devours") >= 1);
