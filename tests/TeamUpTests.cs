@@ -79,14 +79,17 @@ namespace Tests
             Assert.IsType<ArgumentException>(error.InnerException);
         }
 
-        // Places "Name@x,z" or "Name*n@x,z" (n side by side, 2.5 apart) for a team.
+        // Places "Name@x,z" or "Name*n@x,z" (n side by side, 2.5 apart) for a team; "#h" after it sets their health.
         static void Put(string spec, Team team)
         {
             foreach (string part in spec.Split(';'))
             {
-                string[] at = part.Split('@'), xz = at[1].Split(','), name = at[0].Split('*');
+                string[] at = part.Split('@'), xz = at[1].Split('#', ','), name = at[0].Split('*');
                 for (int i = 0; i < (name.Length > 1 ? int.Parse(name[1]) : 1); i++)
-                    GameHost.Place(name[0], team, new Vector3(float.Parse(xz[0], System.Globalization.CultureInfo.InvariantCulture) + i * 2.5f, 0f, float.Parse(xz[1], System.Globalization.CultureInfo.InvariantCulture)));
+                {
+                    Unit u = GameHost.Place(name[0], team, new Vector3(float.Parse(xz[0], System.Globalization.CultureInfo.InvariantCulture) + i * 2.5f, 0f, float.Parse(xz[1], System.Globalization.CultureInfo.InvariantCulture)));
+                    if (xz.Length > 2) u.data.health = u.data.maxHealth = float.Parse(xz[2]);
+                }
             }
         }
 
@@ -96,8 +99,8 @@ namespace Tests
         [InlineData("THOR_CAP_MJOLNIR_TEAMUP", "ThorMjolnirPassScene", "Thor@0,-14;Captain America@2.5,-14", "Boxer*12@0,14")]
         [InlineData("CAP_MJOLNIR_SHIELD_COMBO", "CaptainMjolnirComboScene", "Thor@0,-14;Captain America@2.5,-14", "Boxer*12@0,14")]
         [InlineData("THOR_CAP_SHIELD_CLASH", "ThorCapClashScene", "Thor@0,-2", "Captain America@0,2")]
-        [InlineData("WIDOW_CAP_TEAMUP", "WidowCaptainTeamup", "Black Widow / Natasha Romanoff@0,-14;Captain America@2.5,-14", "Boxer*12@-6,24")]
-        [InlineData("WIDOW_HULK_CALM", "WidowHulkCalmingInteraction", "Black Widow / Natasha Romanoff@0,-3", "Bruce Banner / Hulk@0,3")]
+        [InlineData("WIDOW_CAP_TEAMUP", "WidowCaptainTeamup", "Black Widow / Natasha Romanoff@0,-14;Captain America@0,-16", "Boxer*12@-6,24")]
+        [InlineData("WIDOW_HULK_CALM", "WidowHulkCalmingInteraction", "Black Widow / Natasha Romanoff@0,-3#3000", "Bruce Banner / Hulk@0,3#1")]
         [InlineData("ShieldWebCombo", "ShieldCharacterInteraction", "Captain America@0,-14;Spider-Man@2.5,-14", "Boxer*12@0,14")]
         public void AStagedPairStartsItsSceneOnceThroughTheRegistry(string definition, string scene, string red, string blue)
         {
@@ -106,6 +109,8 @@ namespace Tests
             float started = -1f, cooldown = -1f;
             int starts = 0;
             // Both heroes' own choices decide when they are free together, so a battle may pass without it: up to three.
+            // (Widow and Captain start one behind the other, as they keep within the team-up's 3.4 m; the calm needs the Hulk
+            // out: Banner falls to the Widow's first blow, and she outlasts the Hulk's blows meanwhile.)
             for (int battle = 0; battle < 3 && started < 0f; battle++)
             {
                 GameHost.EnterBattleMap();
