@@ -58,7 +58,7 @@ namespace Example
             return 0;
         }
 
-        // The loader takes the modding library and both plug-ins, as from BepInEx/plugins.
+        // The loader takes the modding library and both plug-ins (or the first alone), as from BepInEx/plugins.
         public static void Load(bool second = true)
         {
             GameHost.Boot();
