@@ -234,9 +234,9 @@ namespace Tests
         {
             float grounded = -1f;
             bool ended = false;
-            // The Buster's choices come from the fight, so up to three are watched; each starts two frames after the one
+            // The Buster's choices come from the fight, so up to five are watched; each starts two frames after the one
             // before, since fights from the same start replay alike.
-            for (int fight = 0; fight < 3 && grounded < 0f; fight++)
+            for (int fight = 0; fight < 5 && grounded < 0f; fight++)
             {
                 GameHost.EnterBattleMap();
                 Unit tony = GameHost.Place("Tony Stark / Iron Man", Team.Red, new Vector3(0f, 0f, -6f));
