@@ -232,8 +232,9 @@ namespace Tests
         public void CaptainChargesAndStrikesToughFoesWithHisTunedFists()
         {
             var states = new HashSet<string>(); var drops = new List<float>(); var last = new Dictionary<Unit, float>();
-            // The moves come by chance, so up to four fights are watched.
-            for (int fight = 0; fight < 4 && !(states.Contains("ShieldCharge") && states.Contains("MeleeCombat") && drops.Contains(150f) && drops.Contains(65f)); fight++)
+            // The Boxers start 16 m off, so they are still inside the charge's 3-12 m when it is first ready (3 s in); the rest comes by
+            // chance, so up to four fights are watched.
+            for (int fight = 0; fight < 4 && !(states.Contains("ShieldCharge") && states.Contains("MeleeCombat") && drops.Contains(150f) && drops.Contains(65f) && drops.Any(d => d == 45f || d == 70f || d == 85f)); fight++)
             Fight(20f, new[] { Captain }, new[] { "Boxer", "Boxer" }, 1f, 2000f, all =>
             {
                 states.Add(Get(Get(Host.Part(all[0], "CaptainController"), "Clock"), "State").ToString());
@@ -242,7 +243,7 @@ namespace Tests
                     if (last.TryGetValue(u, out float was) && was > u.data.health) drops.Add((float)Math.Round(was - u.data.health));
                     last[u] = u.data.health;
                 }
-            });
+            }, null, 10f);
             Assert.True(states.Contains("ShieldCharge") && states.Contains("MeleeCombat"), string.Join(",", states) + " / " + string.Join(",", drops));
             Assert.Contains(150f, drops);                                                     // the charge's shield hit
             Assert.Contains(65f, drops);                                                      // a native fist at the tuned damage

@@ -102,7 +102,7 @@ namespace Tests
         [InlineData("WIDOW_CAP_TEAMUP", "WidowCaptainTeamup", "Black Widow / Natasha Romanoff@0,-14;Captain America@0,-16", "Boxer*12@-6,24")]
         [InlineData("WIDOW_HULK_CALM", "WidowHulkCalmingInteraction", "Black Widow / Natasha Romanoff@0,-3#3000", "Bruce Banner / Hulk@0,3#1")]
         [InlineData("ShieldWebCombo", "ShieldCharacterInteraction", "Captain America@0,-14;Spider-Man@2.5,-14", "Boxer*12@0,14")]
-        [InlineData("THOR_LOKI_STAFF_CLASH", "ThorLokiStaffClashScene", "Thor@0,-1.75", "Loki@0,1.75")]
+        [InlineData("THOR_LOKI_STAFF_CLASH", "ThorLokiStaffClashScene", "Thor@0,-2", "Loki@0,2")]
         public void AStagedPairStartsItsSceneOnceThroughTheRegistry(string definition, string scene, string red, string blue)
         {
             Component registry = Host.Part(Chainloader.ManagerObject.transform, "MarvelCharacterInteractionSystem");

@@ -394,6 +394,7 @@ namespace UnityEngine
         }
 
         internal static int Steps;
+        static HashSet<Rigidbody> parents = new HashSet<Rigidbody>();
 
         internal static void Simulate(float dt)
         {
@@ -408,6 +409,7 @@ namespace UnityEngine
                 Integrate(b, dt);
             }
             var done = new HashSet<Rigidbody>();
+            parents = new HashSet<Rigidbody>(held.Select(b => Holder(b).connectedBody));
             foreach (Rigidbody b in held) Follow(b, done, new HashSet<Rigidbody>());
             foreach (Rigidbody b in bodies) roots[b] = Root(b);
             Ground(bodies);
@@ -451,7 +453,10 @@ namespace UnityEngine
                 b.reachLimit = 0f;
                 for (Rigidbody x = b; x != Root(b) && Holder(x) != null; x = Holder(x).connectedBody) b.reachLimit += (x.position - Holder(x).connectedBody.position).magnitude / scale;
             }
-            b.reachVelocity -= (b.reach * (b.pushed ? 0f : 40f) + b.reachVelocity * 12f) * dt;
+            // A limb at the end of its chain on a joint whose drives have no force (a limp puppet's hand or foot) is left to
+            // the push alone.
+            bool limp = j is ConfigurableJoint cj && cj.slerpDrive.maximumForce <= 0f && cj.angularXDrive.maximumForce <= 0f && cj.xDrive.maximumForce <= 0f && !parents.Contains(b);
+            b.reachVelocity -= (b.reach * (b.pushed ? 0f : 40f) + b.reachVelocity * (b.pushed && limp ? 0f : 12f)) * dt;
             b.pushed = false;
             b.reach += b.reachVelocity * dt;
             if (b.reach.magnitude > b.reachLimit * scale) { b.reach = b.reach.normalized * b.reachLimit * scale; b.reachVelocity -= b.reach.normalized * Mathf.Max(Vector3.Dot(b.reachVelocity, b.reach.normalized), 0f); }
