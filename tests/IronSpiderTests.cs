@@ -253,7 +253,7 @@ namespace Tests
                     Engine.Step(1f / 60f);
                     if (Get(weapons, "move").ToString() != "BusterSmash" || !(bool)Get(weapons, "groundHit")) continue;
                     grounded = Time.time - (float)Get(weapons, "start");
-                    Engine.Step(1f / 60f);
+                    Engine.Step(1f / 30f);   // a floor struck in the physics step ends the smash at the next one
                     ended = !(bool)Get(weapons, "running") || Get(weapons, "move").ToString() != "BusterSmash";
                 }
                 foreach (Unit u in boxers.Concat(new[] { banner, tony })) u.data.healthHandler.TakeDamage(100000f, Vector3.zero, null);

@@ -29,6 +29,8 @@ namespace UnityEngine
         internal int movedInStep = -1;   // the physics step in which a velocity change on this free root moved its assembly,
         internal Vector3 movedBy;        // and that change
         internal float reachLimit = -1f;
+        internal int landedInStep = -1;  // the physics step in which the ground stopped this body's fall,
+        internal Vector3 landedAt;       // and its velocity as it struck
         float massValue = 1f;
         public Rigidbody() { Physics.Bodies.Add(this); }
         internal override void OnRemoved() { Physics.Bodies.Remove(this); }
@@ -468,8 +470,18 @@ namespace UnityEngine
             foreach (Component c in b.gameObject.components)
                 if (c is Joint k && k != j && !k.destroyed && k.connectedBody && k.connectedBody != b && k.HoldsPosition)
                 {
-                    Rigidbody rig = Root(k.connectedBody);
-                    if (rig.isKinematic || rig == Root(b) || AssemblyMass(rig) > AssemblyMass(Root(b))) continue;
+                    Rigidbody rig = Root(k.connectedBody), own = Root(b);
+                    // A limb joined to a kinematic anchor (a grip that follows a hand) takes its own rig along.
+                    if (rig.isKinematic && own != b && !own.isKinematic)
+                    {
+                        k.Configure(b);
+                        Vector3 shift = k.TargetPosition(b) - t.position;
+                        own.transform.position += shift;
+                        t.position += shift;
+                        own.linear += shift / dt;
+                        continue;
+                    }
+                    if (rig.isKinematic || rig == own || AssemblyMass(rig) > AssemblyMass(own)) continue;
                     k.Configure(b);
                     rig.transform.position += t.position - k.TargetPosition(b);
                     rig.linear = b.linear;
@@ -496,7 +508,7 @@ namespace UnityEngine
                 Rigidbody root = pair.Key;
                 Vector3 lift = new Vector3(0f, -pair.Value, 0f);
                 // The ground stops the assembly's fall; a held body keeps the downward swing of its own reach.
-                foreach (Rigidbody b in bodies) if (roots[b] == root) { b.transform.position += lift; if (b.linear.y < 0f) b.linear.y = Mathf.Min(0f, b.reachVelocity.y); }
+                foreach (Rigidbody b in bodies) if (roots[b] == root) { b.transform.position += lift; if (b.linear.y < 0f) { b.landedInStep = Steps; b.landedAt = b.linear; b.linear.y = Mathf.Min(0f, b.reachVelocity.y); } }
                 Vector3 flat = new Vector3(root.linear.x, 0f, root.linear.z);
                 float slow = 0.6f * -gravity.y * Time.fixedDeltaTime;
                 Vector3 kept = flat.magnitude <= slow ? Vector3.zero : flat - flat.normalized * slow;
@@ -564,7 +576,8 @@ namespace UnityEngine
             float depth = Mathf.Min(hi.x - lo.x, hi.y - lo.y, hi.z - lo.z);
             var point = new ContactPoint { pointValue = (lo + hi) * 0.5f, normalValue = normal, thisValue = self, otherValue = other, separationValue = -Mathf.Max(depth, 0f) };
             Rigidbody sbody = self.attachedRigidbody, obody = other.attachedRigidbody;
-            Vector3 sv = sbody != null ? sbody.velocity : Vector3.zero, ov = obody != null ? obody.velocity : Vector3.zero;
+            // A body the ground stopped this step strikes with the velocity it came down at.
+            Vector3 sv = sbody != null ? (sbody.landedInStep == Steps ? sbody.landedAt : sbody.velocity) : Vector3.zero, ov = obody != null ? (obody.landedInStep == Steps ? obody.landedAt : obody.velocity) : Vector3.zero;
             return new Collision { other = other, points = new[] { point }, relative = ov - sv };
         }
 
