@@ -31,6 +31,8 @@ namespace UnityEngine
         internal float reachLimit = -1f;
         internal int landedInStep = -1;  // the physics step in which the ground stopped this body's fall,
         internal Vector3 landedAt;       // and its velocity as it struck
+        // A body the ground stopped this step strikes with the velocity it came down at.
+        internal Vector3 StrikeVelocity { get { return landedInStep == Physics.Steps ? landedAt : linear; } }
         float massValue = 1f;
         public Rigidbody() { Physics.Bodies.Add(this); }
         internal override void OnRemoved() { Physics.Bodies.Remove(this); }
@@ -576,8 +578,7 @@ namespace UnityEngine
             float depth = Mathf.Min(hi.x - lo.x, hi.y - lo.y, hi.z - lo.z);
             var point = new ContactPoint { pointValue = (lo + hi) * 0.5f, normalValue = normal, thisValue = self, otherValue = other, separationValue = -Mathf.Max(depth, 0f) };
             Rigidbody sbody = self.attachedRigidbody, obody = other.attachedRigidbody;
-            // A body the ground stopped this step strikes with the velocity it came down at.
-            Vector3 sv = sbody != null ? (sbody.landedInStep == Steps ? sbody.landedAt : sbody.velocity) : Vector3.zero, ov = obody != null ? (obody.landedInStep == Steps ? obody.landedAt : obody.velocity) : Vector3.zero;
+            Vector3 sv = sbody != null ? sbody.StrikeVelocity : Vector3.zero, ov = obody != null ? obody.StrikeVelocity : Vector3.zero;
             return new Collision { other = other, points = new[] { point }, relative = ov - sv };
         }
 
