@@ -19,9 +19,9 @@ namespace Example
     {
         public static int Main(string[] args)
         {
-            float menu = 2f, seconds = 20f;
+            float menu = 2f, seconds = 20f, gap = 12f;
             int battles = 1;
-            bool dump = false, firstOnly = false;
+            bool dump = false, firstOnly = false, trace = false;
             string config = Path.Combine("BepInEx", "config"), click = null, language = null;
             var red = new List<string>();
             var blue = new List<string>();
@@ -32,9 +32,11 @@ namespace Example
                 {
                     case "--menu": menu = float.Parse(args[++i], CultureInfo.InvariantCulture); break;
                     case "--seconds": seconds = float.Parse(args[++i], CultureInfo.InvariantCulture); break;
+                    case "--gap": gap = float.Parse(args[++i], CultureInfo.InvariantCulture); break;
                     case "--battles": battles = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
                     case "--config": config = args[++i]; break;
                     case "--dump": dump = true; break;
+                    case "--trace": trace = true; break;
                     case "--first-only": firstOnly = true; break;
                     case "--click": click = args[++i]; break;
                     case "--language": language = args[++i]; break;
@@ -51,7 +53,8 @@ namespace Example
             for (int b = 1; b <= battles && red.Count + blue.Count > 0; b++)
             {
                 Console.WriteLine("[Host] Battle " + b + ": " + string.Join(", ", red) + " vs " + string.Join(", ", blue));
-                List<Unit> units = Battle(red, blue, seconds);
+                List<Unit> units = Place(red, blue, gap);
+                Run(seconds, trace ? Trace() : null);
                 Report(units);
             }
             if (dump) Dump();
@@ -67,22 +70,28 @@ namespace Example
             Chainloader.Load(plugins.ToArray());
         }
 
-        // A battle map with the units placed in two facing lines, and the battle started.
-        public static List<Unit> Place(IList<string> red, IList<string> blue)
+        // A battle map with the units placed in two facing lines, gap metres apart, and the battle started.
+        public static List<Unit> Place(IList<string> red, IList<string> blue, float gap = 12f)
         {
             GameHost.EnterBattleMap();
             var units = new List<Unit>();
-            for (int i = 0; i < red.Count; i++) units.Add(GameHost.Place(red[i], Team.Red, new Vector3((i - (red.Count - 1) * 0.5f) * 2.5f, 0f, -6f)));
-            for (int i = 0; i < blue.Count; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Count - 1) * 0.5f) * 2.5f, 0f, 6f)));
+            for (int i = 0; i < red.Count; i++) units.Add(GameHost.Place(red[i], Team.Red, new Vector3((i - (red.Count - 1) * 0.5f) * 2.5f, 0f, -gap / 2f)));
+            for (int i = 0; i < blue.Count; i++) units.Add(GameHost.Place(blue[i], Team.Blue, new Vector3((i - (blue.Count - 1) * 0.5f) * 2.5f, 0f, gap / 2f)));
             Engine.Run(0.5f);
             GameHost.StartBattle();
             return units;
         }
 
-        // The battle run until it ends or the time is up; a test may look at the scene after every frame.
         public static List<Unit> Battle(IList<string> red, IList<string> blue, float seconds, Action each = null)
         {
             List<Unit> units = Place(red, blue);
+            Run(seconds, each);
+            return units;
+        }
+
+        // The battle run until it ends or the time is up; a test may look at the scene after every frame.
+        static void Run(float seconds, Action each)
+        {
             float end = Time.time + seconds;
             while (Time.time < end && GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState)
             {
@@ -90,7 +99,6 @@ namespace Example
                 each?.Invoke();
             }
             Engine.Run(1f);
-            return units;
         }
 
         static void Report(List<Unit> units)
@@ -102,6 +110,32 @@ namespace Example
                 Console.WriteLine("[Host] " + u.unitBlueprint.Entity.Name + " | " + u.Team + " | " + u.data.health.ToString("0", CultureInfo.InvariantCulture) + "/" +
                                   u.data.maxHealth.ToString("0", CultureInfo.InvariantCulture) + " | " + (u.dead || u.data.Dead ? "dead" : "alive") + " | " + parts);
             }
+        }
+
+        // The plug-ins' parts as they come and go in the battle (a scene, a thrown body, a status), with the battle time.
+        static Action Trace()
+        {
+            var seen = Parts().ToDictionary(m => m, Named);
+            float start = Time.time;
+            return () =>
+            {
+                var now = Parts().ToDictionary(m => m, m => seen.TryGetValue(m, out string name) ? name : Named(m));
+                string at = "[Host] " + (Time.time - start).ToString("0.00", CultureInfo.InvariantCulture) + " s ";
+                foreach (var part in now.Where(p => !seen.ContainsKey(p.Key))) Console.WriteLine(at + "+ " + part.Value);
+                foreach (var part in seen.Where(p => !now.ContainsKey(p.Key))) Console.WriteLine(at + "- " + part.Value);
+                seen = now;
+            };
+        }
+
+        static List<MonoBehaviour> Parts()
+        {
+            return UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(m => Plugin(m.GetType())).ToList();
+        }
+
+        static string Named(MonoBehaviour m)
+        {
+            Unit u = m.GetComponentInParent<Unit>();
+            return m.GetType().Name + " on " + (u ? u.unitBlueprint.Entity.Name : m.gameObject.name);
         }
 
         static bool Plugin(Type t) { return t.Assembly.GetName().Name.StartsWith("MarvelPrototype"); }
