@@ -82,6 +82,7 @@ namespace Example
             return units;
         }
 
+        // The battle run until it ends or the time is up; a test may look at the scene after every frame.
         public static List<Unit> Battle(IList<string> red, IList<string> blue, float seconds, Action each = null)
         {
             List<Unit> units = Place(red, blue);
@@ -89,7 +90,7 @@ namespace Example
             return units;
         }
 
-        // The battle run until it ends or the time is up; a test may look at the scene after every frame.
+        // Steps the battle until it ends or the time is up, calling each after every frame.
         static void Run(float seconds, Action each)
         {
             float end = Time.time + seconds;
