@@ -398,7 +398,7 @@ namespace UnityEngine
         }
 
         internal static int Steps;
-        static HashSet<Rigidbody> parents = new HashSet<Rigidbody>();
+        static HashSet<Rigidbody> parents;   // the bodies some other body's joint holds this step (a limb in none ends its chain)
 
         internal static void Simulate(float dt)
         {
