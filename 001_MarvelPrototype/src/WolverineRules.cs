@@ -34,9 +34,7 @@ namespace MarvelPrototype
             float d;
             switch (m)
             {
-                case WolverineMove.Slash: d = 0.42f; break;
                 case WolverineMove.Backhand: d = 0.45f; break;
-                case WolverineMove.DoubleSlash: d = 0.7f; break;
                 case WolverineMove.Lunge: d = 0.6f; break;
                 case WolverineMove.Pounce: d = 0.9f; break;
                 case WolverineMove.CounterQuick: d = 0.4f; break;
@@ -57,7 +55,6 @@ namespace MarvelPrototype
         {
             switch (m)
             {
-                case WolverineMove.DoubleSlash:
                 case WolverineMove.CounterDouble:
                 case WolverineMove.PredatorTakedown: return 2;
                 case WolverineMove.GiantHunter: return 4;
@@ -73,9 +70,7 @@ namespace MarvelPrototype
         {
             switch (m)
             {
-                case WolverineMove.Slash: return 0.35f;
                 case WolverineMove.Backhand: return 0.45f;
-                case WolverineMove.DoubleSlash: return 0.9f;
                 case WolverineMove.Lunge: return 1.8f;
                 case WolverineMove.Pounce: return 5f;
                 case WolverineMove.CounterQuick: return 1.4f;
@@ -94,9 +89,7 @@ namespace MarvelPrototype
         {
             switch (m)
             {
-                case WolverineMove.Slash: return 90f;
                 case WolverineMove.Backhand: return 80f;
-                case WolverineMove.DoubleSlash: return 75f;
                 case WolverineMove.Lunge: return 120f;
                 case WolverineMove.Pounce: return 150f;
                 case WolverineMove.CounterQuick: return 110f;
