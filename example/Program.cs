@@ -113,10 +113,13 @@ namespace Example
             }
         }
 
-        // The plug-ins' parts as they come and go in the battle (a scene, a thrown body, a status), with the battle time.
+        // The plug-ins' parts as they come and go in the battle (a scene, a thrown body, a status), the State and Move a
+        // part names as they change, and each unit's health as it falls, with the battle time.
         static Action Trace()
         {
             var seen = Parts().ToDictionary(m => m, Named);
+            var doing = seen.Keys.ToDictionary(m => m, Doing);
+            var health = UnityEngine.Object.FindObjectsOfType<Unit>().ToDictionary(u => u, u => u.data.health);
             float start = Time.time;
             return () =>
             {
@@ -124,8 +127,26 @@ namespace Example
                 string at = "[Host] " + (Time.time - start).ToString("0.00", CultureInfo.InvariantCulture) + " s ";
                 foreach (var part in now.Where(p => !seen.ContainsKey(p.Key))) Console.WriteLine(at + "+ " + part.Value);
                 foreach (var part in seen.Where(p => !now.ContainsKey(p.Key))) Console.WriteLine(at + "- " + part.Value);
+                foreach (var part in now)
+                {
+                    string state = Doing(part.Key);
+                    if (state != "" && (!doing.TryGetValue(part.Key, out string was) || was != state)) Console.WriteLine(at + part.Value + ": " + state);
+                    doing[part.Key] = state;
+                }
+                foreach (Unit u in health.Keys.ToList().Where(u => u && u.data.health < health[u]))
+                {
+                    Console.WriteLine(at + u.unitBlueprint.Entity.Name + " | " + u.Team + " | " + health[u].ToString("0", CultureInfo.InvariantCulture) +
+                                      " -> " + u.data.health.ToString("0", CultureInfo.InvariantCulture));
+                    health[u] = u.data.health;
+                }
                 seen = now;
             };
+        }
+
+        static string Doing(MonoBehaviour m)
+        {
+            return string.Join(" ", m.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .Where(f => f.FieldType.IsEnum && (f.Name == "State" || f.Name == "Move")).Select(f => f.GetValue(m)));
         }
 
         static List<MonoBehaviour> Parts()
