@@ -60,6 +60,9 @@ namespace Tests
             Unit goblin = GameHost.Place("Green Goblin / Norman Osborn", Team.Red, new Vector3(0f, 0f, -6f));
             var blue = new[] { "Boxer", "Boxer", "Archer", "Archer", "Archer", "Archer" }
                 .Select((n, i) => GameHost.Place(n, Team.Blue, new Vector3((i - 2.5f) * 2.5f, 0f, 6f))).ToList();
+            // One pumpkin bomb can kill all six, bunched, while he falls, and end the battle before he lands, so a
+            // seventh foe starts far off to keep it going.
+            GameHost.Place("Boxer", Team.Blue, new Vector3(40f, 0f, 6f));
             Engine.Run(0.5f);
             GameHost.StartBattle();
             Engine.Run(2.5f);
@@ -90,7 +93,7 @@ namespace Tests
             Assert.True(blue.Count(u => u.dead) >= 2);
             Assert.False(goblin.dead);
             // At the battle's end the Goblin's projectiles and the wreck are cleared away.
-            while (GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState && Time.time < 60f) Engine.Step(1f / 60f);
+            for (float end = Time.time + 50f; GameHost.State.GameState == Landfall.TABS.GameState.GameState.BattleState && Time.time < end; ) Engine.Step(1f / 60f);
             Engine.Run(1f);
             Assert.DoesNotContain(Engine.Roots(), g => g.name.StartsWith("Goblin_Glider_") || g.GetComponent(T("MarvelPrototype.GreenGoblin.GoblinProjectile")));
         }

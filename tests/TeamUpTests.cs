@@ -102,7 +102,7 @@ namespace Tests
         [InlineData("WIDOW_CAP_TEAMUP", "WidowCaptainTeamup", "Black Widow / Natasha Romanoff@0,-14;Captain America@0,-16", "Boxer*12@-6,24")]
         [InlineData("WIDOW_HULK_CALM", "WidowHulkCalmingInteraction", "Black Widow / Natasha Romanoff@0,-3#3000", "Bruce Banner / Hulk@0,3#1")]
         [InlineData("ShieldWebCombo", "ShieldCharacterInteraction", "Captain America@0,-14;Spider-Man@2.5,-14", "Boxer*12@0,14")]
-        [InlineData("THOR_LOKI_STAFF_CLASH", "ThorLokiStaffClashScene", "Thor@0,-2", "Loki@0,2")]
+        [InlineData("THOR_LOKI_STAFF_CLASH", "ThorLokiStaffClashScene", "Thor@2,0.3", "Loki@-2,-0.3")]
         public void AStagedPairStartsItsSceneOnceThroughTheRegistry(string definition, string scene, string red, string blue)
         {
             Component registry = Host.Part(Chainloader.ManagerObject.transform, "MarvelCharacterInteractionSystem");
@@ -111,7 +111,8 @@ namespace Tests
             int starts = 0;
             // Both heroes' own choices decide when they are free together, so a battle may pass without it: up to three.
             // (Widow and Captain start one behind the other, as they keep within the team-up's 3.4 m; the calm needs the Hulk
-            // out: Banner falls to the Widow's first blow, and she outlasts the Hulk's blows meanwhile.)
+            // out: Banner falls to the Widow's first blow, and she outlasts the Hulk's blows meanwhile; Thor stands east of Loki,
+            // a little askew, so that both are free within the clash's 3.5 m whichever ring his unit id puts Loki's illusions on.)
             for (int battle = 0; battle < 3 && started < 0f; battle++)
             {
                 GameHost.EnterBattleMap();

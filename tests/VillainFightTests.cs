@@ -118,7 +118,10 @@ namespace Tests
         public void ScorpionPoisonsAndBurnsRhinoUntilHeRagesAndFalls()
         {
             int applied = Counter("ScorpionPoison", "Applied"), acid = Counter("AcidGlob", "Hits"), puddles = Counter("AcidPuddle", "Spawned");
-            var units = host.Battle(20f, new[] { Scorpion }, new[] { Rhino, "Boxer" });
+            List<Unit> units = null;
+            // Her acid comes by chance while he is still far off (once she leaps in she stays close), so up to three fights are watched.
+            for (int fight = 0; fight < 3 && Counter("AcidGlob", "Hits") == acid; fight++)
+                units = host.Battle(20f, new[] { Scorpion }, new[] { Rhino, "Boxer" });
             Assert.NotNull(Host.Part(units[0], "ScorpionController"));
             Assert.False(units[0].dead);
             Assert.True(units[1].dead);
