@@ -22,7 +22,8 @@ namespace Example
             float menu = 2f, seconds = 20f, gap = 12f;
             int battles = 1;
             bool dump = false, firstOnly = false, trace = false;
-            string config = Path.Combine("BepInEx", "config"), click = null, language = null;
+            string config = Path.Combine("BepInEx", "config"), language = null;
+            var clicks = new List<string>();
             var red = new List<string>();
             var blue = new List<string>();
             List<string> side = red;
@@ -38,7 +39,7 @@ namespace Example
                     case "--dump": dump = true; break;
                     case "--trace": trace = true; break;
                     case "--first-only": firstOnly = true; break;
-                    case "--click": click = args[++i]; break;
+                    case "--click": clicks.Add(args[++i]); break;
                     case "--language": language = args[++i]; break;
                     case "vs": side = blue; break;
                     default: side.Add(args[i]); break;
@@ -49,7 +50,7 @@ namespace Example
             if (language != null) Localizer.SetLanguage((Localizer.Locale)Enum.Parse(typeof(Localizer.Locale), language));
             GameHost.MainMenu();
             Engine.Run(menu);
-            if (click != null) Click(click);
+            foreach (string label in clicks) Click(label);
             for (int b = 1; b <= battles && red.Count + blue.Count > 0; b++)
             {
                 Console.WriteLine("[Host] Battle " + b + ": " + string.Join(", ", red) + " vs " + string.Join(", ", blue));
