@@ -232,8 +232,8 @@ namespace Tests
         public void CaptainChargesAndStrikesToughFoesWithHisTunedFists()
         {
             var states = new HashSet<string>(); var drops = new List<float>(); var last = new Dictionary<Unit, float>();
-            // The Boxers start 16 m off, so they are still inside the charge's 3-12 m when it is first ready (3 s in); the rest comes by
-            // chance, so up to four fights are watched.
+            // The Boxers start 28 m off, so they are inside the charge's 3-12 m when his first thrown shield is back on his arm, after
+            // the charge is ready (3 s in); the rest comes by chance, so up to four fights are watched.
             for (int fight = 0; fight < 4 && !(states.Contains("ShieldCharge") && states.Contains("MeleeCombat") && drops.Contains(150f) && drops.Contains(65f) && drops.Any(d => d == 45f || d == 70f || d == 85f)); fight++)
             Fight(20f, new[] { Captain }, new[] { "Boxer", "Boxer" }, 1f, 2000f, all =>
             {
@@ -243,7 +243,7 @@ namespace Tests
                     if (last.TryGetValue(u, out float was) && was > u.data.health) drops.Add((float)Math.Round(was - u.data.health));
                     last[u] = u.data.health;
                 }
-            }, null, 10f);
+            }, null, 22f);
             Assert.True(states.Contains("ShieldCharge") && states.Contains("MeleeCombat"), string.Join(",", states) + " / " + string.Join(",", drops));
             Assert.Contains(150f, drops);                                                     // the charge's shield hit
             Assert.Contains(65f, drops);                                                      // a native fist at the tuned damage

@@ -37,7 +37,9 @@ namespace Tests
         [Fact]
         public void EnemyCaptainStealsSpiderMansShieldOnceThenThePairCoolsDown()
         {
+            // Both heroes' own choices decide when they are free together within reach, so a fight may pass without it: up to three.
             var scenes = Scenes(new[] { "Captain America" }, new[] { "Spider-Man" }, 20f);
+            for (int fight = 1; fight < 3 && scenes.Count == 0; fight++) scenes = Scenes(new[] { "Captain America" }, new[] { "Spider-Man" }, 20f);
             Assert.Equal(new[] { "ShieldCharacterInteraction" }, scenes.Select(s => s.scene));
         }
 
@@ -101,7 +103,7 @@ namespace Tests
         [InlineData("THOR_CAP_SHIELD_CLASH", "ThorCapClashScene", "Thor@0,-2", "Captain America@0,2")]
         [InlineData("WIDOW_CAP_TEAMUP", "WidowCaptainTeamup", "Black Widow / Natasha Romanoff@0,-14;Captain America@0,-16", "Boxer*12@-6,24")]
         [InlineData("WIDOW_HULK_CALM", "WidowHulkCalmingInteraction", "Black Widow / Natasha Romanoff@0,-3#3000", "Bruce Banner / Hulk@0,3#1")]
-        [InlineData("ShieldWebCombo", "ShieldCharacterInteraction", "Captain America@0,-14;Spider-Man@2.5,-14", "Boxer*12@0,14")]
+        [InlineData("ShieldWebCombo", "ShieldCharacterInteraction", "Captain America@0,-14;Spider-Man@2.5,-14", "Boxer*12@0,26")]
         [InlineData("THOR_LOKI_STAFF_CLASH", "ThorLokiStaffClashScene", "Thor@2,0.3", "Loki@-2,-0.3")]
         public void AStagedPairStartsItsSceneOnceThroughTheRegistry(string definition, string scene, string red, string blue)
         {
@@ -112,7 +114,9 @@ namespace Tests
             // Both heroes' own choices decide when they are free together, so a battle may pass without it: up to three.
             // (Widow and Captain start one behind the other, as they keep within the team-up's 3.4 m; the calm needs the Hulk
             // out: Banner falls to the Widow's first blow, and she outlasts the Hulk's blows meanwhile; Thor stands east of Loki,
-            // a little askew, so that both are free within the clash's 3.5 m whichever ring his unit id puts Loki's illusions on.)
+            // a little askew, so that both are free within the clash's 3.5 m whichever ring his unit id puts Loki's illusions on;
+            // the Boxers stand 40 m off the web combo's pair, so that Spider-Man, with none yet in his reach, is free while the
+            // Captain's first shield flies.)
             for (int battle = 0; battle < 3 && started < 0f; battle++)
             {
                 GameHost.EnterBattleMap();

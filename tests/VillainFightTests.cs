@@ -23,7 +23,10 @@ namespace Tests
         public void DoctorOctopusWalksOnTentaclesAndTakesAWeaponOffTheDead()
         {
             int steps = Counter("OckController", "Steps"), picked = Counter("OckController", "WeaponsPicked");
-            var units = host.Battle(15f, new[] { Ock }, new[] { "Boxer", "Boxer", "Boxer", "Archer", "Archer" });
+            // An arm takes a weapon only where one of the dead lies in its reach while the fight goes on, so up to three fights are watched.
+            List<Unit> units = null;
+            for (int fight = 0; fight < 3 && Counter("OckController", "WeaponsPicked") == picked; fight++)
+                units = host.Battle(15f, new[] { Ock }, new[] { "Boxer", "Boxer", "Boxer", "Archer", "Archer" });
             Assert.NotNull(Host.Part(units[0], "OckController"));
             Assert.Equal(4, Engine.Roots().Count(g => g.name.StartsWith("Ock_Arm_") && g.name.EndsWith("_" + units[0].GetInstanceID())));
             Assert.All(units.Skip(1), u => Assert.True(u.dead));
@@ -359,7 +362,8 @@ namespace Tests
             apply.Invoke(null, new[] { source, source });   // his own side is never poisoned
             Component on = rhino.GetComponent(poison);
             Assert.Equal(cap, (int)poison.GetField("Stacks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(on));
-            Assert.InRange((float)poison.GetField("Until", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(on) - Time.time, 0f, Static<float>(Type("ScorpionRules"), "PoisonSeconds"));
+            // (give or take the float rounding of a late clock)
+            Assert.InRange((float)poison.GetField("Until", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(on) - Time.time, 0f, Static<float>(Type("ScorpionRules"), "PoisonSeconds") + 0.001f);
             Assert.Null(scorpion.GetComponent(poison));
             Assert.Equal(cap + 2, Counter("ScorpionPoison", "Applied") - applied);
             Assert.Contains(rhino.GetComponentsInChildren<Rigidbody>(), b => b.drag > 0f);   // the slow

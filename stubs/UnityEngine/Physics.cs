@@ -223,7 +223,7 @@ namespace UnityEngine
 
         public Rigidbody connectedBody { get { return connected; } set { connected = value; configured = false; } }
         public Vector3 anchor { get { return anchorValue; } set { anchorValue = value; configured = false; } }
-        public Vector3 connectedAnchor { get { return connectedAnchorValue; } set { connectedAnchorValue = value; configured = false; autoConfigured = false; } }
+        public Vector3 connectedAnchor { get { return !configured && (autoConfigureConnectedAnchor || autoConfigured) && connected ? connected.transform.InverseTransformPoint(transform.TransformPoint(anchorValue)) : connectedAnchorValue; } set { connectedAnchorValue = value; configured = false; autoConfigured = false; } }
         bool autoConfigured;
         public bool autoConfigureConnectedAnchor { get; set; } = true;
         public Vector3 axis { get; set; } = Vector3.right;
@@ -235,7 +235,8 @@ namespace UnityEngine
         internal virtual bool HoldsPosition { get { return true; } }
         internal virtual float LinearLimit { get { return 0f; } }
 
-        // On first use (and after connectedBody or anchor change) the joint keeps the pose it was made in.
+        // On first use (and after connectedBody or anchor change) the joint keeps the pose it was made in; until then an
+        // automatic connected anchor reads as that pose's.
         internal void Configure(Rigidbody body)
         {
             if (configured) return;
