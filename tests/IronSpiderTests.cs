@@ -244,17 +244,18 @@ namespace Tests
         {
             float grounded = -1f;
             bool ended = false;
-            // The Buster's choices come from the fight, so up to six are watched, of 24 s; each starts two frames after the one
-            // before, since fights from the same start replay alike. Once the Buster is called the Hulk is taken out, as its
-            // blows throw the Buster off its feet: the smash goes into the crowd alone.
-            for (int fight = 0; fight < 6 && grounded < 0f; fight++)
+            // The Buster's choices come from the fight, and whether a smash's hand reaches the floor from the crowd it stands in,
+            // so up to twelve are watched, of 24 s; each starts a quarter second after the one before, since fights from the
+            // same start replay alike. Once the Buster is called the Hulk is taken out, as its blows throw the Buster off its
+            // feet: the smash goes into the crowd alone.
+            for (int fight = 0; fight < 12 && grounded < 0f; fight++)
             {
                 GameHost.EnterBattleMap();
                 Unit tony = GameHost.Place("Tony Stark / Iron Man", Team.Red, new Vector3(0f, 0f, -6f));
                 Unit banner = GameHost.Place("Bruce Banner / Hulk", Team.Blue, new Vector3(0f, 0f, 6f));
                 Unit[] boxers = Enumerable.Range(0, 5).Select(i => GameHost.Place("Boxer", Team.Blue, new Vector3((i - 2) * 1.2f, 0f, 2f))).ToArray();
                 foreach (Unit b in boxers) b.data.health = b.data.maxHealth = 20000f;   // the crowd outlasts the suit's fight
-                Engine.Run(0.5f + fight / 30f);
+                Engine.Run(0.5f + fight * 0.25f);
                 GameHost.StartBattle();
                 Engine.Step(1f / 60f);
                 banner.data.healthHandler.TakeDamage(1000f, Vector3.forward, tony);      // an enemy Hulk brings the Buster
