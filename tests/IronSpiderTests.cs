@@ -82,7 +82,8 @@ namespace Tests
         [Fact]
         public void ACorpseCocoonStaysReadyToBeThrown()
         {
-            var units = Example.Program.Place(new[] { "Spider-Man" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer", "Boxer" });
+            // The Boxers stand 60 m off, so that Spider-Man has no one in his reach to throw the cocoon at meanwhile.
+            var units = Example.Program.Place(new[] { "Spider-Man" }, new[] { "Boxer", "Boxer", "Boxer", "Boxer", "Boxer", "Boxer" }, 60f);
             Unit victim = units[1];
             object victimRef = Marvel.GetType("MarvelPrototype.World").GetMethod("Get", Any, null, new[] { typeof(Component) }, null).Invoke(null, new object[] { victim });
             Marvel.GetType("MarvelPrototype.WebCocoon").GetMethod("WatchDeath", Any).Invoke(null, new[] { victimRef });
