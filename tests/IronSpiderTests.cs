@@ -260,7 +260,8 @@ namespace Tests
                 GameHost.StartBattle();
                 Engine.Step(1f / 60f);
                 banner.data.healthHandler.TakeDamage(1000f, Vector3.forward, tony);      // an enemy Hulk brings the Buster
-                object weapons = Get(Host.Part(tony, "IronManController"), "Weapons"), clock = Get(Host.Part(tony, "IronManController"), "Clock");
+                Component iron = Host.Part(tony, "IronManController");
+                object weapons = Get(iron, "Weapons"), clock = Get(iron, "Clock");
                 for (int i = 0; i < 60 * 24 && grounded < 0f; i++)
                 {
                     Engine.Step(1f / 60f);

@@ -38,8 +38,8 @@ namespace Tests
         public void EnemyCaptainStealsSpiderMansShieldOnceThenThePairCoolsDown()
         {
             // Both heroes' own choices decide when they are free together within reach, so a fight may pass without it: up to three.
-            var scenes = Scenes(new[] { "Captain America" }, new[] { "Spider-Man" }, 20f);
-            for (int fight = 1; fight < 3 && scenes.Count == 0; fight++) scenes = Scenes(new[] { "Captain America" }, new[] { "Spider-Man" }, 20f);
+            List<(string scene, float at)> scenes = null;
+            for (int fight = 0; fight < 3 && (scenes == null || scenes.Count == 0); fight++) scenes = Scenes(new[] { "Captain America" }, new[] { "Spider-Man" }, 20f);
             Assert.Equal(new[] { "ShieldCharacterInteraction" }, scenes.Select(s => s.scene));
         }
 

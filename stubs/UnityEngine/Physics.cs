@@ -223,7 +223,7 @@ namespace UnityEngine
 
         public Rigidbody connectedBody { get { return connected; } set { connected = value; configured = false; } }
         public Vector3 anchor { get { return anchorValue; } set { anchorValue = value; configured = false; } }
-        public Vector3 connectedAnchor { get { return !configured && (autoConfigureConnectedAnchor || autoConfigured) && connected ? connected.transform.InverseTransformPoint(transform.TransformPoint(anchorValue)) : connectedAnchorValue; } set { connectedAnchorValue = value; configured = false; autoConfigured = false; } }
+        public Vector3 connectedAnchor { get { return !configured && (autoConfigureConnectedAnchor || autoConfigured) && connected ? PoseAnchor(transform) : connectedAnchorValue; } set { connectedAnchorValue = value; configured = false; autoConfigured = false; } }
         bool autoConfigured;
         public bool autoConfigureConnectedAnchor { get; set; } = true;
         public Vector3 axis { get; set; } = Vector3.right;
@@ -243,11 +243,14 @@ namespace UnityEngine
             configured = true;
             if (autoConfigureConnectedAnchor || autoConfigured)
             {
-                connectedAnchorValue = connected.transform.InverseTransformPoint(body.transform.TransformPoint(anchorValue));
+                connectedAnchorValue = PoseAnchor(body.transform);
                 autoConfigured = true;
             }
             relativeRotation = Quaternion.Inverse(connected.rotation) * body.rotation;
         }
+
+        // The anchor's place on the connected body in the pose the two stand in now.
+        Vector3 PoseAnchor(Transform body) { return connected.transform.InverseTransformPoint(body.TransformPoint(anchorValue)); }
 
         internal Vector3 TargetPosition(Rigidbody body)
         {
