@@ -172,7 +172,7 @@ namespace MarvelPrototype
             for (int f = 0; f < clip.Rot.Length; f++)
             {
                 SampleFk(clip, f);
-                float z = Root.InverseTransformPoint(Bones[LFoot].position).z;
+                float z = Root.InverseTransformPoint(Bones[LFoot].position).z - Root.InverseTransformPoint(Bones[Hips].position).z;
                 minZ = Mathf.Min(minZ, z); maxZ = Mathf.Max(maxZ, z);
             }
             // Sampling leaves the rig in the last clip frame, so the rest pose is restored before
@@ -231,7 +231,8 @@ namespace MarvelPrototype
             nativePos = new Vector3[native.Length];
             nativeRot = new Quaternion[native.Length];
             nativeAnchor = Self.NativeMain != null ? Self.NativeMain : Self.Main;
-            Quaternion inv = Quaternion.Inverse(nativeAnchor.rotation);
+            Quaternion inv = Quaternion.Inverse(nativeAnchor != null ? nativeAnchor.rotation : Self.Unit.transform.rotation);
+            Vector3 anchorPos = nativeAnchor != null ? nativeAnchor.position : Self.Unit.transform.position;
             for (int i = 0; i < native.Length; i++)
             {
                 Rigidbody b = native[i];
@@ -239,7 +240,7 @@ namespace MarvelPrototype
                 // Each body's offset and rotation are stored in the anchor's local frame.
                 // CarryNative re-applies them around Position with only the heading, so they
                 // follow the giant upright.
-                nativePos[i] = inv * (b.position - nativeAnchor.position);
+                nativePos[i] = inv * (b.position - anchorPos);
                 nativeRot[i] = inv * b.rotation;
                 // These bodies are made kinematic with collisions off so they cannot push against
                 // the hit capsules or the ground while being carried.
