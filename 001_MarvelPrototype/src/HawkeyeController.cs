@@ -27,7 +27,7 @@ public sealed class HawkeyeController : MonoBehaviour{
  if(Clock.Expired(Time.time))Finish();
  // Decisions run about every 0.06 s instead of every frame. Physics steering keeps running between
  // decisions in FixedUpdate.
- if(Time.time<think)return;think=Time.time+.06f;Target=ResolveTarget();if(Target==null){Finish();return;}
+ if(Time.time<think)return;think=Time.time+.06f;if(!Interacting||Target==null||!Target.Alive)Target=ResolveTarget();if(Target==null){Finish();return;}
  if(Interacting||Clock.State!=HawkeyeState.Idle)return;
  var distance=Vector3.Distance(Self.Position,Target.Position);
  bool strong=HawkeyeRules.Strong(Target.Health,Self.Health,Target.WeaponDamage,Target.Scale/Self.Scale);
