@@ -50,9 +50,9 @@ namespace MarvelPrototype
                     float emissionScale = r.ReadSingle();
                     Material mat = new Material(shader){ name="Marvel_"+Path.GetFileNameWithoutExtension(Name)+"_"+i, color=color};
                     if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", Mathf.Clamp01(metallic));
-                    // The stored roughness value is written to _Glossiness unchanged, only clamped
-                    // to 0..1.
-                    if (mat.HasProperty("_Glossiness")) mat.SetFloat("_Glossiness", Mathf.Clamp01(rough));
+                    // The stored roughness value is clamped to 0..1 and inverted into smoothness
+                    // for _Glossiness.
+                    if (mat.HasProperty("_Glossiness")) mat.SetFloat("_Glossiness", 1f - Mathf.Clamp01(rough));
                     // Emission is enabled only for a positive scale; the colour is pre-multiplied,
                     // e.g. (1,0.5,0)*2 gives (2,1,0).
                     if (emissionScale>0f){ mat.EnableKeyword("_EMISSION"); mat.SetColor("_EmissionColor", emission*emissionScale); }
