@@ -38,7 +38,7 @@ namespace MarvelPrototype {
             // final phase those two become the legs.
             float sign=index%2==0?-1:1;bool high=index<2;Base=basis+right*sign*.12f*scale+Vector3.up*(high?.14f:-.1f)*scale-forward*.12f*scale;
             Vector3 target=Base+(right*sign*(high?1.05f:.85f)+Vector3.up*(high?.72f:-.28f)-forward*.35f)*scale*2;hitting=false;
-            if(!powered){victim=null;target=Base+Vector3.down*.7f*scale+right*sign*.2f*scale;contact.enabled=false;}
+            if(!powered){victim=null;target=Base+Vector3.down*.7f*scale+right*sign*.2f*scale;EnableContact(false);}
             else if(final&&index<2){victim=null;target=Support(forward,right,sign,allowStep);EnableContact(true);}
             else{GroundContact=false;
                 if(victim!=null){
@@ -103,7 +103,7 @@ namespace MarvelPrototype {
             }
             // The last tip is only updated after both tests, so the next sweep starts where the
             // claw was actually drawn.
-            tip.MovePosition(newTip);lastTip=newTip;
+            if(tip!=null)tip.MovePosition(newTip);lastTip=newTip;
             for(int i=0;i<3;i++){Vector3 axis=points[i+1]-points[i];links[i].position=points[i];links[i].rotation=Quaternion.FromToRotation(Vector3.up,axis);links[i].localScale=Vector3.one*(scale*2*deploy);}
             for(int i=0;i<4;i++){hinges[i].position=points[i];hinges[i].rotation=Quaternion.LookRotation(forward,right);hinges[i].localScale=Vector3.one*scale*2*deploy;}
             Vector3 lastSegment=points[3]-points[2];Vector3 clawDir=lastSegment.normalized;claw.position=newTip-clawDir*.27f*scale*2*deploy;claw.rotation=Quaternion.FromToRotation(Vector3.up,clawDir);claw.localScale=Vector3.one*scale*2*deploy;
