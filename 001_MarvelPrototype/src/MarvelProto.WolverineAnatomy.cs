@@ -58,6 +58,8 @@ namespace MarvelPrototype {
             internal GameObject InteriorObject;
             internal Mesh Interior;
             internal int Count;
+            internal Material[] OriginalMaterials;
+            internal int[][] OriginalTriangles;
         }
 
         private struct Pending {
@@ -180,6 +182,7 @@ namespace MarvelPrototype {
             nextTry = Time.time + 0.25f;
             if (art == null || !art.Built) return;
             foreach (NativeWardrobeSurface.Sample sample in art.SurfaceSamples) {
+                if (layers.Exists(x => x.Sample == sample)) continue;
                 // One incomplete sample aborts the whole pass, leaving the layers gathered so far
                 // in place without marking the body as built.
                 if (sample.View == null || sample.Triangles == null || sample.BaseWorld == null) return;
@@ -238,9 +241,12 @@ namespace MarvelPrototype {
                 // The rendered mesh always carries 17 submeshes to match the 17 materials assigned
                 // below. The first 15 reuse the renderer's existing materials, repeating the last
                 // one when it has fewer.
+                l.OriginalTriangles = new int[l.Mesh.subMeshCount][];
+                for (int i = 0; i < l.OriginalTriangles.Length; i++) l.OriginalTriangles[i] = l.Mesh.GetTriangles(i);
                 l.Mesh.subMeshCount = 17;
                 Material[] mats = new Material[17];
                 Material[] current = renderer.sharedMaterials;
+                l.OriginalMaterials = current;
                 for (int i = 0; i < 15; i++)
                     mats[i] = i < current.Length ? current[i] : current[current.Length - 1];
                 mats[15] = skin; mats[16] = muscle;
@@ -541,7 +547,11 @@ namespace MarvelPrototype {
             foreach (Layer l in layers) {
                 if (l.InteriorObject) Destroy(l.InteriorObject);
                 if (l.Interior) Destroy(l.Interior);
-                if (l.Mesh && l.Sample != null && l.Sample.View == l.Mesh) l.Mesh.subMeshCount = 17;
+                if (l.Mesh && l.Sample != null && l.Sample.View == l.Mesh && l.OriginalTriangles != null) {
+                    l.Mesh.subMeshCount = l.OriginalTriangles.Length;
+                    for (int i = 0; i < l.OriginalTriangles.Length; i++) l.Mesh.SetTriangles(l.OriginalTriangles[i], i);
+                }
+                if (l.View && l.OriginalMaterials != null) l.View.sharedMaterials = l.OriginalMaterials;
             }
             foreach (Material m in new[] { skin, muscle, flesh }) if (m) Destroy(m);
             layers.Clear();
