@@ -47,7 +47,7 @@ namespace MarvelPrototype {
      foreach(MonoBehaviour b in go.GetComponentsInChildren<MonoBehaviour>(true)) if(b)References(b,item.Item2+"/"+b.GetType().Name,item.Item3+1,queue);
     }else References(current,item.Item2,item.Item3+1,queue);
    }
-   foreach(var kv in picks.OrderBy(p=>p.Key)){Prepare(kv.Key,kv.Value);Launcher.LogInfo("NATIVE_TABS_ASSET "+kv.Key+" = "+kv.Value.Prefab.name+"; source="+kv.Value.Evidence+"; score="+kv.Value.Score);}
+   foreach(var kv in picks.OrderBy(p=>p.Key)){if(!kv.Value.Prefab)continue;Prepare(kv.Key,kv.Value);Launcher.LogInfo("NATIVE_TABS_ASSET "+kv.Key+" = "+kv.Value.Prefab.name+"; source="+kv.Value.Evidence+"; score="+kv.Value.Score);}
    Launcher.LogInfo("Native TABS scan inspected "+seen.Count+" actual assets; selected "+picks.Count+" categories. No fabricated resource paths.");
   }
   static void References(object instance,string path,int depth,Queue<Tuple<UnityEngine.Object,string,int>> queue){
