@@ -142,7 +142,7 @@ public sealed class WebSurfaceRestraint:MonoBehaviour{
         // Any existing cocoon is disabled while pinned and restored to its earlier enabled state
         // in Stop.
         victim=unit;source=hero;prior=unit.Unit.GetComponent<WebCocoon>();
-        if(prior){priorEnabled=prior.enabled;prior.enabled=false;}
+        if(prior){var earlier=unit.Unit.GetComponents<WebSurfaceRestraint>().FirstOrDefault(r=>r!=this&&r.Holding&&r.prior==prior);priorEnabled=earlier?earlier.priorEnabled:prior.enabled;prior.enabled=false;}
         surface=hit;end=Time.time+seconds;
         control=SpiderAbilityControl.For(unit);control.Acquire(false);
         // The physics override count is raised once here and lowered once in Stop, never below
