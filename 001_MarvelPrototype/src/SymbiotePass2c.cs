@@ -18,10 +18,11 @@ namespace MarvelPrototype
 
         internal static void Ensure()
         {
-            // Subscribes once only. Clear resets the flag, so the next Ensure subscribes again
-            // without removing the old handler.
+            // Subscribes once only. Clear resets the flag, so the next Ensure removes the old
+            // handler before subscribing again.
             if (subscribed) return;
             subscribed = true;
+            MarvelHooks.UnitKilled -= OnKilled;
             MarvelHooks.UnitKilled += OnKilled;
         }
         internal static void Clear() { subscribed = false; GlobalVictimHosts = 0; Journal.Clear(); }
