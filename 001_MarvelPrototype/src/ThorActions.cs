@@ -285,7 +285,7 @@ namespace MarvelPrototype
         {
             // Guarded by stopped because OnDisable and OnDestroy also call this after Destroy.
             if (stopped) return; stopped = true;
-            bool inPrometheus = captain && captain.Self.Alive;
+            bool inPrometheus = captain && captain.Self != null && captain.Self.Alive;
             if (status) status.ReleaseBalanceForSuit();
             if (motor != null) motor.Dispose(inPrometheus, false); motor = null;
             if (acquired && control) control.Release(true); acquired = false;
