@@ -1032,7 +1032,7 @@ namespace MarvelPrototype
             if (Visual && Visual.Maul) Visual.Maul.Show(false);
             if (Acting && Move == VenomMove.SymbioteMaul && Visual) Visual.Maw(false);
 
-            if (latch) ReleaseLatch();
+            if (latched != null) ReleaseLatch();
             if (grabTendril != null) ReleaseGrab(false);
             if (Acting && Move == VenomMove.Roar) Visual.SpreadAll(false);
             if (Acting && (Move == VenomMove.Devour || Move == VenomMove.Roar)) Visual.Maw(false);
@@ -1097,7 +1097,7 @@ namespace MarvelPrototype
                     MarvelVfx.Wisps(Self.Position, new Color(0.1f, 0.1f, 0.14f, 0.6f), 5, 0.3f * Self.Scale, 0.6f);
                 }
                 // While latched, the joint drives the movement and no other movement runs.
-                if (latch) { StepLatch(); return; }
+                if (latched != null) { StepLatch(); return; }
 
                 Motor.Turn(Facing);
                 float s = Self.Scale;
