@@ -196,7 +196,7 @@ namespace MarvelPrototype
                         return;
                     }
                 }
-                if (Acting) return;
+                if (Acting || evadeEnd > 0f) return;
 
                 // A clean evasion is preferable to myopic self-defence when a charge is coming.
                 Vector3 incoming; bool heavy; UnitRef source;
