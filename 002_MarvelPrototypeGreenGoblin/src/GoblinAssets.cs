@@ -117,7 +117,7 @@ namespace MarvelPrototype.GreenGoblin
                     // reversed faces are lit from their own side. Index a maps to a and
                     // a+vertices.
                     for(int i=0;i<vertices;i++){v[i]=v[i+vertices]=originalV[i];n[i]=originalN[i];n[i+vertices]=-originalN[i];uv[i]=uv[i+vertices]=originalUv[i];}
-                    Mesh mesh=new Mesh{name="Ock_"+name,vertices=v,normals=n,uv=uv};mesh.SetTriangles(front,0);mesh.RecalculateBounds();meshes[name]=mesh;
+                    Mesh mesh=new Mesh{indexFormat=v.Length>65535?UnityEngine.Rendering.IndexFormat.UInt32:UnityEngine.Rendering.IndexFormat.UInt16,name="Ock_"+name,vertices=v,normals=n,uv=uv};mesh.SetTriangles(front,0);mesh.RecalculateBounds();meshes[name]=mesh;
                 }
                 // Any bytes left after the last part are treated as corruption. This keeps a file
                 // with a wrong part count from loading partly.
@@ -197,7 +197,7 @@ namespace MarvelPrototype.GreenGoblin
                         }
                         v=nv;n=nn;
                     }
-                    Mesh mesh=new Mesh{name="Goblin_"+pname,vertices=v,normals=n,subMeshCount=materialCount};
+                    Mesh mesh=new Mesh{indexFormat=v.Length>65535?UnityEngine.Rendering.IndexFormat.UInt32:UnityEngine.Rendering.IndexFormat.UInt16,name="Goblin_"+pname,vertices=v,normals=n,subMeshCount=materialCount};
                     for(int i=0;i<materialCount;i++)mesh.SetTriangles(groups[i],i);
                     mesh.RecalculateBounds();
                     // A repeated part name fails the whole pack instead of silently replacing the

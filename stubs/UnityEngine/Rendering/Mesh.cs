@@ -30,6 +30,7 @@ namespace UnityEngine
         public Mesh() { }
 
         public Bounds bounds { get; set; }
+        public Rendering.IndexFormat indexFormat { get; set; }
         public bool isReadable { get { return true; } }
         public int vertexCount { get { return verts.Length; } }
         // The array properties copy in and out, as Unity's do.

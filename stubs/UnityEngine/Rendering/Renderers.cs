@@ -6,6 +6,7 @@ using System.Collections.Generic;
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
+    public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
