@@ -206,7 +206,7 @@ namespace MarvelPrototype.GreenGoblin
                         var radial = new Vector3(Mathf.Cos(orbitAngle), 0f, Mathf.Sin(orbitAngle));
                         goal = tp + radial * radius;
                         goal.y = Floor(goal) + hover;
-                        heading = Vector3.Slerp(Vector3.Cross(Vector3.up, radial) * orbitSign, toward, 0.45f);
+                        heading = Vector3.Slerp(Vector3.Cross(radial, Vector3.up) * orbitSign, toward, 0.45f);
                     }
                     if (Time.time >= diveReady && dist > 5f * S && dist < 22f * S && ClearDive(deck, tp)) BeginDive(deck, tp, toward);
                 }
