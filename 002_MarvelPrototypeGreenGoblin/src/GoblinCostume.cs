@@ -24,7 +24,7 @@ namespace MarvelPrototype.GreenGoblin
         readonly List<Renderer> hidden = new List<Renderer>();
         internal string Report = "";
         internal CostumeProfile Profile = CostumeProfile.Goblin;
-        sealed class Painted { public SkinnedMeshRenderer Renderer; public Mesh Mesh; public Material[] Materials; }
+        sealed class Painted { public SkinnedMeshRenderer Renderer; public Mesh Mesh; public Material[] Materials; public Mesh Source; public Material[] SourceMaterials; }
         readonly List<Painted> recoloured = new List<Painted>();
         readonly List<Transform> parented = new List<Transform>();
         string boneScales = "";
@@ -221,10 +221,11 @@ namespace MarvelPrototype.GreenGoblin
                 materials[i].name = "Goblin_Suit_" + i;
                 materials[i].color = colors[i];
             }
+            var sourceMaterials = smr.sharedMaterials;
             smr.sharedMesh = m;
             smr.sharedMaterials = materials;
             // Kept so Repaint can put the mesh back and OnDestroy can free the mesh and materials.
-            recoloured.Add(new Painted { Renderer = smr, Mesh = m, Materials = materials });
+            recoloured.Add(new Painted { Renderer = smr, Mesh = m, Materials = materials, Source = src, SourceMaterials = sourceMaterials });
             rep.Add("paint:" + src.name + " tris g/p/t/headHidden=" + tris[0].Count / 3 + "/" + tris[1].Count / 3 + "/" + tris[2].Count / 3 + "/" + tris[3].Count / 3
                 + " bones=" + string.Join(",", bones.Where(b => b).Select(b => b.name).Distinct().Take(24).ToArray()));
             return true;
@@ -629,6 +630,7 @@ namespace MarvelPrototype.GreenGoblin
             foreach (var t in parented) if (t) Destroy(t.gameObject);
             foreach (var p in recoloured)
             {
+                if (p.Renderer) { p.Renderer.sharedMesh = p.Source; p.Renderer.sharedMaterials = p.SourceMaterials; }
                 if (p.Mesh) Destroy(p.Mesh);
                 foreach (var m in p.Materials) if (m) Destroy(m);
             }
