@@ -246,8 +246,9 @@ namespace MarvelPrototype.GreenGoblin
             // slightly behind it. Example: with a 1 m leg at scale 1, it is 0.9 m up and 0.03 m
             // back.
             Vector3 seatWorld = World(beam) + Vector3.up * legLength * 0.9f - transform.forward * 0.03f * pilot.Scale;
-            Drive(pilot.Main, Vector3.zero, transform.InverseTransformPoint(seatWorld),
-                2600, 110, Rest(pilot.Main, deck, 8f), 2400, 95);
+            if (pilot.Main)
+                Drive(pilot.Main, Vector3.zero, transform.InverseTransformPoint(seatWorld),
+                    2600, 110, Rest(pilot.Main, deck, 8f), 2400, 95);
 
             // ---- TORSO & HEAD: orientation only, weaker drives ---------
             Rigidbody tor = Foot(pilot.Torso);
