@@ -19,6 +19,7 @@ internal sealed class GoblinMotor {
     readonly Dictionary<Behaviour, bool> behaviours = new Dictionary<Behaviour, bool>();
     readonly Dictionary<Component, float> weapons = new Dictionary<Component, float>();
     readonly Dictionary<Rigidbody, bool> gravity = new Dictionary<Rigidbody, bool>();
+    readonly Dictionary<Rigidbody, RigidbodyConstraints> constraints = new Dictionary<Rigidbody, RigidbodyConstraints>();
 
     // Each is identified by its type name, and found anywhere inside the unit.
     static readonly string[] Owned = {
@@ -94,6 +95,7 @@ internal sealed class GoblinMotor {
                 // Unlocked is static, so it counts unlocks across every motor and is never reset
                 // here.
                 if (b.constraints != RigidbodyConstraints.None) {
+                    constraints[b] = b.constraints;
                     b.constraints = RigidbodyConstraints.None;
                     ++Unlocked;
                 }
@@ -112,7 +114,7 @@ internal sealed class GoblinMotor {
         // The flag is read through R.Get and kept only when it is a bool; otherwise
         // RestoreFallDamage writes nothing back.
         object was = R.Get(u.Data, "takeFallDamage");
-        if (was is bool) { fallDamage = (bool)was; fallDamageKnown = true; R.Set(u.Data, "takeFallDamage", false); }
+        if (was is bool) { if (!fallDamageKnown) { fallDamage = (bool)was; fallDamageKnown = true; } R.Set(u.Data, "takeFallDamage", false); }
     }
 
     /// <summary>
@@ -120,6 +122,9 @@ internal sealed class GoblinMotor {
     /// the current value, so repeated restores do not compound.
     /// </summary>
     internal void Restore(float meleeMultiplier) {
+        foreach (KeyValuePair<Rigidbody, RigidbodyConstraints> e in constraints)
+            if (e.Key) e.Key.constraints = e.Value;
+        constraints.Clear();
         foreach (KeyValuePair<Rigidbody, bool> e in gravity)
             if (e.Key) e.Key.useGravity = e.Value;
         gravity.Clear();
