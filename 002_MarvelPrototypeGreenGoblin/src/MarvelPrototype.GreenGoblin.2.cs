@@ -18,6 +18,7 @@ namespace MarvelPrototype.GreenGoblin
             if (migrate && (Mathf.Abs(Health - 4200f) < 1f || Mathf.Abs(Health - 7000f) < 1f))
             {
                 Health = 9000f;
+                c.Bind("Rhino", "Health", Health).Value = Health;
             }
             Cost = (int)F(c, "Rhino", "Cost", Cost, "Placement cost.", 100f, 60000f);
             Height = F(c, "Rhino", "HeightMeters", Height, "Model height in metres (1.5x the original 2.2 m).", 1.6f, 5f, 2.2f);
