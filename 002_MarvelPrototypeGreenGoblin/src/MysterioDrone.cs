@@ -46,7 +46,7 @@ namespace MarvelPrototype.GreenGoblin
                 // character, which is skipped before parsing.
                 width = float.Parse(f[1].Substring(1), CultureInfo.InvariantCulture);
                 lensLocal = new Vector3(float.Parse(f[2].Substring(1), CultureInfo.InvariantCulture),
-                    float.Parse(f[3], CultureInfo.InvariantCulture), float.Parse(f[4], CultureInfo.InvariantCulture));
+                    float.Parse(f[3].Substring(1), CultureInfo.InvariantCulture), float.Parse(f[4].Substring(1), CultureInfo.InvariantCulture));
             }
             var go = new GameObject("Mysterio_Drone_" + owner.Self.Id + "_" + slot);
             var host = owner.Self.Main ? owner.Self.Main.gameObject : owner.Self.Unit.gameObject;
