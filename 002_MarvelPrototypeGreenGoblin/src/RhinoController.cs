@@ -205,7 +205,7 @@ namespace MarvelPrototype.GreenGoblin
                 // rather than pacing along the wall.
                 Vector3 bend = around + dir * 0.15f;
                 dir = bend.normalized;
-                sideUntil = Time.time + 0.6f;
+                if (hit.collider) sideUntil = Time.time + 0.6f;
             }
             else sideStep = 0;
             // He stops inside 85% of arm reach, walks up to 8 m away and runs beyond that.
@@ -677,6 +677,7 @@ namespace MarvelPrototype.GreenGoblin
                 carry = null; LeapSlams++;
                 GUnit t = carried; carried = null;
                 // A negative lift drives the slammed target down into the ground.
+                struck.Add(t.Id);
                 Hit(t, RhinoRules.LeapDamage, Body.Forward, 1.5f, -6f, Vector3.zero);
                 // The slam wave hits after the carried target is already struck, so it is not hit
                 // twice.
