@@ -454,7 +454,7 @@ namespace MarvelPrototype
                 // down.
                 if (airborne && Time.time - launched > 0.25f && Motor.Native.FindFloor(0f) && Motor.Grounded && Self.Main.velocity.y <= 0.5f)
                     airborne = false;
-                if (latch) { StepLatch(); return; }
+                if (latched != null) { StepLatch(); return; }
                 float speedLimit = berserk ? 0.72f : 0.84f;
                 if (evadeEnd > 0f)
                 {
@@ -747,7 +747,7 @@ namespace MarvelPrototype
                 airborne = true; launched = Time.time;
             }
             latched = null;
-            // FinishAction calls back into this method only when latch is set, and latch is
+            // FinishAction calls back into this method only when latched is set, and latched is
             // already null at this point, so there is no loop.
             if (Acting && (Move == WolverineMove.GiantHunter || Move == WolverineMove.Pounce)) FinishAction();
         }
@@ -756,7 +756,7 @@ namespace MarvelPrototype
         {
             Acting = false; roaring = false; struck.Clear(); lastStrike = -1; tipsValid = false;
             // Ending an action drops the latch without the jump-off impulse.
-            if (latch) ReleaseLatch(false);
+            if (latched != null) ReleaseLatch(false);
         }
 
         void Die()
