@@ -327,6 +327,9 @@ namespace Tests
                 Bind(rules, "rhino-current.cfg", "[Rhino]\nConfigVersion = 4\nHealth = 3400\nHeavyHookDamage = 135\n");
                 Assert.Equal(3400f, Static<float>(rules, "Health"));
                 Assert.Equal(135f, Static<float>(rules, "HookDamage"));
+                // An older build's health moves to 9000 in the file too, so the next launch, reading it again, keeps it.
+                Bind(rules, "rhino-4200.cfg", "[Rhino]\nConfigVersion = 3\nHealth = 4200\n");
+                Assert.Equal(9000f, new ConfigFile(Path.Combine(host.ConfigDir, "rhino-4200.cfg")).Bind("Rhino", "Health", 0f).Value);
             }
             finally { Bind(rules); }
             Assert.Equal(9000f, Static<float>(rules, "Health"));
