@@ -157,6 +157,7 @@ namespace Tests
             Assert.All(enemies, u => Assert.True(u.dead));
             Assert.True(Counter("MysterioController", "Deploys") - deploys >= 3);
             Assert.True(Counter("MysterioDrone", "ShotHits") > shots);
+            Assert.DoesNotContain("MysterioDrone.Create", host.Log.ToString());   // each drone was built, its sizes read from the pack's part name
         }
 
         [Fact]
