@@ -1,4 +1,4 @@
-// Captain America (issue 5) and Black Widow (issue 10) fighting native units, and the rules their moves rest on.
+// Captain America and Black Widow fighting native units, and the rules their moves rest on.
 using System;
 using System.Collections;
 using System.Collections.Generic;

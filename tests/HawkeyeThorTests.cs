@@ -1,4 +1,4 @@
-// Hawkeye (issue 6) and Thor (issue 9): each placed against native units through the loaded host, then the rules their
+// Hawkeye and Thor: each placed against native units through the loaded host, then the rules their
 // moves rest on (arrow aim, arrow choice and cooldowns, the grapple retreat, the smoke sight hook, Thor's action choice and weapon clock).
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Plug-in 001's Tony Stark / Iron Man (issue 8) and Spider-Man with the Iron Spider (issue 16): the jobs in a battle,
+// Plug-in 001's Tony Stark / Iron Man and Spider-Man with the Iron Spider: the jobs in a battle,
 // then the rules they rest on (Stark's form clock, the Iron Spider's phase clock, the contact gate of the nano-shield).
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Loki (issue 17) and Maestro (issue 22): their summons through the blueprint's 5-argument Spawn and the game's team
+// Loki and Maestro: their summons through the blueprint's 5-argument Spawn and the game's team
 // state, their moves against native units, and the rules those rest on.
 using System;
 using System.Collections.Generic;
