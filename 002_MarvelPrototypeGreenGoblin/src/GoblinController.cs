@@ -103,7 +103,7 @@ namespace MarvelPrototype.GreenGoblin
             // passed since the fall began, so the ground hit at the moment of falling does not end
             // the fall. After 2.6 s it lands regardless, so a missed ground check cannot leave the
             // unit stuck in Falling.
-            bool landed = (GoblinWorld.Ground(Self.Position, 1.25f * S, out hit) && Time.time - fallStart > 0.45f) || Time.time - fallStart > 2.6f;
+            bool landed = (GoblinWorld.Ground(Self.Position, 1.25f * S, out hit) && Time.time - fallStart > 0.45f) || Time.time - fallStart > GoblinRules.FallRecoverSeconds;
             if (landed)
             {
                 motor.Restore(GoblinRules.GroundMeleeMultiplier);
@@ -188,7 +188,7 @@ namespace MarvelPrototype.GreenGoblin
                 }
                 else if (move == Move.Orbit)
                 {
-                    float radius = 10f * Mathf.Sqrt(S);
+                    float radius = GoblinRules.OrbitRadius * Mathf.Sqrt(S);
                     // Beyond 2.6× the orbit radius it flies straight to a point one radius short
                     // of the target. Inside that, it circles. With scale 4 the radius is 20 and
                     // the switch is at 52.
@@ -214,7 +214,7 @@ namespace MarvelPrototype.GreenGoblin
                 {
                     // The dive aims at least 0.45×scale above the floor, so the glider does not
                     // steer into the ground under the target.
-                    divePoint = tp; divePoint.y = Mathf.Max(Floor(tp) + 0.45f * S, tp.y - 0.75f * S);
+                    divePoint = tp; divePoint.y = Mathf.Max(Floor(tp) + GoblinRules.MinDeckClearance * S, tp.y - 0.75f * S);
                     var dir = divePoint - deck;
                     goal = divePoint + diveDir * (3f * S); goal.y = divePoint.y;
                     speed = GoblinRules.DiveSpeed; accel = 30f;
@@ -247,10 +247,10 @@ namespace MarvelPrototype.GreenGoblin
             }
             // Not applied during a dive, so the dive line toward the target stays low. The lift is
             // capped at 9×scale above the floor.
-            if (move != Move.Dive && GoblinWorld.Blocked(deck + Vector3.up * 0.3f * S, goal, out wall)) goal.y = Mathf.Min(goal.y + 3f * S, floor + 9f * S);
+            if (move != Move.Dive && GoblinWorld.Blocked(deck + Vector3.up * 0.3f * S, goal, out wall)) goal.y = Mathf.Min(goal.y + 3f * S, floor + GoblinRules.MaxAltitude * S);
             // Every goal, including the dive goal, is kept between 0.45× and 9×scale above the
             // ground beneath it.
-            goal.y = Mathf.Clamp(goal.y, Floor(goal) + 0.45f * S, Floor(goal) + 9f * S);
+            goal.y = Mathf.Clamp(goal.y, Floor(goal) + GoblinRules.MinDeckClearance * S, Floor(goal) + GoblinRules.MaxAltitude * S);
             Glider.Goal = goal; Glider.Facing = heading;
             Glider.MaxSpeed = speed * Mathf.Sqrt(S); Glider.MaxAccel = accel; Glider.Pitch = pitch;
             Arms(Glider.Velocity);

@@ -382,7 +382,7 @@ namespace MarvelPrototype.GreenGoblin
                 // Over empty space the glider steers back toward 2 m above the last safe point. It
                 // has 6 seconds to get there before it is wrecked.
                 Goal = lastSafe + Vector3.up * 2f;       // fall back over the map
-                if (Time.time - lastSafeTime > 6f)
+                if (Time.time - lastSafeTime > GoblinRules.OutOfBoundsSeconds)
                 {
                     GoblinPlugin.Log("Goblin glider left the map; crashing it (unit=" + pilot.Id + ").");
                     Wreck("lost over the map edge");

@@ -27,7 +27,7 @@ namespace MarvelPrototype.GreenGoblin
         /// </summary>
         static readonly Dictionary<HulkMove, float> cooldown = new Dictionary<HulkMove, float>
         { { HulkMove.HookL, 0.9f }, { HulkMove.HookR, 0.9f }, { HulkMove.Uppercut, 3.2f },
-          { HulkMove.Hammer, 3.8f }, { HulkMove.Smash, 5.2f }, { HulkMove.Combo, 4.5f }, { HulkMove.Grab, 4.2f } };
+          { HulkMove.Hammer, 3.8f }, { HulkMove.Smash, 5.2f }, { HulkMove.Combo, 4.5f }, { HulkMove.Grab, HulkFormRules.GrabCooldown } };
         /// <summary>
         /// S is the body scale; every pose offset passed to P and most reach distances are
         /// multiplied by it.
