@@ -615,9 +615,8 @@ namespace MarvelPrototype.GreenGoblin
                 var m = new Material(mats[0]);
                 m.name = "Ock_Skin_Team" + unit.Team;
                 m.color = color;
-                var owns = m;
-                owned.Add(owns);
-                mats[0] = owns;
+                owned.Add(m);
+                mats[0] = m;
                 mr.sharedMaterials = mats;
             }
         }
