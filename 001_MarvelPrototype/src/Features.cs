@@ -20,7 +20,7 @@ public sealed class SpiderHawkeyeWebArrowCombo : MarvelInteractionScene {
   internal bool Begin(HawkeyeController archer, SpiderBrain partner) {
     hawk = archer; spider = partner; sender = partner.Self; target = hawk.Target ?? hawk.ResolveTarget();
     if (target == null || !target.Alive || !hawk.BeginTeam()) { hawk = null; return false; }
-    coordinator = WebMotionCoordinator.For(sender); if (!coordinator.Gate.Enter(WebAction.CharacterInteraction, this)) { hawk.EndTeam(); hawk = null; coordinator = null; return false; }
+    coordinator = WebMotionCoordinator.For(sender); if (!coordinator.Gate.Enter(WebAction.CharacterInteraction, this)) { hawk.EndTeam(); hawk = null; return false; }
     control = SpiderAbilityControl.For(sender); control.Acquire(true); locked = true;
     senderStatus = WebStatus.For(sender); senderStatus.SuspendBalance(1.5f);
     start = UnityEngine.Time.time; deadline = start + 2.1f; tossAt = start + 0.12f; hawkHP = hawk.Self.Health; spiderHP = sender.Health;
