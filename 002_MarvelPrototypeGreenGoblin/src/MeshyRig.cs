@@ -135,11 +135,12 @@ namespace MarvelPrototype.GreenGoblin
         private bool Ensure()
         {
             // Mesh is a Unity object, so it tests false once destroyed; after Unload the next
-            // Ensure loads again unless the rig had failed.
-            if (Mesh)
-                return true;
+            // Ensure loads again unless the rig had failed. The failed flag is tested first, as a
+            // load that threw after the mesh was made leaves a mesh on a half-loaded rig.
             if (failed)
                 return false;
+            if (Mesh)
+                return true;
             try
             {
                 Load();
